@@ -1,0 +1,22 @@
+using Cyvira.Core.Data.GasMixing;
+using Cyvira.Core.References;
+using Cyvira.Core.Util;
+
+#nullable enable
+
+namespace Cyvira.Core.Values.GaxMixing
+{
+    /// <summary>
+    /// A programming type based on a mix module's mixture's status's feed source's flow.
+    /// </summary>
+    public class MixFeedFlowValue : MixFeedStatusValue<double>
+    {
+        public MixFeedFlowValue(MixModuleReference mixModule, int feedSource) : base(mixModule, feedSource) { }
+
+        public override double Select(MixStatus status)
+        {
+            // A missing feed or a missing flow gives NaN.
+            return FeedStatus(status).Bind(x => x.Flow).Or(() => double.NaN);
+        }
+    }
+}

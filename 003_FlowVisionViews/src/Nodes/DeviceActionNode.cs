@@ -1,0 +1,103 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using Cyvira.Core.Actions;
+using Cyvira.Core.Actions.Devices;
+using Cyvira.Core.Devices;
+using Cyvira.Core.References;
+using Cyvira.Core.Util;
+using Cyvira.Core.Values;
+
+namespace FlowVision.Views.Nodes
+{
+	/// <summary>
+	/// Base for steps aimed at one device: a horizontal panel that begins with a device picker
+	/// which allows list selection only.
+	/// </summary>
+	public abstract class DeviceActionNode : ActionNode
+	{
+		protected readonly FlowVision.Model.AppManagerFV Manager;
+		protected readonly StackPanel Panel;
+		protected readonly DeviceParameterValueNode Device;
+
+		public override FrameworkElement Element => Panel;
+
+		public DeviceActionNode(int depth, FlowVision.Model.AppManagerFV manager, Option<DeviceAction> initial) : base(depth)
+		{
+			Manager = manager;
+			Panel = new StackPanel { Orientation = Orientation.Horizontal };
+			// The picker is filtered through FilterDevices; subclasses override it to narrow which
+			// devices can be chosen.
+			Device = new DeviceParameterValueNode(depth, manager, initial.Map(x => x.Device), "Device", FilterDevices, listBoxOnly: true);
+			Panel.Children.Add(Device.Element);
+		}
+
+		/// <summary>
+		/// Default accepts every device.
+		/// </summary>
+		protected virtual bool FilterDevices(IDevice device)
+		{
+			return true;
+		}
+	}
+
+	/// <summary>
+	/// Device step whose built action comes wholly from the supplied factory, given the chosen
+	/// device.
+	/// </summary>
+	public class SimpleDeviceActionNode : DeviceActionNode
+	{
+		private readonly Func<UserValue<DeviceReference>, UserAction> _UserAction;
+
+		public SimpleDeviceActionNode(int depth, FlowVision.Model.AppManagerFV manager, Option<DeviceAction> initial, Func<UserValue<DeviceReference>, UserAction> userAction) : base(depth, manager, initial)
+		{
+			_UserAction = userAction;
+		}
+
+		public override UserAction UserAction()
+		{
+			return _UserAction(Device.UserValue());
+		}
+	}
+
+	/// <summary>
+	/// Device step that sends a raw command string to the chosen device.
+	/// </summary>
+	public class SerialCommandActionNode : DeviceActionNode
+	{
+		private readonly TextBox Command;
+
+		/// <summary>
+		/// The saved serial command is passed up as a plain DeviceAction so the base class can
+		/// restore the selected device.
+		/// </summary>
+		public SerialCommandActionNode(int depth, FlowVision.Model.AppManagerFV manager, Option<SerialCommandAction> initial, string command) : base(depth, manager, initial.Map(x => x as DeviceAction))
+		{
+			Command = NodeManagerFV.HintTextBox("Command (without unit ID)");
+			Command.Width = 400;
+			initial.IfSome(x => Command.Text = x.Command);
+			Panel.Children.Add(
+				Command.Also(
+					x =>
+					{
+						x.Margin = new Thickness(10, 0, 0, 0);
+					})
+			);
+		}
+
+		public override UserAction UserAction()
+		{
+			return SerialCommandAction();
+		}
+
+		/// <summary>
+		/// The command text is passed on as typed; unlike the display steps, an empty command is
+		/// not rejected here.
+		/// </summary>
+		public SerialCommandAction SerialCommandAction()
+		{
+			UserValue<DeviceReference> device = Device.UserValue();
+			return new SerialCommandAction(device, Command.Text);
+		}
+	}
+}

@@ -2,6 +2,14 @@ using System;
 
 namespace Cyvira.Core.Annotations
 {
+  /// <summary>
+  /// Marks a method that raises PropertyChanged for the property named by its argument.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Method)]
+  public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+  {
+  }
+
   public enum AssertionConditionType
   {
     IS_TRUE = 0,

@@ -20,7 +20,8 @@ namespace Cyvira.Core.Commands
 
         /// <summary>
         /// Tries the default speed, then 57600, then 115200, each with a 50 ms timeout, for up to
-        /// three rounds. It returns the first reply that arrives. All failures are swallowed, so
+        /// three rounds. The speeds go in OverrideBaudRate, which Connection.Transact does not
+        /// apply yet. It returns the first reply that arrives. All failures are swallowed, so
         /// after nine failed tries the caller gets an empty string rather than an exception.
         /// </summary>
         public async Task<string> InitializeComms()
@@ -30,25 +31,16 @@ namespace Cyvira.Core.Commands
             while (initComm_attempts < 3)
             {
                 try { return setIdResult = await Device.Connection.Transact("*W17=16640", new TransactSettings(
-                        transactTimeout: TimeSpan.FromMilliseconds(50),
-                        ignorePrefixResponses: default,
-                        flushLines: default,
-                        transactAttempts: default,
-                        baud: default
+                        overrideTimeout: TimeSpan.FromMilliseconds(50),
+                        overrideBaudRate: default
                     ).Some()); }
                 catch { if (string.IsNullOrWhiteSpace(setIdResult)) { try { return setIdResult = await Device.Connection.Transact("*W17=16640", new TransactSettings(
-                        transactTimeout: TimeSpan.FromMilliseconds(50),
-                        ignorePrefixResponses: default,
-                        flushLines: default,
-                        transactAttempts: default,
-                        baud: 57600
+                        overrideTimeout: TimeSpan.FromMilliseconds(50),
+                        overrideBaudRate: 57600
                     ).Some()); }
                 catch { if (string.IsNullOrWhiteSpace(setIdResult)) { try { return setIdResult = await Device.Connection.Transact("*W17=16640", new TransactSettings(
-                        transactTimeout: TimeSpan.FromMilliseconds(50),
-                        ignorePrefixResponses: default,
-                        flushLines: default,
-                        transactAttempts: default,
-                        baud: 115200
+                        overrideTimeout: TimeSpan.FromMilliseconds(50),
+                        overrideBaudRate: 115200
                     ).Some()); }
                 catch { } } } } }
                 initComm_attempts += 1;
@@ -161,7 +153,7 @@ namespace Cyvira.Core.Commands
             await Device.Connection.WriteLineNoResponse(result);
             // The local port follows the device to the new speed. This throws if the connection is
             // not a ModbusConnection.
-            await ((ModbusConnection)Device.Connection).Update(baud: baudRate);
+            await ((ModbusConnection)Device.Connection).Update(baudRate: baudRate);
             // Two wake lines go out at the new speed without waiting for a reply, each after a 200
             // ms pause. Only the third line is expected to bring back a status.
             await Task.Delay(200);
@@ -187,7 +179,7 @@ namespace Cyvira.Core.Commands
                 : Device.DeviceID + "B" + baudID;
             await Device.Connection.WriteLineNoResponse(result);
             // An unknown ID throws here, after the speed-change command has already been sent.
-            await ((ModbusConnection)Device.Connection).Update(baud: BaudValueFromID(baudID));
+            await ((ModbusConnection)Device.Connection).Update(baudRate: BaudValueFromID(baudID));
             await Task.Delay(200);
             await Device.Connection.WriteLineNoResponse(Device.DeviceID);
             await Task.Delay(200);

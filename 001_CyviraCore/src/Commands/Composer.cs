@@ -1,5 +1,6 @@
 namespace Cyvira.Core.Commands
 {
+	using System.Collections.Immutable;
 	using System.Linq;
 
 	/// <summary>

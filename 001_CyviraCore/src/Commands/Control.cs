@@ -223,6 +223,13 @@ namespace Cyvira.Core.Commands
             });
 
             IsOptimizationSupported = new Query<bool>(async () => (await Device.ManufactureInfo.Read.ResultOrRun()).Version.AtLeast(10, 13, 0));
+
+            IsValveOverrideHold = new Query<bool>(async () => (await Device.Registers.Read.Run(Data_Register.ValveHold)).Value != 0);
+
+            // Same 16-bit fraction of full drive as the valve drive offset in register 53.
+            ReadValveDriveSetpoint = new Query<Reading>(async () => new Data_Reading(
+                new Data_MeasurementInfo(Statistics.Find(45), Data_FeatureProperties_Units.Find(Data_Category.ValveDrive, 63)),
+                (await Device.Registers.Read.Run(Data_Register.ValveDriveSetpoint)).Value / (ushort.MaxValue / 100.0)));
         }
 
         public async Task Refresh()
@@ -373,6 +380,26 @@ namespace Cyvira.Core.Commands
 
         public async Task<double> WriteReadValveDriveOffsetPercent(double value) { await WriteValveDriveOffsetPercent(value); return await ReadValveDriveOffsetPercent.Run(); }
 
+        /// <summary>
+        /// True holds the valve at the valve drive setpoint; false returns it to normal control.
+        /// </summary>
+        public async Task SetValveDriveSetpoint(bool overrideLoop)
+        {
+            await Device.Registers.Write(new Data_Register(Data_Register.ValveHold, overrideLoop ? 1 : 0));
+            await IsValveOverrideHold.Run();
+        }
+
+        public async Task SetValveDriveSetpoint(double valueAsPercent, bool overrideLoop = true)
+        {
+            if (valueAsPercent < 0 || valueAsPercent > 100)
+                throw new Exception("Valve drive setpoint must be between 0-100.");
+
+            // The level is written before the hold flag, so a hold applies the new level.
+            await Device.Registers.Write(new Data_Register(Data_Register.ValveDriveSetpoint, (int)(valueAsPercent * (ushort.MaxValue / 100.0))));
+            await SetValveDriveSetpoint(overrideLoop);
+            await ReadValveDriveSetpoint.Run();
+        }
+
         public async Task WriteSetpointSource(SetpointSource setpointSource)
         {
             var reg20 = await Device.Registers.Read.Run(20);
@@ -404,10 +431,10 @@ namespace Cyvira.Core.Commands
         private static Parser<(Reading, UnitOfMeasure)> SetpointRampRateParser(Data_Statistic controlStatistic)
         {
             // The first token of the SR reply is the device ID. It is parsed but not used.
-            return from deviceID in VisibleToken(VisibleString)
-                   from rampRate in VisibleToken(ParseUtil.Double)
-                   from setpointUnit in VisibleToken(Int)
-                   from timeUnits in VisibleToken(Int)
+            return from deviceID in ParseUtil.VisibleToken(VisibleString)
+                   from rampRate in ParseUtil.VisibleToken(ParseUtil.Double)
+                   from setpointUnit in ParseUtil.VisibleToken(Int)
+                   from timeUnits in ParseUtil.VisibleToken(Int)
                    select (
                         new Data_Reading(new Data_MeasurementInfo(controlStatistic, Data_FeatureProperties_Units.Find(controlStatistic.Category, setpointUnit)),
                         rampRate),

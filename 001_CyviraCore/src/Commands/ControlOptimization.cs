@@ -70,7 +70,7 @@ namespace Cyvira.Core.Commands
                     // seconds, and every other action uses the default transact settings.
                     if (action == RunAction.BeginSync || action == RunAction.RequestPause)
                     {
-                        settings = new TransactSettings(timeout: TimeSpan.FromSeconds(10));
+                        settings = new TransactSettings(overrideTimeout: TimeSpan.FromSeconds(10));
                     }
 
                     // Only actions numbered above zero and below RequestPause get a new Guid. The
@@ -83,12 +83,12 @@ namespace Cyvira.Core.Commands
                 }
 
                 var valueParser =
-                from _id in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                from status in VisibleToken(Int)
-                from result in VisibleToken(Int)
-                select (status: (RunStatus)status, result: (RunResult)result);
+                from _id in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                from status in ParseUtil.VisibleToken(Int)
+                from result_ in ParseUtil.VisibleToken(Int)
+                select (status: (RunStatus)status, result: (RunResult)result_);
                 
-                var response = await Device.Transact(cmd, setting: settings);
+                var response = await Device.Transact(cmd, settings);
                 var result = valueParser.Parse(response);
 
                 // Run is what the status loop itself calls, so the status of every reply decides
@@ -139,10 +139,10 @@ namespace Cyvira.Core.Commands
                 }
 
                 var valueParser = 
-                    from _id in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                    from speedMode in VisibleToken(Int)
-                    from goalTimeMsec in VisibleToken(Int)
-                    from algorithm in VisibleToken(Int)
+                    from _id in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                    from speedMode in ParseUtil.VisibleToken(Int)
+                    from goalTimeMsec in ParseUtil.VisibleToken(Int)
+                    from algorithm in ParseUtil.VisibleToken(Int)
                     select new RunConfig((SpeedMode)speedMode, (Algorithm)algorithm, goalTimeMsec);
                 var response = await Device.Transact(cmd);
                 return valueParser.Parse(response);
@@ -195,17 +195,17 @@ namespace Cyvira.Core.Commands
                 TransactSettings settings = new TransactSettings(TimeSpan.FromSeconds(collectionTimeSeconds + 1));
 
                 var parser =
-                    from _id in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                    from termination in VisibleToken(Int)
-                    from notes in VisibleToken(Int)
-                    from overshoot in VisibleToken(Double)
-                    from delay in VisibleToken(Double)
-                    from timeConstant in VisibleToken(Double)
-                    from rise in VisibleToken(Double)
-                    from bandwidth in VisibleToken(Double)
+                    from _id in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                    from termination in ParseUtil.VisibleToken(Int)
+                    from notes in ParseUtil.VisibleToken(Int)
+                    from overshoot in ParseUtil.VisibleToken(Double)
+                    from delay in ParseUtil.VisibleToken(Double)
+                    from timeConstant in ParseUtil.VisibleToken(Double)
+                    from rise in ParseUtil.VisibleToken(Double)
+                    from bandwidth in ParseUtil.VisibleToken(Double)
                     select new ResponseAnalysis((ResponseAnalysisTermination)termination, (ResponseAnalysisNotes)notes, unitName, overshoot, delay, timeConstant, rise, bandwidth, 0.0, DateTime.Now, start, input.set, collectionTimeSeconds);
 
-                var response = await Device.Transact(cmd, setting: settings);
+                var response = await Device.Transact(cmd, settings);
 
                 _controlResponseAnalysisExecuting.OnNext(false);
 
@@ -217,22 +217,22 @@ namespace Cyvira.Core.Commands
                 // With no input this asks for valve 1 and statistic 1.
                 string cmd = input.HasValue(out var lgtp) ? $"QLGTP {lgtp.valve} {lgtp.statisticId}" : "QLGTP 1 1";
                 var valueParser =
-                    from _id in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                    from valve in VisibleToken(Int)
-                    from upOrDown in VisibleToken(Int)
-                    from statisticId in VisibleToken(Int)
-                    from algorithm in VisibleToken(Int)
-                    from pGain in VisibleToken(Int)
-                    from iGain in VisibleToken(Int)
-                    from dGain in VisibleToken(Int)
-                    from delay in VisibleToken(Double)
-                    from timeConstant in VisibleToken(Double)
-                    from rise in VisibleToken(Double)
-                    from bandwidth in VisibleToken(Double)
-                    from overshoot in VisibleToken(Double)
-                    from noise in VisibleToken(Double)
-                    from fpv in VisibleToken(Double)
-                    from fvd in VisibleToken(Double)
+                    from _id in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                    from valve in ParseUtil.VisibleToken(Int)
+                    from upOrDown in ParseUtil.VisibleToken(Int)
+                    from statisticId in ParseUtil.VisibleToken(Int)
+                    from algorithm in ParseUtil.VisibleToken(Int)
+                    from pGain in ParseUtil.VisibleToken(Int)
+                    from iGain in ParseUtil.VisibleToken(Int)
+                    from dGain in ParseUtil.VisibleToken(Int)
+                    from delay in ParseUtil.VisibleToken(Double)
+                    from timeConstant in ParseUtil.VisibleToken(Double)
+                    from rise in ParseUtil.VisibleToken(Double)
+                    from bandwidth in ParseUtil.VisibleToken(Double)
+                    from overshoot in ParseUtil.VisibleToken(Double)
+                    from noise in ParseUtil.VisibleToken(Double)
+                    from fpv in ParseUtil.VisibleToken(Double)
+                    from fvd in ParseUtil.VisibleToken(Double)
                     select new PerformanceResults(valve, upOrDown, statisticId, (Algorithm)algorithm, pGain, iGain, dGain, overshoot, delay, timeConstant, rise, bandwidth, noise, fpv, fvd);
 
                 var response = await Device.Transact(cmd);

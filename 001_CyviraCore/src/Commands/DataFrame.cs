@@ -82,7 +82,7 @@ namespace Cyvira.Core.Commands
             Device = device;
 
             // Only attempt to create legacy data frame if device is legacy
-            if (device.Type == DeviceType.Legacy)
+            if (device.Type == DeviceType.Cyvira)
                 Legacy = new(device);
 
             // Create read format query
@@ -135,7 +135,7 @@ namespace Cyvira.Core.Commands
             ReadFormatDecimals = new(async () =>
             {
                 // Get the one requested
-                var measurement = (await Read.ResultOrRun()).Data.FirstOrDefault(m => m.Info.Statistic.ID == Statistic.MassFlow);
+                var measurement = (await Read.ResultOrRun()).Data.FirstOrDefault(m => m.Info.Statistic.ID == FeatureProperties.Statistics.ID.MassFlow);
 
                 // Use it if possible
                 return measurement is not null && !String.IsNullOrEmpty(measurement.Original) ?
@@ -240,12 +240,12 @@ namespace Cyvira.Core.Commands
             /// 0x0100 for hidden.
             /// </summary>
             private Task<Option<Data.MeasurementInfo>> Pressure(PressureSensorType pressureSensorType) => Reg16Info(0x0001, 0x0100, () => Task.FromResult(pressureSensorType.InferStatistic()), () => LegacyMeasurement.ReadPressureUnit());
-            private Task<Option<Data.MeasurementInfo>> Temperature() => Reg16Info(0x0002, 0x0200, () => Task.FromResult(FeatureProperties.Statistics.Find(Statistic.Temperature)), () => LegacyMeasurement.ReadTemperatureUnit());
-            private Task<Option<Data.MeasurementInfo>> VolumetricFlow() => Reg16Info(0x0004, 0x0400, () => Task.FromResult(FeatureProperties.Statistics.Find(Statistic.VolumetricFlow)), () => LegacyMeasurement.ReadVolumetricFlowUnit());
+            private Task<Option<Data.MeasurementInfo>> Temperature() => Reg16Info(0x0002, 0x0200, () => Task.FromResult(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.StreamTemp)), () => LegacyMeasurement.ReadTemperatureUnit());
+            private Task<Option<Data.MeasurementInfo>> VolumetricFlow() => Reg16Info(0x0004, 0x0400, () => Task.FromResult(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.VolFlow)), () => LegacyMeasurement.ReadVolumetricFlowUnit());
             /// <summary>
             /// Mass flow follows the same pairing: enabled 0x0080, hidden 0x8000.
             /// </summary>
-            private Task<Option<Data.MeasurementInfo>> MassFlow() => Reg16Info(0x0080, 0x8000, () => Task.FromResult(FeatureProperties.Statistics.Find(Statistic.MassFlow)), () => LegacyMeasurement.ReadMassFlowUnit());
+            private Task<Option<Data.MeasurementInfo>> MassFlow() => Reg16Info(0x0080, 0x8000, () => Task.FromResult(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.MassFlow)), () => LegacyMeasurement.ReadMassFlowUnit());
             /// <summary>
             /// Setpoint appears only when the control type reports a controlled statistic, and it
             /// is never hidden. Its unit is read by that statistic's category.
@@ -261,11 +261,11 @@ namespace Cyvira.Core.Commands
             {
                 var forpv = controlType.HasControl(out var statistic);
                 var reg16 = await Device.Registers.Read.Run(Register.AdditionalCommunications);
-                return await StandardInfo(forpv, !reg16.BitsEnabled(0x8000), () => Task.FromResult(FeatureProperties.Statistics.Find(Statistic.ValveDrive)), () => LegacyMeasurement.ReadValveDriveUnit());
+                return await StandardInfo(forpv, !reg16.BitsEnabled(0x8000), () => Task.FromResult(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.ValveDrive)), () => LegacyMeasurement.ReadValveDriveUnit());
             }
             private async Task<Option<Data.MeasurementInfo>> Totalizer(TotalizerType totalizerType)
             {
-                var on = totalizerType != TotalizerType.Off;
+                var on = totalizerType != TotalizerType.None;
                 // The totalizer is hidden if either AdditionalCommunications bit 0x0400 or
                 // EnabledFeatures bit 0x2000 is set. The second register is only read when the
                 // first does not already hide it.
@@ -277,10 +277,10 @@ namespace Cyvira.Core.Commands
             }
             private async Task<Option<Data.MeasurementInfo>> TotalizerTimer(TotalizerType totalizerType)
             {
-                var on = totalizerType != TotalizerType.Off;
+                var on = totalizerType != TotalizerType.None;
                 var reg16 = await Device.Registers.Read.Run(Register.AdditionalCommunications);
                 // The timer unit is a fixed value, so no unit read is made for it.
-                return await StandardInfo(on, !reg16.BitsEnabled(0x4000), () => Task.FromResult(FeatureProperties.Statistics.Find(Statistic.TotalTime)), () => Task.FromResult<UnitOfMeasure>(Measurement.LegacyMeasurement.TotalizerTimerUnit));
+                return await StandardInfo(on, !reg16.BitsEnabled(0x4000), () => Task.FromResult(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.TotalizingTime)), () => Task.FromResult<UnitOfMeasure>(Measurement.LegacyMeasurement.TotalizerTimerUnit));
             }
             private async Task<Option<Data.MeasurementInfo>> TotalizerAverage(TotalizerType totalizerType)
             {
@@ -289,11 +289,11 @@ namespace Cyvira.Core.Commands
                 // as hidden, so devices lacking the register still produce a frame description.
                 try { hidden = !(await Device.Registers.Read.Run(Register.AdditionalFormatConfiguration)).BitsEnabled(0x0400); }
                 catch { hidden = true; }
-                return await StandardInfo(totalizerType != TotalizerType.Off, hidden, () => Task.FromResult(totalizerType.InferAverageStatistic()), () => LegacyMeasurement.ReadTotalizerAverageUnit(totalizerType));
+                return await StandardInfo(totalizerType != TotalizerType.None, hidden, () => Task.FromResult(totalizerType.InferAverageStatistic()), () => LegacyMeasurement.ReadTotalizerAverageUnit(totalizerType));
             }
             private async Task<Option<Data.MeasurementInfo>> TotalizerPeak(TotalizerType totalizerType)
             {
-                var on = totalizerType != TotalizerType.Off;
+                var on = totalizerType != TotalizerType.None;
                 var reg16 = await Device.Registers.Read.Run(Register.AdditionalCommunications);
                 // Peak is shown only when AdditionalCommunications bit 0x0800 is set.
                 return await StandardInfo(on, !reg16.BitsEnabled(0x0800), () => Task.FromResult(totalizerType.InferPeakStatistic()), () => LegacyMeasurement.ReadTotalizerPeakUnit(totalizerType));
@@ -302,7 +302,7 @@ namespace Cyvira.Core.Commands
             /// Gas carries no unit, so no unit function is passed and the unit stays None. Its bits
             /// are enabled 0x0040 and hidden 0x4000.
             /// </summary>
-            private Task<Option<Data.MeasurementInfo>> Gas() => Reg16Info(0x0040, 0x4000, () => Task.FromResult(FeatureProperties.Statistics.Find(Statistic.Gas)));
+            private Task<Option<Data.MeasurementInfo>> Gas() => Reg16Info(0x0040, 0x4000, () => Task.FromResult(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.GasOrFluid)));
 
             /// <summary>
             /// DataFrameConfiguration is read once per call and then tested for both bits.

@@ -9,7 +9,7 @@ namespace Cyvira.Core.Commands
     /// </summary>
     public interface IDataFrame : ICommandGroup
     {
-        Query<DataFrame> Read { get; }
+        Query<Data.DataFrame> Read { get; }
         Query<DataFrameInfo> ReadInfo { get; }
         Query<DataFrameFormat> ReadFormat { get; }
         /// <summary>

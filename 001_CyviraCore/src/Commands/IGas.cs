@@ -11,13 +11,13 @@ namespace Cyvira.Core.Commands
     /// </summary>
     public interface IGas : ICommandGroup
     {
-        Query<ImmutableList<Gas>> ReadTable { get; }
-        Query<Gas> ReadCurrent { get; }
-        Task WriteCurrent(Gas value);
+        Query<ImmutableList<Data.Gas>> ReadTable { get; }
+        Query<Data.Gas> ReadCurrent { get; }
+        Task WriteCurrent(Data.Gas value);
         /// <summary>
         /// Returns the gas the device reports after the write.
         /// </summary>
-        Task<Gas> WriteReadCurrent(Gas value);
+        Task<Data.Gas> WriteReadCurrent(Data.Gas value);
     }
 
 }

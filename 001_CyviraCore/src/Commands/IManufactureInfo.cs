@@ -9,7 +9,7 @@ namespace Cyvira.Core.Commands
     /// </summary>
     public interface IManufactureInfo : ICommandGroup
     {
-        Query<ManufactureInfo> Read { get; }
+        Query<Data.ManufactureInfo> Read { get; }
 
         Query<DeviceVersion> ReadModernVersion { get; }
 

@@ -23,7 +23,7 @@ namespace Cyvira.Core.Commands
         /// Keyed by measurement info, so each measurement has its own scale query.
         /// </summary>
         KeyedQuery<MeasurementInfo, Reading> ReadScale { get; }
-        InputQuery<ImmutableList<MeasurementInfo>, ImmutableList<Measurement>> Read { get; }
+        InputQuery<ImmutableList<MeasurementInfo>, ImmutableList<Data.Measurement>> Read { get; }
         Query<ImmutableList<Statistic>> ReadAvailable { get; }
         KeyedQuery<UnitOfMeasure, Reading> ReadBarometerPressure { get; }
 
@@ -31,7 +31,7 @@ namespace Cyvira.Core.Commands
         /// Returns one inner list per sample taken over the range; the token stops collection
         /// early.
         /// </summary>
-        Task<ImmutableList<ImmutableList<Measurement>>> ReadRange(
+        Task<ImmutableList<ImmutableList<Data.Measurement>>> ReadRange(
             ImmutableList<MeasurementInfo> infos,
             System.TimeSpan range,
             CancellationToken token

@@ -10,15 +10,15 @@ namespace Cyvira.Core.Commands
     /// </summary>
     public interface ISTP : ICommandGroup
     {
-        Query<STP> ReadSTP { get; }
-        Query<STP> ReadNTP { get; }
+        Query<Data.STP> ReadSTP { get; }
+        Query<Data.STP> ReadNTP { get; }
         /// <summary>
         /// Check availability before reading or writing, since a device may lack either reference.
         /// </summary>
         Query<bool> STPAvailable { get; }
         Query<bool> NTPAvailable { get; }
-        Task<STP> WriteReadSTP(STP value);
-        Task<STP> WriteReadNTP(STP value);
+        Task<Data.STP> WriteReadSTP(Data.STP value);
+        Task<Data.STP> WriteReadNTP(Data.STP value);
     }
 
 }

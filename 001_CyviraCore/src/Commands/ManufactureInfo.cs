@@ -32,10 +32,10 @@ namespace Cyvira.Core.Commands
 
             ReadModernVersion = new(async () =>
             {
-                // BLE connections can return the version over several lines, so the response is
-                // collected as multi-line.
+                // BLE connections can return the version over several lines, but TransactSettings
+                // has no multi-line option for Transact, so only the first line is read.
                 var msg = Device.Connection is BLEConnection
-                    ? await Device.Transact("ve", settings: new(expectMultiLineResponse: true))
+                    ? await Device.Transact("ve", settings: new TransactSettings())
                     : await Device.Transact("ve");
                 // The reply starts with the device ID; the token after it is passed to the modern
                 // version parser.
@@ -104,7 +104,7 @@ namespace Cyvira.Core.Commands
 
                         var name = await ((CODADevice)Device).Control.ReadIsController.ResultOrRun() ? "CODA Controller" : "CODA Meter";
 
-                        return new(serial, name, version.Or(() => new("Unknown")));
+                        return new(serialInt, name, version.Or(() => new("Unknown")));
                     }
                     default:
                     {
@@ -165,7 +165,7 @@ namespace Cyvira.Core.Commands
                 var mfgDate = Option<DateTime>.None;
                 var calDate = Option<DateTime>.None;
 
-                var batch = new TransactSettings(expectMultiLineResponse: true, expectedLength: 10);
+                var batch = new TransactSettings(expectedTableLines: 10);
 
                 try
                 {
@@ -209,7 +209,7 @@ namespace Cyvira.Core.Commands
                 var mfgDate = Option<DateTime>.None;
                 var calDate = Option<DateTime>.None;
                 
-                var settings = new TransactSettings(expectMultiLineResponse: true);
+                var settings = new TransactSettings();
 
                 try
                 {

@@ -92,7 +92,7 @@ namespace Cyvira.Core.Commands
                             var type = await Device.Pressure.ReadSensorType.ResultOrRun();
                             // On older firmware, only the primary pressure sensor's scale can be
                             // read. Each pair of IDs is used only when it matches the sensor type.
-                            if (type == PressureSensorType.PositiveAbsolute && new[] { 2, 34 }.Contains(id))
+                            if (type == PressureSensorType.Absolute && new[] { 2, 34 }.Contains(id))
                             {
                                 result = await Legacy.ReadPrimaryPressureSensorScale();
                             }
@@ -547,9 +547,9 @@ namespace Cyvira.Core.Commands
             // by the scale and then the unit ID. The unit ID is looked up within the given
             // category.
             return
-                from _deviceID in VisibleToken(Parse.IgnoreCase(deviceID))
-                from scale in VisibleToken(ParseUtil.Double)
-                from unit in VisibleToken(ParseUtil.Int).Select(x => Units.Find(category, x))
+                from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(deviceID))
+                from scale in ParseUtil.VisibleToken(ParseUtil.Double)
+                from unit in ParseUtil.VisibleToken(ParseUtil.Int).Select(x => Units.Find(category, x))
                 select (scale, unit);
         }
 

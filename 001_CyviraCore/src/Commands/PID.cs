@@ -40,7 +40,7 @@ namespace Cyvira.Core.Commands
 
                 try
                 {
-                    Register reg85 = await Device.Registers.Read.Run(location: 85);
+                    Register reg85 = await Device.Registers.Read.Run(85);
 
                     var currentFirmware = (await Device.ManufactureInfo.Read.ResultOrRun()).Version;
 
@@ -61,7 +61,7 @@ namespace Cyvira.Core.Commands
                 
                 // Fall back to the parity of register 23.
 
-                Register reg23 = await Device.Registers.Read.Run(location: 23);
+                Register reg23 = await Device.Registers.Read.Run(23);
                 // Any failure above, including a device without register 85, lands here; an even
                 // register 23 means PDF and an odd one means PDDI.
                 return reg23.Value % 2 == 0 ? PIDType.PDF : PIDType.PDDI;
@@ -83,14 +83,14 @@ namespace Cyvira.Core.Commands
                 switch (pidType)
                 {
                     case PIDType.PDF: return new PDF(
-                        p: (await Device.Registers.Read.Run(location: registerLocations.P)).Value,
-                        d: (await Device.Registers.Read.Run(location: registerLocations.D)).Value
+                        p: (await Device.Registers.Read.Run(registerLocations.P)).Value,
+                        d: (await Device.Registers.Read.Run(registerLocations.D)).Value
                     );
 
                     case PIDType.PDDI: return new PDDI(
-                        p: (await Device.Registers.Read.Run(location: registerLocations.P)).Value,
-                        d: (await Device.Registers.Read.Run(location: registerLocations.D)).Value,
-                        i: (await Device.Registers.Read.Run(location: registerLocations.I)).Value
+                        p: (await Device.Registers.Read.Run(registerLocations.P)).Value,
+                        d: (await Device.Registers.Read.Run(registerLocations.D)).Value,
+                        i: (await Device.Registers.Read.Run(registerLocations.I)).Value
                     );
 
                     default: throw new Exception($"Unexpected PID type ({pidType}).");
@@ -148,7 +148,7 @@ namespace Cyvira.Core.Commands
 
             try
             {
-                reg85 = await Device.Registers.Read.Run(location: 85);
+                reg85 = await Device.Registers.Read.Run(85);
             }
             catch
             {
@@ -156,7 +156,7 @@ namespace Cyvira.Core.Commands
             }
 
             Register
-                reg23 = await Device.Registers.Read.Run(location: 23);
+                reg23 = await Device.Registers.Read.Run(23);
 
             Register
                 pReg,

@@ -41,7 +41,7 @@ namespace Cyvira.Core.Commands
             {
                 // Bit 0 marks absolute and bit 14 marks differential; neither set means gauge, and
                 // both set throws.
-                int bits = RegisterUtil.Bits((await Device.Registers.Read.Run(location: reg38Location)),
+                int bits = RegisterUtil.Bits((await Device.Registers.Read.Run(reg38Location)),
                     mask: reg38Absolute | reg38Differential);
 
                 return bits switch
@@ -61,11 +61,11 @@ namespace Cyvira.Core.Commands
                 // Firmware older than 10.05.00 keeps the averaging time in the high byte of
                 // register 47. Newer firmware answers the DCA 2 command instead.
                 if (!((await Device.ManufactureInfo.Read.ResultOrRun()).Version.AtLeast(10, 05, 00)))
-                    return RegisterUtil.Bits((await Device.Registers.Read.Run(location: legacyReg47Location)), mask65280) >> 8;
+                    return RegisterUtil.Bits((await Device.Registers.Read.Run(legacyReg47Location)), mask65280) >> 8;
 
                 // The value is taken as the last space-separated token of the reply. An empty or
                 // non-numeric last token throws.
-                string[] dataFrame = (await Device.Transact(input: "DCA 2"))
+                string[] dataFrame = (await Device.Transact("DCA 2"))
                     .Split(new char[] { ' ' }, StringSplitOptions.None);
 
                 if (!int.TryParse(dataFrame[^1], out int value))
@@ -116,7 +116,7 @@ namespace Cyvira.Core.Commands
         public Task Tare()
         {
             var tareSettings = new TransactSettings(
-                  timeout      : TimeSpan.FromSeconds(0.5)
+                  overrideTimeout: TimeSpan.FromSeconds(0.5)
             );
 
             string command = "$$P";

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Text;
 using Cyvira.Core.Util;
 using InTheHand.Bluetooth;

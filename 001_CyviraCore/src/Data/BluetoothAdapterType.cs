@@ -1,3 +1,5 @@
+using System;
+
 namespace Cyvira.Core.Data;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using Cyvira.Core.Util;
 
 namespace Cyvira.Core.Data;

@@ -391,22 +391,22 @@ namespace Cyvira.Core.Data
 			/// the unit ID. A unit ID alone would match unrelated units in other categories.
 			/// </summary>
 			public static bool IsPercent(Statistic statistic, UnitOfMeasure unit)
-				=> (statistic.Category == Category.Pressure && unit.ID == ID.Pressure.Percent)
-					|| (statistic.Category == Category.VolumetricFlow && unit.ID == ID.VolumetricFlow.Percent)
-					|| (statistic.Category == Category.MassFlow && unit.ID == ID.MassFlow.Percent)
-					|| (statistic.Category == Category.ValveDrive && unit.ID == ID.ValveDrive.Percent)
-					|| (statistic.Category == Category.Double && unit.ID == ID.Fraction.Percent);
+				=> (statistic.Category == Category.Pressure && unit.ID == Pressure.ID.Percent)
+					|| (statistic.Category == Category.VolumetricFlow && unit.ID == VolumetricFlow.ID.Percent)
+					|| (statistic.Category == Category.MassFlow && unit.ID == MassFlow.ID.Percent)
+					|| (statistic.Category == Category.ValveDrive && unit.ID == ValveDrive.ID.Percent)
+					|| (statistic.Category == Category.Double && unit.ID == Fraction.ID.Percent);
 
 			/// <summary>
 			/// Needs the same category and ID pairing as IsPercent, because ValveDrive.Count (2) is
 			/// the same number as other categories' first ordinary unit, such as Pascal.
 			/// </summary>
 			public static bool IsCount(Statistic statistic, UnitOfMeasure unit)
-				=> (statistic.Category == Category.Pressure && unit.ID == ID.Pressure.Count)
+				=> (statistic.Category == Category.Pressure && unit.ID == Pressure.ID.Count)
 					|| (statistic.Category == Category.VolumetricFlow
-						&& unit.ID == ID.VolumetricFlow.Count)
-					|| (statistic.Category == Category.MassFlow && unit.ID == ID.MassFlow.Count)
-					|| (statistic.Category == Category.ValveDrive && unit.ID == ID.ValveDrive.Count);
+						&& unit.ID == VolumetricFlow.ID.Count)
+					|| (statistic.Category == Category.MassFlow && unit.ID == MassFlow.ID.Count)
+					|| (statistic.Category == Category.ValveDrive && unit.ID == ValveDrive.ID.Count);
 
 			public static class Pressure
 			{

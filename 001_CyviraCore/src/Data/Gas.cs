@@ -66,7 +66,7 @@ namespace Cyvira.Core.Data
 		/// Returns the first gas in the table with this ID, or an unknown gas if none matches,
 		/// instead of throwing.
 		/// </summary>
-		public static Gas Find(IEnumerable<Gas> table, int id) =>
-			TryFind(table, x => x.ID == id).Or(() => Gas.Unknown(id));
+		public static Gas Find(this IEnumerable<Gas> table, int id) =>
+			EnumerableUtil.TryFind(table, x => x.ID == id).Or(() => Gas.Unknown(id));
 	}
 }

@@ -18,7 +18,7 @@ namespace Cyvira.Core.Data
 		/// decides what a known ID yields.
 		/// </summary>
 		private static UnitOfMeasure GetUnit(string what, int bits, IEnumerable<(int bits, int unit)> map, Category category) =>
-			ValueByKey(map, bits).Match(
+			EnumerableUtil.ValueByKey(map, bits).Match(
 				() => throw new Exception($"Unexpected {what} bits ({bits})."),
 				id => FeatureProperties.Units.Find(category, id));
 

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using Cyvira.Core.Util;
 
 namespace Cyvira.Core.Data
@@ -29,6 +31,19 @@ namespace Cyvira.Core.Data
 
             Unit =
                 unitID.Map(x => FeatureProperties.Units.Find(Statistic.Category, x));
+        }
+
+        /// <summary>
+        /// Takes the first statistic of the category in the statistics table (Absolute Pressure
+        /// for Pressure, Mass Flow for MassFlow, Total Volume for Volume) and the unit of that
+        /// category with this ID.
+        /// </summary>
+        public MeasurementInfo(Category category, int unitID)
+        {
+            Statistic = FeatureProperties.Statistics.Table.FirstOrDefault(x => x.Category == category)
+                ?? throw new ArgumentException($"No statistic for category ({category}).", nameof(category));
+
+            Unit = FeatureProperties.Units.Find(category, unitID);
         }
     }
 }

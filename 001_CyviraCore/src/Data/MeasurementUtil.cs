@@ -17,7 +17,7 @@ namespace Cyvira.Core.Data
             var type = source.Info.Statistic.Category.InferType();
             // Strips everything but digits, dots and signs, so unit suffixes and labels drop out;
             // "12.5 kPa" becomes "12.5".
-            var raw = Regex.Replace(source.Original, "[^0-9.+-]", "");
+            var raw = System.Text.RegularExpressions.Regex.Replace(source.Original, "[^0-9.+-]", "");
             
             // Optional numeric types may carry dashes or blanks, so a failed parse yields an empty
             // value instead of throwing.

@@ -7,6 +7,18 @@ namespace Cyvira.Core.Data
     /// </summary>
     public class Register : Structural
     {
+        public const int DataFrameConfiguration = 16;
+        public const int FormatConfiguration = 87;
+        public const int FlowAverging = 89;
+        public const int UserDataTwo = 90;
+        public const int AdditionalDisplayConfiguration = 96;
+        public const int AdditionalCommunications = 97;
+        public const int AdditionalFormatConfiguration = 98;
+        public const int EnabledFeatures = 99;
+        public const int ValveHold = 100;
+        public const int ValveDriveSetpoint = 101;
+        public const int CalibrationTemperature = 141;
+
         public int Location { get; }
 
         public int Value { get; }

@@ -493,7 +493,7 @@ namespace Cyvira.Core.Data {
         /// Only measurements that can become a numeric reading are accepted. The text form is
         /// rebuilt from the converted value, so it never shows the old unit's number.
         /// </summary>
-        public static Measurement Convert(Measurement measurement, UnitOfMeasure target) {
+        public static Measurement Convert(this Measurement measurement, UnitOfMeasure target) {
             var reading = Convert(measurement.ToReading().RequireValue("Only numeric measurements can be converted."), target);
             var value = reading.Value.RequireValue("Converted value was missing.");
             return new Measurement(reading.Info, typeof(double), Option.Some(value), value.ToStringFull());

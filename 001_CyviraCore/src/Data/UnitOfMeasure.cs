@@ -10,6 +10,8 @@ namespace Cyvira.Core.Data
     /// </summary>
     public class UnitOfMeasure : Structural
     {
+        public const int Percent_Full_Scale = FeatureProperties.Units.MassFlow.ID.Percent;
+
         /// <summary>
         /// Create an unknown unit (e.g. to represent an undefined one)
         /// </summary>
@@ -18,7 +20,7 @@ namespace Cyvira.Core.Data
         /// <returns></returns>
         public static UnitOfMeasure Unknown(Category category, int id) => new UnitOfMeasure(category, id, $"Unit({id})",
             ((IEnumerable<Category>)new[] { Category.MassFlow, Category.Mass, Category.TrueMassFlow, Category.TrueMass }).Contains(category)
-                ? MassUnitType.Special
+                ? Data.MassUnitType.Special
                 : default(Option<MassUnitType>));
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace Cyvira.Core.Database
         /// <summary>
         /// Builds the connection class that matches each server type; an unknown type throws.
         /// </summary>
-        public static DBStringConnection Construct(DBConnectionType type, String connection)
+        public static DBStringConnection Construct(this DBConnectionType type, String connection)
         {
             DBStringConnection result;
             switch (type)

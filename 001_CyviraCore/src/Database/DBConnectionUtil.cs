@@ -12,7 +12,7 @@ namespace Cyvira.Core.Database
         /// <summary>
         /// Yields an empty option, not an exception, when the text fails the exact format.
         /// </summary>
-        public static Option<DateTime> ParseDateTimeInvariant(String source, String format)
+        public static Option<DateTime> ParseDateTimeInvariant(this String source, String format)
         {
             Boolean success = DateTime.TryParseExact(source,
                                                     format,

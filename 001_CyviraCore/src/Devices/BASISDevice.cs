@@ -18,6 +18,16 @@ using static System.Collections.Specialized.BitVector32;
 
 namespace Cyvira.Core.Devices
 {
+    using Calibration = Cyvira.Core.Commands.BASIS.Calibration;
+    using Control = Cyvira.Core.Commands.BASIS.Control;
+    using Flow = Cyvira.Core.Commands.BASIS.Flow;
+    using Gas = Cyvira.Core.Commands.BASIS.Gas;
+    using PID = Cyvira.Core.Commands.BASIS.PID;
+    using Registers = Cyvira.Core.Commands.BASIS.Registers;
+    using STP = Cyvira.Core.Commands.BASIS.STP;
+    using Tare = Cyvira.Core.Commands.BASIS.Tare;
+    using Totalizer = Cyvira.Core.Commands.BASIS.Totalizer;
+
     /// <summary>
     /// Driver for one BASIS instrument; holds its identity signals, the command groups bound to it,
     /// and the polling loop that reads data frames.
@@ -44,8 +54,8 @@ namespace Cyvira.Core.Devices
         public Totalizer Totalizer { get; }
 
 
-        public ImmutableList<ControlOptimization.OptimizationResult> OptimizationHistory { get; set; } = ImmutableList<ControlOptimization.OptimizationResult>.Empty;
-        public ImmutableList<ControlOptimization.ResponseAnalysisResult> ResponseAnalysisHistory { get; set; } = ImmutableList<ControlOptimization.ResponseAnalysisResult>.Empty;
+        public ImmutableList<Data.ControlOptimization.OptimizationResult> OptimizationHistory { get; set; } = ImmutableList<Data.ControlOptimization.OptimizationResult>.Empty;
+        public ImmutableList<Data.ControlOptimization.ResponseAnalysisResult> ResponseAnalysisHistory { get; set; } = ImmutableList<Data.ControlOptimization.ResponseAnalysisResult>.Empty;
 
         /// <summary>
         /// Create a new BASIS device.

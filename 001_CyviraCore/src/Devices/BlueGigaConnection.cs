@@ -475,7 +475,7 @@ namespace Cyvira.Core.Devices
             }
         }
 
-        protected override async Task<(string Line, TimeSpan TimeToStart, TimeSpan TimeToEnd)> ReadLineCore()
+        protected override async Task<(string line, TimeSpan readStartPause, TimeSpan initialResponse)> ReadLineCore()
         {
             try
             {

@@ -17,7 +17,7 @@ namespace Cyvira.Core.Devices
 
         protected abstract string ReadCurrent();
 
-        protected override async Task<(string Line, TimeSpan TimeToStart, TimeSpan TimeToEnd)> ReadLineCore()
+        protected override async Task<(string line, TimeSpan readStartPause, TimeSpan initialResponse)> ReadLineCore()
         {
             return await Task.Run(() =>
             {

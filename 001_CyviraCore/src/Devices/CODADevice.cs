@@ -16,6 +16,14 @@ using System.Reactive.Subjects;
 
 namespace Cyvira.Core.Devices
 {
+    using Control = Cyvira.Core.Commands.CODA.Control;
+    using Flow = Cyvira.Core.Commands.CODA.Flow;
+    using ManufactureInfo = Cyvira.Core.Commands.CODA.ManufactureInfo;
+    using Measurement = Cyvira.Core.Commands.CODA.Measurement;
+    using Registers = Cyvira.Core.Commands.CODA.Registers;
+    using Tare = Cyvira.Core.Commands.CODA.Tare;
+    using Totalizer = Cyvira.Core.Commands.CODA.Totalizer;
+
     /// <summary>
     /// All details and information about a CODA Device.
     /// </summary>

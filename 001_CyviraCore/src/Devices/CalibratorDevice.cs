@@ -1,5 +1,4 @@
 using Cyvira.Core.Commands;
-using Cyvira.Core.Connections;
 using Cyvira.Core.Data;
 using Cyvira.Core.Data.Calibration;
 using Cyvira.Core.Timing;
@@ -301,7 +300,7 @@ namespace Cyvira.Core.Devices {
                   // separators, so this round trip relies on the current culture parsing its own
                   // output.
                   var avg2 = Convert.ToDouble(avg.ToString(format));
-                  return new Measurement(x.Info, typeof(double), (OptionRaw)Option.Some(avg2), NumUtil.ToStringFull(avg2, 0));
+                  return new Data.Measurement(x.Info, typeof(double), (OptionRaw)Option.Some(avg2), NumUtil.ToStringFull(avg2, 0));
                } ) select xy).ToImmutableList();
                var avgDataValues = new CalibrationReading.Data(avgData, scaleUnit, default, default, default);
                return avgDataValues;

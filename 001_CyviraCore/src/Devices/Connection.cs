@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Cyvira.Core.Data;
 using Cyvira.Core.Timing;
-using Cyvira.Core.UI.Feature.Data;
 using Cyvira.Core.Util;
 
 using NLog;
@@ -432,7 +431,7 @@ namespace Cyvira.Core.Devices {
         /// <summary>
         /// Every read is cleaned and published here, so OnReadLine and callers see the same text.
         /// </summary>
-        private async Task<LineInfo> ReadLineInfo() {
+        protected async Task<LineInfo> ReadLineInfo() {
             var (line, readStartPause, initialResponse) = await ReadLineCore();
             var cleaned = new string(line
                 .Where(x => !InvalidCharsRemove.Contains(x))

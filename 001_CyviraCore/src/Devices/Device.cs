@@ -14,6 +14,8 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace Cyvira.Core.Devices {
+    using PID = Cyvira.Core.Commands.PID;
+
     /// <summary>
     /// Represents a device, a configured DeviceController.
     /// </summary>

@@ -9,5 +9,6 @@ namespace Cyvira.Core.Devices
         BASIS = 1,
         CODA = 2,
         Unknown = 3,
+        PressureController = 4,
     }
 }

@@ -1,6 +1,6 @@
 using Cyvira.Core.Commands.GasMixing;
 using Cyvira.Core.Data;
-using Cyvira.Core.Data.FeatureProperties;
+using static Cyvira.Core.Data.FeatureProperties;
 using Cyvira.Core.Data.GasMixing;
 using Cyvira.Core.Timing;
 using Cyvira.Core.Util;

@@ -307,17 +307,17 @@ namespace Cyvira.Core.Devices
                 {
                     // A non-empty reply containing neither INVALID, '?' nor '=' falls through to
                     // Unknown at the end of the method.
-                    string response = await Transact($"\r{deviceID}R1\r", new TransactSettings(timeout: timeout)); //transmit id (change) request
+                    string response = await Transact($"\r{deviceID}R1\r", new TransactSettings(overrideTimeout: timeout)); //transmit id (change) request
                     if (!string.IsNullOrEmpty(response))
                     {
                         if (response.ContainsCaseless("INVALID") || response.Contains('?')) //Cyvira Basis ASCII does not prefix its id change requests symmetric to Cyvira but can be differentiated by observing a different error message (not in Type) - prompt for verify
                         {
                             try
                             {
-                                response = await Transact($"\r{deviceID}RV\r", new TransactSettings(timeout: timeout)); //check if it exists in generic verbose mode to admit rare protocol difference of device package version without checking device individually
+                                response = await Transact($"\r{deviceID}RV\r", new TransactSettings(overrideTimeout: timeout)); //check if it exists in generic verbose mode to admit rare protocol difference of device package version without checking device individually
                                 if (response.ContainsCaseless("INVALID") || response.Contains('?'))
                                 {
-                                    response = await Transact($"\r{deviceID}VE\r", new TransactSettings(timeout: timeout)); //check for Cyvira Basis in verbose mode
+                                    response = await Transact($"\r{deviceID}VE\r", new TransactSettings(overrideTimeout: timeout)); //check for Cyvira Basis in verbose mode
                                 }
                                 return response.Contains('?') ? DeviceType.Unknown : DeviceType.BASIS; //a reply without '?' is taken as basis
                             }

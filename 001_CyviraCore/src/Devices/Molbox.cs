@@ -1,5 +1,4 @@
 using Cyvira.Core.Commands;
-using Cyvira.Core.Communications;
 using Cyvira.Core.Data;
 using Cyvira.Core.Data.Calibration;
 using Cyvira.Core.Timing;

@@ -309,7 +309,7 @@ namespace Cyvira.Core.Devices
         /// Polls the buffer until a NewLine arrives. Started and ended times are measured from the
         /// call; the timeout counts from the last received data, not from the start.
         /// </summary>
-        protected override async Task<(string line, TimeSpan started, TimeSpan ended)> ReadLineCore()
+        protected override async Task<(string line, TimeSpan readStartPause, TimeSpan initialResponse)> ReadLineCore()
         {
             StringBuilder returnBuffer = new StringBuilder(64);
 

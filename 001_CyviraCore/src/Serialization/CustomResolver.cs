@@ -25,7 +25,7 @@ namespace Cyvira.Core.Serialization
 		/// Kept in a Locked value because RequireNonNull can be set after construction, unlike the
 		/// other options.
 		/// </summary>
-		private readonly Locked<bool> _RequireNonNull = Locked(false);
+		private readonly Locked<bool> _RequireNonNull = LockedUtil.Locked(false);
 		public bool RequireNonNull
 		{
 			get => _RequireNonNull.Value;

@@ -46,16 +46,16 @@ namespace Cyvira.Core.Serialization
                 return new JSONService(
                         formatting: Formatting.Indented,
                         contractResolver: new CustomResolver(
-                            bases: ImmutableList.ToImmutableList(new[]
+                            ignoreMembers: ImmutableList.ToImmutableList(new[]
                             {
                                 (typeof(IStructural), ImmutableList.ToImmutableList(new[] {"Structure"})),
                                 (typeof(IChange),
                                     ImmutableList.ToImmutableList(new[] {"Changes"}))
                             }),
-                            genericTypeProperties:
+                            ignoreMembersByType:
                             ImmutableList.ToImmutableList(new[] { typeof(IObservable<>) }),
                             requireNonNull: true,
-                            ignoreReadOnly: true
+                            allowOptionalConstructorParams: true
                         ),
                         converters: ImmutableList.ToImmutableList<JsonConverter>(new JsonConverter[]
                         {

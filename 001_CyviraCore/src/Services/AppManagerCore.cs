@@ -231,7 +231,7 @@ namespace Cyvira.Core.Services
         /// </summary>
         public void Dispose()
         {
-            LogManager.Shutdown();
+            NLog.LogManager.Shutdown();
             Disposables.Dispose();
         }
 
@@ -243,9 +243,9 @@ namespace Cyvira.Core.Services
         {
             try
             {
-                var semVerParser = from major in VisibleToken(PositiveInt)
-                                   from minor in VisibleToken(Parse.Char('.').Then(_ => PositiveInt))
-                                   from build in VisibleToken(Parse.Char('.').Then(_ => PositiveInt))
+                var semVerParser = from major in ParseUtil.VisibleToken(PositiveInt)
+                                   from minor in ParseUtil.VisibleToken(Parse.Char('.').Then(_ => PositiveInt))
+                                   from build in ParseUtil.VisibleToken(Parse.Char('.').Then(_ => PositiveInt))
                                    select new Version(major, minor, build);
 
                 using (var client = new WebClient())
@@ -275,6 +275,6 @@ namespace Cyvira.Core.Services
 
         private static bool Created = false;
         private static readonly object CreatedLock = new object();
-        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger Logger = NLog.LogManager.GetCurrentClassLogger();
     }
 }

@@ -77,10 +77,10 @@ namespace Cyvira.Core.Services
                                 try
                                 {
                                     if (device.Type
-                                        == DeviceType.STP
+                                        == DeviceType.Cyvira
                                         )
                                     {
-                                        var deviceMeasurements = await ((Devices.Device)device).Measurement.Read.Run(sublist, Timeout: 3);
+                                        var deviceMeasurements = await ((Devices.Device)device).Measurement.Read.Run(sublist, 3);
                                         foreach (var item in deviceMeasurements)
                                         {
                                             results.Add((deviceRef, item));
@@ -89,7 +89,7 @@ namespace Cyvira.Core.Services
                                     }
                                     else if (device.Type == DeviceType.BASIS)
                                     {
-                                        var deviceMeasurements = await ((BASISDevice)device).Measurement.Read.Run(sublist, Timeout: 3);
+                                        var deviceMeasurements = await ((BASISDevice)device).Measurement.Read.Run(sublist, 3);
                                         foreach (var item in deviceMeasurements)
                                         {
                                             results.Add((deviceRef, item));
@@ -98,7 +98,7 @@ namespace Cyvira.Core.Services
                                     }
                                     else if (device.Type == DeviceType.CODA)
                                     {
-                                        var deviceMeasurements = await ((CODADevice)device).Measurement.Read.Run(sublist, Timeout: 3);
+                                        var deviceMeasurements = await ((CODADevice)device).Measurement.Read.Run(sublist, 3);
                                         foreach (var item in deviceMeasurements)
                                         {
                                             results.Add((deviceRef, item));

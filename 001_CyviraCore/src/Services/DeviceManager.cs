@@ -66,7 +66,7 @@ namespace Cyvira.Core.Services
         public DeviceManager() : base()
         {
             Polling =
-                SignalUtil.Signal(initial: true);
+                SignalUtil.Signal(true);
             // Throttle keeps only the last value of a 500 ms burst, so rapid toggles apply one
             // start or stop to every device.
             Polling.Values
@@ -82,7 +82,7 @@ namespace Cyvira.Core.Services
                             foreach (Unique<IDevice> device in Devices)
                             {
                                 if (value)
-                                    await device.Value.StartPolling(ignore: true);
+                                    await device.Value.StartPolling(true);
                                 else
                                     await device.Value.StopPolling();
                             }

@@ -21,6 +21,11 @@ namespace Cyvira.Core.Util
             return new Option<T>(source);
         }
 
+        public static Option<T> None<T>()
+        {
+            return Option<T>.None;
+        }
+
         /// <summary>
         /// Maps a null reference to None instead of throwing.
         /// </summary>
@@ -184,6 +189,14 @@ namespace Cyvira.Core.Util
         {
             value = _Value;
             return _HasValue;
+        }
+
+        /// <summary>
+        /// Instance form of Option.Map, so one type argument can be given: x.Map&lt;R&gt;(f).
+        /// </summary>
+        public Option<R> Map<R>(Func<T, R> map)
+        {
+            return _HasValue ? map(_Value) : Option<R>.None;
         }
 
         public bool Equals(Option<T> other)

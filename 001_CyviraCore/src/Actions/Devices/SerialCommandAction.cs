@@ -1,5 +1,4 @@
 using Cyvira.Core.Devices;
-using Cyvira.Core.Json;
 using Cyvira.Core.References;
 using Cyvira.Core.Util;
 using Cyvira.Core.Values;

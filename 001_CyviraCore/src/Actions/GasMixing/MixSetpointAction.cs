@@ -1,5 +1,4 @@
 using Cyvira.Core.Data.GasMixing;
-using Cyvira.Core.Data.Parameters;
 using Cyvira.Core.Devices;
 using Cyvira.Core.References;
 using Cyvira.Core.Util;

@@ -1,4 +1,3 @@
-using Cyvira.Core.Data.Parameters;
 using Cyvira.Core.Devices;
 using Cyvira.Core.References;
 using Cyvira.Core.Util;

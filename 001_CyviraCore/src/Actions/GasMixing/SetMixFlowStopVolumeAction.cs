@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 using System.Threading;
 using Cyvira.Core.Data.GasMixing;
 using Cyvira.Core.Devices;
-using Cyvira.Core.Json;
 using Cyvira.Core.References;
 using Cyvira.Core.Util;
 using Newtonsoft.Json.Linq;

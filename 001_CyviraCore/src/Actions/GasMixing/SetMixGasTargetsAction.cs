@@ -5,7 +5,6 @@ using System.Threading;
 using System.Collections.Immutable;
 using Cyvira.Core.Data.GasMixing;
 using Cyvira.Core.Devices;
-using Cyvira.Core.Json;
 using Cyvira.Core.References;
 using Cyvira.Core.Util;
 using Newtonsoft.Json.Linq;

@@ -1,7 +1,6 @@
 using System.Reactive.Linq;
 using System.Threading;
 using Cyvira.Core.Devices;
-using Cyvira.Core.Json;
 using Cyvira.Core.References;
 using Cyvira.Core.Data.GasMixing;
 using Newtonsoft.Json.Linq;

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Cyvira.Core.Devices;
 using System.Threading;
@@ -23,25 +25,25 @@ namespace Cyvira.Core.Commands.BASIS
         {
             Device = device;
             ReadGain = new Query<double>(
-                ReadFunc: async () =>
+                async () =>
                 {
                     return await Task.FromResult(0.0);
                 });
             ReadLinearity = new Query<int>(
-                ReadFunc: async () =>
+                async () =>
                 {
                     return await Task.FromResult(0);
                 });
             HasMultiPoint = new Query<bool>(
-                ReadFunc: async () =>
+                async () =>
                 {
                     return await Task.FromResult(true);
                 });
             SensorHealth = new Query<SensorHealth>(
-                ReadFunc: async () =>
+                async () =>
                 {
                     var device = await Device.ManufactureInfo.Read.ResultOrRun();
-                    return new SensorHealth(pressureCountsRef: 4000, temperatureCountsRef: 4000, massCountsRef: 4000, modernVersion: device.Version);
+                    return new SensorHealth(4000, 4000, 4000, device.Version);
                 });
         }
 
@@ -51,7 +53,7 @@ namespace Cyvira.Core.Commands.BASIS
             if (range == TimeSpan.Zero) throw new InvalidOperationException("Averaging range must be positive");
 
             var scaleRouting = FeatureProperties.Statistics.Find(id: 5);
-            UnitOfMeasure scaleUnit = await Device.Measurement.ReadDefaultUnit.ResultOrRun(category: scaleRouting);
+            UnitOfMeasure scaleUnit = await Device.Measurement.ReadDefaultUnit.ResultOrRun(scaleRouting);
 
             // One sample every 2.5 ms, with a floor of 10. For example, a 1 s range gives 400
             // samples and a 20 ms range gives 10.
@@ -78,7 +80,7 @@ namespace Cyvira.Core.Commands.BASIS
             int rawMin = await Device.ReadInteger32Signed(0x1002); //Min closed loop setpoint voltage in mV.
             double minRaw = rawMin / 1000.0;  //Measured in mV.
 
-            int rawMax = await Device.ReadInteger32Signed(startLoc: 0x1004); //Max close loop setpoint voltage in mV.
+            int rawMax = await Device.ReadInteger32Signed(0x1004); //Max close loop setpoint voltage in mV.
             double maxRaw = rawMax / 1000.0;
 
             int rawMass = await Device.ReadInteger32Signed(0x1008); //Mass flow in mg/s.
@@ -127,7 +129,94 @@ namespace Cyvira.Core.Commands.BASIS
 
             // Factory mode is enabled before writing to the calibration register.
             await Device.Registers.EnableFactoryMode();
-            await Device.Write(address: 0x8307, value: value); //0x8307 is the calibration temperature register.
+            await Device.Write(0x8307, value); //0x8307 is the calibration temperature register.
+        }
+
+        private const int MaxTableCount = 0xFFFFFF;
+
+        /// <summary>
+        /// BASIS keeps no gain register: the gain (reference over device flow) scales every point
+        /// of the fitted calibration table.
+        /// </summary>
+        public async Task WriteGain(CalibrationReading reading)
+        {
+            var ratio = FlowRatio(reading);
+            await CorrectTable(_ => ratio);
+        }
+
+        /// <summary>
+        /// Returns the gain read back: the table total after the write over the total before.
+        /// </summary>
+        public async Task<double> WriteReadGain(CalibrationReading reading)
+        {
+            var ratio = FlowRatio(reading);
+            var before = (await CorrectTable(_ => ratio)).Sum(x => (double)x);
+            if (before == 0) throw new InvalidOperationException("Calibration table is empty.");
+
+            var after = (await Device.GetFittedCalData(CancellationToken.None)).Sum(x => (double)TableCount(x));
+            return after / before;
+        }
+
+        /// <summary>
+        /// Bends the table so the reading's point moves by reference over device flow while zero
+        /// stays put; the correction grows with the square of the counts up to that point.
+        /// </summary>
+        public async Task WriteLinearity(CalibrationReading reading)
+        {
+            await CorrectLinearity(reading);
+        }
+
+        /// <summary>
+        /// Returns the table count read back at the reading's sensor counts.
+        /// </summary>
+        public async Task<int> WriteReadLinearity(CalibrationReading reading)
+        {
+            var counts = await CorrectLinearity(reading);
+            var table = await Device.GetFittedCalData(CancellationToken.None);
+            return TableCount(table[(int)Math.Min(table.Count - 1, counts / 8)]);
+        }
+
+        private async Task<uint> CorrectLinearity(CalibrationReading reading)
+        {
+            var ratio = FlowRatio(reading);
+            var counts = reading.DUT.SensorCounts.RequireValue("Calibration reading has no sensor counts.");
+            if (counts == 0) throw new InvalidOperationException("Linearity needs a reading above zero flow.");
+
+            await CorrectTable(sensorCount => 1 + (ratio - 1) * Math.Pow(Math.Min(1.0, sensorCount / (double)counts), 2));
+            return counts;
+        }
+
+        private static double FlowRatio(CalibrationReading reading)
+        {
+            var ratio = reading.Cal.Avg / reading.DUT.Avg;
+            if (double.IsNaN(ratio) || double.IsInfinity(ratio) || ratio <= 0)
+                throw new InvalidOperationException("Calibration reading needs positive device and reference flows.");
+            return ratio;
+        }
+
+        private static int TableCount(ICalibrationFittingData point) => point.Low + point.Middle * 256 + point.High * 65536;
+
+        /// <summary>
+        /// Reads the fitted table, multiplies each point by factor(sensor count), writes it back
+        /// and returns the counts from before the change.
+        /// </summary>
+        private async Task<List<int>> CorrectTable(Func<int, double> factor)
+        {
+            var table = await Device.GetFittedCalData(CancellationToken.None);
+            var before = table.Select(TableCount).ToList();
+
+            foreach (var point in table)
+            {
+                var count = (int)Math.Clamp(Math.Round(TableCount(point) * factor(point.SensorCount)), 0, MaxTableCount);
+                point.Low = (byte)(count & 0xFF);
+                point.Middle = (byte)((count >> 8) & 0xFF);
+                point.High = (byte)((count >> 16) & 0xFF);
+            }
+
+            if (!await Device.SetFittedCalData(table))
+                throw new InvalidOperationException("Failed to write the calibration table.");
+
+            return before;
         }
 
         public Query<SensorHealth> SensorHealth { get; }
@@ -162,7 +251,7 @@ namespace Cyvira.Core.Commands.BASIS
                 await Device.Flow.Tare();
                 // The offset is cached after the tare so ReadData can use it without reading the
                 // register. If the tare throws, the old offset stays.
-                Device.SensorOffset = await Device.ReadIntegerUnsigned(address: 0x8304); //Read offset potentiometer.
+                Device.SensorOffset = await Device.ReadIntegerUnsigned(0x8304); //Read offset potentiometer.
             }
             catch
             {

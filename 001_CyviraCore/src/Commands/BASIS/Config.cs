@@ -13,7 +13,7 @@ namespace Cyvira.Core.Commands.BASIS
         public Config(BASISDevice device)
         {
             Device = device;
-            ReadDeviceID = new Query<int>(ReadFunc: async () => { return await Device.ReadInteger(registerLocation: 45); });
+            ReadDeviceID = new Query<int>(async () => { return await Device.ReadInteger(45); });
         }
 
 
@@ -22,7 +22,7 @@ namespace Cyvira.Core.Commands.BASIS
         /// </summary>
         public async Task ChangeModbusID(int newID)
         {
-            await Device.Write(address: 45, value: newID);
+            await Device.Write(45, newID);
         }
 
         /// <summary>

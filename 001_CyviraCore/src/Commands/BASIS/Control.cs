@@ -172,9 +172,9 @@ namespace Cyvira.Core.Commands.BASIS
             // This is a fixed list with no device read, and the labels are display text only.
             ReadAvailableSetpointSources = new(async () => new[]
             {
-                Named(SetpointSource.Digital, "Digital (Saved to Flash)"),
-                Named(SetpointSource.Analog, "Analog"),
-                Named(SetpointSource.FrontPanel, "Digital")
+                ObjectUtil.Named(SetpointSource.Digital, "Digital (Saved to Flash)"),
+                ObjectUtil.Named(SetpointSource.Analog, "Analog"),
+                ObjectUtil.Named(SetpointSource.FrontPanel, "Digital")
             }.ToImmutableList());
 
             ReadSetpoint = new(async () =>
@@ -266,7 +266,7 @@ namespace Cyvira.Core.Commands.BASIS
             ReadValveDriveSetpoint = new(async () =>
             {
                 var statistics = await Device.ManufactureInfo.Read.ResultOrRun();
-                var info = new MeasurementInfo(FeatureProperties.Statistics.Find(45), Option(FeatureProperties.Units.Find(Category.ValveDrive, 63)));
+                var info = new MeasurementInfo(FeatureProperties.Statistics.Find(45), Option.Some(FeatureProperties.Units.Find(Category.ValveDrive, 63)));
                 // Firmware before 2.8.0 is never queried, and a level of 0 is returned.
                 if (!statistics.Version.AtLeast(2, 8, 0))
                 {
@@ -280,6 +280,8 @@ namespace Cyvira.Core.Commands.BASIS
                 return new Reading(info, value);
             });
             IsOptimizationSupported = new(async () => await Task.FromResult(false));
+            // Same hundredths-of-a-percent scaling as the other valve drive registers.
+            ReadValveDriveOffsetPercent = new(async () => await Device.ReadInteger(RegisterID.VALVE_DRIVE_OFFSET) / (double)100);
         }
 
         /// <summary>
@@ -595,6 +597,20 @@ namespace Cyvira.Core.Commands.BASIS
         }
 
         /// <summary>
+        /// Writes the valve drive offset (0-100 percent, stored in hundredths) and reads it back.
+        /// </summary>
+        public async Task<double> WriteReadValveDriveOffsetPercent(double value)
+        {
+            if (value < 0 || value > 100)
+            {
+                throw new Exception("Valve drive offset must be between 0-100.");
+            }
+
+            await Device.Write(RegisterID.VALVE_DRIVE_OFFSET, (int)Math.Round(value * 100));
+            return await ReadValveDriveOffsetPercent.Run();
+        }
+
+        /// <summary>
         /// Parses the device's reply to the setpoint ramp rate query.
         /// </summary>
         // <Device ID><space><ramp rate><space><Setpoint units><space><Time units><return>
@@ -606,7 +622,7 @@ namespace Cyvira.Core.Commands.BASIS
             select (new Reading(
                                 new MeasurementInfo(
                                     FeatureProperties.Statistics.Find(5),
-                                    Option(FeatureProperties.Units.MassFlow.Table.First(z => string.Equals(z.Name, setpointUnits.Trim(), StringComparison.InvariantCultureIgnoreCase)))
+                                    Option.Some(FeatureProperties.Units.MassFlow.Table.First(z => string.Equals(z.Name, setpointUnits.Trim(), StringComparison.InvariantCultureIgnoreCase)))
                                 ),
                                 rampRate
                             ),

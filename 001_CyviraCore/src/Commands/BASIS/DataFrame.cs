@@ -107,7 +107,7 @@ namespace Cyvira.Core.Commands.BASIS
                 // The parsed values and the raw text are kept together, so the unparsed response
                 // is still available.
                 return new Cyvira.Core.Data.DataFrame(
-                    Measurement.ParseMeasurements(response, dataframe.Info, DataFrameFormat.BASIS),
+                    Cyvira.Core.Commands.Measurement.ParseMeasurements(response, dataframe.Info, DataFrameFormat.BASIS),
                     output
                 );
             });

@@ -316,6 +316,10 @@ namespace Cyvira.Core.Commands.CODA
 
                 return result;
             });
+
+            // Register 1126 holds the offset as a fraction, like the drive registers 1018 and
+            // 1219, so 0.05 reads as 5 percent.
+            ReadValveDriveOffsetPercent = new Query<double>(async () => await ReadValveOffset.Run() * 100.0);
         }
 
         public async Task<Reading> WriteReadSetpoint(Reading value)
@@ -475,6 +479,66 @@ namespace Cyvira.Core.Commands.CODA
 
             await Task.Delay(50);
             await ReadValveDrive.Run();
+        }
+
+        /// <summary>
+        /// True holds the valve where it is (override Hold); false cancels the override.
+        /// </summary>
+        public async Task SetValveDriveSetpoint(bool overrideLoop)
+        {
+            await SetValveOverride(overrideLoop ? CODAValveOverride.Hold : CODAValveOverride.Cancel);
+        }
+
+        /// <summary>
+        /// Sets the direct-drive level; with overrideLoop the valve is driven at that level,
+        /// otherwise the override is cancelled and normal control resumes.
+        /// </summary>
+        public async Task SetValveDriveSetpoint(double valueAsPercent, bool overrideLoop = true)
+        {
+            if (valueAsPercent < 0 || valueAsPercent > 100)
+            {
+                throw new Exception("Valve drive setpoint must be between 0-100.");
+            }
+
+            await SetValveDirectDrive(valueAsPercent);
+            await SetValveOverride(overrideLoop ? CODAValveOverride.DirectDrive : CODAValveOverride.Cancel);
+        }
+
+        public async Task<Reading> WriteReadTotalizerBatch(double value)
+        {
+            await Device.Totalizer.SetBatchSize((float)value);
+            return (await Device.Totalizer.ReadBatchSize.ResultOrRun()).ToReading().RequireValue("Failed to read totalizer batch.");
+        }
+
+        public async Task<double> WriteReadValveDriveOffsetPercent(double value)
+        {
+            await SetValveOffset((float)(value / 100.0));
+            return await ReadValveDriveOffsetPercent.Run();
+        }
+
+        /// <summary>
+        /// Stores the ramp as a float in register 1020, in control units per second; the reading's
+        /// unit is the time base of its value (3 = ms when absent, as in the SR command).
+        /// </summary>
+        public async Task WriteSetpointMaxRampRate(Reading reading)
+        {
+            if (!reading.Value.HasValue(out var rate) || rate < 0)
+            {
+                throw new Exception("No valid ramp rate was specified");
+            }
+
+            var timeBase = reading.Info.Unit.HasValue(out var unit) ? unit.ID : FeatureProperties.Units.TimeInterval.ID.MilliSec;
+            var perSecond = timeBase switch
+            {
+                FeatureProperties.Units.TimeInterval.ID.MilliSec => rate * 1000.0,
+                FeatureProperties.Units.TimeInterval.ID.Minute => rate / 60.0,
+                FeatureProperties.Units.TimeInterval.ID.Hour => rate / 3600.0,
+                FeatureProperties.Units.TimeInterval.ID.Day => rate / 86400.0,
+                _ => rate
+            };
+
+            await Device.WriteFloat(1020, (float)perSecond);
+            await Device.SpecialCommand(17, 1);
         }
 
         public async Task SetPowerUpSetpoint()

@@ -144,7 +144,7 @@ namespace Cyvira.Core.Commands.CODA
                     frame.Add(new Data.Measurement(new MeasurementInfo(997, stdVolFlowUnit), typeof(float), stdVolFlow.AsOption(), stdVolFlow.AsTruncatedString()));
 
                     frame.Add(new Data.Measurement(new MeasurementInfo(20, 2), typeof(float), stdVolFlowTemp.AsOption(), stdVolFlowTemp.AsTruncatedString()));
-                    frame.Add(new Data.Measurement(new MeasurementInfo(703, Option.None()), typeof(int), new Option<int>(tempIndex), tempIndex.ToString()));
+                    frame.Add(new Data.Measurement(new MeasurementInfo(703, default(Option<int>)), typeof(int), new Option<int>(tempIndex), tempIndex.ToString()));
                 }
 
                 if (isController)
@@ -247,14 +247,14 @@ namespace Cyvira.Core.Commands.CODA
                 return (await Task.WhenAll(from info in infos
                                            let cached = dataFrame.TryFind(x => x.Info.Statistic == info.Statistic)
                                            select
-                                           (async () =>
+                                           ((Func<Task<Data.Measurement>>)(async () =>
                                            {
                                                // A statistic that is not in the frame, for example
                                                // one outside this firmware's gates, gives a reading
                                                // with no value instead of an error.
                                                if (!cached.HasValue(out var value))
                                                {
-                                                   return await Task.Run(() => new Reading(info, Option.None()).ToMeasurment());
+                                                   return await Task.Run(() => new Reading(info, Option<double>.None).ToMeasurment());
                                                }
                                                // When no unit is requested, the value comes back in
                                                // the device's own unit.
@@ -266,7 +266,7 @@ namespace Cyvira.Core.Commands.CODA
                                                // frame entry without a unit throws here.
                                                return value.Info.Unit.RequireValue($"Measurement ({info.Statistic.Name}) was missing unit.") == unit ? value : value.Convert(unit);
                                            }
-                                           )()
+                                           ))()
                                            )).ToImmutableList();
             });
 
@@ -428,7 +428,7 @@ namespace Cyvira.Core.Commands.CODA
         }
         public async Task SaveSetpointToMemory()
         {
-            await Device.SpecialCommand(12);
+            await Device.SpecialCommand(12, 0);
         }
         /// <summary>
         /// Writes the same register that ReadDensity reads.

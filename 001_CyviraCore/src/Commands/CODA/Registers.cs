@@ -19,7 +19,7 @@ namespace Cyvira.Core.Commands.CODA
             // Each register is read on demand by its location and cached by that key, so Refresh
             // only re-reads locations that were already read.
             Read = new KeyedQuery<int, Register>(
-                ReadFunc: async location => new Register(location, await Device.ReadInteger(location)));
+                async location => new Register(location, await Device.ReadInteger(location)));
         }
 
         /// <summary>

@@ -57,7 +57,7 @@ namespace Cyvira.Core.Commands.CODA
         {
             // The tare counts as running if either of the two registers starting at 1201 reads
             // exactly 1.
-            var response = await Device.Read(startLoc: 1201, numRegisters: 2);
+            var response = await Device.Read(1201, 2);
             return (response.Select(x => x == 1).Any(x=>x));
         }
 

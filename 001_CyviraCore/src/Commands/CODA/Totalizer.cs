@@ -15,7 +15,7 @@ namespace Cyvira.Core.Commands.CODA
 
         public Query<UnitOfMeasure> ReadUnits { get; }
 
-        public Query<Measurement> ReadBatchSize { get; }
+        public Query<Data.Measurement> ReadBatchSize { get; }
 
         public Totalizer(CODADevice device)
         {
@@ -23,7 +23,7 @@ namespace Cyvira.Core.Commands.CODA
 
             // Register 1137 holds 0, 1 or 2. Any other value throws, so an unknown type is never
             // mapped silently.
-            ReadType = new Query<TotalizerType>(ReadFunc: async () =>
+            ReadType = new Query<TotalizerType>(async () =>
             {
                 int type = await Device.ReadInteger(1137);
                 TotalizerType val;
@@ -44,31 +44,31 @@ namespace Cyvira.Core.Commands.CODA
                 return val;
             });
 
-            ReadUnits = new Query<UnitOfMeasure>(ReadFunc: async () =>
+            ReadUnits = new Query<UnitOfMeasure>(async () =>
             {
                 // Only type 0 picks the mass category. Volume and standard volume both look up
                 // units in the volumetric total category.
-                int type = await Device.ReadInteger(registerLocation: 1137);
+                int type = await Device.ReadInteger(1137);
                 Category category = (type == 0 ? Category.OPMTotalMassFlow : Category.OPMTotalVolumetricFlow);
-                int id = await Device.ReadInteger(registerLocation: 1138);
+                int id = await Device.ReadInteger(1138);
 
                 return FeatureProperties.Units.Find(category: category, id: id);
             });
 
-            ReadBatchSize = new Query<Measurement>(ReadFunc: async () =>
+            ReadBatchSize = new Query<Data.Measurement>(async () =>
             {
-                var batchSize = await Device.ReadFloat(registerLocation: 1015);
+                var batchSize = await Device.ReadFloat(1015);
                 // Uses the cached units if they are already known. The statistic id follows their
                 // category: 992 for mass and 993 for everything else.
                 UnitOfMeasure displayUnits = await ReadUnits.ResultOrRun();
 
-                return new Measurement(
-                        info: new MeasurementInfo(
-                            statisticID: displayUnits.Category == Category.OPMTotalMassFlow ? 992 : 993, // 992 -> OPM_TOTAL_MASSFLOW, 993 -> OPM_TOTAL_VOLFLOW
-                            unitID: displayUnits.ID),
-                        captureType: typeof(float),
-                        numericValue: MeasurementUtils.AsOption(batchSize),
-                        stringValue: MeasurementUtils.AsTruncatedString(batchSize)
+                return new Data.Measurement(
+                        new MeasurementInfo(
+                            displayUnits.Category == Category.OPMTotalMassFlow ? 992 : 993, // 992 -> OPM_TOTAL_MASSFLOW, 993 -> OPM_TOTAL_VOLFLOW
+                            displayUnits.ID),
+                        typeof(float),
+                        MeasurementUtils.AsOption(batchSize),
+                        MeasurementUtils.AsTruncatedString(batchSize)
                     );
             });
         }
@@ -78,7 +78,7 @@ namespace Cyvira.Core.Commands.CODA
             // Writes the inverse of the mapping in ReadType: Mass is 0, Volume is 1, and any other
             // value is 2.
             int typeVal = (type == TotalizerType.Mass ? 0 : (type == TotalizerType.Volume ? 1 : 2));
-            await Device.Write(address: 1137, value: typeVal);
+            await Device.Write(1137, typeVal);
         }
 
         /// <summary>

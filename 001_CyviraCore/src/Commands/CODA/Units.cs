@@ -88,13 +88,13 @@ namespace Cyvira.Core.Commands.CODA
             {
                 case Category.OPMTrueMassFlow:
                     if (modernVersion.AtLeast(2, 21, 7))
-                        await Device.Write(address: 1134, value: unit.ID);
+                        await Device.Write(1134, unit.ID);
                     else
                         DisplayUnits_Mass = unit;
                     break;
                 case Category.OPMVolumetricFlow:
                     if (modernVersion.AtLeast(2, 21, 7))
-                        await Device.Write(address: 1135, value: unit.ID);
+                        await Device.Write(1135, unit.ID);
                     else
                         DisplayUnits_Volumetric = unit;
                     break;
@@ -102,11 +102,11 @@ namespace Cyvira.Core.Commands.CODA
                 // are dropped without any error.
                 case Category.OPMStdVolumetricFlow:
                     if (supportsRate)
-                        await Device.Write(address: 1144, value: unit.ID);
+                        await Device.Write(1144, unit.ID);
                     break;
                 case Category.OPMTotalMassFlow:
                     if (modernVersion.AtLeast(2, 21, 7))
-                        await Device.Write(address: 1138, value: unit.ID);
+                        await Device.Write(1138, unit.ID);
                     else
                         DisplayUnits_TotalMass = unit;
                     break;
@@ -114,7 +114,7 @@ namespace Cyvira.Core.Commands.CODA
                 // 1137 decides which category that id belongs to.
                 case Category.OPMTotalVolumetricFlow:
                     if (modernVersion.AtLeast(2, 21, 7))
-                        await Device.Write(address: 1138, value: unit.ID);
+                        await Device.Write(1138, unit.ID);
                     else
                         DisplayUnits_TotalVol = unit;
                     break;

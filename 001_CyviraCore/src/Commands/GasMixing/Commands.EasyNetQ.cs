@@ -36,10 +36,10 @@ namespace Cyvira.Core.Commands.GasMixing
 
                 // The reply must begin with this device's ID, case-insensitive, followed by three
                 // integers: mode, gas number and range. Any other reply makes Parse throw.
-                var parser = from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                    from mode in VisibleToken(Int)
-                    from gasNumber in VisibleToken(Int)
-                    from range in VisibleToken(Int)
+                var parser = from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                    from mode in ParseUtil.VisibleToken(Int)
+                    from gasNumber in ParseUtil.VisibleToken(Int)
+                    from range in ParseUtil.VisibleToken(Int)
                     select new AnalyzerConfig(mode, gasNumber, range);
 
                 var result = await Device.Transact(command);

@@ -24,7 +24,7 @@ namespace Cyvira.Core.Commands.GasMixing
         /// <summary>Get or set the current state of the mix.</summary>
         public OptionInputQuery<DesiredMixState, CurrentMixState> State { get; }
         /// <summary>Get the lower and upper bounds of the total flow rate.</summary>
-        public Query<(Reading, Reading)> MinMaxFlow { get; }
+        public Query<(Reading min, Reading max)> MinMaxFlow { get; }
         /// <summary>Get or set the interval (in minutes) between automatic fixed volume tares during dynamic mixing.</summary>
         public OptionInputQuery<int, int> ScheduledTareIntervalMins { get; }
         /// <summary>Get or set the tolerance (in seconds) between target and current fractions allowed before raising the 'UFV/MOT OUT OF TOLERANCE' during-mix alarm.</summary>
@@ -137,7 +137,7 @@ namespace Cyvira.Core.Commands.GasMixing
                 return parser.Parse(await Device.Transact(command));
             });
 
-            MinMaxFlow = new Query<(Reading, Reading)>(async () =>
+            MinMaxFlow = new Query<(Reading min, Reading max)>(async () =>
             {
                 var command = "MXRFL";
 
@@ -148,7 +148,7 @@ namespace Cyvira.Core.Commands.GasMixing
                 from min in ParseUtil.VisibleToken(ParseUtil.Double)
                 from max in ParseUtil.VisibleToken(ParseUtil.Double)
                 from unitID in ParseUtil.VisibleToken(ParseUtil.Int)
-                let info = new MeasurementInfo(Statistic.MassFlow, unitID)
+                let info = new MeasurementInfo(FeatureProperties.Statistics.ID.MassFlow, unitID)
                 select (new Reading(info, min), new Reading(info, max));
 
                 return parser.Parse(await Device.Transact(command));

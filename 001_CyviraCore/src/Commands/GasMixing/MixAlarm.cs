@@ -11,6 +11,8 @@ using Cyvira.Core.Timing;
 
 namespace Cyvira.Core.Commands.GasMixing
 {
+    using Gas = Cyvira.Core.Data.Gas;
+
     public class MixAlarm
     {
         private readonly Device Device;
@@ -52,7 +54,7 @@ namespace Cyvira.Core.Commands.GasMixing
                     var parser = from _deviceID in ParseUtil.VisibleToken(Sprache.Parse.IgnoreCase(Device.DeviceID))
                                  from standardVolume in ParseUtil.VisibleToken(ParseUtil.Double)
                                  from unitID in ParseUtil.VisibleToken(ParseUtil.Int)
-                                 select new Reading(new MeasurementInfo(gasCategoryID: 9, unitID), standardVolume);
+                                 select new Reading(new MeasurementInfo(9, unitID), standardVolume);
 
                     string reply = await Device.Transact(command);
                     return parser.Parse(reply);

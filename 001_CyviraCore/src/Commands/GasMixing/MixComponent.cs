@@ -13,6 +13,8 @@ using static Cyvira.Core.Util.ParseUtil;
 
 namespace Cyvira.Core.Commands.GasMixing
 {
+    using Gas = Cyvira.Core.Data.Gas;
+
     public class MixComponent
     {
         #region - Fields -
@@ -34,8 +36,8 @@ namespace Cyvira.Core.Commands.GasMixing
                     var gasTable = await Device.Gas.ReadTable.ResultOrRun();
 
                     var parser =
-                        from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from gasIDs in VisibleToken(Int).Many()
+                        from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from gasIDs in ParseUtil.VisibleToken(Int).Many()
                         select gasIDs.Select(id => gasTable.Find(id)).ToImmutableList();
 
                     var result = await Device.Transact(command);
@@ -49,8 +51,8 @@ namespace Cyvira.Core.Commands.GasMixing
                     const string command = "MXFSI";
 
                     var parser =
-                        from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from feedSources in VisibleToken(Int).Many()
+                        from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from feedSources in ParseUtil.VisibleToken(Int).Many()
                         select feedSources.ToImmutableList();
 
                     var result = await Device.Transact(command);
@@ -77,9 +79,9 @@ namespace Cyvira.Core.Commands.GasMixing
                         select (gasTable.Find(gasID), ppb);
 
                     var parser =
-                        from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from _feedSource in VisibleToken(Int).Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
-                        from gasFractions in VisibleToken(itemParser).Many()
+                        from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from _feedSource in ParseUtil.VisibleToken(Int).Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
+                        from gasFractions in ParseUtil.VisibleToken(itemParser).Many()
                         select new FeedSourceComposition(feedSource, gasFractions.ToImmutableList());
 
                     var result = await Device.Transact(command);
@@ -93,8 +95,8 @@ namespace Cyvira.Core.Commands.GasMixing
                     const string command = "MXDI";
 
                     var parser =
-                        from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from deviceIDs in VisibleToken(VisibleString).Many()
+                        from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from deviceIDs in ParseUtil.VisibleToken(VisibleString).Many()
                         select deviceIDs.ToImmutableList();
 
                     var result = await Device.Transact(command);
@@ -112,7 +114,7 @@ namespace Cyvira.Core.Commands.GasMixing
                     var none = Option.None<PipingConnection>();
                     var pipeParser = Parse.Char('>');
                     var unattachedParser = Parse.Char('X');
-                    var feedSourceParser = VisibleToken(Int);
+                    var feedSourceParser = ParseUtil.VisibleToken(Int);
                     // A device name runs up to the next '>' or non-visible character; the pipe
                     // character is excluded so the left side of "A>B" stops before the '>'.
                     var deviceParser = Parse.Text(Visible.Except(pipeParser).AtLeastOnce()).Token();
@@ -146,9 +148,9 @@ namespace Cyvira.Core.Commands.GasMixing
                         .Or(TPP(mixModuleParser, unattachedParser, (x, y) => none));
 
                     var parser =
-                        from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from connections in VisibleToken(toParser(_deviceID)).Many()
-                        select connections.WhereSome().ToImmutableList();
+                        from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from connections in ParseUtil.VisibleToken(toParser(_deviceID)).Many()
+                        select connections.Somes().ToImmutableList();
 
                     var commandResult = await Device.Transact(command);
                     var result = parser.Parse(commandResult);
@@ -158,26 +160,24 @@ namespace Cyvira.Core.Commands.GasMixing
 
             #region - All -
             // The three max-flow queries send the same command and parse the same reply fields;
-            // they differ only in what they return. whenCached is null, so nothing extra runs on a
-            // cache hit.
+            // they differ only in what they return.
             FeedSourceMaxFlow =
                 new(async feedSource =>
                 {
                     var command = $"MXFSFRS {feedSource}";
 
                     var parser =
-                        from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from _feedSource in VisibleToken(Int).Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
-                        from maxFlow in VisibleToken(Double)
-                        from flowUnits in VisibleToken(Int)
-                        from unitLabel in VisibleToken(VisibleString)
-                        select maxFlow;
+                        from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from _feedSource in ParseUtil.VisibleToken(Int).Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
+                        from maxFlow_ in ParseUtil.VisibleToken(Double)
+                        from flowUnits in ParseUtil.VisibleToken(Int)
+                        from unitLabel in ParseUtil.VisibleToken(VisibleString)
+                        select maxFlow_;
 
                     var result = await Device.Transact(command);
                     var maxFlow = parser.Parse(result);
                     return maxFlow;
-                },
-                whenCached: null);
+                });
 
             FeedSourceMaxFlowUnit =
                 new(async feedSource =>
@@ -185,18 +185,17 @@ namespace Cyvira.Core.Commands.GasMixing
                     var command = $"MXFSFRS {feedSource}";
 
                     var parser =
-                        from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from _feedSource in VisibleToken(Int).Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
-                        from maxFlow in VisibleToken(Double)
-                        from flowUnits in VisibleToken(Int)
-                        from unitLabel in VisibleToken(VisibleString)
-                        select $"{maxFlow} {unitLabel}";
+                        from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from _feedSource in ParseUtil.VisibleToken(Int).Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
+                        from maxFlow_ in ParseUtil.VisibleToken(Double)
+                        from flowUnits in ParseUtil.VisibleToken(Int)
+                        from unitLabel in ParseUtil.VisibleToken(VisibleString)
+                        select $"{maxFlow_} {unitLabel}";
 
                     var result = await Device.Transact(command);
                     var maxFlow = parser.Parse(result);
                     return maxFlow;
-                },
-                whenCached: null);
+                });
 
             FeedSourceMaxFlowUnitWithID =
                 new(async feedSource =>
@@ -204,12 +203,12 @@ namespace Cyvira.Core.Commands.GasMixing
                     var command = $"MXFSFRS {feedSource}";
 
                     var parser =
-                        from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from _feedSource in VisibleToken(Int).Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
-                        from maxFlow in VisibleToken(Double)
-                        from flowUnits in VisibleToken(Int)
-                        from unitLabel in VisibleToken(VisibleString)
-                        select $"{maxFlow} {unitLabel}";
+                        from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from _feedSource in ParseUtil.VisibleToken(Int).Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
+                        from maxFlow_ in ParseUtil.VisibleToken(Double)
+                        from flowUnits in ParseUtil.VisibleToken(Int)
+                        from unitLabel in ParseUtil.VisibleToken(VisibleString)
+                        select $"{maxFlow_} {unitLabel}";
 
                     var result = await Device.Transact(command);
                     var maxFlow = parser.Parse(result);
@@ -219,8 +218,7 @@ namespace Cyvira.Core.Commands.GasMixing
                     var resultTuple = (feedSource, $"{maxFlow}");
 
                     return resultTuple;
-                },
-                whenCached: null);
+                });
 
             #endregion
 
@@ -234,10 +232,10 @@ namespace Cyvira.Core.Commands.GasMixing
                     write.IfSome(x => command += $" {x.ToStringPlaces(7)}");
 
                     var parser =
-                        from _mixModuleID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from _deviceID in VisibleToken(Parse.String(deviceID))
-                        from minFlow in VisibleToken(Double)
-                        select minFlow;
+                        from _mixModuleID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from _deviceID in ParseUtil.VisibleToken(Parse.String(deviceID))
+                        from minFlow_ in ParseUtil.VisibleToken(Double)
+                        select minFlow_;
 
                     var result = await Device.Transact(command);
                     var minFlow = parser.Parse(result);
@@ -251,10 +249,10 @@ namespace Cyvira.Core.Commands.GasMixing
                     write.IfSome(x => command += $" {x.ToStringPlaces(7)}");
 
                     var parser =
-                        from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from _feedSource in VisibleToken(Int).Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
-                        from pressure in VisibleToken(Double)
-                        from unitID in VisibleToken(Int)
+                        from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from _feedSource in ParseUtil.VisibleToken(Int).Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
+                        from pressure in ParseUtil.VisibleToken(Double)
+                        from unitID in ParseUtil.VisibleToken(Int)
                         select new Reading(
                             new MeasurementInfo(2, unitID),
                             pressure);
@@ -280,17 +278,16 @@ namespace Cyvira.Core.Commands.GasMixing
                     var command = $"FPF 5@{channel}";
 
                     var parser =
-                        from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                        from fullScale in VisibleToken(Double)
-                        from flowUnits in VisibleToken(Int)
-                        from unitLabel in VisibleToken(VisibleString)
+                        from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                        from fullScale in ParseUtil.VisibleToken(Double)
+                        from flowUnits in ParseUtil.VisibleToken(Int)
+                        from unitLabel in ParseUtil.VisibleToken(VisibleString)
                         select new Reading(5, flowUnits, fullScale);
 
                     var result = await Device.Transact(command);
                     var reading = parser.Parse(result);
                     return reading;
-                },
-                whenCached: null);
+                });
             #endregion
         }
         #endregion
@@ -322,9 +319,9 @@ namespace Cyvira.Core.Commands.GasMixing
             var command = $"MXFSI 0 {feedSource}";
 
             var parser =
-                from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                from oldValue in VisibleToken(Int)
-                from newValue in VisibleToken(Int)
+                from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                from oldValue in ParseUtil.VisibleToken(Int)
+                from newValue in ParseUtil.VisibleToken(Int)
                 select (oldValue, newValue);
 
             var result = await Device.Transact(command);
@@ -344,9 +341,9 @@ namespace Cyvira.Core.Commands.GasMixing
             var command = $"MXFSI {feedSource} 0";
 
             var parser =
-                from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                from oldValue in VisibleToken(Int)
-                from newValue in VisibleToken(Int)
+                from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                from oldValue in ParseUtil.VisibleToken(Int)
+                from newValue in ParseUtil.VisibleToken(Int)
                 select (oldValue, newValue);
 
             var result = await Device.Transact(command);
@@ -365,9 +362,9 @@ namespace Cyvira.Core.Commands.GasMixing
             var command = $"MXFSI {oldFeedSource} {newFeedSource}";
 
             var parser =
-                from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                from oldValue in VisibleToken(Int)
-                from newValue in VisibleToken(Int)
+                from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                from oldValue in ParseUtil.VisibleToken(Int)
+                from newValue in ParseUtil.VisibleToken(Int)
                 select (oldValue, newValue);
 
             var result = await Device.Transact(command);
@@ -386,9 +383,9 @@ namespace Cyvira.Core.Commands.GasMixing
             var command = $"MXDI @ {deviceID}";
 
             var parser =
-                from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                from oldValue in VisibleToken(VisibleString)
-                from newValue in VisibleToken(VisibleString)
+                from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                from oldValue in ParseUtil.VisibleToken(VisibleString)
+                from newValue in ParseUtil.VisibleToken(VisibleString)
                 select (oldValue, newValue);
 
             var result = await Device.Transact(command);
@@ -407,9 +404,9 @@ namespace Cyvira.Core.Commands.GasMixing
             var command = $"MXDI {deviceID} @";
 
             var parser =
-                from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                from oldValue in VisibleToken(VisibleString)
-                from newValue in VisibleToken(VisibleString)
+                from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                from oldValue in ParseUtil.VisibleToken(VisibleString)
+                from newValue in ParseUtil.VisibleToken(VisibleString)
                 select (oldValue, newValue);
 
             var result = await Device.Transact(command);
@@ -426,9 +423,9 @@ namespace Cyvira.Core.Commands.GasMixing
             var command = $"MXDI {oldDeviceID} {newDeviceID}";
 
             var parser =
-                from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                from oldValue in VisibleToken(VisibleString)
-                from newValue in VisibleToken(VisibleString)
+                from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                from oldValue in ParseUtil.VisibleToken(VisibleString)
+                from newValue in ParseUtil.VisibleToken(VisibleString)
                 select (oldValue, newValue);
 
             var result = await Device.Transact(command);
@@ -445,8 +442,8 @@ namespace Cyvira.Core.Commands.GasMixing
             var command = $"MXDFD {deviceID}";
 
             var parser =
-                from _mixModuleDeviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                from _deviceID in VisibleToken(VisibleString).Where(x => x == deviceID).Expected($"exactly '{deviceID}'")
+                from _mixModuleDeviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                from _deviceID in ParseUtil.VisibleToken(VisibleString).Where(x => x == deviceID).Expected($"exactly '{deviceID}'")
                 select Unit.Default;
 
             var result = await Device.Transact(command);
@@ -464,7 +461,7 @@ namespace Cyvira.Core.Commands.GasMixing
             var pipeParser = Parse.Char('>');
 
             var parser =
-                from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
                 from _f in Parse.Char('F')
                 from _feedID in Int.Where(x => x == feedSource).Expected($"exactly '{feedSource}'")
                 from _pipe in pipeParser
@@ -483,7 +480,7 @@ namespace Cyvira.Core.Commands.GasMixing
             var pipeParser = Parse.Char('>');
 
             var parser =
-                from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
                 from _x in Parse.Char('X')
                 from _pipe in pipeParser
                 from _d in Parse.Char('D')
@@ -505,9 +502,9 @@ namespace Cyvira.Core.Commands.GasMixing
             write.IfSome(x => command += $" {new string(x.Select(c => char.IsWhiteSpace(c) ? '_' : c).ToArray())}");
 
             var parser =
-                from _deviceID in VisibleToken(Parse.IgnoreCase(Device.DeviceID))
-                    .Then(_ => VisibleToken(VisibleString).Where(x => x == component).Expected($"exactly '{component}'"))
-                from label in VisibleToken(VisibleString)
+                from _deviceID in ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID))
+                    .Then(_ => ParseUtil.VisibleToken(VisibleString).Where(x => x == component).Expected($"exactly '{component}'"))
+                from label in ParseUtil.VisibleToken(VisibleString)
                 select label.Replace('_', ' ');
 
             var result = await Device.Transact(command);

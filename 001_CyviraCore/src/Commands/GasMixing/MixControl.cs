@@ -52,8 +52,8 @@ namespace Cyvira.Core.Commands.GasMixing
                 }
                 Parser<int> parser =
                     from _deviceID in Parse.IgnoreCase(Device.DeviceID).VisibleToken()
-                    from statID in Int.VisibleToken()
-                    select statID;
+                    from statID_ in Int.VisibleToken()
+                    select statID_;
                 int statID = parser.Parse(await Device.Transact(command));
                 // A reply of statistic ID 1 is not accepted as a mix control type; the first
                 // reported possible type is written instead and the device must echo it back,
@@ -138,7 +138,7 @@ namespace Cyvira.Core.Commands.GasMixing
                     from mode in Int.Where(x => x == 2).VisibleToken()
                     from lowerPressure in Double.VisibleToken()
                     from unitID in Int.VisibleToken()
-                    select new MixFlowStartLowerPressure(new Reading(new MeasurementInfo(Units.Pressure, unitID), lowerPressure));
+                    select new MixFlowStartLowerPressure(new Reading(new MeasurementInfo(Category.Pressure, unitID), lowerPressure));
                 Parser<MixFlowStartPressure> parser =
                     from _deviceID in Parse.IgnoreCase(Device.DeviceID).VisibleToken()
                     from mixFlowStartPressure in ((Parser<MixFlowStartPressure>)noneParser).Or(lowerPressureParser)
@@ -171,7 +171,7 @@ namespace Cyvira.Core.Commands.GasMixing
                     from mode in Int.Where(x => x == 2).VisibleToken()
                     from upperPressure in Double.VisibleToken()
                     from unitID in Int.VisibleToken()
-                    select new MixFlowStopUpperPressure(new Reading(new MeasurementInfo(Units.Pressure, unitID), upperPressure));
+                    select new MixFlowStopUpperPressure(new Reading(new MeasurementInfo(Category.Pressure, unitID), upperPressure));
                 Parser<MixFlowStopPressure> parser =
                     from _deviceID in Parse.IgnoreCase(Device.DeviceID).VisibleToken()
                     from mixFlowStopPressure in ((Parser<MixFlowStopPressure>)noneParser).Or(upperPressureParser)
@@ -204,7 +204,7 @@ namespace Cyvira.Core.Commands.GasMixing
                     from mode in Int.Where(x => x == 2).VisibleToken()
                     from upperVolume in Double.VisibleToken()
                     from unitID in Int.VisibleToken()
-                    select new MixFlowStopUpperVolume(new Reading(new MeasurementInfo(Units.Volume, unitID), upperVolume));
+                    select new MixFlowStopUpperVolume(new Reading(new MeasurementInfo(Category.Volume, unitID), upperVolume));
                 Parser<MixFlowStopVolume> parser =
                     from _deviceID in Parse.IgnoreCase(Device.DeviceID).VisibleToken()
                     from mixFlowStopVolume in ((Parser<MixFlowStopVolume>)noneParser).Or(upperVolumeParser)

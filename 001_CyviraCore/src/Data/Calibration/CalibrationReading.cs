@@ -147,6 +147,21 @@ namespace Cyvira.Core.Data.Calibration
                 SensorCounts = sensorCounts;
             }
 
+            /// <summary>
+            /// Flow the device was expected to show, when the reading was taken against one.
+            /// </summary>
+            public Option<Reading> ExpectedFlow { get; }
+
+            /// <summary>
+            /// Data averaged on the device (BASIS): minimum, maximum and mean mass flow in the scale
+            /// unit, with the temperature and sensor counts read in the same window.
+            /// </summary>
+            public Data((double min, double max, double mass) flow, UnitOfMeasure scaleRouting, Option<Reading> expectedFlow, Reading temperature, uint counts)
+                : this((flow.min, flow.max, flow.mass), scaleRouting, Option<Reading>.None, Option.Some(temperature), Option.Some(counts))
+            {
+                ExpectedFlow = expectedFlow;
+            }
+
             public Data Convert(UnitOfMeasure targetUnit)
             {
                 double Convert(double value) => UnitConversions.Convert(value, Unit, targetUnit);

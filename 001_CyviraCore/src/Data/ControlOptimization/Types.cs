@@ -120,7 +120,7 @@ namespace Cyvira.Core.Data.ControlOptimization
         /// <summary>
         /// The friendly title text for the runresult
         /// </summary>
-        public string TitleFriendly => Result == RunResult.Successful ? $"Optimized for {string.Concat(SpeedMode.ToString().Select(x => char.IsUpper(x) ? $" {x}" : $"{x}".ToString())).TrimStart(' ')}{(SpeedMode == SpeedMode.Slowest ? $": {TargetTimeConstant}ms" : "")}" : "Optimization failed";
+        public string TitleFriendly => Result == RunResult.Successful ? $"Optimized for {string.Concat(SpeedMode.ToString().Select(x => char.IsUpper(x) ? $" {x}" : $"{x}".ToString())).TrimStart(' ')}{(SpeedMode == SpeedMode.TargetTimeConstant ? $": {TargetTimeConstant}ms" : "")}" : "Optimization failed";
 
         /// <summary>
         /// The friendly status kind string

@@ -6,11 +6,6 @@ using Cyvira.Core.Util;
 namespace Cyvira.Core.Data.GasMixing
 {
     /// <summary>
-    /// An interface for all gases
-    /// </summary>
-    public interface Gas { }
-
-    /// <summary>
     /// Represents a mixer control setpoint, which will move-to that gas and its % if mixing is active
     /// </summary>
     public class ControlGasTarget : GasTarget

@@ -42,7 +42,7 @@ namespace Cyvira.Core.Values.Devices
             // Celsius to the requested unit.
             if (Unit.HasValue(out var unit))
             {
-                return UnitConversions.Convert(value, FeatureProperties.Units.Find(Category.Temperature, UnitId.TemperatureC), unit);
+                return UnitConversions.Convert(value, FeatureProperties.Units.Find(Category.Temperature, FeatureProperties.Units.Temperature.ID.Celsius), unit);
             }
             return value;
         }
@@ -65,7 +65,7 @@ namespace Cyvira.Core.Values.Devices
             // requested in kPa gives about 101.325.
             if (Unit.HasValue(out var unit))
             {
-                return UnitConversions.Convert(value, FeatureProperties.Units.Find(Category.Pressure, UnitId.Atmosphere), unit);
+                return UnitConversions.Convert(value, FeatureProperties.Units.Find(Category.Pressure, FeatureProperties.Units.Pressure.ID.Atmosphere), unit);
             }
             return value;
         }
@@ -89,7 +89,7 @@ namespace Cyvira.Core.Values.Devices
                 : (await ((Device)deviceRef.Require()).STP.ReadNTP.ResultOrRun(TimeSpan.FromMilliseconds(250), attempts: 3)).TempC);
             if (Unit.HasValue(out var unit))
             {
-                return UnitConversions.Convert(value, FeatureProperties.Units.Find(Category.Temperature, UnitId.TemperatureC), unit);
+                return UnitConversions.Convert(value, FeatureProperties.Units.Find(Category.Temperature, FeatureProperties.Units.Temperature.ID.Celsius), unit);
             }
             return value;
         }
@@ -112,7 +112,7 @@ namespace Cyvira.Core.Values.Devices
                 : (await ((Device)deviceRef.Require()).STP.ReadNTP.ResultOrRun(TimeSpan.FromMilliseconds(250), attempts: 3)).PressATM);
             if (Unit.HasValue(out var unit))
             {
-                return UnitConversions.Convert(value, FeatureProperties.Units.Find(Category.Pressure, UnitId.Atmosphere), unit);
+                return UnitConversions.Convert(value, FeatureProperties.Units.Find(Category.Pressure, FeatureProperties.Units.Pressure.ID.Atmosphere), unit);
             }
             return value;
         }

@@ -11,7 +11,6 @@ namespace DeviceSimulator
         const string Version = "10v13.0-R23";
         static readonly string[] BaseGases = { "Air", "Ar", "CH4", "CO", "CO2", "C2H6", "H2", "He", "N2", "N2O", "Ne", "O2", "C3H8", "nC4H10", "C2H2", "C2H4", "iC4H10", "Kr", "Xe", "SF6" };
 
-        // Per statistic group: base unit values are PSIA, degC, LPM, SLPM, L, SL, %; factor = value in unit / value in base unit.
         static readonly Dictionary<int, double> PressureUnits = new Dictionary<int, double> { [10] = 1, [2] = 6894.757, [3] = 68.94757, [4] = 6.894757, [5] = 0.006894757, [6] = 68.94757, [7] = 0.06894757, [13] = 51.71493, [22] = 0.06804596 };
         static readonly Dictionary<int, double> FlowUnits = new Dictionary<int, double> { [2] = 1e6, [3] = 1000 / 60.0, [4] = 1000, [5] = 60000, [6] = 1 / 60.0, [7] = 1, [8] = 60, [11] = 1000 / 60.0, [12] = 1000, [13] = 60000, [14] = 0.001, [15] = 0.06, [16] = 1.44, [18] = 0.0353147, [19] = 2.118880, [34] = 916.1496, [37] = 0.9161496, [42] = 916.1496 };
         static readonly Dictionary<int, double> TotalUnits = new Dictionary<int, double> { [2] = 1e6, [3] = 1000, [4] = 1, [6] = 1000, [7] = 0.001, [9] = 0.0353147, [33] = 916.1496, [34] = 0.9161496 };
@@ -22,8 +21,10 @@ namespace DeviceSimulator
         readonly Dictionary<int, string> Gases = new Dictionary<int, string>();
         readonly Dictionary<int, string> Mixes = new Dictionary<int, string>();
         readonly Dictionary<int, int> Averaging = new Dictionary<int, int> { [2] = 20, [4] = 50 };
-        double SetpointFraction, ActualFraction, FlowTare, PressureTare, Total, TotalTime, RampRate;
-        int RampUnit = 7;
+        double SetpointFraction, ActualFraction, FlowTare, PressureTare, Total, TotalTime, RampRate, TuneMaxFlow = 20;
+        int RampUnit = 7, TuneStatus, TuneResult, TuneSpeed = 2, TuneGoal = 500, TuneAlgorithm, BootState, BootLines;
+        bool Boot;
+        DateTime TuneStart;
         DateTime Last = DateTime.UtcNow;
 
         public CyviraDevice(string id, int modbusID)
@@ -110,7 +111,6 @@ namespace DeviceSimulator
         double VolumeFlow => MassFlow * (Temperature + 273.15) / 298.15 * 14.6959 / Pressure;
         double Valve => ControlStat == 1 ? 0 : Math.Clamp(ActualFraction * 55 + 8 + Reg(53) / 655.35, 0, 100);
 
-        // Present value of a statistic in base units, or null when the device does not measure it.
         double? Value(int stat)
         {
             if (stat == 32)
@@ -138,7 +138,11 @@ namespace DeviceSimulator
             if (stat == 700)
                 return AsciiID;
             if (stat == 703)
-                return Gases.TryGetValue(Reg(125), out var gas) ? gas : "Gas" + Reg(125);
+            {
+                var gas = Gases.TryGetValue(Reg(125), out var name) ? name : "Gas" + Reg(125);
+                var width = (Reg(87) & 128) != 0 ? 7 : (Reg(96) & 32) != 0 ? 6 : 0;
+                return width == 0 ? gas : gas.PadRight(width).Substring(0, width);
+            }
             var group = Group(stat == 32 ? ControlStat : stat);
             var value = Value(stat);
             if (value == null || group == 0)
@@ -186,6 +190,8 @@ namespace DeviceSimulator
         public override List<string> Ascii(string command)
         {
             Update();
+            if (Boot)
+                return Bootloader(command);
             var cmd = command.StartsWith(" ") ? command.Substring(1).Trim() : command.Trim();
             var args = cmd.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             Match m;
@@ -299,6 +305,28 @@ namespace DeviceSimulator
                     return Reply("?");
                 case "GM":
                     return AddMix(args);
+                case "FIRMWARE":
+                    Boot = true;
+                    BootState = 0;
+                    BootLines = 0;
+                    return Reply("FIRMWARE UPDATE");
+                case "LCTR":
+                    return Tune(args.Length > 1 ? int.Parse(args[1]) : -1);
+                case "LCTCS":
+                    if (args.Length > 3)
+                        (TuneSpeed, TuneGoal, TuneAlgorithm) = (int.Parse(args[1]), int.Parse(args[2]), int.Parse(args[3]));
+                    return Reply($"{TuneSpeed} {TuneGoal} {TuneAlgorithm}");
+                case "LCTCF":
+                    if (args.Length > 1)
+                        TuneMaxFlow = FromMassUnit(double.Parse(args[1], Inv));
+                    return Reply($"{ToUnit(5, TuneMaxFlow, Units[5]).ToString("0.###", Inv)} {Units[5]}");
+                case "LCRC":
+                    return ResponseAnalysis(double.Parse(args[1], Inv), args.Length > 2 ? int.Parse(args[2]) : 2);
+                case "QLGTP":
+                    {
+                        var tau = 200 + Averaging[4];
+                        return Reply($"{(args.Length > 1 ? args[1] : "1")} 0 {(args.Length > 2 ? args[2] : "1")} {TuneAlgorithm} {Reg(21)} {Reg(23)} {Reg(22)} 40 {tau} {2.2 * tau} {(1000 / (2 * Math.PI * tau)).ToString("0.###", Inv)} 1.5 0.02 {ToUnit(5, TuneMaxFlow, Units[5]).ToString("0.###", Inv)} {Valve.ToString("0.##", Inv)}");
+                    }
             }
             if ((m = Regex.Match(cmd, @"^\?\?M(\d)$")).Success)
                 return new List<string> { ManufactureLines()[int.Parse(m.Groups[1].Value)] };
@@ -307,7 +335,80 @@ namespace DeviceSimulator
             return Reply("?");
         }
 
-        // "GM <name> 0 <percent> <gas> <percent> <gas> ..." stores a mixture in the first free slot 236..255.
+        double FromMassUnit(double value) => value / ToUnit(5, 1, Units[5]);
+
+        List<string> Tune(int action)
+        {
+            if (action >= 1 && action <= 3)
+            {
+                if (ControlStat == 1)
+                    return Reply("0 5");
+                (TuneStatus, TuneResult, TuneStart) = (1, -1, DateTime.UtcNow);
+                if (action == 2)
+                    System.Threading.Thread.Sleep(3000);
+            }
+            else if (action == 0 && TuneStatus != 0)
+                (TuneStatus, TuneResult) = (0, 1);
+            else if (action == 4 && TuneStatus == 1)
+                TuneStatus = 2;
+            else if (action == 5 && TuneStatus == 2)
+                TuneStatus = 1;
+            if (TuneStatus == 1 && (DateTime.UtcNow - TuneStart).TotalSeconds >= 3)
+            {
+                (TuneStatus, TuneResult) = (0, 0);
+                Registers[21] = (Reg(21) + 10).ToString(Inv);
+                Registers[22] = (Reg(22) + 100).ToString(Inv);
+                Registers[23] = (Reg(23) + 25).ToString(Inv);
+            }
+            return Reply($"{TuneStatus} {TuneResult}");
+        }
+
+        List<string> ResponseAnalysis(double setpoint, int seconds)
+        {
+            if (ControlStat == 1)
+                return Reply("?");
+            var group = Group(ControlStat);
+            SetpointFraction = Math.Clamp(setpoint / ToUnit(group, FullScale(group), Units[group]), -1, 1);
+            System.Threading.Thread.Sleep(seconds * 1000);
+            var tau = 200 + Averaging[4];
+            return Reply($"0 0 1.5 40 {tau} {2.2 * tau} {(1000 / (2 * Math.PI * tau)).ToString("0.###", Inv)}");
+        }
+
+        List<string> Bootloader(string command)
+        {
+            if (command.StartsWith("E") || command.StartsWith("b") || command.StartsWith("B"))
+            {
+                BootState = command.StartsWith("E") ? 1 : BootState;
+                return null;
+            }
+            if (command == "R")
+            {
+                Boot = false;
+                return Reply($"B 24 0 0 {(BootLines > 0 ? 3 : 0)}");
+            }
+            if (command.Length > 0)
+            {
+                BootLines++;
+                BootState = 2;
+            }
+            return Reply($"B 24 0 0 {BootState}");
+        }
+
+        public List<string> Broadcast(string command)
+        {
+            Match m;
+            if ((m = Regex.Match(command, @"^W17=(\d+)$")).Success)
+            {
+                var n = int.Parse(m.Groups[1].Value);
+                AsciiID = ((char)(n >> 8)).ToString();
+                Registers[17] = ((n & 0xFF00) | (Reg(17) & 0xFF)).ToString(Inv);
+                return RegisterReply(17);
+            }
+            if ((m = Regex.Match(command, @"^=I(\S)$")).Success)
+                AsciiID = m.Groups[1].Value;
+            return null;
+        }
+
         List<string> AddMix(string[] args)
         {
             if (args.Length < 7 || args.Length % 2 != 1)

@@ -16,10 +16,8 @@ namespace DeviceSimulator
 
         public abstract string Describe { get; }
 
-        // Reply lines for one ASCII command (the text after the device ID); null means no reply.
         public abstract List<string> Ascii(string command);
 
-        // Holding registers at the address on the wire; null means illegal data address.
         public abstract ushort[] ReadRegisters(int address, int count);
 
         public abstract bool WriteRegisters(int address, ushort[] values);
@@ -127,11 +125,22 @@ namespace DeviceSimulator
 
         static void Line(string line)
         {
-            var device = Devices.FirstOrDefault(d => d.AsciiID != null && line.StartsWith(d.AsciiID, StringComparison.Ordinal));
             Console.WriteLine($"<< {line}");
+            var device = line.StartsWith("*")
+                ? Devices.OfType<CyviraDevice>().FirstOrDefault()
+                : Devices.FirstOrDefault(d => d.AsciiID != null && line.StartsWith(d.AsciiID, StringComparison.Ordinal));
+            if (device == null)
+                return;
             List<string> reply;
-            try { reply = device?.Ascii(line.Substring(device.AsciiID.Length)); }
-            catch (Exception ex) { reply = new List<string> { device.AsciiID + " ?" }; Console.WriteLine($"!! {ex.Message}"); }
+            try
+            {
+                reply = line.StartsWith("*") ? ((CyviraDevice)device).Broadcast(line.Substring(1)) : device.Ascii(line.Substring(device.AsciiID.Length));
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"!! {ex.Message}");
+                reply = new List<string> { device.AsciiID + " ?" };
+            }
             if (reply == null)
                 return;
             foreach (var r in reply)

@@ -17,7 +17,7 @@ namespace Cyvira.Core.Commands
     public class DataFrame : IDataFrame, ICommandGroup
     {
         private readonly Device Device;
-        // Only created for legacy devices, which describe their data frame through registers and units
+        // Pre-6v devices describe their data frame through registers and units
         private readonly LegacyDataFrame? Legacy;
 
         /// <summary>
@@ -81,9 +81,18 @@ namespace Cyvira.Core.Commands
         {
             Device = device;
 
-            // Only attempt to create legacy data frame if device is legacy
+            // Built for every Cyvira device; ReadInfo uses it only for pre-6v firmware
             if (device.Type == DeviceType.Cyvira)
                 Legacy = new(device);
+
+            // Create read info query: 6v+ devices answer "??D*" with one "<ID> <statID> [<unitID>]" line per frame token
+            ReadInfo = new(async () =>
+            {
+                if (!(await Device.ManufactureInfo.Read.ResultOrRun()).Version.Is6VPlus)
+                    return await Legacy.ReadInfo.Run();
+                var parser = ParseUtil.VisibleToken(Parse.IgnoreCase(Device.DeviceID)).Then(_ => InfoLineParser);
+                return new DataFrameInfo((await Device.TransactTableAll("??D*")).Select(line => parser.Parse(line)).ToImmutableList());
+            });
 
             // Create read format query
             ReadFormat = new(async () =>

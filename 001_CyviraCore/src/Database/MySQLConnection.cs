@@ -103,7 +103,7 @@ namespace Cyvira.Core.Database
 			DBType.Bool => new DBBool(column.Name, value.ParseBool()),
 			DBType.Int => new DBInt(column.Name, value.ParseInt()),
 			DBType.Double => new DBDouble(column.Name, value.ParseDouble()),
-			DBType.DateTime => new DBDateTime(column.Name, value.TrimEnd('0').ParseDateTimeInvariant(TimeUtil.ISODateTimeFormat)),
+			DBType.DateTime => new DBDateTime(column.Name, value.ParseDateTimeInvariant(TimeUtil.ISODateTimeFormat + "fff")),
 			_ => new DBString(column.Name, value),
 		};
 

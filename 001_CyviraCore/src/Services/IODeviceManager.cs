@@ -23,6 +23,11 @@ namespace Cyvira.Core.Services
             
         protected override string Name => "IO Device";
 
+        public IODeviceManager()
+        {
+            IODevice.StartDetecting();
+        }
+
         /// <summary>
         /// Polling starts as soon as a device is added, with no global on/off switch as in
         /// DeviceManager.

@@ -3,9 +3,6 @@ using System.Windows.Controls;
 
 using Cyvira.Core.Util;
 
-using static Cyvira.Core.Util.StringUtil;
-using static Cyvira.Core.Util.TimeUtil;
-
 namespace Cyvira.WPF.Views
 {
     public partial class TimeSpanSelector : UserControl
@@ -20,10 +17,10 @@ namespace Cyvira.WPF.Views
         /// </summary>
         public Option<System.TimeSpan> TimeSpan {
             get {
-                var d = ParseDouble(Days.Text).Or(() => 0d);
-                var h = ParseDouble(Hours.Text).Or(() => 0d);
-                var m = ParseDouble(Mins.Text).Or(() => 0d);
-                var s = ParseDouble(Secs.Text).Or(() => 0d);
+                var d = Days.Text.ParseDouble().Or(() => 0d);
+                var h = Hours.Text.ParseDouble().Or(() => 0d);
+                var m = Mins.Text.ParseDouble().Or(() => 0d);
+                var s = Secs.Text.ParseDouble().Or(() => 0d);
 
                 return (Option<System.TimeSpan>)System.TimeSpan.Zero.AddDays(d).AddHours(h).AddMinutes(m).AddSeconds(s);
             }

@@ -1,5 +1,4 @@
 using Cyvira.Core.Actions;
-using Cyvira.Core.Nodes;
 using Cyvira.Core.Services;
 using Cyvira.Core.UserEvents;
 using Cyvira.Core.Util;

@@ -10,7 +10,6 @@ using Cyvira.Core.Util;
 using Cyvira.Core.Data;
 using Cyvira.Core.References;
 using Cyvira.Core.CustomValues;
-using Cyvira.Core.Core;
 using Option = Cyvira.Core.Util.Option;
 using Cyvira.Core.Services;
 using static Cyvira.Core.Util.ObjectUtil;
@@ -19,7 +18,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using MaterialDesignThemes.Wpf;
-using Telerik.Windows.Controls;
 using Cyvira.Core.IO;
 using System.Linq;
 
@@ -52,7 +50,7 @@ namespace Cyvira.WPF.Views.Dialogs {
 			Connected = true;
 
 			selected.IfSome(x => IODeviceName.Content = x.Name);
-			NoAnalogInputsPanel(selected.Match(() => ImmutableList.ToImmutableList(Enumerable.Range(0, 16).Select(_ => new AnalogConfig(AnalogRangeCode.FourTwenty, false))), x => x.AnalogConfig));
+			NoAnalogInputsPanel(selected.Match(() => ImmutableList.ToImmutableList(Enumerable.Range(0, 16).Select(_ => new AnalogConfig(AnalogRangeCode.ZeroToFive, false))), x => x.AnalogConfig));
 
 
 			FourTwentyWiring.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<FourTwentyWiring>();
@@ -104,14 +102,14 @@ namespace Cyvira.WPF.Views.Dialogs {
 						};
 						range.SetValue(HintAssist.HintProperty, "Range");
 						range.SetItemsSource(new[] {
-							Named(AnalogRangeCode.ZeroTen, "0 to 10 VDC"),
-							Named(AnalogRangeCode.NegTenTen, "-10 to 10 VDC"),
-							Named(AnalogRangeCode.FourTwenty, "0/1 to 5 VDC"),
-							Named(AnalogRangeCode.NegFiveFive, "-5 to 5 VDC"),
-							Named(AnalogRangeCode.ZeroTwo, "0 to 2 VDC"),
-							Named(AnalogRangeCode.NegOneTwo, "-2 to 2 VDC"),
-							Named(AnalogRangeCode.ZeroOne, "0 to 1 VDC"),
-							Named(AnalogRangeCode.NegHalfHalf, "-1 to 1 VDC"),
+							ObjectUtil.Named(AnalogRangeCode.ZeroToTen, "0 to 10 VDC"),
+							ObjectUtil.Named(AnalogRangeCode.NegTenToTen, "-10 to 10 VDC"),
+							ObjectUtil.Named(AnalogRangeCode.ZeroToFive, "0/1 to 5 VDC"),
+							ObjectUtil.Named(AnalogRangeCode.NegFiveToFive, "-5 to 5 VDC"),
+							ObjectUtil.Named(AnalogRangeCode.ZeroToTwo, "0 to 2 VDC"),
+							ObjectUtil.Named(AnalogRangeCode.NegTwoToTwo, "-2 to 2 VDC"),
+							ObjectUtil.Named(AnalogRangeCode.ZeroToOne, "0 to 1 VDC"),
+							ObjectUtil.Named(AnalogRangeCode.NegOneToOne, "-1 to 1 VDC"),
 						});
 
 
@@ -136,8 +134,8 @@ namespace Cyvira.WPF.Views.Dialogs {
 							UpdateConfig();
 
 							if (range.SelectedValue is AnalogRangeCode kind) {
-								fourTwentyLabel.Visibility = kind == AnalogRangeCode.FourTwenty ? Visibility.Visible : Visibility.Collapsed;
-								fourTwentyToggle.Visibility = kind == AnalogRangeCode.FourTwenty ? Visibility.Visible : Visibility.Collapsed;
+								fourTwentyLabel.Visibility = kind == AnalogRangeCode.ZeroToFive ? Visibility.Visible : Visibility.Collapsed;
+								fourTwentyToggle.Visibility = kind == AnalogRangeCode.ZeroToFive ? Visibility.Visible : Visibility.Collapsed;
 							}
 						};
 
@@ -153,9 +151,9 @@ namespace Cyvira.WPF.Views.Dialogs {
 
 
 						void UpdateConfig() {
-							// The 4 to 20 mA flag only counts on the FourTwenty range, so a toggle
+							// The 4 to 20 mA flag only counts on the ZeroToFive range, so a toggle
 							// left on after switching to another range is stored as false.
-							if (range.SelectedValue is AnalogRangeCode kind) CurrentConfigs[index] = new AnalogIOConfigResult(new AnalogConfig(kind, diffToggle.IsChecked.GetValueOrDefault()), kind == AnalogRangeCode.FourTwenty && fourTwentyToggle.IsChecked.GetValueOrDefault());
+							if (range.SelectedValue is AnalogRangeCode kind) CurrentConfigs[index] = new AnalogIOConfigResult(new AnalogConfig(kind, diffToggle.IsChecked.GetValueOrDefault()), kind == AnalogRangeCode.ZeroToFive && fourTwentyToggle.IsChecked.GetValueOrDefault());
 						}
 
 

@@ -176,7 +176,7 @@ namespace Cyvira.WPF.Views.Dialogs {
             }
             else if(customValue is CustomDeviceVariable customDeviceVariable) {
 
-                var deviceNode = new DeviceParameterValueNode(0, manager, customDeviceVariable.Value, "Value");
+                var deviceNode = new DeviceParameterValueNode(0, manager, customDeviceVariable.Value, "Value", allowVariables: false);
                 Value.Children.Add(deviceNode.Element.Also(x => x.HorizontalAlignment = HorizontalAlignment.Left));
 
                 Apply.ClickWait(async () => {

@@ -1,7 +1,6 @@
 using Cyvira.Core.Actions;
 using Cyvira.Core.Actions.Devices;
 using Cyvira.Core.Devices;
-using Cyvira.Core.EEPROM.Properties;
 using Cyvira.Core.Scripts;
 using Cyvira.Core.Services;
 using Cyvira.Core.Util;
@@ -154,9 +153,10 @@ namespace Cyvira.WPF.Views.Dialogs
                         .OfType<DeviceAction>()
                         .Select(async x => (await x.Device.GetValue()).Resolve()));
 
-                    // Only devices missing from the pre-edit snapshot are kept; an empty snapshot
-                    // means all are kept.
+                    // Only Cyvira devices (the ones with EEPROM settings) missing from the pre-edit
+                    // snapshot are kept; an empty snapshot means all are kept.
                     IEnumerable<IDevice> devices = options.Somes().Distinct()
+                        .Where(x => x.Type == DeviceType.Cyvira)
                         .Where(x => !(this.ExistingDevices.Value.Or(() => ImmutableList<IDevice>.Empty).Contains(x)))
                         .ToImmutableList();
 
@@ -165,8 +165,8 @@ namespace Cyvira.WPF.Views.Dialogs
                         {
                             // The gas flag is read only when the setpoint flag is false, because
                             // either flag being set is enough to mark the device.
-                            bool option = await ((Device)device).EEPROM.ReadSaveSetpoint.Run(RetryMethod.Base10);
-                            if (!option) option = await ((Device)device).EEPROM.ReadSaveGas.Run(RetryMethod.Base10);
+                            bool option = await ((Device)device).EEPROM.ReadSaveSetpoint.Run();
+                            if (!option) option = await ((Device)device).EEPROM.ReadSaveGas.Run();
 
                             return (device, option);
                         }));

@@ -11,7 +11,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using System;
 using System.Threading.Tasks;
-using Cyvira.Core.Actions.GasMixing;
 using Cyvira.Core.Actions;
 
 namespace Cyvira.WPF.Views.Dialogs
@@ -47,8 +46,8 @@ namespace Cyvira.WPF.Views.Dialogs
             UserEventName.Text = userEvent.Name;
             
             TriggerMode.SetItemsSource(
-                Named(Cyvira.Core.UserEvents.TriggerMode.Always, "Always"),
-                Named(Cyvira.Core.UserEvents.TriggerMode.ConditionChangesOnly, "Condition Changes Only"));
+                ObjectUtil.Named(Cyvira.Core.UserEvents.TriggerMode.Always, "Always"),
+                ObjectUtil.Named(Cyvira.Core.UserEvents.TriggerMode.ConditionChangesOnly, "Condition Changes Only"));
             TriggerMode.SelectedValue = userEvent.TriggerMode;
             
             Rate.TimeSpan = userEvent.Rate;
@@ -84,9 +83,9 @@ namespace Cyvira.WPF.Views.Dialogs
             var conditionNode = manager.NodeManager.CreateConditionNode(userEvent.Condition, 0);
             Condition.Children.Add(conditionNode.Element);
 
-            // A new action defaults to StopMixingAction. The user can then change it in the node.
-            AddTrueAction.Click += (sender, e) => manager.NodeManager.AddActionNode(1, trueActions, TrueActions, new TypedOption<UserAction>(typeof(StopMixingAction)));
-            AddFalseAction.Click += (sender, e) => manager.NodeManager.AddActionNode(1, falseActions, FalseActions, new TypedOption<UserAction>(typeof(StopMixingAction)));
+            // A new action starts as the default action type. The user can then change it in the node.
+            AddTrueAction.Click += (sender, e) => manager.NodeManager.AddActionNode(1, trueActions, TrueActions, new TypedOption<UserAction>(manager.NodeManager.DefaultActionType));
+            AddFalseAction.Click += (sender, e) => manager.NodeManager.AddActionNode(1, falseActions, FalseActions, new TypedOption<UserAction>(manager.NodeManager.DefaultActionType));
 
             Cancel.Click += (sender, e) => this.Close();
             // Delete asks for confirmation first. The window closes only after removal succeeds,

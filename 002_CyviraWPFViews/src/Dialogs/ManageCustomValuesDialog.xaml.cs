@@ -42,11 +42,11 @@ namespace Cyvira.WPF.Views.Dialogs
             Connected = true;
 
             CustomValueType.SetItemsSource(
-                Named(typeof(CustomNumericValue), "Numeric Expression"),
-                Named(typeof(CustomCondition), "Condition Expression"),
-                Named(typeof(CustomNumericVariable), "Numeric Variable"),
-                Named(typeof(CustomConditionVariable), "Condition Variable"),
-                Named(typeof(CustomDeviceVariable), "Device Variable"));
+                ObjectUtil.Named(typeof(CustomNumericValue), "Numeric Expression"),
+                ObjectUtil.Named(typeof(CustomCondition), "Condition Expression"),
+                ObjectUtil.Named(typeof(CustomNumericVariable), "Numeric Variable"),
+                ObjectUtil.Named(typeof(CustomConditionVariable), "Condition Variable"),
+                ObjectUtil.Named(typeof(CustomDeviceVariable), "Device Variable"));
 
             // Delete and Edit stay hidden until a row is selected. Hidden, not Collapsed, keeps
             // the button row's layout fixed.
@@ -57,7 +57,7 @@ namespace Cyvira.WPF.Views.Dialogs
             {
                 // Rebuilds every row from the latest snapshot, so an add or delete anywhere shows
                 // up here.
-                CustomValueItems.Populate(customValues.Select(x => Named(x, DisplayName(x.Value))));
+                CustomValueItems.Populate(customValues.Select(x => ObjectUtil.Named(x, DisplayName(x.Value))));
             }).DisposeOnWindowClose(this);
             CustomValues.ItemsSource = CustomValueItems;
             CustomValues.SelectionChanged += (sender, e) =>

@@ -65,8 +65,8 @@ namespace Cyvira.WPF.Views.Dialogs
 
             WPFUtil.SetItemsSource(IODeviceType, new[]
             {
-                IOType.Digital.Named("Digital Only"),
-                IOType.Analog.Named("Analog Only"),
+                IOType.DigitalOnly.Named("Digital Only"),
+                IOType.AnalogOnly.Named("Analog Only"),
                 IOType.Both.Named("Both")
             });
 

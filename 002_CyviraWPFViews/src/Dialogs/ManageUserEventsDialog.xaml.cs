@@ -72,7 +72,7 @@ namespace Cyvira.WPF.Views.Dialogs
           if (!addCondition()) return;
           // A new Event starts in Condition mode with a one-second interval, an empty root
           // condition and two empty action lists.
-          var userEvent = new UserEvent(name, TriggerMode.Condition, TimeSpan.FromSeconds(1), GroupCondition.EmptyRoot,
+          var userEvent = new UserEvent(name, TriggerMode.ConditionChangesOnly, TimeSpan.FromSeconds(1), GroupCondition.EmptyRoot,
             ImmutableList<UserAction>.Empty, ImmutableList<UserAction>.Empty);
           var unique = await manager.UserEventManager.Add(userEvent);
           // The editor opens before the name box is cleared, so if opening it throws, the name

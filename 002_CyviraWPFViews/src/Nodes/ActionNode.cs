@@ -71,6 +71,7 @@ namespace Cyvira.WPF.Views.Nodes
 			// The combo box takes its alignment from the child editor. Editors taller than one row
 			// can ask for Top instead of the default Bottom.
 			Type.VerticalAlignment = Parameters.SuggestedDynamicAlignment;
+			Type.SetResourceReference(Control.ForegroundProperty, "CyviraText");
 			Panel.Children.Add(Type);
 			Panel.Children.Add(Parameters.Element.Also(x => { x.Margin = new Thickness(10, 0, 0, 0); })); // Distance from Type (top level is handled at tab outer layer instead of UI).
 			Type.SelectionChanged += (sender, e) =>

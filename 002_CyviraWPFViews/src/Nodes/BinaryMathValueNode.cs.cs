@@ -66,13 +66,13 @@ namespace Cyvira.WPF.Views.Nodes
         BinaryMathOperator.Subtract.Named("x - y"),
         BinaryMathOperator.Multiply.Named("x * y"),
         BinaryMathOperator.Divide   .Named("x / y"),
-        BinaryMathOperator.Mod         .Named("x mod y"),
-        BinaryMathOperator.Power      .Named("x to the y power"),
-        BinaryMathOperator.Log      .Named("Log base x of y"),
-        BinaryMathOperator.Min        .Named("Min(x, y)"),
-        BinaryMathOperator.Max        .Named("Max(x, y)"),
-        BinaryMathOperator.Round    .Named("Round x to y places"),
-        BinaryMathOperator.BankersRound.Named("Round x to y places (banker's)"),
+        BinaryMathOperator.Modulo         .Named("x mod y"),
+        BinaryMathOperator.Exponent      .Named("x to the y power"),
+        BinaryMathOperator.LogBase      .Named("Log base x of y"),
+        BinaryMathOperator.Minimum        .Named("Min(x, y)"),
+        BinaryMathOperator.Maximum        .Named("Max(x, y)"),
+        BinaryMathOperator.RoundMidpointAwayFromZero    .Named("Round x to y places"),
+        BinaryMathOperator.RoundMidpointToEven.Named("Round x to y places (banker's)"),
       });
 
       // A new block starts with addition.

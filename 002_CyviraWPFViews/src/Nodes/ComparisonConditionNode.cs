@@ -40,12 +40,12 @@ namespace Cyvira.WPF.Views.Nodes
             // ComparisonOperator itself, which subclasses cast back when building the condition.
             Operator.SetItemsSource(new[]
             {
-                ObjectUtil.Named(ComparisonOperator.LeftLesserToRight, "<"),
-                ObjectUtil.Named(ComparisonOperator.LeftLesserOrEqualToRight, "≤"),
-                ObjectUtil.Named(ComparisonOperator.LeftEqualToRight, "="),
-                ObjectUtil.Named(ComparisonOperator.LeftNotEqualToRight, "≠"),
-                ObjectUtil.Named(ComparisonOperator.LeftGreaterToRight, ">"),
-                ObjectUtil.Named(ComparisonOperator.LeftGreaterOrEqualToRight, "≥"),
+                ObjectUtil.Named(ComparisonOperator.LessThan, "<"),
+                ObjectUtil.Named(ComparisonOperator.LessThanOrEqualTo, "≤"),
+                ObjectUtil.Named(ComparisonOperator.EqualTo, "="),
+                ObjectUtil.Named(ComparisonOperator.NotEqualTo, "≠"),
+                ObjectUtil.Named(ComparisonOperator.GreaterThan, ">"),
+                ObjectUtil.Named(ComparisonOperator.GreaterThanOrEqualTo, "≥"),
             });
 
             // Set after the items exist; selecting a value before the items source is assigned

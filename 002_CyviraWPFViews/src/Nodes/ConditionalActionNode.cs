@@ -1,7 +1,6 @@
 namespace Cyvira.WPF.Views.Nodes {
 
     using Cyvira.Core.Actions;
-    using Cyvira.Core.Collections;
     using Cyvira.Core.Services;
     using Cyvira.Core.Util;
     using Cyvira.Core.Values;

@@ -11,6 +11,7 @@ using Cyvira.WPF.Util;
 using System;
 using System.Collections.Immutable;
 using System.Reactive.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -43,7 +44,7 @@ namespace Cyvira.WPF.Views.Nodes
             Panel.Children.Add(Device.Element);
         }
 
-        protected virtual bool FilterDevices(Device device) { return true; }
+        protected virtual bool FilterDevices(IDevice device) { return true; }
     }
     /// <summary>
     /// Device step whose action is built by the supplied factory, so one node type serves any
@@ -70,13 +71,51 @@ namespace Cyvira.WPF.Views.Nodes
         private readonly ComboBox Unit;
         private readonly Signal<Option<Statistic>> SetpointStatistic;
 
-        /// <summary>
-        /// Only devices whose control type has already been read and reports a control mode are
-        /// offered; devices still waiting on that read are left out.
-        /// </summary>
-        protected override bool FilterDevices(Device device)
+        public SetpointActionNode(int depth, AppManagerWPF manager, Option<SetpointAction> initial) : base(depth, manager, initial.Map(x => (DeviceAction)x))
         {
-            return device.Control.ReadType.Result.HasValue(out ControlType controlType) && controlType.HasControl(out _);
+            var statistic = initial.Map(x => x.Info.Statistic);
+            SetpointStatistic = SignalUtil.Signal(statistic);
+            SetpointHeader = new Label { Content = statistic.Match(() => "Setpoint", x => x.Name), VerticalAlignment = VerticalAlignment.Center, FontSize = 20 };
+            Setpoint = new NumericDynamicValueNode(depth + 1, manager, initial.Match(() => new TypedOption<UserValue<double>>(typeof(ConstantNumericValue)), x => TypedOption.From(x.Value)));
+            Unit = NodeManager.HintComboBox("Unit");
+            Unit.MinWidth = 150;
+            Unit.SetItemsSource(StatisticValueNode.UnitItems(statistic));
+            Unit.SelectedValue = initial.Match(() => Option<UnitOfMeasure>.None, x => x.Info.Unit);
+
+            // The setpoint statistic is the control statistic of the chosen device; a device
+            // that gives none keeps the last one.
+            Device.SelectedDevice
+                .Select(device => Observable.FromAsync(() => ControlStatistic(device)))
+                .Switch()
+                .ObserveOnWPF()
+                .Subscribe(x => x.IfSome(s =>
+                {
+                    SetpointStatistic.Value = s;
+                    SetpointHeader.Content = s.Name;
+                    Unit.SetItemsSource(StatisticValueNode.UnitItems(s));
+                }))
+                .DisposeOnWindowClose(Element);
+
+            Panel.Children.Add(SetpointHeader.Also(x => x.Margin = new Thickness(10, 0, 0, 0)));
+            Panel.Children.Add(Setpoint.Element.Also(x => x.Margin = new Thickness(10, 0, 0, 0)));
+            Panel.Children.Add(Unit.Also(x => x.Margin = new Thickness(10, 0, 0, 0)));
+        }
+
+        private static async Task<Option<Statistic>> ControlStatistic(Option<IDevice> device)
+        {
+            if (!device.HasValue(out var value)) return Option<Statistic>.None;
+            var controlType = await Option.Try(() => value.Control.ReadType.ResultOrRun());
+            return controlType.Bind(x => x.HasControl(out var statistic) ? statistic.Some() : Option<Statistic>.None);
+        }
+
+        /// <summary>
+        /// BASIS always has a setpoint; other devices are offered once their control type has been
+        /// read and reports a control statistic.
+        /// </summary>
+        protected override bool FilterDevices(IDevice device)
+        {
+            return device.Type == DeviceType.BASIS
+                || (device.Control.ReadType.Result.HasValue(out ControlType controlType) && controlType.HasControl(out _));
         }
 
         public override UserAction UserAction()
@@ -106,6 +145,41 @@ namespace Cyvira.WPF.Views.Nodes
     public class SetGasActionNode : DeviceActionNode
     {
         private readonly ComboBox Gas;
+
+        public SetGasActionNode(int depth, AppManagerWPF manager, Option<SetGasAction> initial) : base(depth, manager, initial.Map(x => (DeviceAction)x))
+        {
+            Gas = NodeManager.HintComboBox("Gas");
+            Gas.MinWidth = 150;
+            Gas.DisplayMemberPath = nameof(Core.Data.Gas.Name);
+            initial.IfSome(x =>
+            {
+                Gas.ItemsSource = new[] { x.Gas };
+                Gas.SelectedItem = x.Gas;
+            });
+
+            // The gas table of the chosen device; the selection is kept while that gas is listed.
+            Device.SelectedDevice
+                .Select(device => Observable.FromAsync(async () => device.HasValue(out var value) ? await Option.Try(() => value.Gas.ReadTable.ResultOrRun()) : Option<ImmutableList<Gas>>.None))
+                .Switch()
+                .ObserveOnWPF()
+                .Subscribe(x => x.IfSome(gases =>
+                {
+                    var selected = Gas.SelectedItem;
+                    Gas.ItemsSource = gases;
+                    Gas.SelectedItem = selected;
+                }))
+                .DisposeOnWindowClose(Element);
+
+            Panel.Children.Add(Gas.Also(x => x.Margin = new Thickness(10, 0, 0, 0)));
+        }
+
+        /// <summary>
+        /// Changing the gas is not supported on CODA devices.
+        /// </summary>
+        protected override bool FilterDevices(IDevice device)
+        {
+            return device.Type != DeviceType.CODA;
+        }
 
         public override UserAction UserAction()
         {

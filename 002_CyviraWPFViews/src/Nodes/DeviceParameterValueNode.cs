@@ -26,14 +26,14 @@ namespace Cyvira.WPF.Views.Nodes
         /// <summary>
         /// Starts as None so subscribers get a value before any selection is made.
         /// </summary>
-        private readonly Signal<Option<Device>> _SelectedDevice = SignalUtil.Signal(Option<Device>.None);
+        private readonly Signal<Option<IDevice>> _SelectedDevice = SignalUtil.Signal(Option<IDevice>.None);
 
         private readonly AppManagerWPF Manager;
         private readonly bool AllowVariables;
 
         private readonly ComboBox Device;
 
-        public IObservable<Option<Core.Devices.Device>> SelectedDevice => _SelectedDevice.Values;
+        public IObservable<Option<IDevice>> SelectedDevice => _SelectedDevice.Values;
 
         public override FrameworkElement Element => Device;
 
@@ -41,7 +41,7 @@ namespace Cyvira.WPF.Views.Nodes
             AppManagerWPF manager,
             Option<UserValue<References.DeviceReference>> initial,
             string hint,
-            Func<Device, bool>? filter = null,
+            Func<IDevice, bool>? filter = null,
             bool allowVariables = true) : base(depth)
         {
             // With no filter every device is listed.
@@ -68,7 +68,7 @@ namespace Cyvira.WPF.Views.Nodes
                 var (devices, variables) = x;
                 
                 var names = devices
-                    .Where(s => filter((Device) s.Value))
+                    .Where(s => filter(s.Value))
                     .Select(s => ObjectUtil.Named(s.ID, s.Value.NameOrDefault));
 
                 var customNames = variables
@@ -77,7 +77,7 @@ namespace Cyvira.WPF.Views.Nodes
                         // A variable with no resolvable value is still listed, so it can be chosen
                         // before it points at a device.
                         return !x.Value.Value.ConstantValue.Resolve().HasValue(out var device)
-                               || filter((Device) device);
+                               || filter(device);
                     })
                     .Select(x => ObjectUtil.Named(x.ID, x.Value.Name));
 
@@ -123,7 +123,7 @@ namespace Cyvira.WPF.Views.Nodes
         /// <summary>
         /// Devices are searched before variables, so an ID present in both resolves as a device.
         /// </summary>
-        private Option<Device> SelectedDeviceValue()
+        private Option<IDevice> SelectedDeviceValue()
         {
             Guid id;
 
@@ -133,7 +133,7 @@ namespace Cyvira.WPF.Views.Nodes
             }
             else
             {
-                return Option<Device>.None;
+                return Option<IDevice>.None;
             }
 
             if (Manager.DeviceManager.Devices
@@ -141,7 +141,7 @@ namespace Cyvira.WPF.Views.Nodes
                 .HasValue(out var device)
                )
             {
-                return (Device) device.Value;
+                return Option.Some(device.Value);
             }
 
             // A variable whose value does not resolve yields None, same as no selection.
@@ -153,10 +153,10 @@ namespace Cyvira.WPF.Views.Nodes
                     .HasValue(out var value)
                )
             {
-                return (Device) value;
+                return Option.Some(value);
             }
 
-            return Option<Device>.None;
+            return Option<IDevice>.None;
         }
 
         /// <summary>

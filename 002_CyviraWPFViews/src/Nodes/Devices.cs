@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
 using System.Windows.Controls;
 using Cyvira.Core.Data;
 using Cyvira.Core.Services;
@@ -41,6 +44,42 @@ namespace Cyvira.WPF.Views.Nodes
         private readonly ComboBox Unit;
 
         private readonly Core.Timing.Signal<Option<Statistic>> SelectedStatistic;
+
+        public StatisticValueNode(int depth, AppManagerWPF manager, Option<StatisticValue> initial) : base(depth, manager, initial.Map(x => (DeviceValue<double>)x))
+        {
+            SelectedStatistic = Core.Timing.SignalUtil.Signal(Option<Statistic>.None);
+            Statistic = NodeManager.HintComboBox("Value");
+            Statistic.MinWidth = 150;
+            Statistic.DisplayMemberPath = nameof(Core.Data.Statistic.Name);
+            Statistic.ItemsSource = FeatureProperties.Statistics.Table.Where(FeatureProperties.Statistics.IsNumeric).ToList();
+            Unit = NodeManager.HintComboBox("Unit");
+            Unit.MinWidth = 150;
+
+            // The unit list follows the chosen statistic's category.
+            Statistic.SelectionChanged += (sender, e) =>
+            {
+                SelectedStatistic.Value = Option.FromNullable(Statistic.SelectedItem as Statistic);
+                Unit.SetItemsSource(UnitItems(SelectedStatistic.Value));
+            };
+            initial.IfSome(x =>
+            {
+                Statistic.SelectedItem = x.Statistic;
+                Unit.SelectedValue = x.Unit;
+            });
+
+            Panel.Children.Add(Statistic.Also(x => x.Margin = new Thickness(10, 0, 0, 0)));
+            Panel.Children.Add(Unit.Also(x => x.Margin = new Thickness(10, 0, 0, 0)));
+        }
+
+        /// <summary>
+        /// "Default" (no unit) followed by the units of the statistic's category.
+        /// </summary>
+        public static IEnumerable<Named<Option<UnitOfMeasure>>> UnitItems(Option<Statistic> statistic)
+        {
+            return statistic.Match(() => Enumerable.Empty<UnitOfMeasure>(), x => FeatureProperties.Units.Available(x.Category))
+                .Select(x => ObjectUtil.Named(Option.Some(x), x.Name))
+                .Prepend(ObjectUtil.Named(Option<UnitOfMeasure>.None, "Default"));
+        }
 
         public override UserValue<double> UserValue() => StatisticValue();
         

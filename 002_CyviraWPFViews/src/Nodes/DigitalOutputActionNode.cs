@@ -6,6 +6,7 @@ using Cyvira.WPF.Util;
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Cyvira.Core.Util;
 using Cyvira.Core.Values;
 
 namespace Cyvira.WPF.Views.Nodes

@@ -64,6 +64,7 @@ namespace Cyvira.WPF.Views.Nodes
         };
 
       Type.SetItemsSource(types);
+      Type.SetResourceReference(Control.ForegroundProperty, "CyviraText");
 
       // The initial value's type picks the matching entry; with no match the box stays unselected
       // while the initial parameters are still shown.

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Immutable;
 using System.Linq;
+using System.Reactive.Linq;
 using Cyvira.Core.References;
 
 namespace Cyvira.WPF.Views.Nodes

@@ -63,7 +63,7 @@ namespace Cyvira.WPF.Views.Nodes
       manager
         .IODeviceManager
         .IODevicesChanges
-        .Select(xs => xs.Where(filter))
+        .Select(xs => filter == null ? xs : xs.Where(filter))
         .ObserveOnWPF()
         .Subscribe(devices =>
         {

@@ -32,7 +32,7 @@ namespace Cyvira.WPF.Views.Nodes
                 manager,
                 initial.Match(() => DefaultRight, x => TypedOption.From(x.Right))
             ),
-            initial.Match(() => ComparisonOperator.LeftLesserToRight, x => x.ComparisonOperator)
+            initial.Match(() => ComparisonOperator.LessThan, x => x.ComparisonOperator)
         )
         {
         }

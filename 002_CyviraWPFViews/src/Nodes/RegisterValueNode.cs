@@ -4,33 +4,25 @@ using System.Reactive.Linq;
 using System.Reactive.Concurrency;
 using System.Collections.Immutable;
 using System.Reactive.Subjects;
-using Cyvira.WPF.Util;
 using Cyvira.Core.Util;
 using Cyvira.Core.Data;
 using Cyvira.Core.References;
 using Cyvira.Core.CustomValues;
-using Cyvira.Core.Core;
 using Option = Cyvira.Core.Util.Option;
 using Cyvira.Core.Services;
 using Cyvira.Core.Values.Devices;
 
-using MaterialDesignThemes.Wpf;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
-using Telerik.Windows.Controls;
 using static System.Windows.Visibility;
 using static System.Windows.VerticalAlignment;
 using static System.Windows.HorizontalAlignment;
 using static System.Windows.Media.Colors;
-using Separator = Telerik.Windows.Controls.Separator;
 using static Cyvira.Core.Util.ObjectUtil;
 using Cyvira.Core.Values;
 using Cyvira.Core.IO;
 using Cyvira.WPF.Util;
-using Cyvira.Core.Values.Virtual;
-using Cyvira.Core.Recording;
-using Cyvira.WPF.Views.Pages;
 
 namespace Cyvira.WPF.Views.Nodes {
 	/// <summary>

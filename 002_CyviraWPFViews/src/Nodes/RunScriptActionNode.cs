@@ -1,7 +1,6 @@
 namespace Cyvira.WPF.Views.Nodes {
 
     using Cyvira.Core.Actions;
-    using Cyvira.Core.Collections;
     using Cyvira.Core.References;
     using Cyvira.Core.Scripts;
     using Cyvira.Core.Services;

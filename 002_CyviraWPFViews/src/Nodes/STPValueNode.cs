@@ -4,34 +4,26 @@ using System.Reactive.Linq;
 using System.Reactive.Concurrency;
 using System.Collections.Immutable;
 using System.Reactive.Subjects;
-using Cyvira.WPF.Util;
 using Cyvira.Core.Util;
 using Cyvira.Core.Data;
 using Cyvira.Core.References;
 using Cyvira.Core.CustomValues;
-using Cyvira.Core.Core;
 using Option = Cyvira.Core.Util.Option;
 using Cyvira.Core.Services;
 using Cyvira.Core.Values.Devices;
 
 using System.Linq;
-using MaterialDesignThemes.Wpf;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
-using Telerik.Windows.Controls;
 using static System.Windows.Visibility;
 using static System.Windows.VerticalAlignment;
 using static System.Windows.HorizontalAlignment;
 using static System.Windows.Media.Colors;
-using Separator = Telerik.Windows.Controls.Separator;
 using static Cyvira.Core.Util.ObjectUtil;
 using Cyvira.Core.Values;
 using Cyvira.Core.IO;
 using Cyvira.WPF.Util;
-using Cyvira.Core.Values.Virtual;
-using Cyvira.Core.Recording;
-using Cyvira.WPF.Views.Pages;
 
 namespace Cyvira.WPF.Views.Nodes {
 	/// <summary>
@@ -57,14 +49,14 @@ namespace Cyvira.WPF.Views.Nodes {
 			Unit = NodeManager.HintComboBox("Unit");
 			// The items source is set twice: this first list holds only the None entry, so the
 			// selection below has something to match before the full list replaces it.
-			Unit.SetItemsSource(new[] { Named(Option<UnitOfMeasure>.None, "Default") });
+			Unit.SetItemsSource(new[] { ObjectUtil.Named(Option<UnitOfMeasure>.None, "Default") });
 			Unit.SelectedValue = Option<UnitOfMeasure>.None;
 			Unit.MinWidth = 150;
 			// None is put first, labelled with the default unit for the category, for example
 			// "Default (°C)" for temperature.
 			Unit.SetItemsSource(
-				FeatureProperties.Units.Available(category).Select(x => Named(Option.Some(x), x.Name)).Prepend(
-				Named(Option<UnitOfMeasure>.None, $"Default ({tempPressUnit})")
+				FeatureProperties.Units.Available(category).Select(x => ObjectUtil.Named(Option.Some(x), x.Name)).Prepend(
+				ObjectUtil.Named(Option<UnitOfMeasure>.None, $"Default ({tempPressUnit})")
 			));
 
 

@@ -46,28 +46,28 @@ namespace Cyvira.WPF.Views.Nodes
             // UnaryMathOperator itself, which the cast in UnaryMathValue relies on.
             Operator.SetItemsSource(new[]
             {
-                Named(UnaryMathOperator.Negate, "Negate"),
-                Named(UnaryMathOperator.AbsoluteValue, "Absolute Value"),
-                Named(UnaryMathOperator.SquareRoot, "Square Root"),
-                Named(UnaryMathOperator.CubeRoot, "Cube Root"),
-                Named(UnaryMathOperator.Floor, "Floor"),
-                Named(UnaryMathOperator.Ceiling, "Ceiling"),
-                Named(UnaryMathOperator.Truncate, "Truncate"),
-                Named(UnaryMathOperator.Sign, "Sign"),
-                Named(UnaryMathOperator.LogBaseNatural, "Log base natural"),
-                Named(UnaryMathOperator.LogBase10, "Log base 10"),
-                Named(UnaryMathOperator.Sin, "Sin"),
-                Named(UnaryMathOperator.Cos, "Cos"),
-                Named(UnaryMathOperator.Tan, "Tan"),
-                Named(UnaryMathOperator.ArcSin, "ArcSin"),
-                Named(UnaryMathOperator.ArcCos, "ArcCos"),
-                Named(UnaryMathOperator.ArcTan, "ArcTan"),
-                Named(UnaryMathOperator.SinH, "SinH"),
-                Named(UnaryMathOperator.CosH, "CosH"),
-                Named(UnaryMathOperator.TanH, "TanH"),
-                Named(UnaryMathOperator.ArcSinH, "ArcSinH"),
-                Named(UnaryMathOperator.ArcCosH, "ArcCosH"),
-                Named(UnaryMathOperator.ArcTanH, "ArcTanH"),
+                ObjectUtil.Named(UnaryMathOperator.Negate, "Negate"),
+                ObjectUtil.Named(UnaryMathOperator.Absolute, "Absolute Value"),
+                ObjectUtil.Named(UnaryMathOperator.SquareRoot, "Square Root"),
+                ObjectUtil.Named(UnaryMathOperator.CubeRoot, "Cube Root"),
+                ObjectUtil.Named(UnaryMathOperator.Floor, "Floor"),
+                ObjectUtil.Named(UnaryMathOperator.Ceiling, "Ceiling"),
+                ObjectUtil.Named(UnaryMathOperator.Truncate, "Truncate"),
+                ObjectUtil.Named(UnaryMathOperator.Sign, "Sign"),
+                ObjectUtil.Named(UnaryMathOperator.LogNatural, "Log base natural"),
+                ObjectUtil.Named(UnaryMathOperator.Log10, "Log base 10"),
+                ObjectUtil.Named(UnaryMathOperator.Sine, "Sin"),
+                ObjectUtil.Named(UnaryMathOperator.Cosine, "Cos"),
+                ObjectUtil.Named(UnaryMathOperator.Tangent, "Tan"),
+                ObjectUtil.Named(UnaryMathOperator.ArcSine, "ArcSin"),
+                ObjectUtil.Named(UnaryMathOperator.ArcCosine, "ArcCos"),
+                ObjectUtil.Named(UnaryMathOperator.ArcTangent, "ArcTan"),
+                ObjectUtil.Named(UnaryMathOperator.SineHyperbolic, "SinH"),
+                ObjectUtil.Named(UnaryMathOperator.CosineHyperbolic, "CosH"),
+                ObjectUtil.Named(UnaryMathOperator.TangentHyperbolic, "TanH"),
+                ObjectUtil.Named(UnaryMathOperator.ArcSineHyperbolic, "ArcSinH"),
+                ObjectUtil.Named(UnaryMathOperator.ArcCosineHyperbolic, "ArcCosH"),
+                ObjectUtil.Named(UnaryMathOperator.ArcTangentHyperbolic, "ArcTanH"),
             });
             // Negate is preselected for a new node, so SelectedValue is set before UnaryMathValue
             // can be called.
@@ -84,7 +84,7 @@ namespace Cyvira.WPF.Views.Nodes
         /// construction.
         /// </summary>
         public UnaryMathValue UnaryMathValue() => new UnaryMathValue(
-            value: Value.UserValue(),
+            innerValue: Value.UserValue(),
             mathOperator: (UnaryMathOperator)Operator.SelectedValue
         );
     }

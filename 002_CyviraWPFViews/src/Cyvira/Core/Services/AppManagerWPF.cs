@@ -12,7 +12,6 @@ using Cyvira.Core.Util;
 using Cyvira.WPF.Util;
 using Cyvira.WPF.Views.Dialogs;
 using Cyvira.WPF.Views.Nodes;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 
 using Application = System.Windows.Application;
@@ -57,7 +56,7 @@ namespace Cyvira.Core.Services
                             {
                                 await operation(true);
                                 await this.DismissNotification(notification);
-                                this.NotificationManager.Push(new Notification(Urgency.Normal, "Settings loaded successfully."));
+                                this.NotificationManager.Push(new Notification(Urgency.Info, "Settings loaded successfully."));
                             }
                             catch (Exception exc) { this.MessageManager.ShowOK("Retry failed: " + exc.Message, "Message"); }
                         }
@@ -84,16 +83,16 @@ namespace Cyvira.Core.Services
 
             if (CheckLatestVersion($"{releasesURL}/Latest_Version_Test.txt").HasValue(out var latest))
             {
-                if (latest.version > Assembly.GetEntryAssembly()?.GetName().Version)
+                if (latest.latestVersion > Assembly.GetEntryAssembly()?.GetName().Version)
                 {
                     this.NotificationManager.Push(
-                        new Notification(Urgency.Normal, $"A new version of this software is available: {latest.version}.",
+                        new Notification(Urgency.Info, $"A new version of this software is available: {latest.latestVersion}.",
                             ("Dismiss", DismissNotification),
                             ("Update", async x =>
                             {
                                 if (!this.MessageManager.ShowYesNo("Close the software and download the update?", "Confirm").Yes) return;
 
-                                ProcessUtil.Launch($"{releasesURL}/{latest.file}");
+                                ProcessUtil.Launch($"{releasesURL}/{latest.latestVersionURL}");
                                 closeNoConfirm();
                                 await Task.CompletedTask;
                             })

@@ -15,6 +15,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Cyvira.Core.Util;
 using Telerik.Windows.Controls;
+using Gas = Cyvira.Core.Data.Gas;
 using Cyvira.Core.Devices;
 using Cyvira.Core.Data;
 using Cyvira.Core.Commands;

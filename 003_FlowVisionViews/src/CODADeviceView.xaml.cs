@@ -22,6 +22,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Telerik.Windows.Controls;
+using Gas = Cyvira.Core.Data.Gas;
 
 namespace FlowVision.Views
 {
@@ -112,14 +113,14 @@ namespace FlowVision.Views
             DuplicateDevice.Click += (sender, e) => _OnDuplicate.OnNext(new Unit());
 
             // device totalizer
-            RefreshDevice.ClickWait(async () => { await device.Refresh(true, false); await Refresh(true, false); });
+            RefreshDevice.ClickWait(async () => { await device.Refresh(); await Refresh(true, false); });
             TotalizerButtonPause.ClickWait(async () => await device.Totalizer.Pause());
             TotalizerButtonResume.ClickWait(async () => await device.Totalizer.Resume());
             TotalizerButtonReset.ClickWait(async () => await device.Totalizer.Reset());
             ValveControlButtonClose.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Close));
             ValveControlButtonOpen.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Open));
             ValveControlButtonHold.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Hold));
-            ValveControlButtonCancelClear.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Clear));
+            ValveControlButtonCancelClear.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Cancel));
 
             // device tare
             device.Tare.TareRunningChanges.ObserveOnWPF().Subscribe(x =>
@@ -204,7 +205,7 @@ namespace FlowVision.Views
             {
                 // A local setpoint source hides the controller panel only when the device reports
                 // it should not be treated as a controller.
-                if (x == SetpointSource.Local)
+                if (x == SetpointSource.Analog)
                 {
                     if (device.ConsiderController.HasValue(out var isController) && !isController)
                     {
@@ -300,10 +301,10 @@ namespace FlowVision.Views
                 // Optional statistics are found by ID rather than position because they may be
                 // absent; each panel becomes visible only once its statistic has appeared and is
                 // never collapsed again here.
-                var stdFlow = x.FirstOrDefault(x => x.Info.Statistic.ID == (int)DeviceStatisticID.AFStandardVolumetricFlow);
-                var stdTemp = x.FirstOrDefault(x => x.Info.Statistic.ID == (int)DeviceStatisticID.AFStdVolumetricFlowRef);
-                var gas = x.FirstOrDefault(x => x.Info.Statistic.ID == (int)DeviceStatisticID.CODAGasNumber);
-                var drive = x.FirstOrDefault(x => x.Info.Statistic.ID == (int)DeviceStatisticID.AnalogValveDrive);
+                var stdFlow = x.FirstOrDefault(x => x.Info.Statistic.ID == FeatureProperties.Statistics.ID.CODAStdVolFlow);
+                var stdTemp = x.FirstOrDefault(x => x.Info.Statistic.ID == FeatureProperties.Statistics.ID.ExtTempVolFlowRef);
+                var gas = x.FirstOrDefault(x => x.Info.Statistic.ID == FeatureProperties.Statistics.ID.GasOrFluid);
+                var drive = x.FirstOrDefault(x => x.Info.Statistic.ID == FeatureProperties.Statistics.ID.ValveDrive);
                 if (stdFlow != null)
                 {
                     StdVolumetricsPanel.Visibility = Visibility.Visible;
@@ -376,10 +377,10 @@ namespace FlowVision.Views
             {
                 TotalizerMeasurementType.Text = x == TotalizerType.Mass
                     ? "Total Mass Flow"
-                    : x == TotalizerType.Volumetric
+                    : x == TotalizerType.Volume
                         ? "Total Volumetric Flow"
                         : "Total Std Volumetric Flow";
-                TotalUnitStdVolText.Visibility = x == TotalizerType.StdVolumetric
+                TotalUnitStdVolText.Visibility = x == TotalizerType.StandardVolume
                     ? Visibility.Visible
                     : Visibility.Collapsed;
             }).DisposeOnClose(this);

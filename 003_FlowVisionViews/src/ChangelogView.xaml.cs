@@ -9,12 +9,6 @@ using System.Windows.Media;
 using Cyvira.Core.Util;
 using FlowVision.Model;
 using Sprache;
-using Cyvira.Core.Acquisition;
-using Cyvira.Core.Acquisition.Serialization;
-using Cyvira.Core.Devices.IO;
-using Cyvira.Wpf.Model;
-using FlowVision.Controllers;
-using FlowVision.ViewModels;
 using Microsoft.Win32;
 using Telerik.Windows.Controls;
 using static Cyvira.Core.Util.LockedUtil;
@@ -28,7 +22,7 @@ namespace FlowVision.Views
     /// </summary>
     public partial class ChangelogView : UserControl, IClose
     {
-        public Locked<bool> ForceClose { get; } = Locked(false);
+        public Locked<bool> ForceClose { get; } = false.Locked();
 
         private bool Connected;
         private string LatestSetupPath;

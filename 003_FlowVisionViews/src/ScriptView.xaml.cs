@@ -15,21 +15,16 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Cyvira;
-using Cyvira.Core.Analytics;
 using Cyvira.Core.Devices;
-using Cyvira.Core.IOUtil;
 using Cyvira.Core.Scripts;
 using Cyvira.Core.Services;
 using Cyvira.Core.Util;
-using Cyvira.Core.Util.Exceptions;
 using Cyvira.Core.Messaging;
 using Cyvira.WPF.Util;
 using FlowVision.Model;
-using FlowVision.Properties;
 using FlowVision.Views.Dialogs;
 using MaterialDesignThemes.Wpf;
 using Telerik.Windows.Controls;
-using static Cyvira.Core.InputParser;
 using static Cyvira.Core.Util.LockedUtil;
 using static Cyvira.Core.Util.StringUtil;
 
@@ -64,7 +59,7 @@ namespace FlowVision.Views
 
         public IObservable<Unit> OnDuplicate => _OnDuplicate.OnTaskPool();
 
-        private readonly Locked<Option<Unique<Script>>> _Script = Locked(Option<Unique<Script>>.None);
+        private readonly Locked<Option<Unique<Script>>> _Script = Option<Unique<Script>>.None.Locked();
 
         public Option<Unique<Script>> Script => _Script.Value;
 
@@ -86,7 +81,7 @@ namespace FlowVision.Views
         /// <summary>
         /// Whether to allow this window to be closed even if Script has been run since user opened it.
         /// </summary>
-        public Locked<bool> ForceClose { get; } = Locked(false);
+        public Locked<bool> ForceClose { get; } = false.Locked();
 
 
         public bool ShowDuplicateButton

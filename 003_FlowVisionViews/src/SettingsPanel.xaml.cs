@@ -59,6 +59,7 @@ namespace FlowVision.Views
             CompactMenuToggle.IsChecked = manager.Settings.IsMenuCompact;
             ExtendedDeviceIDsToggle.IsChecked = manager.Settings.IsExtendedCharactersEnabled;
             CheckUpdatesToggle.IsChecked = manager.Settings.CheckForUpdates;
+            PollingControlToggle.IsChecked = manager.Settings.IsPollingControlVisible;
 
             // Toggle binds
             RunOnLoginToggle.Checked += (sender, e) => { startupKey.SetValue(appKey, ProcessUtil.CurrentAppPath()); };

@@ -15,7 +15,6 @@ using Cyvira.Core;
 using Cyvira.Core.Devices;
 using Cyvira.Core.Timing;
 using Cyvira.Core.Util;
-using Cyvira.Core.Util.Collections;
 using Cyvira.WPF.Util;
 using FlowVision.Model;
 using Telerik.Windows.Controls;

@@ -61,58 +61,58 @@ namespace FlowVision.Views
 
         public void SetupNav(AppManagerFV manager)
         {
-            manager.DeviceManager.Devices
-                .Select(xs => xs.Where(y => y.Value.Type == DeviceType.Standard).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<Device>(x.ID, (Device)x.Value))))
+            manager.DeviceManager.DevicesChanges.ObserveOnWPF()
+                .Select(xs => xs.Where(y => y.Value.Type == DeviceType.Cyvira).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<Device>(x.ID, (Device)x.Value))))
                 .Subscribe(devices => RefreshSimpleNav(NavItemType.Devices, devices,
                     onEdit: device => WPFUtil.ShowUniqueChildWindow<DeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<Device>)device.Value)),
                     onView: device => _OnViewDevice.OnNext((Unique<Device>)device.Value)));
-            manager.DeviceManager.Devices
+            manager.DeviceManager.DevicesChanges.ObserveOnWPF()
                 .Select(xs => xs.Where(y => y.Value.Type == DeviceType.BASIS).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<BASISDevice>(x.ID, (BASISDevice)x.Value))))
                 .Subscribe(basisDevices => RefreshSimpleNav(NavItemType.Devices, basisDevices,
                     onEdit: device => WPFUtil.ShowUniqueChildWindow<BASISDeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<BASISDevice>)device.Value)),
                     onView: device => _OnViewBASISDevice.OnNext((Unique<BASISDevice>)device.Value)));
-            manager.DeviceManager.Devices
-                .Select(xs => xs.Where(y => y.Value.Type == DeviceType.CODABLEAIR).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<CODADevice>(x.ID, (CODADevice)x.Value))))
+            manager.DeviceManager.DevicesChanges.ObserveOnWPF()
+                .Select(xs => xs.Where(y => y.Value.Type == DeviceType.CODA).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<CODADevice>(x.ID, (CODADevice)x.Value))))
                 .Subscribe(codaDevices => RefreshSimpleNav(NavItemType.Devices, codaDevices,
                     onEdit: device => WPFUtil.ShowUniqueChildWindow<CODADeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<CODADevice>)device.Value)),
                     onView: device => _OnViewCODADevice.OnNext((Unique<CODADevice>)device.Value)));
             // Only connections whose exact runtime type is one of these three get a terminal row;
             // subclasses of them are left out. These rows carry Guid.Empty because a connection
             // has no ID here.
-            manager.ConnectionManager.Connections
+            manager.DeviceManager.ConnectionsChanges.ObserveOnWPF()
                 .Select(xs => xs.Where(x => x.GetType() == typeof(ModbusConnection) || x.GetType() == typeof(BlueGigaConnection) || x.GetType() == typeof(USConvertersConnection))
                     .Select(x => new NavItem(x.Name, Guid.Empty, NavItemType.Terminals, x)))
                 .Subscribe(connections => RefreshSimpleNav(NavItemType.Terminals, connections, null,
                     onView: connection => _OnViewTerminal.OnNext((Connection)connection.Value)));
-            manager.LogManager.Logs
+            manager.LogManager.LogsChanges.ObserveOnWPF()
                 .Select(xs => xs.Select(x => new NavItem(x.Value.Name, x.ID, NavItemType.Logs, x)))
                 .Subscribe(logs => RefreshSimpleNav(NavItemType.Logs, logs,
                     onEdit: log => WPFUtil.ShowUniqueChildWindow<EditLogDialogNew>(x => x.Connect(manager, (Unique<Log>)log.Value), x => x.Log.HasValue(out var c) && c == (Unique<Log>)log.Value),
                     onView: log => _OnViewLogs.OnNext(Unit.Default)));
             // New logs, charts and scripts open their view right away only while the device
             // manager's ShowOnAdd is set. For logs, only the shared logs view is opened.
-            manager.LogManager.OnAdd.Where(xs => manager.DeviceManager.ShowOnAdd.Value).Subscribe(xs =>
+            manager.LogManager.Added.Where(xs => manager.DeviceManager.ShowOnAdd.Value).Subscribe(xs =>
                 _OnViewLogs.OnNext(Unit.Default)
             );
-            manager.ChartManager.Charts
+            manager.ChartManager.ChartsChanges.ObserveOnWPF()
                 .Select(xs => xs.Select(x => new NavItem(x.Value.Name, x.ID, NavItemType.Charts, x)))
                 .Subscribe(charts => RefreshSimpleNav(NavItemType.Charts, charts,
                     onEdit: chart => WPFUtil.ShowUniqueChildWindow<EditChartDialogNew>(x => x.Connect(manager, (Unique<Cyvira.Core.Charts.Chart>)chart.Value), x => x.Chart.HasValue(out var c) && c == (Unique<Cyvira.Core.Charts.Chart>)chart.Value),
                     onView: chart => _OnViewChart.OnNext((Unique<Cyvira.Core.Charts.Chart>)chart.Value)));
-            manager.ChartManager.OnAdd.Where(xs => manager.DeviceManager.ShowOnAdd.Value).Subscribe(xs =>
+            manager.ChartManager.Added.Where(xs => manager.DeviceManager.ShowOnAdd.Value).Subscribe(xs =>
                 _OnViewChart.OnNext(xs)
             );
-            manager.ScriptManager.Scripts
+            manager.ScriptManager.ScriptsChanges.ObserveOnWPF()
                 .Select(xs => xs.Select(x => new NavItem(x.Value.Name, x.ID, NavItemType.Scripts, x)))
                 .Subscribe(scripts => RefreshSimpleNav(NavItemType.Scripts, scripts,
                     onEdit: script => WPFUtil.ShowUniqueChildWindow<EditScriptDialogNew>(x => x.Connect(manager, (Unique<Cyvira.Core.Scripts.Script>)script.Value), x => x.Script.HasValue(out var c) && c == (Unique<Cyvira.Core.Scripts.Script>)script.Value, false, (85, 85)),
                     onView: script => _OnViewScript.OnNext((Unique<Cyvira.Core.Scripts.Script>)script.Value)));
-            manager.ScriptManager.OnAdd.Where(xs => manager.DeviceManager.ShowOnAdd.Value).Subscribe(xs =>
+            manager.ScriptManager.Added.Where(xs => manager.DeviceManager.ShowOnAdd.Value).Subscribe(xs =>
                 _OnViewScript.OnNext(xs)
             );
-            manager.CustomValueManager.CustomValues
-                .Select(xs => xs.Select(x => new NavItem(x.Value.Name, x.ID, NavItemType.CustomValues, x)))
-                .Subscribe(customValues => RefreshSimpleNav(NavItemType.CustomValues, customValues,
+            manager.CustomValueManager.CustomValuesChanges.ObserveOnWPF()
+                .Select(xs => xs.Select(x => new NavItem(x.Value.Name, x.ID, NavItemType.Variables, x)))
+                .Subscribe(customValues => RefreshSimpleNav(NavItemType.Variables, customValues,
                     onEdit: customValue => WPFUtil.ShowUniqueChildWindow<EditCustomValueDialogNew>(x => x.Connect(manager, (Unique<CustomValue>)customValue.Value))));
 
             PanelAddItemButton.Click += (sender, e) => OpenAddItemDialog();
@@ -286,7 +286,7 @@ namespace FlowVision.Views
                 }
             }
 
-            if (device.Type == DeviceType.CODABLEAIR)
+            if (device.Type == DeviceType.CODA)
             {
                 if (NavButtons.Any(x => x.Tag is NavItem item && item.Value is Unique<CODADevice> && item.Title == device.NameOrDefault))
                 {
@@ -295,7 +295,7 @@ namespace FlowVision.Views
                 }
             }
 
-            if (device.Type == DeviceType.Standard)
+            if (device.Type == DeviceType.Cyvira)
             {
                 if (NavButtons.Any(x => x.Tag is NavItem item && item.Value is Unique<Device> && item.Title == device.NameOrDefault))
                 {
@@ -324,12 +324,11 @@ namespace FlowVision.Views
             }
             else
             {
-                AddItemVariableType.Visibility = CurrentFilterType == NavItemType.CustomValues ? Visibility.Visible : Visibility.Collapsed;
+                AddItemVariableType.Visibility = CurrentFilterType == NavItemType.Variables ? Visibility.Visible : Visibility.Collapsed;
 
                 var title = CurrentFilterType.ToString();
                 // The singular is formed by dropping the last letter of the enum name and
-                // lowercasing it, for example "Charts" gives "chart". "CustomValues" becomes
-                // "customvalue".
+                // lowercasing it, for example "Charts" gives "chart".
                 var name = $"{(!string.IsNullOrEmpty(title) ? title.Substring(0, title.Length - 1).ToLower() : "item")}";
                 AddItemPrompt.Text = $"Name this {name}";
                 AddItemTextBox.Text = $"New {name}";
@@ -439,9 +438,9 @@ namespace FlowVision.Views
                         return false;
                     }
 
-                    // New logs are CSV logs with a one-second interval.
-                    var log = new CSVLog(name, TimeSpan.FromSeconds(1));
-                    var unique = log.Unique(Guid.NewGuid());
+                    // New logs are CSV logs with a one-second interval, written to <name>.csv in Documents.
+                    var log = new CSVLog(name, TimeSpan.FromSeconds(1), ImmutableList<LogEntry>.Empty, System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), name + ".csv"), Option<TimeSpan>.None);
+                    var unique = new Unique<Log>(Guid.NewGuid(), log);
                     await App.Current.Manager.LogManager.Add(unique);
 
                     WPFUtil.ShowUniqueChildWindow<EditLogDialogNew>(x => x.Connect(App.Current.Manager, unique), x => x.Log.HasValue(out var c) && c == unique);
@@ -475,7 +474,7 @@ namespace FlowVision.Views
                     WPFUtil.ShowUniqueChildWindow<EditScriptDialogNew>(x => x.Connect(App.Current.Manager, unique), x => x.Script.HasValue(out var c) && c == unique, false, (85, 85));
                     return true;
                 }
-                else if (CurrentFilterType == NavItemType.CustomValues)
+                else if (CurrentFilterType == NavItemType.Variables)
                 {
                     // The combo box has no default selection, so adding a custom value is refused
                     // until a type is picked.

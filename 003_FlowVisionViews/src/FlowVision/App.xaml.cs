@@ -55,13 +55,13 @@ namespace FlowVision
 
             Exit += (sender, e) =>
             {
-                // Restart passes the custom state path back as the first argument so the new
-                // process reuses it.
+                // Restart passes the custom state path back as -configpath= so the new process
+                // reuses it.
                 if(RestartOnClose.Value)
                 {
                     if (AppManagerFV.HasCustomStatePath.Value)
                     {
-                        Process.Start(ProcessUtil.CurrentAppPath(), "\"" + AppManagerFV.StatePath.Value + "\"");
+                        Process.Start(ProcessUtil.CurrentAppPath(), "-configpath=\"" + AppManagerFV.StatePath.Value + "\"");
                     }
                     else
                     {
@@ -84,7 +84,7 @@ namespace FlowVision
                        var path = part.Trim('\'').Trim('"');
                        // The folder is created first so a custom state path is recorded only when
                        // it exists or can be made; on failure the default path stays.
-                       _ = Try(() => { Directory.CreateDirectory(path); return path; }).IfSome((string customStatePath) => 
+                       Try(() => { Directory.CreateDirectory(path); return path; }).IfSome((string customStatePath) => 
                        {
                             AppManagerFV.HasCustomStatePath.Value = true;
                             AppManagerFV.StatePath.Value = customStatePath;
@@ -97,6 +97,7 @@ namespace FlowVision
                         // RestartOnClose set, the Exit handler starts a fresh process.
                         Task.Run(AppManagerFV.DeleteAllSettings);                                            
                         Shutdown();
+                        return;
                     }
                     if (e.Args[i] == "-noasync")
                         noAsync = true;

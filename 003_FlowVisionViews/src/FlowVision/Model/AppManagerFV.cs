@@ -13,8 +13,6 @@ using Cyvira.Core.Timing;
 using Cyvira.Core.Util;
 using Cyvira.Core.Values;
 using Cyvira.WPF.Util;
-using Cyvira.WPF.Views;
-using FlowVision.Util;
 using FlowVision.Views;
 using Newtonsoft.Json;
 using System;
@@ -35,13 +33,8 @@ using CyviraLogs = Cyvira.Core.Logs;
 using System.ComponentModel;
 using System.Windows.Threading;
 using System.Diagnostics;
-using System.Management;
 using Cyvira.Core.Logs;
 using Cyvira.Core.Commands.CODA;
-using FlowVision.Model.Converters;
-using Cyvira.Core.Scripts.Lines;
-using Cyvira.Core.Data.OptimizationThird;
-using FlowVision.ReactApp;
 
 namespace FlowVision.Model
 {
@@ -84,6 +77,8 @@ namespace FlowVision.Model
 		private static string ChartsPath => Path.Combine(StatePath.Value, "Charts.json");
 		private static string ScriptsPath => Path.Combine(StatePath.Value, "Scripts.json");
 		private static string CustomValuesPath => Path.Combine(StatePath.Value, "CustomValues.json");
+		private static string UserEventsPath => Path.Combine(StatePath.Value, "UserEvents.json");
+		private static string IODevicesPath => Path.Combine(StatePath.Value, "IODevices.json");
 
 		private static string SerialLoggerPath => Path.Combine(
 			HasCustomStatePath.Value ? Path.GetDirectoryName(StatePath.Value) : Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
@@ -401,7 +396,7 @@ namespace FlowVision.Model
 				if (count > 0)
 				{
 					NotificationManager.PushByKey(errorNAME, new Cyvira.Core.Messaging.Notification(
-						Cyvira.Core.Messaging.Urgency.CRITICAL,
+						Cyvira.Core.Messaging.Urgency.Error,
 						string.Join(nl + indent,
 							max.OfType<DevicePollingError>().Select(x => x.Device.NameOrDefault + ": " + x.Error.Message)
 								.Prepend("The following devices are producing errors:")
@@ -428,7 +423,7 @@ namespace FlowVision.Model
 				if (count > 0)
 				{
 					NotificationManager.PushByKey(errorNAME, new Cyvira.Core.Messaging.Notification(
-						Cyvira.Core.Messaging.Urgency.CRITICAL,
+						Cyvira.Core.Messaging.Urgency.Error,
 						string.Join(nl + indent,
 							max.OfType<LogError>().Select(x => x.Log.Name + ": " + x.Error.Message)
 								.Prepend("The following logs are producing errors:")
@@ -455,7 +450,7 @@ namespace FlowVision.Model
 				if (count > 0)
 				{
 					NotificationManager.PushByKey(errorNAME, new Cyvira.Core.Messaging.Notification(
-						Cyvira.Core.Messaging.Urgency.WARNING,
+						Cyvira.Core.Messaging.Urgency.Warning,
 						string.Join(nl + indent,
 							max.SelectMany((x) =>
 							{
@@ -496,9 +491,9 @@ namespace FlowVision.Model
 					throw new Exception($"Unexpected Log type ({x.Log.GetType().Name}).");
 				}
 				NotificationManager.Push(new Cyvira.Core.Messaging.Notification(
-					Cyvira.Core.Messaging.Urgency.WARNING,
+					Cyvira.Core.Messaging.Urgency.Warning,
 					message,
-					new (string, Func<Cyvira.Core.Messaging.Notification, Task>)("Dismiss", DismissNotification)
+					("Dismiss", (Func<Cyvira.Core.Messaging.Notification, Task>)DismissNotification)
 					));
 			});
 
@@ -511,7 +506,7 @@ namespace FlowVision.Model
 					NotificationManager.PushByKey(
 						SERIAL_LOG_NOTIFICATION_KEY,
 						new Cyvira.Core.Messaging.Notification(
-							Cyvira.Core.Messaging.Urgency.INFO,
+							Cyvira.Core.Messaging.Urgency.Info,
 							$"All serial communication is currently being logged to the file:{Environment.NewLine}{SerialLoggerPath}{Environment.NewLine}" +
 							$"Note that this file may grow very large if you leave this enabled for too long.{Environment.NewLine}" +
 							"This setting can be adjusted from the settings menu."
@@ -535,7 +530,7 @@ namespace FlowVision.Model
 				NotificationManager.PushByKey(
 					SERIAL_LOG_ERRORS_KEY,
 					new Cyvira.Core.Messaging.Notification(
-						Cyvira.Core.Messaging.Urgency.CRITICAL,
+						Cyvira.Core.Messaging.Urgency.Error,
 						buffer.Last().CombinedMessage($"Writing data to the serial log recently failed:{Environment.NewLine}Path: {SerialLoggerPath}{Environment.NewLine}")
 					)
 				);
@@ -556,7 +551,7 @@ namespace FlowVision.Model
 				if (latest.Item1 > Assembly.GetEntryAssembly()?.GetName().Version)
 				{
 					NotificationManager.Push(new Cyvira.Core.Messaging.Notification(
-						Cyvira.Core.Messaging.Urgency.INFO,
+						Cyvira.Core.Messaging.Urgency.Info,
 						$"A new version of this software is available: {latest.Item1}.",
 						("Dismiss", DismissNotification),
 						("What's New?", async (x) =>
@@ -641,15 +636,17 @@ namespace FlowVision.Model
 		public void LoadStateSynchronously()
 		{
 			DeviceManager.ShowOnAdd.Value = false;
-			NotifyRetryDismissSync(async (_) => await LoadSettings(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Settings.");
-			NotifyRetryDismissSync(async (_) => await LoadFluidLists(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load fluid density lists.");
+			NotifyRetryDismissSync(async (_) => await LoadSettings(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Settings.");
+			NotifyRetryDismissSync(async (_) => await LoadFluidLists(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load fluid density lists.");
 			SetupSerialLog();
-			NotifyRetryDismissSync(async (_) => await LoadDevices(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Devices.");
-			NotifyRetryDismissSync(async (_) => await LoadLogs(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Logs.");
-			NotifyRetryDismissSync(async (_) => await LoadCharts(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Charts.");
-			NotifyRetryDismissSync(async (_) => await LoadScripts(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Scripts.");
-			NotifyRetryDismissSync(async (_) => await LoadCustomValues(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load User Expressions/Variables.");
-			NotifyRetryDismissSync(async (_) => await LoadDockLayout(App.Current.MainWindow.RadDocking), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Dock Layout.");
+			NotifyRetryDismissSync(async (_) => await LoadDevices(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Devices.");
+			NotifyRetryDismissSync(async (_) => await LoadIODevices(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load IO Devices.");
+			NotifyRetryDismissSync(async (_) => await LoadLogs(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Logs.");
+			NotifyRetryDismissSync(async (_) => await LoadCharts(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Charts.");
+			NotifyRetryDismissSync(async (_) => await LoadScripts(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Scripts.");
+			NotifyRetryDismissSync(async (_) => await LoadCustomValues(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load User Expressions/Variables.");
+			NotifyRetryDismissSync(async (_) => await LoadUserEvents(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load User Events.");
+			NotifyRetryDismissSync(async (_) => await LoadDockLayout(App.Current.MainWindow.RadDocking), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Dock Layout.");
 			DeviceManager.ShowOnAdd.Value = true;
 		}
 
@@ -673,7 +670,7 @@ namespace FlowVision.Model
 								await operation.Invoke(true);
 								await DismissNotification(notification);
 								NotificationManager.Push(new Cyvira.Core.Messaging.Notification(
-									Cyvira.Core.Messaging.Urgency.INFO,
+									Cyvira.Core.Messaging.Urgency.Info,
 									$"Settings loaded successfully."
 								));
 							}
@@ -692,15 +689,17 @@ namespace FlowVision.Model
 		public async Task LoadState()
 		{
 			DeviceManager.ShowOnAdd.Value = false;
-			await NotifyRetryDismiss(async (_) => await LoadSettings(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Settings.");
-			await NotifyRetryDismiss(async (_) => await LoadFluidLists(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load fluid density lists.");
+			await NotifyRetryDismiss(async (_) => await LoadSettings(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Settings.");
+			await NotifyRetryDismiss(async (_) => await LoadFluidLists(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load fluid density lists.");
 			SetupSerialLog();
-			await NotifyRetryDismiss(async (_) => await LoadDevices(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Devices.");
-			await NotifyRetryDismiss(async (_) => await LoadLogs(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Logs.");
-			await NotifyRetryDismiss(async (_) => await LoadCharts(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Charts.");
-			await NotifyRetryDismiss(async (_) => await LoadScripts(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Scripts.");
-			await NotifyRetryDismiss(async (_) => await LoadCustomValues(), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load User Expressions/Variables.");
-			await NotifyRetryDismiss(async (_) => await LoadDockLayout(App.Current.MainWindow.RadDocking), Cyvira.Core.Messaging.Urgency.CRITICAL, "Failed to load Dock Layout.");
+			await NotifyRetryDismiss(async (_) => await LoadDevices(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Devices.");
+			await NotifyRetryDismiss(async (_) => await LoadIODevices(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load IO Devices.");
+			await NotifyRetryDismiss(async (_) => await LoadLogs(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Logs.");
+			await NotifyRetryDismiss(async (_) => await LoadCharts(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Charts.");
+			await NotifyRetryDismiss(async (_) => await LoadScripts(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Scripts.");
+			await NotifyRetryDismiss(async (_) => await LoadCustomValues(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load User Expressions/Variables.");
+			await NotifyRetryDismiss(async (_) => await LoadUserEvents(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load User Events.");
+			await NotifyRetryDismiss(async (_) => await LoadDockLayout(App.Current.MainWindow.RadDocking), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Dock Layout.");
 			DeviceManager.ShowOnAdd.Value = true;
 		}
 
@@ -733,7 +732,7 @@ namespace FlowVision.Model
 			{
 				var allViewData = await App.Current.Dispatcher.InvokeAsync(() =>
 					Option.Somes(
-						radDocking.AllRadElements().OfType<RadPane>().Select(ParsePane)
+						radDocking.Panes.Select(ParsePane)
 					).ToImmutableList()
 				);
 				await JSONService.SerializeToFile<ImmutableList<ViewData>>(DockLayoutDataPath, allViewData);
@@ -771,7 +770,7 @@ namespace FlowVision.Model
 			{
 				if (pane.Content is DeviceView device_view)
 				{
-					return new DeviceViewData(tagID, device_view.Device.Map(x => x.ID), DeviceType.CYVIRA);
+					return new DeviceViewData(tagID, device_view.Device.Map(x => x.ID), DeviceType.Cyvira);
 				}
                 else if (pane.Content is CODADeviceView coda_view)
                 {
@@ -962,7 +961,7 @@ namespace FlowVision.Model
             await Queue.Run(async () =>
             {
                 var alicats = DeviceManager.Devices
-                .Where(x => x.Value.Type == DeviceType.CYVIRA)
+                .Where(x => x.Value.Type == DeviceType.Cyvira)
                 .Select(x => new Unique<Device>(x.ID,
                     new Device(x.Value.NameOrDefault, x.Value.DeviceID, x.Value.Connection, x.Value.PollingRate, x.Value.OptimizationHistory, x.Value.ResponseAnalysisHistory)))
                 .ToList();
@@ -1000,6 +999,11 @@ namespace FlowVision.Model
 			}, queueForMore: false);
         }
 
+		public async Task SaveIODevices()
+		{
+			await SaveUniqueItems(IODevicesPath, IODeviceManager);
+		}
+
 		public async Task SaveLogs()
 		{
 			await SaveUniqueItems(LogsPath, LogManager);
@@ -1018,6 +1022,11 @@ namespace FlowVision.Model
 		public async Task SaveCustomValues()
 		{
 			await SaveUniqueItems(CustomValuesPath, CustomValueManager);
+		}
+
+		public async Task SaveUserEvents()
+		{
+			await SaveUniqueItems(UserEventsPath, UserEventManager);
 		}
 
 		public async Task ExportScript(Script script, string destPath)
@@ -1068,7 +1077,7 @@ namespace FlowVision.Model
 					}
 					else
 					{
-						NotificationManager.Push(new Cyvira.Core.Messaging.Notification(Cyvira.Core.Messaging.Urgency.CRITICAL,
+						NotificationManager.Push(new Cyvira.Core.Messaging.Notification(Cyvira.Core.Messaging.Urgency.Error,
 						"Configuration corruption detected - settings will be reset to default values"));
 						await SaveSettings();
 						Settings = await JSONService.DeserializeFromFile<Settings>(SettingsPath);
@@ -1123,26 +1132,20 @@ namespace FlowVision.Model
                         deviceResponseAnalysisDictionary[ResponseAnalysisInstance.DeviceGuid] = newList.ToImmutableList();
                     }
                 }
-                if (!File.Exists(DevicesPath))
-                    return;
-                var alicats = await JSONService.DeserializeFromFile<ImmutableList<Unique<Device>>>(DevicesPath);
+                var alicats = File.Exists(DevicesPath) ? await JSONService.DeserializeFromFile<ImmutableList<Unique<Device>>>(DevicesPath) : ImmutableList<Unique<Device>>.Empty;
                 foreach (var cyvira in alicats)
                 {
                     await DeviceManager.Add(new Unique<IDevice>(cyvira.ID, new Device(cyvira.Value.Name, cyvira.Value.DeviceID, cyvira.Value.Connection, cyvira.Value.PollingRate,
                         deviceHistoryDictionary.ContainsKey(cyvira.ID) ? deviceHistoryDictionary[cyvira.ID] : ImmutableList<OptimizationResult>.Empty,
                         deviceResponseAnalysisDictionary.ContainsKey(cyvira.ID) ? deviceResponseAnalysisDictionary[cyvira.ID] : ImmutableList<ResponseAnalysisResult>.Empty)));
                 }
-                if (!File.Exists(BASISDevicesPath))
-                    return;
-                var basises = await JSONService.DeserializeFromFile<ImmutableList<Unique<BASISDevice>>>(BASISDevicesPath);
+                var basises = File.Exists(BASISDevicesPath) ? await JSONService.DeserializeFromFile<ImmutableList<Unique<BASISDevice>>>(BASISDevicesPath) : ImmutableList<Unique<BASISDevice>>.Empty;
                 foreach (var basis in basises)
                 {
                     await DeviceManager.Add(new Unique<IDevice>(basis.ID, new BASISDevice(basis.Value.Name, basis.Value.DeviceID, basis.Value.Connection, basis.Value.PollingRate, basis.Value.ModbusID)));
                 }
 
-                if (!File.Exists(CODADevicesPath))
-                    return;
-                var codas = await JSONService.DeserializeFromFile<ImmutableList<Unique<CODADevice>>>(CODADevicesPath);
+                var codas = File.Exists(CODADevicesPath) ? await JSONService.DeserializeFromFile<ImmutableList<Unique<CODADevice>>>(CODADevicesPath) : ImmutableList<Unique<CODADevice>>.Empty;
                 foreach (var coda in codas)
                 {
                     await DeviceManager.Add(new Unique<IDevice>(coda.ID, new CODADevice(coda.Value.Name, coda.Value.DeviceID, coda.Value.Connection, coda.Value.PollingRate, coda.Value.Config, coda.Value.Units, coda.Value.ConsiderController)));
@@ -1150,6 +1153,11 @@ namespace FlowVision.Model
                 DeviceManager.Polling.Value = originalPolling;
             }, queueForMore: false);
         }
+
+		public async Task LoadIODevices()
+		{
+			await LoadUniqueItems(IODevicesPath, IODeviceManager);
+		}
 
         public async Task LoadLogs()
 		{
@@ -1169,6 +1177,11 @@ namespace FlowVision.Model
 		public async Task LoadCustomValues()
 		{
 			await LoadUniqueItems(CustomValuesPath, CustomValueManager);
+		}
+
+		public async Task LoadUserEvents()
+		{
+			await LoadUniqueItems(UserEventsPath, UserEventManager);
 		}
 
 		private async Task LoadUniqueItems<T>(string path, UniqueItemManager<T> manager)
@@ -1323,7 +1336,7 @@ namespace FlowVision.Model
 			{
 				try
 				{
-					SerialLogger.Append(x.Value.Line, SerialLogger.Type.WRITE, x.Value.Connection, x.Time);
+					SerialLogger.Append(x.value.Line, SerialLogger.Type.Write, x.value.Connection, x.time);
 				}
 				catch (Exception e)
 				{
@@ -1341,7 +1354,7 @@ namespace FlowVision.Model
 			{
 				try
 				{
-					SerialLogger.Append(x.Value.Info.Line, SerialLogger.Type.READ, x.Value.Connection, x.Time, (x.Value.Info.InitialResponse, x.Value.Info.TotalResponse));
+					SerialLogger.Append(x.value.Info.Line, SerialLogger.Type.Read, x.value.Connection, x.time, (x.value.Info.InitialResponse, x.value.Info.TotalResponse));
 				}
 				catch (Exception e)
 				{
@@ -1359,7 +1372,7 @@ namespace FlowVision.Model
 			{
 				try
 				{
-					SerialLogger.Append(x.Value.Error.Message, SerialLogger.Type.ERROR, x.Value.Connection, x.Time);
+					SerialLogger.Append(x.value.Error.Message, SerialLogger.Type.Error, x.value.Connection, x.time);
 				}
 				catch (Exception e)
 				{

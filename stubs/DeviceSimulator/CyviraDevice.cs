@@ -8,7 +8,7 @@ namespace DeviceSimulator
 {
     public class CyviraDevice : SimDevice
     {
-        const string Version = "10v13.0-R23";
+        public string Version = "10v13.0-R23";
         static readonly string[] BaseGases = { "Air", "Ar", "CH4", "CO", "CO2", "C2H6", "H2", "He", "N2", "N2O", "Ne", "O2", "C3H8", "nC4H10", "C2H2", "C2H4", "iC4H10", "Kr", "Xe", "SF6" };
 
         static readonly Dictionary<int, double> PressureUnits = new Dictionary<int, double> { [10] = 1, [2] = 6894.757, [3] = 68.94757, [4] = 6.894757, [5] = 0.006894757, [6] = 68.94757, [7] = 0.06894757, [13] = 51.71493, [22] = 0.06804596 };
@@ -22,7 +22,7 @@ namespace DeviceSimulator
         readonly Dictionary<int, string> Mixes = new Dictionary<int, string>();
         readonly Dictionary<int, int> Averaging = new Dictionary<int, int> { [2] = 20, [4] = 50 };
         double SetpointFraction, ActualFraction, FlowTare, PressureTare, Total, TotalTime, RampRate, TuneMaxFlow = 20;
-        int RampUnit = 7, TuneStatus, TuneResult, TuneSpeed = 2, TuneGoal = 500, TuneAlgorithm, BootState, BootLines;
+        int RampUnit = 4, TuneStatus, TuneResult, TuneSpeed = 2, TuneGoal = 500, TuneAlgorithm, BootState, BootResult;
         bool Boot;
         DateTime TuneStart;
         DateTime Last = DateTime.UtcNow;
@@ -267,7 +267,7 @@ namespace DeviceSimulator
                         RampRate = double.Parse(args[1], Inv);
                         RampUnit = int.Parse(args[2]);
                     }
-                    return Reply($"{RampRate.ToString(Inv)} {RampUnit} 4");
+                    return Reply($"{RampRate.ToString(Inv)} {Units[Group(ControlStat)]} {RampUnit}");
                 case "DCA":
                     {
                         var which = args.Length > 1 && args[1] == "2" ? 2 : 4;
@@ -306,10 +306,7 @@ namespace DeviceSimulator
                 case "GM":
                     return AddMix(args);
                 case "FIRMWARE":
-                    Boot = true;
-                    BootState = 0;
-                    BootLines = 0;
-                    return Reply("FIRMWARE UPDATE");
+                    return Bootloader(command);
                 case "LCTR":
                     return Tune(args.Length > 1 ? int.Parse(args[1]) : -1);
                 case "LCTCS":
@@ -374,24 +371,55 @@ namespace DeviceSimulator
             return Reply($"0 0 1.5 40 {tau} {2.2 * tau} {(1000 / (2 * Math.PI * tau)).ToString("0.###", Inv)}");
         }
 
+        // Firmware line: Base64 text + 3-char Base64 CRC-16 of it; the status asked after the lines marks the image complete.
         List<string> Bootloader(string command)
         {
-            if (command.StartsWith("E") || command.StartsWith("b") || command.StartsWith("B"))
+            var modern = int.Parse(Version.Split('v')[0], Inv) >= 10;
+            List<string> Status() => Reply((modern ? "B 24 0 " : "1 ") + $"{BootResult} {BootState}");
+            if (command.Trim() == "FIRMWARE UPDATE")
             {
-                BootState = command.StartsWith("E") ? 1 : BootState;
+                (Boot, BootResult, BootState) = (true, 0, 0);
+                return Reply("FIRMWARE UPDATE");
+            }
+            if (command == "" || command == "E" || command == "R")
+            {
+                if (command == "" && BootState == 2)
+                    BootState = 3;
+                if (command == "E")
+                    (BootResult, BootState) = (0, 1);
+                Boot = command != "R";
+                return Status();
+            }
+            if (command.Length == 2 && command[0] == 'B')
+            {
+                BootResult = command[1] >= '0' && command[1] <= '7' ? 0 : 2;
                 return null;
             }
-            if (command == "R")
+            if (command.Length == 6 && command[0] == 'b')
             {
-                Boot = false;
-                return Reply($"B 24 0 0 {(BootLines > 0 ? 3 : 0)}");
+                BootResult = Crc16(command.Substring(0, 3)) == command.Substring(3) ? 0 : 2;
+                return null;
             }
-            if (command.Length > 0)
+            var data = command.Substring(0, Math.Max(0, command.Length - 3));
+            if (BootState != 1 && BootState != 2)
+                BootResult = 3;
+            else if (data.Length > 0 && Crc16(data) == command.Substring(data.Length) && Convert.TryFromBase64String(data.PadRight((data.Length + 3) / 4 * 4, '='), new byte[data.Length], out _))
+                (BootResult, BootState) = (0, 2);
+            else
+                (BootResult, BootState) = (2, 5);
+            return modern ? null : Status();
+        }
+
+        static string Crc16(string text)
+        {
+            var crc = 0xFFFF;
+            foreach (var c in text)
             {
-                BootLines++;
-                BootState = 2;
+                crc ^= c;
+                for (var i = 0; i < 8; i++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xD175 : crc >> 1;
             }
-            return Reply($"B 24 0 0 {BootState}");
+            return Convert.ToBase64String(new[] { (byte)(crc >> 8), (byte)crc }).TrimEnd('=');
         }
 
         public List<string> Broadcast(string command)

@@ -51,7 +51,7 @@ namespace DeviceSimulator
             if (args.Length < 2)
             {
                 Console.Error.WriteLine("usage: DeviceSimulator <port path> <spec>...");
-                Console.Error.WriteLine("  spec: <LETTER>:cyvira[:<modbus id>]   Cyvira device, ASCII ID LETTER, Modbus slave = modbus id (default: character code of LETTER)");
+                Console.Error.WriteLine("  spec: <LETTER>:cyvira[:<modbus id>[:<firmware>]]   Cyvira device, ASCII ID LETTER, Modbus slave = modbus id (default: character code of LETTER), firmware (default 10v13.0-R23)");
                 Console.Error.WriteLine("        <n>:basis[:<LETTER>]           BASIS device, Modbus slave n, ASCII ID LETTER (default: 'a' + n - 1)");
                 Console.Error.WriteLine("        <n>:coda                       CODA device, Modbus slave n");
                 Console.Error.WriteLine("  e.g.  DeviceSimulator /tmp/ttyFV0s A:cyvira B:cyvira 1:basis 5:coda");
@@ -63,7 +63,7 @@ namespace DeviceSimulator
                 var kind = parts.Length > 1 ? parts[1].ToLowerInvariant() : "";
                 SimDevice device = kind switch
                 {
-                    "cyvira" => new CyviraDevice(parts[0], parts.Length > 2 ? int.Parse(parts[2]) : parts[0][0]),
+                    "cyvira" => new CyviraDevice(parts[0], parts.Length > 2 ? int.Parse(parts[2]) : parts[0][0]) { Version = parts.Length > 3 ? parts[3] : "10v13.0-R23" },
                     "basis" => new BasisDevice(int.Parse(parts[0]), parts.Length > 2 ? parts[2] : ((char)('a' + int.Parse(parts[0]) - 1)).ToString()),
                     "coda" => new CodaDevice(int.Parse(parts[0])),
                     _ => throw new ArgumentException($"Bad device spec '{spec}'."),

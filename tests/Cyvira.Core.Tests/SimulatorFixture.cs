@@ -22,24 +22,23 @@ namespace Cyvira.Core.Tests
             var baseDir = AppContext.BaseDirectory.TrimEnd('/');
             var dll = Path.GetFullPath(Path.Combine(baseDir, "../../../../../stubs/DeviceSimulator/bin", Path.GetFileName(Path.GetDirectoryName(baseDir)), "net10.0/DeviceSimulator.dll"));
             var listening = new ManualResetEventSlim();
-            Simulator = Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", $"\"{dll}\" {PortName}s {string.Join(" ", specs)}", line =>
+            Simulator = Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", $"\"{dll}\" {PortName}s {string.Join(" ", specs)}", true);
+            // Drained on its own thread: a busy thread pool must not stall the simulator on a full stdout pipe.
+            new Thread(() =>
             {
-                if (line != null && line.StartsWith("listening"))
-                    listening.Set();
-            });
+                string line;
+                while ((line = Simulator.StandardOutput.ReadLine()) != null)
+                    if (line.StartsWith("listening"))
+                        listening.Set();
+            }) { IsBackground = true }.Start();
             Wait(() => listening.IsSet || Simulator.HasExited, "simulator " + dll);
             if (Simulator.HasExited)
                 throw new InvalidOperationException("Simulator exited: " + Simulator.StandardError.ReadToEnd());
         }
 
-        static Process Start(string file, string args, Action<string> output = null)
+        static Process Start(string file, string args, bool redirect = false)
         {
-            var process = new Process { StartInfo = new ProcessStartInfo(file, args) { RedirectStandardOutput = output != null, RedirectStandardError = output != null } };
-            process.OutputDataReceived += (s, e) => output?.Invoke(e.Data);
-            process.Start();
-            if (output != null)
-                process.BeginOutputReadLine();
-            return process;
+            return Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = redirect, RedirectStandardError = redirect });
         }
 
         static void Wait(Func<bool> done, string what)

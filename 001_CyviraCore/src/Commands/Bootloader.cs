@@ -386,7 +386,7 @@ namespace Cyvira.Core.Commands
                 return new BootloaderResponse(BootloaderResult.InvalidValue, BootloaderState.FailedProgram);
             }
 
-            return new BootloaderResponse(BootloaderResultUtil.From(digitsOnly[1]), BootloaderStateUtil.From(digitsOnly[2]));
+            return new BootloaderResponse(BootloaderResultUtil.From(digitsOnly[1] - '0'), BootloaderStateUtil.From(digitsOnly[2] - '0'));
         }
     }
 }

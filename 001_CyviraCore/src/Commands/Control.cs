@@ -124,7 +124,7 @@ namespace Cyvira.Core.Commands
             {
                 // The mask 768 (0x300) is the same field WriteSetpointMode sets. The value 0x300
                 // is not a known mode and throws.
-                int setpointModeBits = (await Device.Registers.Read.ResultOrRun(18)).Bits(768);
+                int setpointModeBits = (await Device.Registers.Read.Run(18)).Bits(768);
                 return setpointModeBits switch
                 {
                     0 => Data_SetpointMode.Positive,

@@ -618,8 +618,8 @@ namespace Cyvira.Core.Devices
         public async Task ChangeModbusID(int newID)
         {
             await Write(45, newID);
-            // Reads back the ID; ModbusID itself is not updated here, so later requests still
-            // address the old ID.
+            // The device answers at the new ID from now on, so the read-back addresses it there.
+            ModbusID = newID;
             await ManufactureInfo.ReadModbusID.Run();
         }
 

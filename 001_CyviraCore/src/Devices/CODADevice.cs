@@ -242,6 +242,8 @@ namespace Cyvira.Core.Devices
             this.Flow = new Flow(this);
             this.ManufactureInfo = new ManufactureInfo(this);
             this.Measurement = new Measurement(this);
+            this._manufactureInfo = new Commands.ManufactureInfo(this);
+            this._measurement = this.Measurement;
             this.Registers = new Registers(this);
             this.Tare = new Tare(this);
             this.Totalizer = new Totalizer(this);

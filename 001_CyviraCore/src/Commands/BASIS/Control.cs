@@ -197,11 +197,11 @@ namespace Cyvira.Core.Commands.BASIS
 
             ReadTotalizerBatch = new(async () =>
             {               
-                // The batch register value is reported unchanged, in the default unit of statistic
-                // 8.
-                var volumeUnit = await Device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(8));
+                // The batch register value is reported unchanged, in the default unit of the
+                // totalizer statistic 9.
+                var volumeUnit = await Device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(9));
                 uint volumetricBatchValue = await Device.ReadInteger32Unsigned(RegisterID.TOTALIZER_BATCH);
-                return new Reading(8, volumeUnit.ID, volumetricBatchValue);
+                return new Reading(9, volumeUnit.ID, volumetricBatchValue);
             });
 
             // These are fixed answers with no device I/O. Only statistic 5, the one the ramp rate

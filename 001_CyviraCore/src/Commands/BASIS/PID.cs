@@ -28,13 +28,11 @@ namespace Cyvira.Core.Commands.BASIS
             });
             Read = new Query<Data.PID>(async () =>
             {
-                // Reads gains from registers 14 and 13, while Write targets 519 and 520 on
-                // firmware 2.6.0 and later, so a read after such a write looks at different
-                // registers.
-                var pReg = await Device.Registers.Read.Run(14, 3);
-                int p = pReg.Value;
-                var iReg = await Device.Registers.Read.Run(13, 3);
-                int i = iReg.Value;
+                // Same registers as Write: 519 and 520 on firmware 2.6.0 and later, 14 and 13
+                // before; read unsigned, as Write allows up to 65535.
+                var newRegs = (await Device.ManufactureInfo.Read.ResultOrRun(3)).Version.AtLeast(2, 6, 0);
+                int p = (int)await Device.ReadIntegerUnsigned(newRegs ? 519 : 14);
+                int i = (int)await Device.ReadIntegerUnsigned(newRegs ? 520 : 13);
                 return new BasisPI(p, i);
             });
         }

@@ -9,7 +9,7 @@ using Cyvira.Core.Util;
 namespace Cyvira.Core.Commands.BASIS
 {
     /// <summary>
-    /// BASIS totalizer: batch size (whole volume units of the totalizer volume statistic), limit
+    /// BASIS totalizer: batch size (whole units of the totalizer statistic 9, as in the data frame), limit
     /// mode and reset, all through holding registers.
     /// </summary>
     public class Totalizer : ICommandGroup
@@ -26,7 +26,7 @@ namespace Cyvira.Core.Commands.BASIS
 
             ReadBatchSize = new Query<Data.Measurement>(async () =>
             {
-                var statistic = FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.TotalVolume);
+                var statistic = FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.TotalMass);
                 var unit = await Device.Measurement.ReadDefaultUnit.ResultOrRun(statistic);
                 uint batch = await Device.ReadInteger32Unsigned(RegisterID.TOTALIZER_BATCH);
                 return new Data.Measurement(new MeasurementInfo(statistic, unit), typeof(double), Option.Some((double)batch), batch.ToString(CultureInfo.InvariantCulture));

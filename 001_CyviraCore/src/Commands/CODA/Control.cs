@@ -486,6 +486,10 @@ namespace Cyvira.Core.Commands.CODA
         /// </summary>
         public async Task SetValveDriveSetpoint(bool overrideLoop)
         {
+            // Cancel is sent first on its own, as SetValveOverride puts a device that was in
+            // direct drive back into it.
+            if (!overrideLoop)
+                await Device.SpecialCommand(16, (int)CODAValveOverride.Cancel);
             await SetValveOverride(overrideLoop ? CODAValveOverride.Hold : CODAValveOverride.Cancel);
         }
 
@@ -501,7 +505,7 @@ namespace Cyvira.Core.Commands.CODA
             }
 
             await SetValveDirectDrive(valueAsPercent);
-            await SetValveOverride(overrideLoop ? CODAValveOverride.DirectDrive : CODAValveOverride.Cancel);
+            await (overrideLoop ? SetValveOverride(CODAValveOverride.DirectDrive) : SetValveDriveSetpoint(false));
         }
 
         public async Task<Reading> WriteReadTotalizerBatch(double value)

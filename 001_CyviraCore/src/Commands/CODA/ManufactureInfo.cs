@@ -36,7 +36,7 @@ namespace Cyvira.Core.Commands.CODA
                 return new CODAManufactureInfo(
                     Option.Or(serial, () => "CODA Device"),
                     Option.Or(version, () =>
-                        new ModernDeviceVersion("", 0, 0, 0, "CODA", Option<string>.None, ImmutableList<string>.Empty)),
+                        new ModernDeviceVersion("", 0, 0, 0, Option<string>.None, "CODA", ImmutableList<string>.Empty)),
                     isController,
                     isController ? "Controller" : "Meter");
             });
@@ -121,7 +121,7 @@ namespace Cyvira.Core.Commands.CODA
                     var revision = BitConverter.ToUInt16(converted3);
                     var versionString = major + "." + minor + "." + revision;
                     var name = "CODA";
-                    var version = new ModernDeviceVersion(versionString, major, minor, revision, name, Option<string>.None,
+                    var version = new ModernDeviceVersion(versionString, major, minor, revision, Option<string>.None, name,
                         ImmutableList<string>.Empty);
                     Logger.Debug("Version number for CODA Device {deviceID} parsed as: {final}", Device.DeviceID, versionString);
 

@@ -6,13 +6,14 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 using static System.Convert;
 
 namespace Cyvira.Core.Commands.CODA
 {
-    public class Measurement
+    public class Measurement : IMeasurement
     {
         private readonly CODADevice Device;
 
@@ -21,6 +22,17 @@ namespace Cyvira.Core.Commands.CODA
         public Measurement(CODADevice device)
         {
             Device = device;
+
+            // Full scale of the statistic's flow kind; any other statistic gets the mass flow full
+            // scale.
+            ReadScale = new KeyedQuery<MeasurementInfo, Reading>(async info => info.Statistic.ID switch
+            {
+                991 => await Device.Flow.ReadVolumetricFullScale.Run(),
+                997 => await Device.Flow.ReadStdVolumetricFullScale.Run(),
+                _ => await Device.Flow.ReadMassFullScale.Run(),
+            });
+
+            ReadBarometerPressure = new KeyedQuery<UnitOfMeasure, Reading>(async unit => throw new NotSupportedException("CODA devices do not measure barometric pressure."));
 
             ReadDensity = new Query<float>(async () =>
             {
@@ -370,6 +382,21 @@ namespace Cyvira.Core.Commands.CODA
         public KeyedQuery<Statistic, UnitOfMeasure> ReadDefaultUnit { get; }
         public Query<ImmutableList<UnitOfMeasure>> ReadAllUnits { get; }
         public Query<float> ReadDensity { get; }
+        public KeyedQuery<MeasurementInfo, Reading> ReadScale { get; }
+        public KeyedQuery<UnitOfMeasure, Reading> ReadBarometerPressure { get; }
+
+        /// <summary>
+        /// The unit argument is ignored; the result is in the device's mass flow unit.
+        /// </summary>
+        public async Task<Reading> ReadMassFlowScale(Option<UnitOfMeasure> unit = default) => await Device.Flow.ReadMassFullScale.Run();
+
+        public Task<UnitOfMeasure> WriteReadDefaultUnit(Category category, UnitOfMeasure value) =>
+            throw new NotSupportedException("CODA units are written through Units.SetUnits.");
+
+        public Task<ImmutableList<ImmutableList<Data.Measurement>>> ReadRange(ImmutableList<MeasurementInfo> infos, TimeSpan range, CancellationToken token) =>
+            throw new NotSupportedException("Range reads are not supported on CODA devices.");
+
+        public async Task Refresh() => await ReadAll.Refresh();
         public InputQuery<ImmutableList<MeasurementInfo>, ImmutableList<Data.Measurement>> Read { get; }
         /// <summary>
         /// Returns 0 for categories that have no float register. Callers must treat 0 as "none".

@@ -92,6 +92,7 @@ namespace FlowVision.Views
                    x.Connect(manager, unique, "Control");
                 }, x => x.Device.HasValue(out var u) && u == unique);
             };
+            DuplicateDevice.Click += (sender, e) => _OnDuplicate.OnNext(Unit.Default);
             WPFUtil.ClickWait(RefreshDevice, async () =>
             {
                 await Refresh(true, false);

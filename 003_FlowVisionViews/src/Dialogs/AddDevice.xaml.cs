@@ -1,4 +1,3 @@
-using Cyvira.Core.Commands.Device;
 using Cyvira.Core.Timing;
 using Cyvira.WPF.Util;
 using FlowVision.Model;
@@ -18,12 +17,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Cyvira.Core.Commands.BASIS;
 using Cyvira.Core.Commands.CODA;
-using Cyvira.Core.Constants;
 using Cyvira.Core.Data;
 using Cyvira.Core.Devices;
-using Cyvira.Core.Extensions;
 using Cyvira.Core.Util;
-using FlowVision.Core.Extensions;
 
 namespace FlowVision.Views.Dialogs
 {
@@ -125,7 +121,7 @@ namespace FlowVision.Views.Dialogs
             var comPortSelection = SignalUtil.Signal(Option<string>.None);
             // Records the selected port as a string option. It becomes None when nothing
             // selectable is selected.
-            COMPort.SelectionChanged += (_, __) => comPortSelection.Value = COMPort.SelectedItem.Cast<string>();
+            COMPort.SelectionChanged += (_, __) => comPortSelection.Value = Option.Cast<string>(COMPort.SelectedItem);
             if (ModbusConnection.Ports.Any())
             {
                 COMPort.SelectedItem = ModbusConnection.Ports.First();
@@ -322,7 +318,7 @@ namespace FlowVision.Views.Dialogs
                         await manager.DeviceManager.Add(device);
                         // CODA devices start polling immediately after being added. The other
                         // types here do not.
-                        await device.StartPolling(immediatelyFirst: true);
+                        await device.StartPolling(true);
                         MessageQueue.Enqueue("Device added successfully", "VIEW", () => {
                             (App.Current.MainWindow as MainWindow)?.Toolbox.TryForceOnView(device);
                             (App.Current.MainWindow as MainWindow)?.StateManager.CloseLeftDrawer();
@@ -608,7 +604,7 @@ namespace FlowVision.Views.Dialogs
                                     await manager.DeviceManager.Add(device);
                                     if(device is CODADevice cdevice)
                                     {
-                                        await cdevice.StartPolling(immediatelyFirst: true);
+                                        await cdevice.StartPolling(true);
                                     }
                                 }
                                 // The extra connections added for the scan are removed again. Any

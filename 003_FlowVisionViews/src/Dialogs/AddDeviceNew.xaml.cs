@@ -1,8 +1,9 @@
 using System.Linq;
 using System.Windows;
+using System.Windows.Input;
 using FlowVision.Model;
 using Cyvira.Core.Data;
-using Cyvira.Core.Enums;
+using Cyvira.Core.Devices;
 using FlowVision.ViewModels;
 
 namespace FlowVision.Views.Dialogs
@@ -24,11 +25,36 @@ namespace FlowVision.Views.Dialogs
         }
         
         /// <summary>
-        /// Each call replaces the view model.
+        /// The range typed in the top part goes to the port search of the lower part (AddDeviceWired),
+        /// which scans the selected ports and adds the devices it finds. Call once.
         /// </summary>
         public void Connect(AppManagerFV manager)
         {
-            DataContext = new AddDeviceViewModel(manager);
+            var vm = new AddDeviceViewModel(manager);
+            vm.SelectPorts = new RelayCommand(_ => SearchRange(vm));
+            DataContext = vm;
+            Wired.Connect(manager);
+            Wired.Cancel.Command = null;
+            Wired.Cancel.Click += (sender, e) => Close();
+        }
+
+        private void SearchRange(AddDeviceViewModel vm)
+        {
+            var end = vm.HasDeviceIDRange && !string.IsNullOrEmpty(vm.EndDeviceID) ? vm.EndDeviceID : vm.StartDeviceID;
+            Wired.RadioAuto.IsChecked = true;
+            if ((DeviceType)Wired.SearchConnectionType.SelectedValue == DeviceType.CODA)
+            {
+                Wired.SearchModbusIDStart.Text = vm.StartDeviceID;
+                Wired.SearchModbusIDEnd.Text = end;
+            }
+            else
+            {
+                Wired.SearchDeviceIDStart.SelectedItem = vm.StartDeviceID?.ToUpperInvariant();
+                Wired.SearchDeviceIDEnd.SelectedItem = end?.ToUpperInvariant();
+            }
+            Wired.SearchBaudRateStart.SelectedItem = vm.SelectedBaudStart;
+            Wired.SearchBaudRateEnd.SelectedItem = vm.HasBaudRateRange && vm.SelectedBaudEnd.HasValue ? vm.SelectedBaudEnd.Value : vm.SelectedBaudStart;
+            Keyboard.Focus(Wired.SearchConnections);
         }
 
         private void AddDeviceNew_OnClosing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -1,5 +1,3 @@
-using FlowVision.UserControls;
-using FlowVision.Utility;
 using FlowVision.ViewModels;
 using System.Windows;
 using NLog;

@@ -9,7 +9,6 @@ using Cyvira.Core.Devices;
 using Cyvira.Core.Util;
 using Cyvira.Core.Commands;
 using Cyvira.WPF.Util;
-using MaterialDesignThemes.Wpf;
 using FlowVision.Model;
 using System.Windows.Input;
 
@@ -62,10 +61,10 @@ namespace FlowVision.Views.Dialogs {
             // The order of this array must match the numeric values of BasisTotalizerLimitMode,
             // because UpdateTotalizerConfig indexes it with (int)limitMode.
             limitModes = new[] {
-                ObjectUtil.Named(BasisTotalizerLimitMode.KeepAtMaximum, "Keep at maximum - No OVR"),
-                ObjectUtil.Named(BasisTotalizerLimitMode.ResetToZero, "Reset to zero - No OVR"),
-                ObjectUtil.Named(BasisTotalizerLimitMode.KeepAtMaximumIndicateOverflow, "Keep at maximum - Indicate OVR"),
-                ObjectUtil.Named(BasisTotalizerLimitMode.ResetToZeroIndicateOverflow, "Reset to zero - Indicate OVR"),
+                ObjectUtil.Named(BasisTotalizerLimitMode.KeepAtMaxNoOVR, "Keep at maximum - No OVR"),
+                ObjectUtil.Named(BasisTotalizerLimitMode.ResetToZeroNoOVR, "Reset to zero - No OVR"),
+                ObjectUtil.Named(BasisTotalizerLimitMode.KeepAtMaxWithOVR, "Keep at maximum - Indicate OVR"),
+                ObjectUtil.Named(BasisTotalizerLimitMode.ResetToZeroWithOVR, "Reset to zero - Indicate OVR"),
             };
             Cyvira.WPF.Util.WPFUtil.SetItemsSource(TotalizerLimitMode, limitModes);
 
@@ -242,10 +241,10 @@ namespace FlowVision.Views.Dialogs {
                                     if (manager.MessageManager.ShowYesNo("Update all other devices on this COM port to the same baud rate?", "Confirm").Yes) {
                                         var devices = manager.DeviceManager.Devices.Where(x => x.Value.Connection.Name == device.Connection.Name && x.Value.NameOrDefault != device.NameOrDefault);
                                         foreach (var d in devices) {
-                                            if (d.Value.Type == DeviceType.Device)
+                                            if (d.Value.Type == DeviceType.Cyvira)
                                                 await ((Device)d.Value).ChangeBaudRate(baudRate);
 
-                                            if (d.Value.Type == DeviceType.BASISDevice)
+                                            if (d.Value.Type == DeviceType.BASIS)
                                                 await ((BASISDevice)d.Value).ChangeBaudRate(baudRate);
 
                                         }
@@ -290,7 +289,7 @@ namespace FlowVision.Views.Dialogs {
                         device.PollingRate = TimeSpan.FromMilliseconds(pollingrate);
                         // The dialog closes instead of refreshing because the ASCII ID is part of
                         // how other code reaches the device.
-                        await device.StartPolling(realtimeRestart: true);
+                        await device.StartPolling();
 
                         // can't just refresh here - AsciiID is used as in a lot of code as part of the connection to the device. Main unit's button 
                         // will refresh a newly created dialog.
@@ -302,6 +301,7 @@ namespace FlowVision.Views.Dialogs {
                 });
 
                 CloseButton.Click += (sender, e) => Close();
+                ConnectionCancel.Click += (sender, e) => Close();
 
                 WPFUtil.ClickWait(RefreshButton,
                 async () => await Refresh());
@@ -474,9 +474,9 @@ namespace FlowVision.Views.Dialogs {
                             }
 
                             try {
-                                // The rate is sent with Quantity.Flow and the chosen time unit's
-                                // ID, for example 5 flow units per selected time unit.
-                                await device.Control.WriteSetpointMaxRampRate(new Reading(Quantity.Flow, timeUnit.Value.ID, rampRate));
+                                // The rate is sent as mass flow with the chosen time unit, for
+                                // example 5 flow units per selected time unit.
+                                await device.Control.WriteSetpointMaxRampRate(new Reading(new MeasurementInfo(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.MassFlow), timeUnit.Value), rampRate));
 
                                 await UpdateSetpointRamp(device);
                             }

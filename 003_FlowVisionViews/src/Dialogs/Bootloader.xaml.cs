@@ -5,7 +5,6 @@ using Cyvira.Core.Timing;
 using Cyvira.Core.Util;
 using Cyvira.WPF.Util;
 using FlowVision.Model;
-using FlowVision.Util;
 using Microsoft.Win32;
 using System;
 using System.IO;
@@ -23,10 +22,10 @@ namespace FlowVision.Views.Dialogs
     public partial class Bootloader : Window
     {
         /// <summary>
-        /// All dialog state lives under the user's Documents folder, so firmware files and logs
-        /// survive restarts and need no admin rights.
+        /// All dialog state lives in the app's state folder (Documents by default), so firmware
+        /// files and logs survive restarts and need no admin rights.
         /// </summary>
-        private static readonly String DefaultStatePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Northwind_Instruments", "FlowVision_2.0");
+        private static readonly String DefaultStatePath = AppManagerFV.StatePath.Value;
         private static readonly String FirmwareFilesPath = Path.Combine(DefaultStatePath, "Firmware_Files");
 
         /// <summary>
@@ -144,7 +143,7 @@ namespace FlowVision.Views.Dialogs
                     if (SerialLogger is null) { SerialLogger = new SerialLogger(serialLogPath); }
 
                     // Create new device.
-                    var device = new Device(DeviceID: deviceID, Connection: new ModbusConnection(COMPort: comPort, Baud: baudRate.Value, Timeout: TimeSpan.FromSeconds(3)));
+                    var device = new Device(default, deviceID, new ModbusConnection(comPort, baudRate.Value, timeout: TimeSpan.FromSeconds(3)));
 
                     // Open connection.
                     await device.Connection.EnsureOpen();
@@ -155,11 +154,11 @@ namespace FlowVision.Views.Dialogs
                         device.Connection.OnWriteLine.WithTimes().Subscribe(x => {
                             // Logging errors are swallowed so a bad log write never ends the
                             // subscription or the transfer.
-                            try { SerialLogger.Append(x.Item1, SerialLogger.Type.TX, device.Connection, x.Item2); }
+                            try { SerialLogger.Append(x.Item1, SerialLogger.Type.Write, device.Connection, x.Item2); }
                             catch { }
                         }),
                         device.Connection.OnReadLine.WithTimes().Subscribe(x => {
-                            try { SerialLogger.Append(x.Item1.Line, SerialLogger.Type.RX, device.Connection, x.Item2, (x.Item1.InitialResponse, x.Item1.TotalResponse)); }
+                            try { SerialLogger.Append(x.Item1.Line, SerialLogger.Type.Read, device.Connection, x.Item2, (x.Item1.InitialResponse, x.Item1.TotalResponse)); }
                             catch { }
                         }),
                         device.Connection.OnError.WithTimes().Subscribe(x => {
@@ -245,7 +244,7 @@ namespace FlowVision.Views.Dialogs
                         // Both the result and the state must match, otherwise the exception ends
                         // the connect.
                         ValidateBootloaderResult(result);
-                        ValidateBootloaderState(result, BootloaderState.Ready);
+                        ValidateBootloaderState(result, BootloaderState.Unchanged);
                     }
 
                     // Log event.
@@ -549,7 +548,7 @@ namespace FlowVision.Views.Dialogs
                 try
                 {
                     // The host must match the device's new rate, or every later reply is lost.
-                    await ((ModbusConnection)device.Connection).Update(Baud: bootloaderBaud.Value);
+                    await ((ModbusConnection)device.Connection).Update(baudRate: bootloaderBaud.Value);
                 }
                 catch (Exception e)
                 {
@@ -561,9 +560,9 @@ namespace FlowVision.Views.Dialogs
                 // Erase old firmware program.
                 var initialResponse = await this.Action(() => device.Bootloader.Erase(), response => "Erased old firmware program.", "Failed to erase old firmware program.");
                 ValidateBootloaderResult(initialResponse);
-                // After erasing, the device must report the Programming state before any line is
+                // After erasing, the device must report the ErasedAndReady state before any line is
                 // sent.
-                ValidateBootloaderState(initialResponse, BootloaderState.Programming);
+                ValidateBootloaderState(initialResponse, BootloaderState.ErasedAndReady);
                 await DelayIncrease();
 
                 AppendStatus("Programming new firmware...");
@@ -588,14 +587,14 @@ namespace FlowVision.Views.Dialogs
 
                 // Validate response.
                 ValidateBootloaderResult(statusResponse);
-                // The device must report Finished, confirming it took the whole image.
-                ValidateBootloaderState(statusResponse, BootloaderState.Finished);
+                // The device must report ProgrammedComplete, confirming it took the whole image.
+                ValidateBootloaderState(statusResponse, BootloaderState.ProgrammedComplete);
 
                 // Get value from client.
                 var exitResponse = await this.Action(() => device.Bootloader.Exit(), response => "Exited device bootloader.", "Failed to exit device bootloader.");
 
                 // Update baud rate to original rate.
-                await ((ModbusConnection)device.Connection).Update(Baud: originalBaud);
+                await ((ModbusConnection)device.Connection).Update(baudRate: originalBaud);
 
                 // Refresh version.
                 var manufactureInfo = await device.ManufactureInfo.Read.Run(3);
@@ -685,7 +684,7 @@ namespace FlowVision.Views.Dialogs
                         String Action = ParsedScriptLine[2];
 
                         //Update timeout.
-                        await ((ModbusConnection)device.Connection).Update(Timeout: TimeSpan.FromSeconds(TimeoutLocal));
+                        await ((ModbusConnection)device.Connection).Update(timeout: TimeSpan.FromSeconds(TimeoutLocal));
 
                         //Send line to device.
                         var Result = await device.Connection.Transact(device.DeviceID + Action);
@@ -707,7 +706,7 @@ namespace FlowVision.Views.Dialogs
                             _ = device.Bootloader.WriteTempBaudRateID(newBaudIndex, true, true);
                             // The host switches to the rate at the chosen position so both sides
                             // match.
-                            await ((ModbusConnection)device.Connection).Update(Baud: _baudRates[newBaudIndex]);
+                            await ((ModbusConnection)device.Connection).Update(baudRate: _baudRates[newBaudIndex]);
                         }
                         catch (Exception e)
                         {
@@ -721,7 +720,7 @@ namespace FlowVision.Views.Dialogs
                         {
                             // Data lines get the normal timeout back after a script step used its
                             // own.
-                            await ((ModbusConnection)device.Connection).Update(Timeout: originalTimeout);
+                            await ((ModbusConnection)device.Connection).Update(timeout: originalTimeout);
                         }
 
                         // Data is not acknowledged, so pacing relies on the delay below.
@@ -743,7 +742,7 @@ namespace FlowVision.Views.Dialogs
                 await Task.Delay(1 * 1000);
 
                 // Change baud rate to original rate.
-                await ((ModbusConnection)device.Connection).Update(Baud: originalBaud);
+                await ((ModbusConnection)device.Connection).Update(baudRate: originalBaud);
 
                 // Refresh version.
                 var manufactureInfo = await device.ManufactureInfo.Read.Run(3);
@@ -838,7 +837,7 @@ namespace FlowVision.Views.Dialogs
             // Exit while shortening timeout and checking other baud rates.
             TimeSpan originalTimeout = device.Connection.Timeout;
             // A short timeout keeps a full sweep of the seven other rates quick.
-            await device.Connection.Update(Timeout: TimeSpan.FromMilliseconds(50));
+            await device.Connection.Update(timeout: TimeSpan.FromMilliseconds(50));
             try
             {
                 // Try exit normally.
@@ -849,7 +848,7 @@ namespace FlowVision.Views.Dialogs
                 // Try other rates.
                 foreach (var baud in new Int32[] { 57600, 19200, 115200, 230400, 38400, 9600, 2400 }.Where(x => x != originalBaud))
                 {
-                    try { await ((ModbusConnection)device.Connection).Update(Baud: baud); }
+                    try { await ((ModbusConnection)device.Connection).Update(baudRate: baud); }
                     catch { continue; }
                     // Stops at the first rate where the exit is answered.
                     try { await device.Bootloader.Exit(validateWithoutId, is10vplus); return; }
@@ -859,7 +858,7 @@ namespace FlowVision.Views.Dialogs
             finally
             {
                 // Reset timeout.
-                await ((ModbusConnection)device.Connection).Update(Timeout: originalTimeout, Baud: originalBaud);
+                await ((ModbusConnection)device.Connection).Update(timeout: originalTimeout, baudRate: originalBaud);
             }
         }
 

@@ -1,22 +1,20 @@
-using Cyvira.Core.Analysis;
 using Cyvira.Core.Data.ControlOptimization;
 using Cyvira.Core.Devices;
 using Cyvira.Core.Util;
 using Cyvira.WPF.Util;
 using FlowVision.Model;
 using FlowVision.ViewModels;
-using SciChart.Charting.Visuals.Annotations;
 using SciChart.Charting.Visuals.Axes;
+using SciChart.Charting.Visuals.RenderableSeries;
 using SciChart.Data.Model;
 using System;
 using System.Linq;
 using System.Reactive;
-using static Cyvira.Core.DisposableUtil;
-using static Cyvira.Core.Util.Format;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Telerik.Windows.Controls;
 
@@ -70,7 +68,25 @@ namespace FlowVision.Views.Dialogs
 				.DisposeOnWindowClose(this);
 
 
+			viewModel.DisposeOnWindowClose(this);
+
+			OptimizeTab.Click += (sender, e) => ShowPage(OptimizePage);
+			CheckResponseTab.Click += (sender, e) => ShowPage(CheckResponsePage);
+			TipsTab.Click += (sender, e) => ShowPage(TipsPage);
+			ShowPage(OptimizePage);
+
+			Chart.RenderableSeries.Add(new FastLineRenderableSeries { DataSeries = viewModel.SetpointSeries, Stroke = Colors.Gray });
+			Chart.RenderableSeries.Add(new FastLineRenderableSeries { DataSeries = viewModel.FlowSeries, Stroke = Colors.SteelBlue });
+
 			DataContext = viewModel;
+		}
+
+		private void ShowPage(Grid page)
+		{
+			foreach (var p in new[] { OptimizePage, CheckResponsePage, TipsPage })
+			{
+				p.Visibility = p == page ? Visibility.Visible : Visibility.Collapsed;
+			}
 		}
 
 		private void ResetRange(Unit unit)

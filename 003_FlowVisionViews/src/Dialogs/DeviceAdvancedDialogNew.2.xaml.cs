@@ -1,12 +1,8 @@
 using Cyvira.Core.Data;
 using Cyvira.Core.Devices;
-using Cyvira.Core.Devices.Manager;
 using Cyvira.Core.Util;
-using Cyvira.WPF.Data;
 using Cyvira.WPF.Util;
 using FlowVision.Model;
-using FlowVision.Util.Converters;
-using FlowVision.Util.Extensions;
 using FlowVision.ViewModels;
 using System;
 using System.ComponentModel;
@@ -15,7 +11,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using FlowVision.Util.Debouncer;
 using System.Windows.Threading;
 
 namespace FlowVision.Views.Dialogs
@@ -58,8 +53,8 @@ namespace FlowVision.Views.Dialogs
                 TemperatureUnits.Visibility = available.Any(x => x.Category == Category.Temperature) ? Visibility.Visible : Visibility.Collapsed;
                 VolFlowUnits.Visibility = available.Any(x => x.Category == Category.VolumetricFlow) ? Visibility.Visible : Visibility.Collapsed;
                 MassFlowUnits.Visibility = available.Any(x => x.Category == Category.MassFlow) ? Visibility.Visible : Visibility.Collapsed;
-                VolUnits.Visibility = available.Any(x => x.Category == Category.StandardVolume) ? Visibility.Visible : Visibility.Collapsed;
-                MassUnits.Visibility = available.Any(x => x.Category == Category.StandardMass) ? Visibility.Visible : Visibility.Collapsed;
+                VolUnits.Visibility = available.Any(x => x.Category == Category.Volume) ? Visibility.Visible : Visibility.Collapsed;
+                MassUnits.Visibility = available.Any(x => x.Category == Category.Mass) ? Visibility.Visible : Visibility.Collapsed;
             });
         }
 
@@ -119,7 +114,7 @@ namespace FlowVision.Views.Dialogs
 
                 // Runs after the UI update and outside the dispatcher; the result is not used
                 // here.
-                await device.Gas.COMPOSER.ReadTable.Run();
+                await ((Cyvira.Core.Commands.Gas)device.Gas).COMPOSER.ReadTable.Run();
             }
         }
 
@@ -170,7 +165,7 @@ namespace FlowVision.Views.Dialogs
 
             await Dispatcher.InvokeAsync(() =>
             {
-                TotalizerTab.Visibility = (totalizerType == Cyvira.Core.Data.TotalizerType.NoTotalizer) ? Visibility.Collapsed : Visibility.Visible;
+                TotalizerTab.Visibility = (totalizerType == Cyvira.Core.Data.TotalizerType.None) ? Visibility.Collapsed : Visibility.Visible;
                 TotalizerType.SelectedItem = totalizerType;
             });
         }

@@ -3,13 +3,9 @@ using Cyvira.Core.Commands;
 using Cyvira.Core.Data;
 using Cyvira.Core.Devices;
 using Cyvira.Core.Services;
-using Cyvira.Core.UserSettingInfo;
 using Cyvira.Core.Util;
 using Cyvira.WPF;
-using FlowVision.Controls;
 using FlowVision.Model;
-using FlowVision.Services;
-using FlowVision.Services.Cyvira;
 using FlowVision.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -73,7 +69,7 @@ namespace FlowVision.Views.Dialogs
                 Task.Run(async () =>
                 {
                     if (manager.MessageManager.ShowYesNo("Remove this mixture from the device?", "Confirm").Yes)
-                        await device.Gas.COMPOSER.RemoveBlend(gas.ID);
+                        await ((Cyvira.Core.Commands.Gas)device.Gas).COMPOSER.RemoveBlend(gas.ID);
                 });
             });
         }
@@ -148,8 +144,8 @@ namespace FlowVision.Views.Dialogs
                     value = (PIDType)selIndex;
                 else
                     return;
-                IValue.Visibility = value == PIDType.INT ? Visibility.Visible : Visibility.Collapsed;
-                ILabel.Visibility = value == PIDType.INT ? Visibility.Visible : Visibility.Collapsed;
+                IValue.Visibility = value == PIDType.PDDI ? Visibility.Visible : Visibility.Collapsed;
+                ILabel.Visibility = value == PIDType.PDDI ? Visibility.Visible : Visibility.Collapsed;
                 // A blank integral field is set to 0 whenever the PID type changes, even when the
                 // field is hidden.
                 if (string.IsNullOrWhiteSpace(IValue.Text))

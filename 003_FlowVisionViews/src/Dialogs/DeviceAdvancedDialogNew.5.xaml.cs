@@ -138,7 +138,7 @@ namespace FlowVision.Views.Dialogs
                         if (BaudChangedSinceConnected)
                         {
                             var con = (ModbusConnection)device.Connection;
-                            await con.Update(preferredBaudRate: baud);
+                            await con.Update(baudRate: baud);
                             await device.Connection.Close();
                             BaudChangedSinceConnected = false;
                         }
@@ -148,9 +148,9 @@ namespace FlowVision.Views.Dialogs
                         // place.
                         ModbusConnection connection = new ModbusConnection(comTest, baud);
 
-                        // A device with the same configuration blocks the apply and keeps the
+                        // Another device with the same configuration blocks the apply and keeps the
                         // dialog open; polling stopped above is not restarted on this path.
-                        if (manager.DeviceManager.FindSimilar(new Device(name, deviceIDStr, connection)
+                        if (manager.DeviceManager.FindSimilar(new Device(name, deviceIDStr, connection), x => x.ID != unique.ID
                         ).HasValue(out var existing))
                         {
                             manager.MessageManager.ShowOK(
@@ -173,9 +173,9 @@ namespace FlowVision.Views.Dialogs
                     else
                     {
                         //NOT MODBUS
-                        await device.Connection.Update(preferredPollingRate: TimeSpan.FromMilliseconds(intPollRate));
+                        device.PollingRate = TimeSpan.FromMilliseconds(intPollRate);
                         // Without the save toggle, the non-Modbus path only updates the
-                        // connection's polling rate and leaves name and ID untouched.
+                        // polling rate and leaves name and ID untouched.
                         if (SaveConnectionValuesToggle.IsChecked == true)
                         {
                             await device.StopPolling();

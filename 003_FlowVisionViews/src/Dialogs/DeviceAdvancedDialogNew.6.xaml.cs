@@ -24,9 +24,9 @@ namespace FlowVision.Views.Dialogs {
                     this.manager.MessageManager.ShowOK("Pressure must be a valid number.", "Message");
                     return;
                 }
-                // The pressure is passed through ToPressure before it reaches the device, while
+                // The pressure (atm) is converted to PSIA before it reaches the device, while
                 // the temperature is sent as parsed.
-                await this.device.STP.WriteReadNTP(new Cyvira.Core.Data.STP(t, ToPressure(p)));
+                await this.device.STP.WriteReadNTP(new Cyvira.Core.Data.STP(t, ConvertPressure(p)));
                 // The NTP fields are refreshed only after the write-read succeeds; if it throws,
                 // the display keeps whatever the user typed.
                 await this.dialog.UpdateNTP(this.device);
@@ -67,7 +67,7 @@ namespace FlowVision.Views.Dialogs {
                     this.manager.MessageManager.ShowOK("Pressure must be a valid number.", "Message");
                     return;
                 }
-                await this.device.STP.WriteReadSTP(new Cyvira.Core.Data.STP(t, ToPressure(p)));
+                await this.device.STP.WriteReadSTP(new Cyvira.Core.Data.STP(t, ConvertPressure(p)));
                 await this.dialog.UpdateSTP(this.device);
             } catch (Exception ex4) {
                 this.manager.MessageManager.ShowOK(ex4.CombinedMessage("Failed to write STP."), "Message");
@@ -99,17 +99,17 @@ namespace FlowVision.Views.Dialogs {
                 // Writes run one at a time in this order; if one throws, the categories after it
                 // are not written and no refresh happens.
                 if (press != null) {
-                    await this.device.Measurement.WriteReadDefaultUnit(Category.Abs, press);
+                    await this.device.Measurement.WriteReadDefaultUnit(Category.Pressure, press);
                     update = true;
                 }
                 var temp = this.dialog.TemperatureUnits.SelectedValue as UnitOfMeasure;
                 if (temp != null) {
-                    await this.device.Measurement.WriteReadDefaultUnit(Category.Temp, temp);
+                    await this.device.Measurement.WriteReadDefaultUnit(Category.Temperature, temp);
                     update = true;
                 }
                 var volFlow = this.dialog.VolFlowUnits.SelectedValue as UnitOfMeasure;
                 if (volFlow != null) {
-                    await this.device.Measurement.WriteReadDefaultUnit(Category.VolFlow, volFlow);
+                    await this.device.Measurement.WriteReadDefaultUnit(Category.VolumetricFlow, volFlow);
                     update = true;
                 }
                 var massFlow = this.dialog.MassFlowUnits.SelectedValue as UnitOfMeasure;
@@ -119,7 +119,7 @@ namespace FlowVision.Views.Dialogs {
                 }
                 var volUh = this.dialog.VolUnits.SelectedValue as UnitOfMeasure;
                 if (volUh != null) {
-                    await this.device.Measurement.WriteReadDefaultUnit(Category.VolumeUh, volUh);
+                    await this.device.Measurement.WriteReadDefaultUnit(Category.Volume, volUh);
                     update = true;
                 }
                 var mass = this.dialog.MassUnits.SelectedValue as UnitOfMeasure;
@@ -158,9 +158,9 @@ namespace FlowVision.Views.Dialogs {
         async Task IWriteTotalizer() {
             try {
                 var type = this.dialog.TotalizerType.SelectedItem;
-                // Only a real TotalizerType other than Unknown is written; no selection or Unknown
-                // leaves the device setting untouched and shows no message.
-                if ((type is Cyvira.Core.Data.TotalizerType tt) && tt != Cyvira.Core.Data.TotalizerType.Unknown) {
+                // Only a real TotalizerType is written; no selection leaves the device setting
+                // untouched and shows no message.
+                if (type is Cyvira.Core.Data.TotalizerType tt) {
                     await this.device.Totalizer.WriteReadType(tt);
                     await this.dialog.UpdateTotalizer(this.device);
                 }

@@ -1,9 +1,6 @@
 using Cyvira.Core;
 using Cyvira.Core.Data;
 using Cyvira.Core.Util;
-using Cyvira.WPF.Controls.Device;
-using Cyvira.WPF.Devices;
-using FlowVision.Managers;
 using FlowVision.ViewModels;
 using NLog;
 using System;
@@ -53,7 +50,7 @@ namespace FlowVision.Views.Dialogs
                 {
                     PIDType type = (PIDType)PIDTypes.SelectedValue;
                     PID pid;
-                    if (type == PIDType.PD)
+                    if (type == PIDType.PDF)
                     {
                         Option<int> p = StringUtil.ParseInt(PValue.Text);
                         if (!p.HasValue(out int pValue))
@@ -71,7 +68,7 @@ namespace FlowVision.Views.Dialogs
 
                         pid = new PDF(pValue, dValue);
                     }
-                    else if (type == PIDType.PDD2)
+                    else if (type == PIDType.PDDI)
                     {
                         Option<int> p = StringUtil.ParseInt(PValue.Text);
                         if (!p.HasValue(out int pValue))
@@ -123,7 +120,7 @@ namespace FlowVision.Views.Dialogs
                 Mouse.OverrideCursor = Cursors.Wait;
 
                 object value = ControlType.SelectedValue;
-                ControlType? controlType = value as ControlType;
+                ControlType controlType = value as ControlType;
                 // With no selection, or a selection that is not a ControlType, nothing is written
                 // but the setpoint source and control type are still reloaded.
                 if (controlType != null)
@@ -131,13 +128,10 @@ namespace FlowVision.Views.Dialogs
                     // Update available control type prevents selection of unavailable control types, so we don't need to verify.
                     await device.PausePolling(async () =>
                     {
-                        // The scheme is captured before the write so SwitchControlFamily can
-                        // compare it with the type read back by Refresh; taking it after the write
-                        // would lose the prior family.
-                        Cyvira.Core.Data.ControlScheme old = device.Type.SnapshotControlScheme();
-                        await device.Control.WriteReadControlType(controlType);
-                        await device.Type.Refresh();
-                        device.SwitchControlFamily(old);
+                        // The data frame layout follows the control type, so it is re-read after
+                        // the write.
+                        await device.Control.WriteReadType(controlType);
+                        await device.DataFrame.Refresh();
                     });
                 }
 
@@ -192,9 +186,9 @@ namespace FlowVision.Views.Dialogs
                     return;
                 }
 
-                // The reading is built from the selected unit's ID and the raw value, so a rate of
-                // 5 with a per-second unit is sent as 5 in that unit.
-                Named<UnitOfMeasure>? timeUnitWrapped = SetpointRampTimeUnit.SelectedItem as Named<UnitOfMeasure>;
+                // The reading carries the selected time unit and the raw value, so a rate of 5
+                // with a per-second unit is sent as 5 in that unit.
+                Named<UnitOfMeasure> timeUnitWrapped = SetpointRampTimeUnit.SelectedItem as Named<UnitOfMeasure>;
                 if (timeUnitWrapped == null)
                 {
                     manager.MessageManager.ShowOK("Setpoint ramp rate must specify a time unit", "Message");
@@ -205,7 +199,7 @@ namespace FlowVision.Views.Dialogs
                 // return with a message.
                 try
                 {
-                    await device.Control.WriteSetpointMaxRampRate(new Reading(Statistic.Raw, timeUnitWrapped.Value.ID, rateValue));
+                    await device.Control.WriteSetpointMaxRampRate(new Reading(new MeasurementInfo(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.VolFlow), timeUnitWrapped.Value), rateValue));
                     await UpdateSetpointRamp(device);
                 }
                 catch (Exception ex)

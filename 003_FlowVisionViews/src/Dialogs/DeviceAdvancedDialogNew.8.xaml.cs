@@ -1,10 +1,8 @@
-using FlowVision.Converters;
 using System.Windows;
 using System.Threading.Tasks;
 using Cyvira.Core.Devices;
 using Cyvira.Core.Data;
 using Cyvira.Core.Util;
-using static FlowVision.Utility.UiUtil;
 using System.Linq;
 using System;
 using System.Collections.Generic;
@@ -12,19 +10,13 @@ using FlowVision.ViewModels;
 using Telerik.Windows.Controls;
 using System.Collections.Immutable;
 using SciChart.Charting.Model.DataSeries;
-using Cyvira.Core.Devices.ModbusConnections;
 using Cyvira.Core.Commands;
 using Cyvira;
 using MaterialDesignThemes.Wpf;
-using FlowVision.Controls.AntennaBars;
-using FlowVision.Settings;
 using System.IO.Compression;
 using System.Windows.Controls;
 
-using PF = SciChart.Charting.Model.ChartSeries.PaletteFactory;
-using PP = SciChart.Charting.Model.ChartSeries.PaletteProvider;
 using Gas = Cyvira.Core.Data.Gas;
-using FlowVision.ExperimentWizard;
 
 namespace FlowVision.Views.Dialogs {
   public partial class DeviceAdvancedDialogNew {
@@ -44,8 +36,8 @@ namespace FlowVision.Views.Dialogs {
       // The name is set on the UI thread because the reloads may continue off it.
       await Dispatcher.InvokeAsync(() => { DeviceName.Text = device.NameOrDefault; });
 
-      await SafeHandle(async () => await UpdateType(device));
-      await SafeHandle(async () => await UpdateValveMode(device));
+      await SafeHandle(async () => await UpdateControlType(device));
+      await SafeHandle(async () => await UpdateValveOffset(device));
       await SafeHandle(async () => await UpdateTotalizer(device));
       await SafeHandle(async () => await UpdateSetpointRamp(device));
       await SafeHandle(async () => await UpdatePIDType(device));
@@ -68,7 +60,7 @@ namespace FlowVision.Views.Dialogs {
 
       // The builder's fields are cleared only when the device accepts the blend, so a rejected
       // blend can be corrected and resent.
-      var success = await device.Gas.COMPOSER.AddBlend(blend);
+      var success = await ((Cyvira.Core.Commands.Gas)device.Gas).COMPOSER.AddBlend(blend);
       if (success) {
         NewMixtureGases.Clear();
         ComposerBlendNameTextBox.Clear();

@@ -1,5 +1,4 @@
 using Cyvira.Core.Commands;
-using Cyvira.Core.Commands.EEPROM;
 using Cyvira.Core.Data;
 using Cyvira.Core.Devices;
 using Cyvira.Core.Util;
@@ -48,93 +47,13 @@ namespace FlowVision.Views.Dialogs
 
         public ObservableCollection<ComposedGasViewModel> NewMixtureGases;
 
-        #region controls
+        private static readonly NLog.Logger Log = NLog.LogManager.GetCurrentClassLogger();
 
-        internal Grid MainGrid;
-        internal ListView NavMenu;
-        internal StackPanel ConnectionPanel;
-        internal TextBox DeviceNameTextbox;
-        internal ComboBox ConnectionType;
-        internal UniformGrid SerialPortPanel;
-        internal ComboBox COMPort;
-        internal ComboBox BaudRate;
-        internal ComboBox DeviceID;
-        internal TextBox PollingRate;
-        internal ToggleButton SaveConnectionValuesToggle;
-        internal Button ConnectionCancel;
-        internal Button ConnectionApply;
-        internal Grid UnitsPanel;
-        internal ComboBox PressureUnits;
-        internal ComboBox TemperatureUnits;
-        internal ComboBox VolFlowUnits;
-        internal ComboBox MassFlowUnits;
-        internal ComboBox VolUnits;
-        internal ComboBox MassUnits;
-        internal StackPanel Averaging;
-        internal TextBox FlowAverage;
-        internal TextBox PressureAverage;
-        internal StackPanel STPPanel;
-        internal TextBox STPTemp;
-        internal TextBox STPPress;
-        internal StackPanel NTPPanel;
-        internal TextBox NTPTemp;
-        internal TextBox NTPPress;
-        internal Button MeasurementsCancel;
-        internal Button MeasurementsApply;
-        internal ListViewItem Control;
-        internal Grid ControlPanel;
-        internal ComboBox SetpointSource;
-        internal ComboBox ControlType;
-        internal Grid ValveOffsetPanel;
-        internal TextBox ValveOffset;
-        internal Grid SetpointRampRatePanel;
-        internal TextBox SetpointRampRateTB;
-        internal TextBlock SetpointRampFlowUnit;
-        internal ComboBox SetpointRampTimeUnit;
-        internal Grid PIDPanel;
-        internal ComboBox PIDTypes;
-        internal TextBox PValue;
-        internal TextBox DValue;
-        internal TextBox IValue;
-        internal TextBlock ILabel;
-        internal Grid AutoTarePanel;
-        internal ToggleButton AutoTareEnabled;
-        internal TextBox AutoTareDelay;
-        internal Button ControlCancel;
-        internal Button ControlApply;
-        internal ListViewItem ComposerTab;
-        internal Grid ComposerBlendsPanel;
-        internal ListView ComposerBlendsListView;
-        internal StackPanel NoMixturesPanel;
-        internal Grid ComposerAddBlendPanel;
-        internal ComboBox ComposerAddBlendGasSelect;
-        internal TextBox ComposerAddBlendGasPercentTextbox;
-        internal Button BalancePercentButton;
-        internal Button ComposerAddGasButton;
-        internal ListView ComposerAddBlendListView;
-        internal TextBlock NewMixInvalidText;
-        internal Grid AddBlendTextPanel;
-        internal TextBox ComposerBlendNameTextBox;
-        internal Button ComposerAddBlendButton;
-        internal ListViewItem TotalizerTab;
-        internal Grid TotalizerPanel;
-        internal ComboBox TotalizerType;
-        internal Button TotalizerCancel;
-        internal Button TotalizerApply;
-        internal ListViewItem EEPROMTab;
-        internal Grid EEPROMPanel;
-        internal ToggleButton SaveSetpointEEPROM;
-        internal ToggleButton SaveGasEEPROM;
-        internal Button EEPROMCancel;
-        internal Button EEPROMApply;
-        internal Button RefreshButton;
-        internal Button DeleteButton;
-        internal TextBlock DeviceName;
-        internal StackPanel NotConnected;
-        internal Button CloseButton;
-        internal ContentPresenter SettingsPresenter;
-
-        #endregion
+        private AppManagerFV manager => Manager.Value.RequireValue("Not connected.");
+        private Unique<Device> unique => Device.RequireValue("Not connected.");
+        private Device device => unique.Value;
+        private ModbusConnection mc => device.Connection as ModbusConnection;
+        private DeviceAdvancedDialogNew dialog => this;
 
 
         /// <summary>
@@ -167,7 +86,7 @@ namespace FlowVision.Views.Dialogs
             // Only time-interval units with an ID of 60 or more are offered for the ramp rate.
             // UpdateSetpointRamp matches the device's unit against this same list, so a unit
             // outside it leaves the selection empty.
-            setpointRampTimeUnits = FeatureProperties.Units.TimeInterval.Table.Where(x => x.ID >= 60).Select(ObjectUtil.Named);
+            setpointRampTimeUnits = FeatureProperties.Units.TimeInterval.Table.Where(x => x.ID >= 60).Select(x => x.Named(x.Name)).ToList();
             SetpointRampTimeUnit.SetItemsSource(setpointRampTimeUnits);
 
             PressureUnits.ItemsSource = FeatureProperties.Units.Pressure.Table;
@@ -184,17 +103,12 @@ namespace FlowVision.Views.Dialogs
             VolUnits.DisplayMemberPath = "Name";
             MassUnits.DisplayMemberPath = "Name";
 
-            ComposerAddBlendGasSelect.SelectionChanged += delegate
-            {
-                CheckComposerAddMixtureValid();
-            };
+            TotalizerType.ItemsSource = new[] { Cyvira.Core.Data.TotalizerType.Volume, Cyvira.Core.Data.TotalizerType.Mass };
+            PIDTypes.SetItemsSource(new Named<PIDType>[] { ObjectUtil.Named(PIDType.PDF, "PD/PDF"), ObjectUtil.Named(PIDType.PDDI, "PDDI") });
 
-            TotalizerType.ItemsSource = new[] { Cyvira.Core.Data.TotalizerType.Volumetric, Cyvira.Core.Data.TotalizerType.Mass };
-            PIDTypes.SetItemsSource(new Named<PIDType>[] { ObjectUtil.Named(PIDType.PD_PDF, "PD/PDF"), ObjectUtil.Named(PIDType.PDDI, "PDDI") });
-
+            DeviceName.Text = device.NameOrDefault;
             if (device.HasCustomName)
             {
-                DeviceName.Text = device.NameOrDefault;
                 DeviceNameTextbox.Text = device.NameOrDefault;
             }
 
@@ -211,34 +125,30 @@ namespace FlowVision.Views.Dialogs
                 if (mc.CompatibleBaudsOnly.HasValue(out var onlyCompat) && onlyCompat)
                 {
                     BaudRate.ItemsSource = BaudRates.Compatible;
-                    if (BaudRates.Compatible.Any(x => x == mc.Baud))
-                        BaudRate.SelectedItem = BaudRates.Compatible.FirstOrDefault(x => x == mc.Baud);
+                    if (BaudRates.Compatible.Any(x => x == mc.BaudRate))
+                        BaudRate.SelectedItem = BaudRates.Compatible.FirstOrDefault(x => x == mc.BaudRate);
                 }
                 else
                 {
-                    BaudRate.SelectedItem = BaudRates.Basis.FirstOrDefault(x => x == mc.Baud);
+                    BaudRate.SelectedItem = BaudRates.Basis.FirstOrDefault(x => x == mc.BaudRate);
                 }
 
             }
             else if (device.Connection is BLEConnection)
             {
+                ConnectionType.SelectedIndex = 1;
                 COMPort.Visibility = Visibility.Hidden;
                 BaudRate.Visibility = Visibility.Hidden;
             }
 
             // For gas devices, the composer blend list is kept live from the device's table
-            // results. The subscription is disposed when the window closes. The Composer tab shows
-            // only while at least one blend exists.
-            if (device.Type == DeviceType.Gas)
-                WPFUtil.DisposeOnWindowClose(((Cyvira.Core.Commands.Gas)device.Gas).COMPOSER.ReadTable.Results
-                    .Select(x => x.Select(z => new ComposerGasViewModel(z)).ToImmutableList())
+            // results. The subscription is disposed when the window closes. The Composer tab is
+            // shown by UpdateComposerBlends on firmware that supports mixtures.
+            if (device.Gas is Cyvira.Core.Commands.Gas gas)
+                WPFUtil.DisposeOnWindowClose(gas.COMPOSER.ReadTable.Results
+                    .Select(ToComposerGasViewModels)
                     .ObserveOnWPF()
-                    .Subscribe(x =>
-                {
-                    ComposerBlendsListView.ItemsSource = x;
-                    ComposerTab.Visibility = x.Any() ? Visibility.Visible : Visibility.Hidden;
-                    NoMixturesPanel.Visibility = !x.Any() ? Visibility.Visible : Visibility.Hidden;
-                }), this);
+                    .Subscribe(ShowComposerBlends), this);
 
             // IDs 65 to 90 are the letters A to Z. The extended symbols are appended only when
             // that setting is on.
@@ -249,111 +159,27 @@ namespace FlowVision.Views.Dialogs
             DeviceID.SelectedItem = device.DeviceID;
 
             PollingRate.Text = ((int)device.PollingRate.TotalMilliseconds).ToString();
-            CloseButton.Click += delegate
-            {
-            };
-
             RefreshButton.ClickWait(Refresh);
 
 
-
-            BalancePercentButton.Click += delegate
-            {
-                ComposerAddBlendGasSelect.SelectedIndex = -1;
-                CheckComposerAddMixtureValid();
-            };
 
             ComposerAddBlendButton.ClickWait(async () =>
             {
                 // A fixed one-second wait runs before the blend is created.
                 await Task.Delay(1000);
 
-                await device.Gas.COMPOSER.CreateGasBlend.IntoOtherMemoryLocations(ComposerBlendNameTextBox.Text, NewMixtureGases);
-
-                NewMixtureGases.Clear();
-                ComposerAddBlendGasSelect.SelectedIndex = -1;
+                await AddComposerBlend();
                 await Refresh();
             });
 
-            ComposerAddGasButton.Click += delegate
-            {
-                // New gases start at 0 percent. A mixture only becomes valid once the percentages
-                // are filled in to total 100.
-                NewMixtureGases.Add(new ComposedGasViewModel(((Named<Cyvira.Core.Data.Gas>)ComposerAddBlendGasSelect.SelectedItem).Value, 0));
-                ComposerAddBlendGasSelect.SelectedIndex = -1;
-                CheckComposerAddMixtureValid();
-            };            
+            // These flags are set on any selection change after this point, including the ones
+            // made programmatically (e.g. when Refresh narrows the baud list).
+            DeviceID.SelectionChanged += IDSelectionChanged;
+            BaudRate.SelectionChanged += BaudSelectionChanged;
 
-            // These flags are set on any selection change, including the ones made
-            // programmatically during Connect.
-            DeviceID.SelectionChanged += delegate { IDChangedSinceConnected = true; };
-            BaudRate.SelectionChanged += delegate { BaudChangedSinceConnected = true; };
-
-            DeleteButton.ClickWait(async () =>
-            {
-                var result = manager.MessageManager.ShowYesNoCancel("Delete the selected gas blend?");
-                if (result == ResultOption.Yes)
-                {
-
-                    // Deletion recalls memory location "0D" and then rewrites the PID setpoint
-                    // values to volatile memory. The list is refreshed afterwards.
-                    await device.Gas.COMPOSER.RecallGasBlend.WithMemoryLocation("0D");
-                    await WritePidSetpointValues.ToVolatileMemory(device, manager);
-                    await Refresh();
-                }
-            });
-
-            ConnectionApply.ClickWait(async () =>
-            {
-                var name = DeviceNameTextbox.Text;
-                // An empty name box clears the custom name instead of storing an empty string.
-                if (!name.IsEmpty())
-                    device.Name = name;
-                else
-                    device.Name = null;
-
-                // Connection settings are taken from the form only for "Serial Port". For any
-                // other type, the existing ID, port, baud and polling rate are kept.
-                var connectionType = ((TextBlock)ConnectionType.SelectedItem).Text;
-                if (connectionType == "Serial Port")
-                {
-                    device.DeviceID = (string)DeviceID.SelectedValue;
-                    if (device.IsModbus() && device.Connection is ModbusConnection mc2)
-                    {
-                        mc2.COMPort = (string)COMPort.SelectedValue;
-                        mc2.Baud = (int)BaudRate.SelectedValue;
-                    }
-
-                    // A polling rate that does not parse as an integer is ignored. The previous
-                    // rate then stays in effect.
-                    var pollingRate = PollingRate.Text.ToIntInvariant();
-                    if (pollingRate.HasValue)
-                        device.PollingRate = TimeSpan.FromMilliseconds(pollingRate.Value);
-                }
-
-                // A conflicting device only produces a warning. The connection is still attempted.
-                var hasConflictingDevice = manager.HasOther(device);
-                if (hasConflictingDevice)
-                    manager.MessageManager.ShowOK("Conflicting device detected. If connection fails or device loses communication please change values and reconnect.");
-
-                // Settings are saved before connecting, so they persist even if the connection
-                // fails.
-                if (SaveConnectionValuesToggle.IsChecked == true)
-                    manager.Settings.Save(device, SaveTo.Connection);
-
-                await device.ConnectWithLogging();
-
-                if (connectionType == "BLE")
-                {
-                    ((TextBlock)this.ConnectionType.SelectedItem).Text = "Serial Port";
-                }
-
-                COMPort.Visibility = Visibility.Visible;
-                BaudRate.Visibility = Visibility.Visible;
-                UnitsPanel.IsEnabled = true;
-
-                manager.DeviceChanged();
-            });
+            // Delete removes the device itself (as in the BASIS dialog); blends are removed from
+            // their own rows. Connection settings are applied by ApplyChanges_Click (XAML).
+            DeleteButton.ClickWait(DeleteDeviceAsync);
 
             MeasurementsCancel.ClickWait(Refresh);
 
@@ -362,85 +188,85 @@ namespace FlowVision.Views.Dialogs
                 var success = true;
                 // Each unit and field step runs on its own, so one failure does not stop the rest.
                 // Any failure turns on the single warning at the end.
-                var steps = new Action[]
+                var steps = new Func<Task>[]
                 {
-                    () => {
+                    async () => {
                         if (PressureUnits.SelectedIndex != -1)
                         {
-                            device.Units.Pressure.Source.OrDefault().IfHasValue(x => x(((Named<UnitOfMeasure>)PressureUnits.SelectedItem).Value));
+                            await device.Measurement.WriteReadDefaultUnit(Category.Pressure, (UnitOfMeasure)PressureUnits.SelectedItem);
                         }
                     },
-                    () => {
+                    async () => {
                         if (TemperatureUnits.SelectedIndex != -1)
                         {
-                            device.Units.Temperature.Source.OrDefault().IfHasValue(x => x(((Named<UnitOfMeasure>)TemperatureUnits.SelectedItem).Value));
+                            await device.Measurement.WriteReadDefaultUnit(Category.Temperature, (UnitOfMeasure)TemperatureUnits.SelectedItem);
                         }
                     },
-                    () => {
+                    async () => {
                         if (VolFlowUnits.SelectedIndex != -1)
                         {
-                            device.Units.VolumetricFlow.Source.OrDefault().IfHasValue(x => x(((Named<UnitOfMeasure>)VolFlowUnits.SelectedItem).Value));
+                            await device.Measurement.WriteReadDefaultUnit(Category.VolumetricFlow, (UnitOfMeasure)VolFlowUnits.SelectedItem);
                         }
                     },
-                    () => {
+                    async () => {
                         if(MassFlowUnits.SelectedIndex != -1)
                         {
-                            device.Units.MassFlow.Source.OrDefault().IfHasValue(x => x(((Named<UnitOfMeasure>)MassFlowUnits.SelectedItem).Value));
+                            await device.Measurement.WriteReadDefaultUnit(Category.MassFlow, (UnitOfMeasure)MassFlowUnits.SelectedItem);
                         }
                     },
-                    () => {
+                    async () => {
                         if(VolUnits.SelectedIndex != -1)
                         {
-                            device.Units.Volume.Source.OrDefault().IfHasValue(x => x(((Named<UnitOfMeasure>)VolUnits.SelectedItem).Value));
+                            await device.Measurement.WriteReadDefaultUnit(Category.Volume, (UnitOfMeasure)VolUnits.SelectedItem);
                         }
 
                     },
-                    () => {
+                    async () => {
                         if(MassUnits.SelectedIndex !=-1)
                         {
-                            device.Units.Mass.Source.OrDefault().IfHasValue(x => x(((Named<UnitOfMeasure>)MassUnits.SelectedItem).Value));
+                            await device.Measurement.WriteReadDefaultUnit(Category.Mass, (UnitOfMeasure)MassUnits.SelectedItem);
                         }
 
                     },
-                    () => {
+                    async () => {
                         var flowResult = FlowAverage.Text;
                         // Blank fields are skipped. Text that does not parse is sent as 0.
-                        if (!string.IsNullOrWhiteSpace(flowResult) && device.FlowAveraging.Source.OrDefault().TryGetValue(out var setter))
-                            setter(flowResult.ToIntInvariant() ?? 0);
+                        if (!string.IsNullOrWhiteSpace(flowResult))
+                            await device.Flow.WriteReadAveragingMS(flowResult.ParseInt().Or(() => 0));
                     },
-                    () => {
+                    async () => {
                         var pressResult = PressureAverage.Text;
-                        if (!string.IsNullOrWhiteSpace(pressResult) && device.PressureAveraging.Source.OrDefault().TryGetValue(out var setter))
-                            setter(pressResult.ToIntInvariant() ?? 0);
+                        if (!string.IsNullOrWhiteSpace(pressResult))
+                            await device.Pressure.WriteReadAveragingMS(pressResult.ParseInt().Or(() => 0));
                     },
-                    () => {
-                        if (!STPTemp.Text.IsWhitespace()) {
-                            // Reference-condition fields accept integers only. Unparseable text
-                            // becomes 0, and a missing setter makes the step do nothing.
-                            var stpTemp = STPTemp.Text.ToIntInvariant() ?? 0;
-                            device.Gas.ConditionsToSTP.Temperature.Source.TryGetValue(out var setter);
-                            setter?.Invoke(new SerializableWrapper<double>((double)stpTemp).Value);
+                    async () => {
+                        if (!string.IsNullOrWhiteSpace(STPTemp.Text)) {
+                            // Reference-condition fields accept integers only (pressure in atm).
+                            // Unparseable text becomes 0; the other half of the pair is kept.
+                            var stpTemp = STPTemp.Text.ParseInt().Or(() => 0);
+                            var stp = await device.STP.ReadSTP.ResultOrRun();
+                            await device.STP.WriteReadSTP(new Cyvira.Core.Data.STP(stpTemp, stp.PressPSIA));
                         }
                     },
-                    () => {
-                        if (!STPPress.Text.IsWhitespace()) {
-                            var stpPress = STPPress.Text.ToIntInvariant() ?? 0;
-                            device.Gas.ConditionsToSTP.Pressure.Source.TryGetValue(out var setter);
-                            setter?.Invoke(new SerializableWrapper<double>((double)stpPress).Value);
+                    async () => {
+                        if (!string.IsNullOrWhiteSpace(STPPress.Text)) {
+                            var stpPress = STPPress.Text.ParseInt().Or(() => 0);
+                            var stp = await device.STP.ReadSTP.ResultOrRun();
+                            await device.STP.WriteReadSTP(new Cyvira.Core.Data.STP(stp.TempC, ConvertPressure(stpPress)));
                         }
                     },
-                    () => {
-                        if (!NTPTemp.Text.IsWhitespace()) {
-                            var ntpTemp = NTPTemp.Text.ToIntInvariant() ?? 0;
-                            device.Gas.ConditionsToNTP.Temperature.Source.TryGetValue(out var setter);
-                            setter?.Invoke(new SerializableWrapper<double>((double)ntpTemp).Value);
+                    async () => {
+                        if (!string.IsNullOrWhiteSpace(NTPTemp.Text)) {
+                            var ntpTemp = NTPTemp.Text.ParseInt().Or(() => 0);
+                            var ntp = await device.STP.ReadNTP.ResultOrRun();
+                            await device.STP.WriteReadNTP(new Cyvira.Core.Data.STP(ntpTemp, ntp.PressPSIA));
                         }
                     },
-                    () => {
-                        if (!NTPPress.Text.IsWhitespace()) {
-                            var ntpPress = NTPPress.Text.ToIntInvariant() ?? 0;
-                            device.Gas.ConditionsToNTP.Pressure.Source.TryGetValue(out var setter);
-                            setter?.Invoke(new SerializableWrapper<double>((double)ntpPress).Value);
+                    async () => {
+                        if (!string.IsNullOrWhiteSpace(NTPPress.Text)) {
+                            var ntpPress = NTPPress.Text.ParseInt().Or(() => 0);
+                            var ntp = await device.STP.ReadNTP.ResultOrRun();
+                            await device.STP.WriteReadNTP(new Cyvira.Core.Data.STP(ntp.TempC, ConvertPressure(ntpPress)));
                         }
                     }
                 };
@@ -449,7 +275,7 @@ namespace FlowVision.Views.Dialogs
                 {
                     try
                     {
-                        step();
+                        await step();
                     }
                     catch (Exception)
                     {
@@ -457,19 +283,14 @@ namespace FlowVision.Views.Dialogs
                     }
                 }
 
-                device.RefreshAll();
+                // Not awaited; a failed device refresh is only logged.
+                _ = TryLogError(device.Refresh);
 
                 if (!success)
                 {
                     manager.MessageManager.ShowOK("There was a problem reading some fields from the device. Check the connection to the device.");
                 }
             });
-
-            PIDTypes.SelectionChanged += delegate
-            {
-                // PDDI shows its third gain as "V" instead of "I". Refresh sets the same label.
-                ILabel.Text = ((Named<PIDType>)PIDTypes.SelectedItem).Value == PIDType.PD_PDF ? "I" : "V";
-            };
 
             ControlCancel.ClickWait(Refresh);
 
@@ -482,134 +303,64 @@ namespace FlowVision.Views.Dialogs
                 {
 
                 async () => {
-                    var selection = (SetpointSource)SetpointSource.SelectedValue;
-                    var commandable = device.AsCommandable();
-                        switch (selection)
-                        {
-                            case Cyvira.Core.Data.SetpointSource.I2C:
-                                await commandable.SetpointSourceI2CCommand.Run();
-                                break;
-
-                            case Cyvira.Core.Data.SetpointSource.Serial:
-                                await commandable.SetpointSourceSerialCommand.Run();
-                                break;
-
-                            case Cyvira.Core.Data.SetpointSource.Analog:
-                                await commandable.SetpointSourceAnalogCommand.Run();
-                                break;
-
-                            case Cyvira.Core.Data.SetpointSource.Ethernet:
-                                await commandable.SetpointSourceEthernetCommand.Run();
-                                break;
-
-                            case Cyvira.Core.Data.SetpointSource.DeviceNet:
-                                await commandable.SetpointSourceDeviceNetCommand.Run();
-                                break;
-
-                            case Cyvira.Core.Data.SetpointSource.Profinet:
-                                await commandable.SetpointSourceProfinetCommand.Run();
-                                break;
-
-                            default:
-                                // Any source not listed above is treated as a preset index and
-                                // sent as its integer value.
-                                await commandable.PresetSetpointCommand.Run((SerializableWrapper<int>)selection);
-                                break;
-                        }
-
+                    var selection = (Cyvira.Core.Data.SetpointSource)SetpointSource.SelectedValue;
+                    await device.Control.WriteSetpointSource(selection);
                     },
                 async () => {
-                    // Control type is only written when the device reports a serial setpoint
-                    // source. For any other source this step is skipped and cannot affect the
-                    // success flag.
-                    if(device.ControlLoop.SetpointSource != Cyvira.Core.Data.SetpointSource.Serial) return;
+                    // Control type is only written when the device reports a serial (digital)
+                    // setpoint source. For any other source this step is skipped.
+                    if(await device.Control.ReadSetpointSource.Run() != Cyvira.Core.Data.SetpointSource.Digital) return;
 
                     var selection = (ControlType)ControlType.SelectedValue;
-                    Command<Void, ResultOption> command;
-                    if (selection == Cyvira.Core.Data.ControlType.PressureControlClosed)
-                        command = device.ControlLoop.Type.PressureControlClosedCommand;
-                    else if (selection == Cyvira.Core.Data.ControlType.PressureControlOpen)
-                        command = device.ControlLoop.Type.PressureControlOpenCommand;
-                    else if (selection == Cyvira.Core.Data.ControlType.FlowControlClosed)
-                        command = device.ControlLoop.Type.FlowControlClosedCommand;
-                    else if (selection == Cyvira.Core.Data.ControlType.VolumetricControlClosed)
-                        command = device.ControlLoop.Type.VolumetricControlClosedCommand;
-                    else if (selection == Cyvira.Core.Data.ControlType.MassControlClosed)
-                        command = device.ControlLoop.Type.MassControlClosedCommand;
-                    else //shouldn't hit this, just a safety measure
-                        command = device.ControlLoop.Type.FlowControlClosedCommand;
-
-                    // A pressure device always gets the closed-loop pressure command, whatever the
-                    // combo box holds. The selection above matters only for non-pressure devices.
-                    if (device.IsPressureDevice(out var pressureDevice))
-                    {
-                        command = pressureDevice.AsCommandable().ControlLoop.Type.PressureControlClosedCommand;
-                    }
-
-                    // Success is assigned here rather than ANDed, so this result overwrites any
-                    // failure recorded by the setpoint-source step. Only a result of No counts as
-                    // success for this step.
-                    success = (await command.Run()) == ResultOption.No;
+                    await WriteControlType(selection);
                 },
                 async () => {
-                    var noValveOffset = ((string)ValveOffset.Text).IsWhitespace();
+                    var noValveOffset = string.IsNullOrWhiteSpace(ValveOffset.Text);
                     if(noValveOffset) return;
 
-                    //Have to do this weird dance because the UM304 with Gas Valve reports Profinet as one of it's setpoint options, but doesn't support Profinet
-                    var selection = (SetpointSource)SetpointSource.SelectedValue;
-                    var manufacture = await device.ManufactureInfo.Read.ResultOrRun();
-                    // The valve offset is not sent for Analog or Display sources. It is also not
-                    // sent for Profinet when the serial number starts with "UM-". Because && binds
-                    // tighter than ||, the serial-number test applies to the Profinet case alone.
-                    if (!(selection == Cyvira.Core.Data.SetpointSource.Analog || selection == Cyvira.Core.Data.SetpointSource.Display || selection == Cyvira.Core.Data.SetpointSource.Profinet && device.SerialNumber.Value.Original.StartsWith("UM-")))
-                        await device.AsCommandable().ValveOffsetCommand.Run((SerializableWrapper<double>)((string)ValveOffset.Text).ToIntInvariant().Value);
+                    var selection = (Cyvira.Core.Data.SetpointSource)SetpointSource.SelectedValue;
+                    // The valve offset is not sent for Analog or front-panel sources.
+                    if (!(selection == Cyvira.Core.Data.SetpointSource.Analog || selection == Cyvira.Core.Data.SetpointSource.FrontPanel))
+                        await device.Control.WriteReadValveDriveOffsetPercent(ValveOffset.Text.ParseInt().RequireValue("Valve offset"));
                 },
                 async () => {
-                    // The ramp rate is sent in the device's current volumetric flow unit, per the
-                    // selected time unit. Both the text and the time unit must be present.
-                    if (!SetpointRampRateTB.Text.IsWhitespace() && !SetpointRampTimeUnit.SelectedItem.IsNull())
+                    // The ramp rate is sent in the device's control unit, per the selected time
+                    // unit. Both the text and the time unit must be present.
+                    if (!string.IsNullOrWhiteSpace(SetpointRampRateTB.Text) && SetpointRampTimeUnit.SelectedItem != null)
                     {
-                        await device.AsCommandable().ControlLoop.SetpointMaxRampRate.Run(new SerializableTuple<Reading, UnitOfMeasure>
-                        {
-                            Value = new Reading(((string)SetpointRampRateTB.Text).ToIntInvariant().Value, device.Units.VolumetricFlow.Active.Value, device.FlowType.Active),
-                            Second = ((Named<UnitOfMeasure>)SetpointRampTimeUnit.SelectedItem).Value
-                        });
+                        await device.Control.WriteSetpointMaxRampRate(new Reading(
+                            new MeasurementInfo(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.VolFlow), ((Named<UnitOfMeasure>)SetpointRampTimeUnit.SelectedItem).Value),
+                            SetpointRampRateTB.Text.ParseInt().RequireValue("Setpoint ramp rate")));
                     }
                 },
                 async () => {
                     var selection = ((Named<PIDType>)PIDTypes.SelectedItem).Value;
-                    if(selection == PIDType.PD_PDF)
+                    // The gains parse as integers only, and RequireValue throws on empty or
+                    // non-numeric text. The surrounding try/catch turns that into a failure.
+                    if(selection == PIDType.PDF)
                     {
-                        var command = FlowControlClosedPDPDFCommand.Specify(device);
-                        // The gains parse as integers only, and .Value throws on empty or
-                        // non-numeric text. The surrounding try/catch turns that into a failure.
-                        await command.Run((
-                            _P: (SerializableWrapper<double>)((string)PValue.Text).ToIntInvariant().Value,
-                            _D: (SerializableWrapper<double>)((string)DValue.Text).ToIntInvariant().Value,
-                            _I: (SerializableWrapper<double>)((string)IValue.Text).ToIntInvariant().Value
+                        await device.PID.WriteRead(new PDF(
+                            PValue.Text.ParseInt().RequireValue("P"),
+                            DValue.Text.ParseInt().RequireValue("D")
                         ));
                     }
                     else if(selection == PIDType.PDDI)
                     {
-                        var command = FlowControlClosedPDDICommand.Specify(device);
-                        await command.Run((
-                            _P: (SerializableWrapper<double>)((string)PValue.Text).ToIntInvariant().Value,
-                            _D: (SerializableWrapper<double>)((string)DValue.Text).ToIntInvariant().Value,
-                            _I: (SerializableWrapper<double>)((string)IValue.Text).ToIntInvariant().Value
+                        await device.PID.WriteRead(new PDDI(
+                            PValue.Text.ParseInt().RequireValue("P"),
+                            DValue.Text.ParseInt().RequireValue("D"),
+                            IValue.Text.ParseInt().RequireValue("I")
                         ));
                     }
                 },
                 async () => {
-                    // Auto-tare enable is always written. The delay is sent only when auto-tare is
-                    // enabled and the value is a defined AutoTareDelay member. Otherwise success
-                    // is cleared.
-                    await device.AsCommandable().ControlLoop.AutoTareModification.Read.Run();
-                    await device.AsCommandable().AutoTareEnabledCommand.Run(new SerializableWrapper<bool>((bool)AutoTareEnabled.IsChecked));
-                    if ((bool)AutoTareEnabled.IsChecked && !AutoTareDelay.Text.IsWhitespace())
+                    // Auto-tare enable is always written. The delay (seconds) is sent only when
+                    // auto-tare is enabled and the text parses; otherwise success is cleared.
+                    await device.Tare.WriteReadAutoTare(AutoTareEnabled.IsChecked == true);
+                    if (AutoTareEnabled.IsChecked == true && !string.IsNullOrWhiteSpace(AutoTareDelay.Text))
                     {
-                        var autoTareDelay = ((string)AutoTareDelay.Text).ToIntInvariant() ?? 0;
-                        if (Enum.IsDefined(typeof(AutoTareDelay), autoTareDelay))
-                            await device.AsCommandable().AutotareDelayCommand.Run((AutoTareDelay)autoTareDelay);
+                        if (AutoTareDelay.Text.ParseDouble().HasValue(out var autoTareDelay))
+                            await device.Tare.WriteReadAutoTareSeconds(autoTareDelay);
                         else
                             success = false;
                     }
@@ -627,7 +378,8 @@ namespace FlowVision.Views.Dialogs
                     }
                 }
 
-                device.RefreshAll();
+                // Not awaited; a failed device refresh is only logged.
+                _ = TryLogError(device.Refresh);
 
                 if (!success)
                 {
@@ -642,31 +394,23 @@ namespace FlowVision.Views.Dialogs
                 var success = true;
                 try
                 {
-                    // Index 0 maps to totalizer type 1 and index 1 maps to type 2. With no
-                    // selection, only the peak-flow reset runs.
+                    // Index 0 maps to totalizer type 1 (volume) and index 1 maps to type 2
+                    // (mass). With no selection, nothing is written.
                     var selection = TotalizerType.SelectedIndex;
 
                     if (selection == 0)
-                        await device.AsCommandable().TotalizerCommand.Run((
-                            _Type: ((SerializableWrapper<int>)1),
-                            _ResetOnPowerUp: (SerializableWrapper<bool>)((bool)TotalizerOnPowerUp.IsChecked)
-                        ));
+                        await device.Totalizer.WriteReadType(Cyvira.Core.Data.TotalizerType.Volume);
 
                     else if (selection == 1)
-                        await device.AsCommandable().TotalizerCommand.Run((
-                            _Type: ((SerializableWrapper<int>)2),
-                            _ResetOnPowerUp: (SerializableWrapper<bool>)((bool)TotalizerOnPowerUp.IsChecked)
-                        ));
-
-                    // The peak flow is reset on every apply, whatever totalizer type was chosen.
-                    await device.AsCommandable().ResetPeakFlowCommand.Run();
+                        await device.Totalizer.WriteReadType(Cyvira.Core.Data.TotalizerType.Mass);
                 }
                 catch
                 {
                     success = false;
                 }
 
-                device.RefreshAll();
+                // Not awaited; a failed device refresh is only logged.
+                _ = TryLogError(device.Refresh);
 
                 if (!success)
                 {
@@ -676,31 +420,8 @@ namespace FlowVision.Views.Dialogs
 
             EEPROMCancel.ClickWait(Refresh);
 
-            EEPROMApply.ClickWait(async () =>
-            {
-                if (SaveSetpointEEPROM.IsChecked == true)
-                {
-                    // The preset setpoint is read and written straight back. This stores the
-                    // current value in permanent memory without changing it.
-                    await device.AsCommandable().WritePresetSetpointCommand.Run((await device.AsCommandable().ReadPresetSetpointCommand.Run<SerializableWrapper<int>>()));
-                }
-
-                if (SaveGasEEPROM.IsChecked == true)
-                {
-                    // The active gas is written back the same way as the setpoint, using the value
-                    // just read.
-                    await device.AsCommandable().WriteActiveGasCommand.Run((await device.AsCommandable().ReadActiveGasCommand.Run()));
-
-                    // The gas table is copied into a fixed array of 20 entries. Slots past the
-                    // length read back stay at their default. If the device returns more than 20
-                    // entries, CopyTo throws.
-                    var zeroGasTable = new EEPROMGasS[20];
-                    (await device.AsCommandable().ReadGasTableCommand.Run()).CopyTo(zeroGasTable, 0);
-
-                    await device.AsCommandable().WriteGasTableCommand.Run(zeroGasTable.ToImmutableArray());
-                }
-                device.RefreshAll();
-            });
+            // Each toggle sets whether the device keeps its setpoint / gas after a power cycle.
+            EEPROMApply.Click += btn_Store_Click;
 
             // This call is not awaited. Connect returns while the first load is still running.
             Refresh();
@@ -768,70 +489,39 @@ namespace FlowVision.Views.Dialogs
                         {
                             BaudRate.ItemsSource = BaudRates.Compatible;
                         });
-                        ((ModbusConnection)device.Connection).CompatibleBaudsOnly = true;
+                        if (device.Connection is ModbusConnection modbus)
+                            modbus.CompatibleBaudsOnly = true;
                     }
 
-                    await Dispatcher.InvokeAsync(MeasurementPanel);
-                    await Dispatcher.InvokeAsync(() => SetpointRampRatePanel.Visibility);
-
-                    if (version.Is6VPlus)
+                    await TryLogError(async () => await UpdateUnits(device));
+                    await TryLogError(async () => await UpdateAveraging(device));
+                    await TryLogError(async () =>
                     {
-                        await TryLogError(async () =>
+                        // The STP and NTP panels show only where the device has them.
+                        var stpAvailable = await device.STP.STPAvailable.ResultOrRun();
+                        var ntpAvailable = await device.STP.NTPAvailable.ResultOrRun();
+                        await Dispatcher.InvokeAsync(() =>
                         {
-                            // The setpoint source and the preset are read in parallel, and both
-                            // must finish before they are interpreted.
-                            var setpointTask = device.Control.SetpointSource.Read.Run();
-                            var presetTask = device.Control.PresetSetpoint.Read.Run();
-                            await Task.WhenAll(setpointTask, presetTask);
-                            var (setpointReading, setpointUnit) = setpointTask.Result;
-                            var (presetReading, _) = presetTask.Result;
-
-                            var containsSetpoint = FeatureProperties.InterpretControlSetpointSource(setpointReading.Value.Value, presetReading.Value.Value, out var setting, out var preset);
-
-                            // A null setting is treated as 0 so the comparisons below stay valid.
-                            if (setting.IsNull())
-                                setting = 0;
-
-                            var sourceUnit = setpointUnit.ID == setting;
-                            var presetUnit = presetReading.Info.Unit.Select(x => x.ID == preset.ID).OrDefault();
-                            Action setComboBox = null;
-                            if (!sourceUnit)
-                            {
-                                if (!presetUnit)
-                                {
-                                    // A setting from 156 to 218 inclusive selects Preset. Other
-                                    // unmatched settings show an error text only when a setpoint
-                                    // was found.
-                                    if (setting >= 156 && setting <= 218)
-                                        setComboBox = () => SetpointSource.SelectedItem = SetpointSourceSelection.Preset;
-                                    else if (containsSetpoint)
-                                        setComboBox = () => SetpointSource.Text = $"Error - Unknown ({setting}/{preset})";
-                                }
-                                else
-                                {
-                                    setComboBox = () => SetpointSource.SelectedItem = ((SetpointSourceSelection)setting.Value);
-                                    // The preset constant is written only when the preset ID falls
-                                    // inside 156 to 218.
-                                    for (var i = 156; i <= 218; i++)
-                                    {
-                                        if (i == preset.ID)
-                                            await device.Control.PresetSetpoint.Constant(Flow.In(Flow.Preset(i)));
-                                    }
-                                }
-                            }
-                            else
-                            {
-                                setComboBox = () => SetpointSource.Text = device.Control.SetpointSource.Read.Info.OptionFor(setting.Value).OrDefault;
-                            }
-
-                            if (setComboBox != null)
-                                await Dispatcher.InvokeAsync(setComboBox);
+                            STPPanel.Visibility = stpAvailable ? Visibility.Visible : Visibility.Collapsed;
+                            NTPPanel.Visibility = ntpAvailable ? Visibility.Visible : Visibility.Collapsed;
                         });
-                    }
+                        if (stpAvailable)
+                            await UpdateSTP(device);
+                        if (ntpAvailable)
+                            await UpdateNTP(device);
+                    });
 
                     await TryLogError(async () =>
                     {
-                        await device.ValveOffsetPolicty.Read.ResultOrRun();
+                        // Available types are loaded before the selection so the current type is
+                        // one the list can show.
+                        await UpdateAvailableControlTypes(device);
+                        await UpdateSetpointSource(device);
+                        await UpdateControlType(device);
+                    });
+
+                    await TryLogError(async () =>
+                    {
                         await UpdateValveOffset(device);
                     });
 
@@ -842,76 +532,51 @@ namespace FlowVision.Views.Dialogs
                     
                     await TryLogError(async () =>
                     {
-                        var constants = await device.Control.LoopPIDConstants.Read.ResultOrRun();
-                        var setting = constants as PDPDFPIDConstants;
+                        var constants = await device.PID.Read.ResultOrRun();
+                        var setting = constants as PDF;
                         // Constants that are not PD/PDF are cast to PDDI. Any other type throws,
                         // and TryLogError records that.
-                        if (setting.IsNull())
+                        if (setting == null)
                         {
                             await Dispatcher.InvokeAsync(() =>
                             {
                                 PIDTypes.SelectedValue = PIDType.PDDI;
 
-                                PValue.Text = ((PDDIPIDConstants)constants).P.ToStringFull();
-                                DValue.Text = ((PDDIPIDConstants)constants).D.ToStringFull();
-                                IValue.Text = ((PDDIPIDConstants)constants).V.ToStringFull();
-
-                                ILabel.Text = "V";
+                                PValue.Text = ((PDDI)constants).P.ToString();
+                                DValue.Text = ((PDDI)constants).D.ToString();
+                                IValue.Text = ((PDDI)constants).I.ToString();
                             });
                         }
                         else
                         {
                             await Dispatcher.InvokeAsync(() =>
                             {
-                                PIDTypes.SelectedValue = PIDType.PD_PDF;
+                                PIDTypes.SelectedValue = PIDType.PDF;
 
-                                PValue.Text = setting.P.ToStringFull();
-                                DValue.Text = setting.D.ToStringFull();
-                                IValue.Text = setting.I.ToStringFull();
-
-                                ILabel.Text = "I";
+                                PValue.Text = setting.P.ToString();
+                                DValue.Text = setting.D.ToString();
                             });
                         }
 
                     });
 
+                    await TryLogError(async () => await UpdateAutoTare(device));
 
-                    await TryLogError(async () => await ReadAutoTare(device));
-
-                    await TryLogError(async () => await ReadTotalizer(device));
+                    await TryLogError(async () => await UpdateTotalizer(device));
 
                     await TryLogError(async () =>
                     {
-                        if (device.IsGasDevice(out var gasDevice))
-                        {
-                            var compTable = await gasDevice.AsCommandable().COMPOSER.ReadTable.Results;
-                            await Dispatcher.InvokeAsync(() => ComposerTab.Visibility = compTable.Any() ? Visibility.Visible : Visibility.Hidden);
-                            await Dispatcher.InvokeAsync(() => NoMixturesPanel.Visibility = compTable.Any() ? Visibility.Hidden : Visibility.Visible);
-                        }
+                        await UpdateComposerBlends(device);
                     });
 
                     await TryLogError(async () =>
                     {
-                        Named<SaveFeatureCapabilities> source, gas;
                         // Saving to permanent memory is shown only for firmware 7.6.0 and later.
                         // Below that, the panel is collapsed.
                         if (version.AtLeast(7, 6, 0))
                         {
-                            source = await device.Control.PresetSource.Save.Read.ResultOrRun();
-                            gas = await device.Gas.GasEeprom.Save.Read.ResultOrRun();
-                            await Dispatcher.InvokeAsync(() =>
-                            {
-                                // A toggle is checked unless its capability is cleared, unreadable
-                                // or not saveable. It can be changed only when readable with
-                                // defaults.
-                                SaveSetpointEEPROM.SetValue(source.Value != SaveFeatureCapabilities.ReadableButCleared && source.Value != SaveFeatureCapabilities.NotReadable && source.Value != SaveFeatureCapabilities.NotSaveable);
-                                SaveSetpointEEPROM.IsEnabled = source.Value == SaveFeatureCapabilities.ReadableWithDefaults;
-                                SaveGasEEPROM.SetValue(gas.Value != SaveFeatureCapabilities.ReadableButCleared && gas.Value != SaveFeatureCapabilities.NotReadable && gas.Value != SaveFeatureCapabilities.NotSaveable);
-                                SaveGasEEPROM.IsEnabled = gas.Value == SaveFeatureCapabilities.ReadableWithDefaults;
-                                // The panel is hidden when both features are unreadable, or when
-                                // both are not saveable.
-                                EEPROMPanel.Visibility = (gas.Value == SaveFeatureCapabilities.NotReadable && source.Value == SaveFeatureCapabilities.NotReadable) || (gas.Value == SaveFeatureCapabilities.NotSaveable && source.Value == SaveFeatureCapabilities.NotSaveable) ? Visibility.Collapsed : Visibility.Visible;
-                            });
+                            await UpdateEEPROM(device);
+                            await Dispatcher.InvokeAsync(() => EEPROMPanel.Visibility = Visibility.Visible);
                         }
                         else
                         {
@@ -947,6 +612,21 @@ namespace FlowVision.Views.Dialogs
                     }
                 }
             });
+        }
+
+        /// <summary>
+        /// Runs one section of Refresh; a failure is logged and the next section still runs.
+        /// </summary>
+        private static async Task TryLogError(Func<Task> body)
+        {
+            try
+            {
+                await body();
+            }
+            catch (Exception ex)
+            {
+                Log.Warn(ex, "Failed to load a device setting.");
+            }
         }
 
         /// <summary>

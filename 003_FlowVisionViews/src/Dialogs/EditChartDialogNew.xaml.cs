@@ -186,9 +186,9 @@ namespace FlowVision.Views.Dialogs
 
                     foreach (var device in devices)
                     {
-                        // Only DataFrame devices add series. Any other selected device is skipped
-                        // without a message.
-                        if (device.Value.Type == DeviceType.DataFrame)
+                        // Only Cyvira devices (they have a data frame) add series. Any other
+                        // selected device is skipped without a message.
+                        if (device.Value is Device)
                         {
                             // Each device is read in turn and awaited, so a slow device delays the
                             // rest of the import.
@@ -328,8 +328,7 @@ namespace FlowVision.Views.Dialogs
                 LogSelectionPanel.Visibility = System.Windows.Visibility.Collapsed;
                 Apply.Visibility = System.Windows.Visibility.Collapsed;
                 Import.Visibility = System.Windows.Visibility.Visible;
-                // Streaming devices are left out of the import list.
-                var devices = manager.DeviceManager.Devices.Where(x => x.Value.Type != DeviceType.Streaming).Select(x => x.Selectable(false));
+                var devices = manager.DeviceManager.Devices.Select(x => x.Selectable(false));
                 Devices.ItemsSource = devices;
             });
 

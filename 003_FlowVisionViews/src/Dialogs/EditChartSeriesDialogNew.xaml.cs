@@ -3,7 +3,7 @@ using Cyvira.Core.Util;
 using Cyvira.Core.Values;
 using Cyvira.WPF.Util;
 using FlowVision.Model;
-using FlowVision.Views.Nodes;
+using Cyvira.WPF.Views.Nodes;
 using MaterialDesignThemes.Wpf;
 using System;
 using System.Reactive.Linq;
@@ -45,21 +45,21 @@ namespace FlowVision.Views.Dialogs
         /// </summary>
         private static readonly System.Drawing.Color[] DefaultDrawingColors = new System.Drawing.Color[]
         {
-            System.Drawing.Color.FromArgb(0x01, 0x64, 0x39, 0xe5),
-            System.Drawing.Color.FromArgb(0x01, 0x31, 0x63, 0xd8),
-            System.Drawing.Color.FromArgb(0x01, 0x37, 0x88, 0x11),
-            System.Drawing.Color.FromArgb(0x01, 0x53, 0xc6, 0xef),
-            System.Drawing.Color.FromArgb(0x01, 0xe9, 0x14, 0x51),
-            System.Drawing.Color.FromArgb(0x01, 0xce, 0x7e, 0x2b),
-            System.Drawing.Color.FromArgb(0x01, 0x3d, 0xd1, 0x88),
-            System.Drawing.Color.FromArgb(0x01, 0x85, 0x24, 0x05),
-            System.Drawing.Color.FromArgb(0x01, 0xc2, 0x0d, 0xa6),
-            System.Drawing.Color.FromArgb(0x01, 0x9d, 0xc7, 0x21),
-            System.Drawing.Color.FromArgb(0x01, 0xfc, 0xe2, 0x6c),
-            System.Drawing.Color.FromArgb(0x01, 0xe2, 0x8d, 0xe2),
-            System.Drawing.Color.FromArgb(0x01, 0x21, 0x27, 0x73),
-            System.Drawing.Color.FromArgb(0x01, 0xd9, 0x59, 0x2b),
-            System.Drawing.Color.FromArgb(0x01, 0x42, 0xfe, 0x00),
+            System.Drawing.Color.FromArgb(0xFF, 0x64, 0x39, 0xe5),
+            System.Drawing.Color.FromArgb(0xFF, 0x31, 0x63, 0xd8),
+            System.Drawing.Color.FromArgb(0xFF, 0x37, 0x88, 0x11),
+            System.Drawing.Color.FromArgb(0xFF, 0x53, 0xc6, 0xef),
+            System.Drawing.Color.FromArgb(0xFF, 0xe9, 0x14, 0x51),
+            System.Drawing.Color.FromArgb(0xFF, 0xce, 0x7e, 0x2b),
+            System.Drawing.Color.FromArgb(0xFF, 0x3d, 0xd1, 0x88),
+            System.Drawing.Color.FromArgb(0xFF, 0x85, 0x24, 0x05),
+            System.Drawing.Color.FromArgb(0xFF, 0xc2, 0x0d, 0xa6),
+            System.Drawing.Color.FromArgb(0xFF, 0x9d, 0xc7, 0x21),
+            System.Drawing.Color.FromArgb(0xFF, 0xfc, 0xe2, 0x6c),
+            System.Drawing.Color.FromArgb(0xFF, 0xe2, 0x8d, 0xe2),
+            System.Drawing.Color.FromArgb(0xFF, 0x21, 0x27, 0x73),
+            System.Drawing.Color.FromArgb(0xFF, 0xd9, 0x59, 0x2b),
+            System.Drawing.Color.FromArgb(0xFF, 0x42, 0xfe, 0x00),
         };
 
         private bool Connected;
@@ -129,7 +129,7 @@ namespace FlowVision.Views.Dialogs
             SeriesColorPick.Click += (sender, e) => { SeriesColorPopup.IsOpen = !SeriesColorPopup.IsOpen; };
 
             var numericNode = new NumericDynamicValueNode(depth: 0, manager,
-                userValue: series.Match(
+                initial: series.Match(
                     () => new TypedOption<UserValue<double>>(manager.NodeManagerFV.DefaultNumericValueType),
                     x => TypedOption.From(x.Value)));
             Value.Children.Add(numericNode.Element);

@@ -3,6 +3,7 @@ using Cyvira.Core.References;
 using Cyvira.Core.Util;
 using Cyvira.Core.Values;
 using Cyvira.WPF.Util;
+using Cyvira.WPF.Views.Nodes;
 using FlowVision.Model;
 using FlowVision.Views.Nodes;
 using System;

@@ -265,12 +265,9 @@ namespace FlowVision.Views.Dialogs
                     var devices = Devices.Items.OfType<Selectable<Unique<IDevice>>>().Where(x => x.IsSelected).Select(x => x.Value).ToList();   //those devices selected
                     foreach (var device in devices)
                     {
-                        // if the device is of instrument type
-                        if (device.Value.Type == DeviceType.Instrument)
+                        // Only Cyvira devices have a data frame to import from.
+                        if (device.Value is Device)
                         {
-                            // The cast assumes every instrument-type device is a Device; any other
-                            // implementation throws here and the whole import is abandoned with
-                            // the error.
                             var frameInfo = await ((Device)device.Value).DataFrame.ReadInfo.Run(3);    // stats of the custom data frame
                             // Only numeric statistics are imported, and a statistic listed twice
                             // in the frame gives one entry, keyed by its name.

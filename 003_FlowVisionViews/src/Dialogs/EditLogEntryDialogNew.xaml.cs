@@ -5,7 +5,7 @@ namespace FlowVision.Views.Dialogs
   using Cyvira.Core.Values;
   using Cyvira.WPF.Util;
   using FlowVision.Model;
-  using FlowVision.Views.Nodes;
+  using Cyvira.WPF.Views.Nodes;
   using System;
   using System.Reactive;
   using System.Reactive.Linq;

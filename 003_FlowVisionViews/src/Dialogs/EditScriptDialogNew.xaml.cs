@@ -11,8 +11,8 @@ using Cyvira.Core.Devices;
 using Cyvira.Core.Messaging;
 using Cyvira.Core.Scripts;
 using Cyvira.Core.Util;
-using Cyvira.Core.Util.Reactive;
 using Cyvira.WPF.Util;
+using Cyvira.WPF.Views.Nodes;
 using FlowVision.Model;
 using FlowVision.Views.Nodes;
 using Microsoft.Win32;
@@ -185,7 +185,7 @@ namespace FlowVision.Views.Dialogs
                     var exOpt = exDev.Somes().Distinct().Where(x => !ExistingDevices.Value.Or(() => ImmutableList<IDevice>.Empty).Contains(x)).ToImmutableList();
                     var c = await Task.WhenAll(exOpt.Select(async device =>
                     {
-                        if (device.Type == DeviceType.Traditional)
+                        if (device.Type == DeviceType.Cyvira)
                         {
                             var d = (Device)device;
 
@@ -213,7 +213,7 @@ namespace FlowVision.Views.Dialogs
                             // read may have skipped the gas read.
                             foreach (IDevice device in c.Where(x => x.save).Select(x => x.device))
                             {
-                                if (device.Type != DeviceType.Traditional)
+                                if (device.Type != DeviceType.Cyvira)
                                     continue;
 
                                 await ((Device)device).EEPROM.WriteReadSaveSetpoint(false);

@@ -4,6 +4,7 @@ using Cyvira.Core.Data;
 using Cyvira.Core.Devices;
 using Cyvira.Core.Util;
 using Cyvira.Core.Values;
+using Cyvira.WPF.Views.Nodes;
 using FlowVision.Model;
 using Newtonsoft.Json;
 using System;

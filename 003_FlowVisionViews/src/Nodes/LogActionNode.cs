@@ -5,7 +5,7 @@ using Cyvira.Core.Services;
 using Cyvira.Core.Util;
 using Cyvira.Core.Values;
 using Cyvira.WPF.Util;
-using Cyvira.WPF.Views;
+using Cyvira.WPF.Views.Nodes;
 using FlowVision.Model;
 using MaterialDesignThemes.Wpf;
 using System;

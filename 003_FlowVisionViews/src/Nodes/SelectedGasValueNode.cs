@@ -1,6 +1,7 @@
 using Cyvira.Core.Values;
 using Cyvira.Core.Values.Devices;
 using Cyvira.Core.Util;
+using Cyvira.WPF.Views.Nodes;
 using FlowVision.Model;
 
 namespace FlowVision.Views.Nodes {

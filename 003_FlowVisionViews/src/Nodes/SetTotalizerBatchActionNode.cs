@@ -4,10 +4,14 @@ using Cyvira.Core.Data;
 using Cyvira.Core.Devices;
 using Cyvira.Core.Util;
 using Cyvira.Core.Values;
+using Cyvira.WPF.Views.Nodes;
 using FlowVision.Model;
 using Cyvira.Core.Timing;
 using Newtonsoft.Json;
 using System;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
 using Cyvira.WPF.Util;
 
@@ -19,6 +23,48 @@ namespace FlowVision.Views.Nodes
         private readonly ValueNode<double> BatchSize;
         private readonly ComboBox Unit;
         private readonly Signal<Option<Statistic>> BatchSizeStatistic;
+
+        public SetTotalizerBatchActionNode(int depth, AppManagerFV manager, Option<SetTotalizerBatchAction> initial) : base(depth, manager, initial.Map(x => (DeviceAction)x))
+        {
+            BatchSizeStatistic = SignalUtil.Signal(Option<Statistic>.None);
+            BatchSizeHeader = new Label { Content = "Batch Size", VerticalAlignment = VerticalAlignment.Center, FontSize = 20 };
+            BatchSize = new NumericDynamicValueNode(depth + 1, manager, initial.Match(() => new TypedOption<UserValue<double>>(typeof(ConstantNumericValue)), x => TypedOption.From(x.Value)));
+            Unit = NodeManagerFV.HintComboBox("Unit");
+            Unit.MinWidth = 150;
+            Unit.SetItemsSource(StatisticValueNode.UnitItems(Option<Statistic>.None));
+            var savedUnit = initial.Match(() => Option<UnitOfMeasure>.None, x => x.Unit);
+            Unit.SelectedValue = savedUnit;
+
+            // The units follow the batch size statistic the chosen device reports; the saved unit
+            // is selected once its statistic's units are listed.
+            Device.SelectedDevice
+                .Select(device => Observable.FromAsync(() => ReadBatchSizeStatistic(device)))
+                .Switch()
+                .ObserveOnWPF()
+                .Subscribe(x => x.IfSome(s =>
+                {
+                    var selected = Unit.SelectedValue ?? savedUnit;
+                    BatchSizeStatistic.Value = s;
+                    Unit.SetItemsSource(StatisticValueNode.UnitItems(s));
+                    Unit.SelectedValue = selected;
+                }))
+                .DisposeOnWindowClose(Element);
+
+            Panel.Children.Add(BatchSizeHeader.Also(x => x.Margin = new Thickness(10, 0, 0, 0)));
+            Panel.Children.Add(BatchSize.Element.Also(x => x.Margin = new Thickness(10, 0, 0, 0)));
+            Panel.Children.Add(Unit.Also(x => x.Margin = new Thickness(10, 0, 0, 0)));
+        }
+
+        private static async Task<Option<Statistic>> ReadBatchSizeStatistic(Option<IDevice> device)
+        {
+            var batchSize = device.HasValue(out var value) ? value switch
+            {
+                BASISDevice basis => await Option.Try(() => basis.Totalizer.ReadBatchSize.ResultOrRun()),
+                CODADevice coda => await Option.Try(() => coda.Totalizer.ReadBatchSize.ResultOrRun()),
+                _ => Option<Measurement>.None,
+            } : Option<Measurement>.None;
+            return batchSize.Map(x => x.Info.Statistic);
+        }
 
         /// <summary>
         /// Batch support depends on firmware: BASIS needs 2.8.0 or later, CODA 2.5.5 or later with

@@ -118,7 +118,7 @@ namespace FlowVision.Model
 		public FlowVision.Views.Nodes.NodeManagerFV NodeManagerFV { get; }
 		public ImmutableList<StandardGas> GasDensityTableStandard { get; set; }
 		public ImmutableList<NonStandardFluid> GasDensityTableNonstandard { get; set; }
-		public FlowVision.Views.Nodes.NodeManagerFV NodeManager => NodeManagerFV;
+		public override FlowVision.Views.Nodes.NodeManagerFV NodeManager => NodeManagerFV;
 
 		/// <summary> Indicates whether any scripts or user events exist </summary>
 		public bool HasAutomation => ScriptManager.Scripts.Any() || UserEventManager.UserEvents.Any();

@@ -26,3 +26,11 @@ namespace FlowVision.ViewModels
         private Brush _greenBrush = new SolidColorBrush(Colors.Green);
     }
 }
+
+namespace FlowVision.ViewModels
+{
+    public class ValveDriveLabelViewModel : DefaultTickLabelViewModel
+    {
+        public Brush Foreground { get; set; }
+    }
+}

@@ -100,6 +100,15 @@ namespace FlowVision.Views
             manager.IsDownloadingUpdateChanged.ObserveOnWPF().Subscribe(downloading =>
                 UpdateProgress.Visibility = downloading ? Visibility.Visible : Visibility.Collapsed);
             manager.UpdateProgressChanged.ObserveOnWPF().Subscribe(percent => UpdateProgress.Value = percent);
+            var notificationCount = 0;
+            manager.NotificationManager.NotificationsChanges.ObserveOnWPF().Subscribe(notifications =>
+            {
+                if (notifications.Count > notificationCount)
+                {
+                    WPFUtil.ShowUniqueChildWindow<NotificationWindowNew>(x => x.Connect(manager));
+                }
+                notificationCount = notifications.Count;
+            });
         }
 
         /// <summary>

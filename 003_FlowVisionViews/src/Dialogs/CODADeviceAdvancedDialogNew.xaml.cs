@@ -3,11 +3,12 @@ using Cyvira.Core.Util;
 using Cyvira.WPF.Util;
 using FlowVision.Model;
 using System;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace FlowVision.Views.Dialogs
 {
-    public partial class EditCODADeviceDialog : Window
+    public partial class CODADeviceAdvancedDialogNew : Window
     {
         /// <summary>
         /// Guards against Connect being called twice, which would attach duplicate handlers.
@@ -17,7 +18,7 @@ namespace FlowVision.Views.Dialogs
         public Option<Unique<CODADevice>> Device => _Device.Value;
         private readonly Locked<Option<Unique<CODADevice>>> _Device = LockedUtil.Locked(Option<Unique<CODADevice>>.None);
 
-        public EditCODADeviceDialog()
+        public CODADeviceAdvancedDialogNew()
         {
             InitializeComponent();
         }
@@ -38,28 +39,20 @@ namespace FlowVision.Views.Dialogs
             }
         }
 
-        public void Connect(AppManagerFV manager, Unique<CODADevice> unique)
+        /// <summary>
+        /// Reloads the controls from the device's stored settings.
+        /// </summary>
+        public Task Refresh()
         {
-            Dispatcher.VerifyAccess();
+            return Dispatcher.InvokeAsync(() => { if (Device.HasValue(out var unique)) { Fill(unique.Value); } }).Task;
+        }
 
-            if (Connected) { throw new InvalidOperationException("UI already connected."); }
-            Connected = true;
-
-            _Device.Value = unique;
-
-            var device = unique.Value;
-
+        private void Fill(CODADevice device)
+        {
             // Only a custom name fills the box; leaving it empty keeps the default naming.
-            if (device.HasCustomName) { DeviceName.Text = device.NameOrDefault; }
+            DeviceName.Text = device.HasCustomName ? device.NameOrDefault : "";
 
-            ConnectionType.SetItemsSource(new Named<Type>[] {
-                typeof(ModbusConnection).Named("Modbus RTU"),
-            });
             ConnectionType.SelectedValue = device.Connection.GetType();
-
-            COMPort.ItemsSource = ModbusConnection.Ports;
-
-            BaudRate.ItemsSource = new int[] { 9600, 19200, 38400, 57600, 115200, 230400, 460800, 921600, 1000000, 1500000 };
 
             if (device.Connection is ModbusConnection modbusConnection)
             {
@@ -72,6 +65,28 @@ namespace FlowVision.Views.Dialogs
             DeviceID.Text = device.DeviceID.ToString();
 
             PollingRate.Text = ((int)device.PollingRate.TotalMilliseconds).ToString();
+        }
+
+        public void Connect(AppManagerFV manager, Unique<CODADevice> unique)
+        {
+            Dispatcher.VerifyAccess();
+
+            if (Connected) { throw new InvalidOperationException("UI already connected."); }
+            Connected = true;
+
+            _Device.Value = unique;
+
+            var device = unique.Value;
+
+            ConnectionType.SetItemsSource(new Named<Type>[] {
+                typeof(ModbusConnection).Named("Modbus RTU"),
+            });
+
+            COMPort.ItemsSource = ModbusConnection.Ports;
+
+            BaudRate.ItemsSource = new int[] { 9600, 19200, 38400, 57600, 115200, 230400, 460800, 921600, 1000000, 1500000 };
+
+            Fill(device);
 
             Cancel.Click += (sender, e) => { Close(); };
 

@@ -183,7 +183,7 @@ namespace Cyvira.WPF.Views
                         OutputQueue.Enqueue("Script complete.");
                         OutputQueue.Enqueue("");
                     }
-                    catch (TaskCanceledException)
+                    catch (OperationCanceledException)
                     {
                         OutputQueue.Enqueue("");
                         OutputQueue.Enqueue("Script canceled.");

@@ -280,7 +280,7 @@ namespace FlowVision.Views
                         OutputQueue.Enqueue("Script complete.");
                         OutputQueue.Enqueue("");
                     }
-                    catch (TaskCanceledException)
+                    catch (OperationCanceledException)
                     {
                         OutputQueue.Enqueue("");
                         OutputQueue.Enqueue("Script canceled.");

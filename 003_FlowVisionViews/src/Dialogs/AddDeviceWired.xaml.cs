@@ -262,8 +262,8 @@ namespace FlowVision.Views.Dialogs
                         }
                         // A BASIS device's Modbus ID is read from the device itself before adding,
                         // using the first character of the chosen ID.
-                        var id = await device.ManufactureInfo.ReadModbusID.Run((char)selID[0]);
-                        device.ModbusID = id;
+                        var reply = await ((Cyvira.Core.Commands.ManufactureInfo)device.ManufactureInfo).ReadModbusIDViaASCII.Run(selID[0]);
+                        device.ModbusID = Convert.ToInt32(reply.Split('=')[1]);
                         await manager.DeviceManager.Add(device);
                         this.MessageQueue.Enqueue("Device added successfully", "VIEW", () => {
                             App.Current.MainWindow.Toolbox.TryForceOnView(device);

@@ -6,13 +6,17 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Cyvira.Core.Actions;
+using Cyvira.Core.Actions.Devices;
 using Cyvira.Core.CustomValues;
+using Cyvira.Core.Data;
+using Cyvira.Core.Devices;
 using Cyvira.Core.References;
 using Cyvira.Core.Scripts;
 using Cyvira.Core.Services;
 using Cyvira.Core.UserEvents;
 using Cyvira.Core.Util;
 using Cyvira.Core.Values;
+using Cyvira.Core.Values.Devices;
 using Xunit;
 
 namespace Cyvira.Core.Tests
@@ -25,21 +29,21 @@ namespace Cyvira.Core.Tests
 
         private static CustomValueManager Values => App.CustomValueManager;
 
-        private static async Task<(CustomNumericVariable Variable, CustomNumericVariableReference Reference)> Number(double initial)
+        internal static async Task<(CustomNumericVariable Variable, CustomNumericVariableReference Reference)> Number(double initial)
         {
             var unique = await Values.Add(new CustomNumericVariable("n" + Guid.NewGuid().ToString("N"), initial));
             return ((CustomNumericVariable)unique.Value, new CustomNumericVariableReference(unique.ID,
                 id => Values.CustomNumericVariables.TryFind(x => x.ID == id).Map(x => x.Value)));
         }
 
-        private static async Task<(CustomConditionVariable Variable, CustomConditionVariableReference Reference)> Flag(bool initial)
+        internal static async Task<(CustomConditionVariable Variable, CustomConditionVariableReference Reference)> Flag(bool initial)
         {
             var unique = await Values.Add(new CustomConditionVariable("c" + Guid.NewGuid().ToString("N"), initial));
             return ((CustomConditionVariable)unique.Value, new CustomConditionVariableReference(unique.ID,
                 id => Values.CustomConditionVariables.TryFind(x => x.ID == id).Map(x => x.Value)));
         }
 
-        private static ChangeCustomNumericVariableAction Increment(CustomNumericVariableReference variable) =>
+        internal static ChangeCustomNumericVariableAction Increment(CustomNumericVariableReference variable) =>
             new ChangeCustomNumericVariableAction(variable, new BinaryMathValue(
                 new CustomNumericVariableReferenceValue(variable), new ConstantNumericValue(1), BinaryMathOperator.Add));
 
@@ -196,6 +200,72 @@ namespace Cyvira.Core.Tests
 
             Assert.Contains("Failed to resolve", Assert.IsType<UserEventError>(reported).Error.Message);
             Assert.Equal(0, count.Value.ConstantValue);
+        }
+    }
+
+    public class ScriptSimulator : SimulatorFixture
+    {
+        public ScriptSimulator() : base("S:cyvira") { }
+    }
+
+    // The same, on a simulator device the app's DeviceManager holds.
+    public class DeviceScriptTests : IClassFixture<ScriptSimulator>
+    {
+        private static readonly AppManagerCore App = TestApp.Instance;
+        private readonly ScriptSimulator Sim;
+
+        public DeviceScriptTests(ScriptSimulator sim)
+        {
+            Sim = sim;
+        }
+
+        [Fact]
+        public async Task Script_SetsSetpointThroughDeviceVariable_CustomValuesReadDevice_MissingDeviceFails()
+        {
+            var devices = App.DeviceManager;
+            var values = App.CustomValueManager;
+            var device = new Device(default, "S", devices.FindSimilarOrKeep(new ModbusConnection(Sim.PortName, 19200)));
+            var added = await devices.Add(device);
+            try
+            {
+                // As the node editor and custom-value editor build them: references resolved by ID through the managers.
+                var deviceRef = new DeviceReference(added.ID, id => devices.Find(id).Map(x => x.Value));
+                Assert.True((await device.Control.ReadType.ResultOrRun()).HasControl(out var statistic));
+                var (count, countRef) = await ScriptTests.Number(0);
+                var (flag, flagRef) = await ScriptTests.Flag(false);
+                var target = await values.Add(new CustomDeviceVariable("t" + Guid.NewGuid().ToString("N"), new DeviceReference(Guid.NewGuid(), id => devices.Find(id).Map(x => x.Value))));
+                var targetValue = new CustomDeviceVariableReferenceValue(new CustomDeviceVariableReference(target.ID, id => values.CustomDeviceVariables.TryFind(x => x.ID == id).Map(x => x.Value)));
+                var reading = await values.Add(new CustomNumericValue("r" + Guid.NewGuid().ToString("N"), new StatisticValue(targetValue, statistic, default)));
+                var readingValue = new CustomNumericValueReferenceValue(new CustomNumericValueReference(reading.ID, id => values.CustomNumericValues.TryFind(x => x.ID == id).Map(x => x.Value)));
+                var reached = await values.Add(new CustomCondition("c" + Guid.NewGuid().ToString("N"), new NumericComparisonCondition(readingValue, new ConstantNumericValue(7), ComparisonOperator.GreaterThan)));
+                var reachedValue = new CustomConditionReferenceValue(new CustomConditionReference(reached.ID, id => values.CustomConditions.TryFind(x => x.ID == id).Map(x => x.Value)));
+                var info = new MeasurementInfo(statistic, default);
+                var script = new Script("Setpoints", ImmutableList.Create<UserAction>(
+                    new ChangeCustomDeviceVariableAction(new CustomDeviceVariableReference(target.ID, id => values.CustomDeviceVariables.TryFind(x => x.ID == id).Map(x => x.Value)), new ConstantDeviceValue(deviceRef)),
+                    new LoopCountAction(ImmutableList.Create<UserAction>(ScriptTests.Increment(countRef), new SetpointAction(targetValue,
+                        new BinaryMathValue(new CustomNumericVariableReferenceValue(countRef), new ConstantNumericValue(5), BinaryMathOperator.Multiply), info)), 2),
+                    new ConditionalAction(reachedValue, ImmutableList.Create<UserAction>(new ChangeCustomConditionVariableAction(flagRef, new ConstantCondition(true))), ImmutableList<UserAction>.Empty)));
+
+                var messages = new List<string>();
+                await script.Run(CancellationToken.None).Session.SubscribeAwait(x => messages.Add(x.Message));
+
+                Assert.Contains(messages, x => x.StartsWith("Applying Setpoint of 10 (default unit) to Device ("));
+                Assert.Equal(10, (await device.Control.ReadSetpoint.Run()).Value.RequireValue("setpoint"));
+                Assert.Equal((10.0, true, true), (await readingValue.GetValue(), await reachedValue.GetValue(), flag.Value.ConstantValue));
+                await device.Control.WriteReadSetpoint(0);
+                Assert.Equal((0.0, false), (await readingValue.GetValue(), await reachedValue.GetValue()));
+
+                await devices.Remove(added.ID);
+                var missing = new Script("Gone", ImmutableList.Create<UserAction>(new SetpointAction(new ConstantDeviceValue(deviceRef), new ConstantNumericValue(1), info)));
+                var error = await Assert.ThrowsAnyAsync<Exception>(() => missing.Run(CancellationToken.None).Session.SubscribeAwait(_ => throw new Exception("progress reported")));
+                Assert.Equal("Failed to resolve Device Reference.", error.Message);
+            }
+            finally
+            {
+                if (devices.Find(added.ID).HasValue(out _))
+                    await devices.Remove(added.ID);
+                await device.Connection.Close();
+            }
         }
     }
 }

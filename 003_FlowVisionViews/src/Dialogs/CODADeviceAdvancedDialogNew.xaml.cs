@@ -151,6 +151,7 @@ namespace FlowVision.Views.Dialogs
                             }
                             device.Name = nameOption;
                             device.DeviceID = id;
+                            device.AddressFromID = byte.Parse(id);
                             // The old connection is closed before it is swapped out; a port shared
                             // with other devices is reused through FindSimilar instead of opening
                             // a second handle.

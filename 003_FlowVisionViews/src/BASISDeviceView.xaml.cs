@@ -113,29 +113,28 @@ namespace FlowVision.Views
 
             WPFUtil.ClickWait(ResetTotalizerButton, async () =>
             {
-                await device.Totalizer.Reset();
+                await SafeExecute("Failed to reset totalizer.", () => device.Totalizer.Reset());
             });
             ValveControlButtonClose.Click += async (o, n) =>
             {
-                // 0 % drive closes the valve and 100 % opens it fully. Unlike the other actions,
-                // errors from these menu items are not caught here.
-                await device.Control.SetValveDriveSetpoint(0, true);
+                // 0 % drive closes the valve and 100 % opens it fully.
+                await SafeExecute("Failed to close valve.", () => device.Control.SetValveDriveSetpoint(0, true));
             };
             ValveControlButtonOpen.Click += async (o, n) =>
             {
-                await device.Control.SetValveDriveSetpoint(100, true);
+                await SafeExecute("Failed to open valve.", () => device.Control.SetValveDriveSetpoint(100, true));
             };
             ValveControlButtonHold.Click += async (o, n) =>
             {
-                await device.Control.SetValveDriveSetpoint(true);
+                await SafeExecute("Failed to hold valve.", () => device.Control.SetValveDriveSetpoint(true));
             };
             ValveControlButtonCancelClear.Click += async (o, n) =>
             {
-                await device.Control.SetValveDriveSetpoint(false);
+                await SafeExecute("Failed to cancel valve override.", () => device.Control.SetValveDriveSetpoint(false));
             };
             ClearValveDrive.Click += async (o, n) =>
             {
-                await device.Control.SetValveDriveSetpoint(false);
+                await SafeExecute("Failed to clear valve drive.", () => device.Control.SetValveDriveSetpoint(false));
             };
             WPFUtil.ClickWait(TotalizerBatchZero, async () =>
             {
@@ -228,7 +227,7 @@ namespace FlowVision.Views
                 {
                    if (GasSelector.SelectedItem is Gas g)
                     {
-                        await device.Gas.WriteCurrent(g);
+                        await SafeExecute("Failed to set gas.", () => device.Gas.WriteCurrent(g));
                     } 
                 }
                 
@@ -611,7 +610,7 @@ namespace FlowVision.Views
         readonly Subject<Unit> _Closed = new Subject<Unit>();
         public IObservable<Unit> Closed => _Closed.AsObservable();
 
-        public Locked<bool> ForceClose { get; }
+        public Locked<bool> ForceClose { get; } = LockedUtil.Locked(false);
 
         /// <summary>
         /// Stops pending refresh reads from starting and signals Closed, which DisposeOnClose uses

@@ -99,7 +99,8 @@ namespace FlowVision.Views
                         if (lines.Length < 2) {
                             return;
                         }
-                        var LatestVersion = parser.TryParse(lines[0]).Value;// the first line holds the latest version, the second the setup file
+                        if (!parser.TryParse(lines[0]).ToOption().HasValue(out var LatestVersion))// the first line holds the latest version, the second the setup file
+                            return;
 
                          LatestSetupPath = lines[1];
 

@@ -59,8 +59,9 @@ namespace FlowVision.Views
             DeviceName.SetResourceReference(TextBlock.ForegroundProperty, "CyviraText");
             EditDevice.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<DeviceAdvancedDialogNew>(x => x.Connect(manager, unique), x => x.Device.HasValue(out var u) && u == unique);
             DuplicateDevice.Click += (sender, e) => _OnDuplicate.OnNext(Unit.Default);
+            OptimizeDevice.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<ControlOptimizationDialog>(x => x.Connect(manager, unique));
             RefreshDevice.ClickWait(() => Refresh(true));
-            Tare.ClickWait(() => SafeExecute("Failed to tare.", device.Flow.Tare));
+            Tare.ClickWait(() => SafeExecute("Failed to tare.", device.Tare.All));
             ResetTotalizer.ClickWait(() => SafeExecute("Failed to reset totalizer.", device.Totalizer.Reset));
 
             ValveControlButtonOpen.Click += async (sender, e) => await SafeExecute("Failed to open valve.", () => device.Control.SetValveDriveSetpoint(100, true));
@@ -244,7 +245,7 @@ namespace FlowVision.Views
         readonly Subject<Unit> _Closed = new Subject<Unit>();
         public IObservable<Unit> Closed => _Closed.AsObservable();
 
-        public Locked<bool> ForceClose { get; }
+        public Locked<bool> ForceClose { get; } = LockedUtil.Locked(false);
 
         public bool Close()
         {

@@ -177,7 +177,7 @@ public partial class LogsView : IClose
                         }
                     };
 
-                    editButton.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<EditLogDialogNew>(x => x.Connect(manager, unique));
+                    editButton.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<EditLogDialogNew>(x => x.Connect(manager, unique), x => x.Log.HasValue(out var c) && c == unique);
 
                     // The toggle shows the record icon when checked and the pause icon when
                     // unchecked.

@@ -305,13 +305,13 @@ namespace FlowVision.Views {
                                 _ => Output.ScrollToEnd(),
                                 () => Output.ScrollToEnd());
                         }
-
-                        //Always unlock the UI when we finish.
-                        result.ObserveOnWPF().Subscribe(
-                            _ => {},
-                            _ => sending = false,
-                            () => sending = false);
                     }
+
+                    //Always unlock the UI when we finish.
+                    result.ObserveOnWPF().Subscribe(
+                        _ => {},
+                        _ => sending = false,
+                        () => sending = false);
 
                     //Always connect the observable.
                     result.Connect();

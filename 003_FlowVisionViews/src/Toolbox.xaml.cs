@@ -65,17 +65,17 @@ namespace FlowVision.Views
                 .Select(xs => xs.Where(y => y.Value.Type == DeviceType.Cyvira).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<Device>(x.ID, (Device)x.Value))))
                 .Subscribe(devices => RefreshSimpleNav(NavItemType.Devices, devices,
                     onEdit: device => WPFUtil.ShowUniqueChildWindow<DeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<Device>)device.Value)),
-                    onView: device => _OnViewDevice.OnNext((Unique<Device>)device.Value)));
+                    onView: device => _OnViewDevice.OnNext((Unique<Device>)device.Value), valueType: typeof(Unique<Device>)));
             manager.DeviceManager.DevicesChanges.ObserveOnWPF()
                 .Select(xs => xs.Where(y => y.Value.Type == DeviceType.BASIS).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<BASISDevice>(x.ID, (BASISDevice)x.Value))))
                 .Subscribe(basisDevices => RefreshSimpleNav(NavItemType.Devices, basisDevices,
                     onEdit: device => WPFUtil.ShowUniqueChildWindow<BASISDeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<BASISDevice>)device.Value)),
-                    onView: device => _OnViewBASISDevice.OnNext((Unique<BASISDevice>)device.Value)));
+                    onView: device => _OnViewBASISDevice.OnNext((Unique<BASISDevice>)device.Value), valueType: typeof(Unique<BASISDevice>)));
             manager.DeviceManager.DevicesChanges.ObserveOnWPF()
                 .Select(xs => xs.Where(y => y.Value.Type == DeviceType.CODA).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<CODADevice>(x.ID, (CODADevice)x.Value))))
                 .Subscribe(codaDevices => RefreshSimpleNav(NavItemType.Devices, codaDevices,
                     onEdit: device => WPFUtil.ShowUniqueChildWindow<CODADeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<CODADevice>)device.Value)),
-                    onView: device => _OnViewCODADevice.OnNext((Unique<CODADevice>)device.Value)));
+                    onView: device => _OnViewCODADevice.OnNext((Unique<CODADevice>)device.Value), valueType: typeof(Unique<CODADevice>)));
             // Only connections whose exact runtime type is one of these three get a terminal row;
             // subclasses of them are left out. These rows carry Guid.Empty because a connection
             // has no ID here.
@@ -159,7 +159,7 @@ namespace FlowVision.Views
             // Replaces all buttons of one category with a fresh button per item, keeping the
             // buttons of the other categories. onEdit adds the cog button and onView handles a
             // click on the row; either may be null, and then that action is left out.
-            void RefreshSimpleNav(NavItemType type, IEnumerable<NavItem> items, Action<NavItem> onEdit = null, Action<NavItem> onView = null)
+            void RefreshSimpleNav(NavItemType type, IEnumerable<NavItem> items, Action<NavItem> onEdit = null, Action<NavItem> onView = null, Type valueType = null)
             {
                 if (NavButtons == null)
                     NavButtons = new List<Button>();
@@ -167,16 +167,10 @@ namespace FlowVision.Views
                 var oldButtons = new List<Button>();
                 // The three device subscriptions all refresh under the Devices type, so matching
                 // on the type alone would let each one wipe out the buttons of the other two. Old
-                // buttons are matched by the runtime type of their wrapped value instead, taken
-                // from the first new item.
+                // buttons are matched by the runtime type of their wrapped value instead.
                 if (type == NavItemType.Devices)
                 {
-                    var firstItem = items.FirstOrDefault();
-                    // With an empty list there is no item to take a type from, so no old buttons
-                    // are removed. Buttons for the last device of a kind therefore stay listed
-                    // after that device is gone.
-                    if (firstItem != null)
-                        oldButtons = NavButtons.Where(item => ((NavItem)item.Tag).Value.GetType() == firstItem.Value.GetType()).ToList();
+                    oldButtons = NavButtons.Where(item => ((NavItem)item.Tag).Value.GetType() == valueType).ToList();
                 }
                 else
                 {

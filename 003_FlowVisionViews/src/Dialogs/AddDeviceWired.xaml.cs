@@ -682,6 +682,8 @@ namespace FlowVision.Views.Dialogs
                                     observer.OnNext(new StartSearchStatus(id, connection));
                                     if (await device.Exists())
                                     {
+                                        // As in the manual add, the Modbus ID is read over ASCII.
+                                        device.ModbusID = Convert.ToInt32((await ((Cyvira.Core.Commands.ManufactureInfo)device.ManufactureInfo).ReadModbusIDViaASCII.Run(id[0])).Split('=')[1]);
                                         observer.OnNext(new DeviceFoundStatus(device));
                                         count++;
                                     }

@@ -270,10 +270,10 @@ namespace FlowVision.Views.Dialogs {
 
                         var newConnection = new ModbusConnection(comPort, baudRate);
 
-                        // Checked against a temporary device built from the new name, ID and port.
-                        // A match stops the apply after the ID and baud writes above have already
-                        // gone to the device.
-                        if (manager.DeviceManager.FindSimilar(new BASISDevice(name, asciiID, newConnection)).HasValue(out var similar)) {
+                        // Checked against a temporary device built from the new IDs and port; this
+                        // device itself is left out. A match stops the apply after the ID and baud
+                        // writes above have already gone to the device.
+                        if (manager.DeviceManager.FindSimilar(new BASISDevice(name, asciiID, newConnection, modbusID: modbusID), x => x.ID != unique.ID).HasValue(out var similar)) {
                             manager.MessageManager.ShowOK($"Device with same configuration ({similar.Value.NameOrDefault}) already exists.", "Message");
                             return;
                         }

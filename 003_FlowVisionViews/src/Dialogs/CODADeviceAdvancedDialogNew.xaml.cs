@@ -142,9 +142,9 @@ namespace FlowVision.Views.Dialogs
                             if (!(BaudRate.SelectedItem is { } baudObj) || !(baudObj is int baudInt)) { manager.MessageManager.ShowOK("Must select baud rate.", "Message"); return; }
                             baud = baudInt;
                             var connection = new ModbusConnection(port, baud);
-                            // Another device with the same ID and connection settings blocks the
-                            // change.
-                            if (manager.DeviceManager.FindSimilar(new CODADevice(nameOption, id, connection), null).HasValue(out var other))
+                            // Another device (not this one) with the same ID and connection
+                            // settings blocks the change.
+                            if (manager.DeviceManager.FindSimilar(new CODADevice(nameOption, id, connection), x => x.ID != unique.ID).HasValue(out var other))
                             {
                                 manager.MessageManager.ShowOK($"Device with same configuration ({other.Value.NameOrDefault}) already exists.", "Message");
                                 return;

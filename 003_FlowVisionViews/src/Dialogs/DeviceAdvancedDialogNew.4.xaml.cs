@@ -68,8 +68,15 @@ namespace FlowVision.Views.Dialogs
                 // returns at once. The blend is removed only when the user answers Yes.
                 Task.Run(async () =>
                 {
-                    if (manager.MessageManager.ShowYesNo("Remove this mixture from the device?", "Confirm").Yes)
-                        await ((Cyvira.Core.Commands.Gas)device.Gas).COMPOSER.RemoveBlend(gas.ID);
+                    try
+                    {
+                        if (manager.MessageManager.ShowYesNo("Remove this mixture from the device?", "Confirm").Yes)
+                            await ((Cyvira.Core.Commands.Gas)device.Gas).COMPOSER.RemoveBlend(gas.ID);
+                    }
+                    catch (Exception ex)
+                    {
+                        manager.MessageManager.ShowOK(ExceptionUtil.CombinedMessage(ex, "Failed to remove mixture."), "Message");
+                    }
                 });
             });
         }

@@ -83,10 +83,10 @@ namespace FlowVision.Views.Dialogs
             BalancePercentButton.Visibility = Visibility.Hidden;
             SetpointRampRatePanel.Visibility = Visibility.Hidden;
 
-            // Only time-interval units with an ID of 60 or more are offered for the ramp rate.
+            // Time-interval units from milliseconds up (ID above 2) are offered for the ramp rate.
             // UpdateSetpointRamp matches the device's unit against this same list, so a unit
             // outside it leaves the selection empty.
-            setpointRampTimeUnits = FeatureProperties.Units.TimeInterval.Table.Where(x => x.ID >= 60).Select(x => x.Named(x.Name)).ToList();
+            setpointRampTimeUnits = FeatureProperties.Units.TimeInterval.Table.Where(x => x.ID > 2).Select(x => x.Named(x.Name)).ToList();
             SetpointRampTimeUnit.SetItemsSource(setpointRampTimeUnits);
 
             PressureUnits.ItemsSource = FeatureProperties.Units.Pressure.Table;
@@ -168,7 +168,14 @@ namespace FlowVision.Views.Dialogs
                 // A fixed one-second wait runs before the blend is created.
                 await Task.Delay(1000);
 
-                await AddComposerBlend();
+                try
+                {
+                    await AddComposerBlend();
+                }
+                catch (Exception ex)
+                {
+                    manager.MessageManager.ShowOK(ExceptionUtil.CombinedMessage(ex, "Failed to add mixture."), "Message");
+                }
                 await Refresh();
             });
 

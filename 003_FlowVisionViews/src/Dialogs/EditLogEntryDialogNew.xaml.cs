@@ -57,6 +57,7 @@ namespace FlowVision.Views.Dialogs
         x => TypedOption.From(x.Value)));
       Value.Children.Add(numericNode.Element);
 
+      CloseButton.Click += (sender, e) => Close();
       Cancel.Click += (sender, e) => Close();
       Delete.Click += (sender, e) => _DeleteResult.OnNext(Unit.Default);
 

@@ -102,16 +102,23 @@ namespace FlowVision.Views.Dialogs
 
                 if (od.ShowDialog(Application.Current.MainWindow) is true)
                 {
-                    // Imported actions are appended as nodes only. Nothing is saved until Apply
-                    // rebuilds the list from all nodes.
-                    if (await manager.ImportScript(od.FileName) is Script import)
+                    try
                     {
-                        foreach (var action in import.Actions)
-                            manager.NodeManager.AddActionNode(1, nodes, Actions, TypedOption.From(action));
-                    }
+                        // Imported actions are appended as nodes only. Nothing is saved until Apply
+                        // rebuilds the list from all nodes.
+                        if (await manager.ImportScript(od.FileName) is Script import)
+                        {
+                            foreach (var action in import.Actions)
+                                manager.NodeManager.AddActionNode(1, nodes, Actions, TypedOption.From(action));
+                        }
 
-                    else
-                        manager.MessageManager.ShowOK("Invalid script format", "Message");
+                        else
+                            manager.MessageManager.ShowOK("Invalid script format", "Message");
+                    }
+                    catch (Exception e)
+                    {
+                        manager.MessageManager.ShowOK(e.CombinedMessage("Failed to import Script."), "Message");
+                    }
                 }
             });
 
@@ -126,7 +133,16 @@ namespace FlowVision.Views.Dialogs
                 };
 
                 if (sd.ShowDialog(Application.Current.MainWindow) is true)
-                    await manager.ExportScript(script, sd.FileName);
+                {
+                    try
+                    {
+                        await manager.ExportScript(script, sd.FileName);
+                    }
+                    catch (Exception e)
+                    {
+                        manager.MessageManager.ShowOK(e.CombinedMessage("Failed to export Script."), "Message");
+                    }
+                }
             });
 
             Delete.ClickWait(async () =>

@@ -117,10 +117,9 @@ namespace FlowVision
                         try
                         {                            
                             var configFolder = AppManagerFV.StatePath.Value;
-                            // Without a state folder the whole Startup handler returns, so no main
-                            // window is created.
+                            // Without a state folder there is nothing to export.
                             if (Directory.Exists(configFolder) == false)
-                                return;
+                                continue;
                             if (File.Exists(exportLoc))
                                 File.Delete(exportLoc);
                             using (var archiveFile = System.IO.Compression.ZipFile.Open(exportLoc, System.IO.Compression.ZipArchiveMode.Create))

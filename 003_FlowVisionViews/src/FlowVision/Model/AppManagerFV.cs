@@ -296,7 +296,7 @@ namespace FlowVision.Model
 					(x) => new BASISDeviceReference(
 						x.ID,
 						(id) => this.DeviceManager.Devices.TryFind((c) => c.ID == id)
-							.Map((c) => new BASISDevice(c.Value.NameOrDefault, c.Value.DeviceID, c.Value.Connection, c.Value.PollingRate, new Option<int>()))
+							.Map((c) => (BASISDevice)c.Value)
 					)
 				);
 			JSONService.MapType(
@@ -326,7 +326,7 @@ namespace FlowVision.Model
 					(x) => new CODADeviceReference(
 						x.ID,
 						(id) => this.DeviceManager.Devices.TryFind((c) => c.ID == id)
-							.Map((c) => new CODADevice(c.Value.NameOrDefault, c.Value.DeviceID, c.Value.Connection, c.Value.PollingRate, new Option<Config>(), new Option<Units>(), new Option<bool>()))
+							.Map((c) => (CODADevice)c.Value)
 					)
 				);
 			JSONService.MapType(
@@ -535,7 +535,6 @@ namespace FlowVision.Model
 					)
 				);
 			});
-			CheckForUpdates(skip: DisableUpdates);
 		}
 
 		private void CheckForUpdates(bool skip)
@@ -648,13 +647,18 @@ namespace FlowVision.Model
 			NotifyRetryDismissSync(async (_) => await LoadUserEvents(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load User Events.");
 			NotifyRetryDismissSync(async (_) => await LoadDockLayout(App.Current.MainWindow.RadDocking), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Dock Layout.");
 			DeviceManager.ShowOnAdd.Value = true;
+			CheckForUpdates(skip: DisableUpdates);
 		}
 
 		public void NotifyRetryDismissSync(Func<bool, Task> operation, Cyvira.Core.Messaging.Urgency urgency, string message)
 		{
 			try
 			{
-				operation.Invoke(false);
+				var task = operation.Invoke(false);
+				var frame = new DispatcherFrame();
+				task.ContinueWith(_ => frame.Continue = false);
+				Dispatcher.PushFrame(frame);
+				task.GetAwaiter().GetResult();
 			}
 			catch (Exception e)
 			{
@@ -701,6 +705,7 @@ namespace FlowVision.Model
 			await NotifyRetryDismiss(async (_) => await LoadUserEvents(), Cyvira.Core.Messaging.Urgency.Error, "Failed to load User Events.");
 			await NotifyRetryDismiss(async (_) => await LoadDockLayout(App.Current.MainWindow.RadDocking), Cyvira.Core.Messaging.Urgency.Error, "Failed to load Dock Layout.");
 			DeviceManager.ShowOnAdd.Value = true;
+			CheckForUpdates(skip: DisableUpdates);
 		}
 
 		public async Task SaveSettings()

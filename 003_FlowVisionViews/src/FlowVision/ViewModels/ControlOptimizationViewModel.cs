@@ -5,6 +5,7 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Cyvira.Core.Commands;
@@ -121,13 +122,15 @@ namespace FlowVision.ViewModels
                 FlowSeries.Clear();
                 Started = DateTime.Now;
                 LatestChartPoint = TimeSpan.Zero;
+                // Listened to before the run begins, so a quick finish is not missed.
+                var finished = Optimization.Run.Results.FirstAsync(x => x.status != RunStatus.Active).ToTask();
                 var begun = await Optimization.Run.Run(RunAction.BeginAsync);
                 Running = true;
                 _OnOptimizationStarted.OnNext(Unit.Default);
                 try
                 {
                     // The status loop keeps the run result current until the device leaves Active.
-                    var (_, result, _) = begun.status == RunStatus.Active ? await Optimization.Run.Results.FirstAsync(x => x.status != RunStatus.Active) : begun;
+                    var (_, result, _) = begun.status == RunStatus.Active ? await finished : begun;
                     var performance = result == RunResult.Successful ? await Optimization.GetLastResults.Run((1, setpoint.Info.Statistic.ID)) : null;
                     device.OptimizationHistory = device.OptimizationHistory.Add(new OptimizationResult(begun.guid ?? Guid.NewGuid(), Unique.ID, result, config.SpeedMode, DateTime.Now - Started, performance,
                         setpoint.Info.Unit.HasValue(out var unit) ? unit.Name : "", asFoundPGain: p, asFoundIGain: i, asFoundDGain: d, targetTimeConstant: config.GoalTimeMsec));

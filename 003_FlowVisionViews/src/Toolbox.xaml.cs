@@ -64,17 +64,17 @@ namespace FlowVision.Views
             manager.DeviceManager.DevicesChanges.ObserveOnWPF()
                 .Select(xs => xs.Where(y => y.Value.Type == DeviceType.Cyvira).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<Device>(x.ID, (Device)x.Value))))
                 .Subscribe(devices => RefreshSimpleNav(NavItemType.Devices, devices,
-                    onEdit: device => WPFUtil.ShowUniqueChildWindow<DeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<Device>)device.Value)),
+                    onEdit: device => WPFUtil.ShowUniqueChildWindow<DeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<Device>)device.Value), x => x.Device.HasValue(out var d) && d == (Unique<Device>)device.Value),
                     onView: device => _OnViewDevice.OnNext((Unique<Device>)device.Value), valueType: typeof(Unique<Device>)));
             manager.DeviceManager.DevicesChanges.ObserveOnWPF()
                 .Select(xs => xs.Where(y => y.Value.Type == DeviceType.BASIS).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<BASISDevice>(x.ID, (BASISDevice)x.Value))))
                 .Subscribe(basisDevices => RefreshSimpleNav(NavItemType.Devices, basisDevices,
-                    onEdit: device => WPFUtil.ShowUniqueChildWindow<BASISDeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<BASISDevice>)device.Value)),
+                    onEdit: device => WPFUtil.ShowUniqueChildWindow<BASISDeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<BASISDevice>)device.Value), x => x.Device.HasValue(out var d) && d == (Unique<BASISDevice>)device.Value),
                     onView: device => _OnViewBASISDevice.OnNext((Unique<BASISDevice>)device.Value), valueType: typeof(Unique<BASISDevice>)));
             manager.DeviceManager.DevicesChanges.ObserveOnWPF()
                 .Select(xs => xs.Where(y => y.Value.Type == DeviceType.CODA).Select(x => new NavItem(x.Value.NameOrDefault, x.ID, NavItemType.Devices, new Unique<CODADevice>(x.ID, (CODADevice)x.Value))))
                 .Subscribe(codaDevices => RefreshSimpleNav(NavItemType.Devices, codaDevices,
-                    onEdit: device => WPFUtil.ShowUniqueChildWindow<CODADeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<CODADevice>)device.Value)),
+                    onEdit: device => WPFUtil.ShowUniqueChildWindow<CODADeviceAdvancedDialogNew>(x => x.Connect(manager, (Unique<CODADevice>)device.Value), x => x.Device.HasValue(out var d) && d == (Unique<CODADevice>)device.Value),
                     onView: device => _OnViewCODADevice.OnNext((Unique<CODADevice>)device.Value), valueType: typeof(Unique<CODADevice>)));
             // Only connections whose exact runtime type is one of these three get a terminal row;
             // subclasses of them are left out. These rows carry Guid.Empty because a connection

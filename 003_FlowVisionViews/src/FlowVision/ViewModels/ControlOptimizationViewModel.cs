@@ -122,8 +122,9 @@ namespace FlowVision.ViewModels
                 FlowSeries.Clear();
                 Started = DateTime.Now;
                 LatestChartPoint = TimeSpan.Zero;
-                // Listened to before the run begins, so a quick finish is not missed.
-                var finished = Optimization.Run.Results.FirstAsync(x => x.status != RunStatus.Active).ToTask();
+                // Listened to before the run begins, so a quick finish is not missed; Results replays
+                // the last status, so an earlier run's end is skipped until this run shows Active.
+                var finished = Optimization.Run.Results.SkipWhile(x => x.status != RunStatus.Active).FirstAsync(x => x.status != RunStatus.Active).ToTask();
                 var begun = await Optimization.Run.Run(RunAction.BeginAsync);
                 Running = true;
                 _OnOptimizationStarted.OnNext(Unit.Default);

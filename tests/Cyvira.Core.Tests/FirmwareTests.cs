@@ -13,7 +13,12 @@ namespace Cyvira.Core.Tests
         public FirmwareSimulator() : base("A:cyvira:65:8v17.0-R23", "B:cyvira") { }
     }
 
+    // The bootloader exit probe waits 50 ms for a reply, as the dialog does: run alone, not beside other test classes.
+    [CollectionDefinition(nameof(FirmwareTests), DisableParallelization = true)]
+    public class FirmwareCollection { }
+
     // Each test follows the firmware dialog (003 Dialogs/Bootloader.xaml.cs): ConnectDevice, then ProgramV8 or ProgramV10.
+    [Collection(nameof(FirmwareTests))]
     public class FirmwareTests : IClassFixture<FirmwareSimulator>
     {
         const int Baud = 19200, BootBaud = 57600;

@@ -1,4 +1,4 @@
-// Test fixture: one socat pty pair and one DeviceSimulator process per test class (see /work/notes/simulator-fixture.md).
+// Test fixture: one socat pty pair and one DeviceSimulator process per test class.
 using System;
 using System.Diagnostics;
 using System.IO;

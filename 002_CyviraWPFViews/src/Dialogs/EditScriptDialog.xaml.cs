@@ -76,21 +76,21 @@ namespace Cyvira.WPF.Views.Dialogs
             foreach (var item in script.Actions)
             {
                 manager.NodeManager.AddActionNode(
-                    indent: 1,
-                    actionNodes: nodes,
-                    stack: this.Actions,
-                    init: TypedOption.From(item),
-                    insertAtIdx: Option<int>.None);
+                    1,
+                    nodes,
+                    this.Actions,
+                    TypedOption.From(item),
+                    Option<int>.None);
             }
 
             this.AddAction.Click += (object _sender, RoutedEventArgs _e) =>
             {
                 manager.NodeManager.AddActionNode(
-                    indent: 1,
-                    actionNodes: nodes,
-                    stack: this.Actions,
-                    init: new TypedOption<UserAction>(manager.NodeManager.DefaultActionType),
-                    insertAtIdx: Option<int>.None);
+                    1,
+                    nodes,
+                    this.Actions,
+                    new TypedOption<UserAction>(manager.NodeManager.DefaultActionType),
+                    Option<int>.None);
             };
 
             this.Cancel.Click += (object _sender, RoutedEventArgs _e) =>

@@ -6,13 +6,12 @@ using Cyvira.Core.Values.Devices;
 using Cyvira.WPF.Views.Nodes;
 using FlowVision.Model;
 using System;
-using System.Collections.Immutable;
 
 namespace FlowVision.Views.Nodes
 {
     /// <summary>
-    /// The generic node manager plus the FlowVision-only nodes: log, selected gas, display gas,
-    /// totalizer batch and serial command.
+    /// The generic node manager plus the editors of the FlowVision-only nodes: log, selected gas,
+    /// display gas, totalizer batch and serial command.
     /// </summary>
     public class NodeManagerFV : NodeManager
     {
@@ -21,21 +20,6 @@ namespace FlowVision.Views.Nodes
         public NodeManagerFV(AppManagerFV manager) : base(manager)
         {
             this.Manager = manager;
-        }
-
-        /// <summary>
-        /// Log comes first; the batch step follows Reset Totalizer and the serial command follows
-        /// Display Data Frame.
-        /// </summary>
-        public override ImmutableList<Named<Type>> AvailableActionTypes
-        {
-            get
-            {
-                var types = base.AvailableActionTypes;
-                types = types.Insert(types.FindIndex(x => x.Value == typeof(ResetTotalizerAction)) + 1, typeof(SetTotalizerBatchAction).Named("Set Totalizer Batch"));
-                types = types.Insert(types.FindIndex(x => x.Value == typeof(DisplayDataFrameAction)) + 1, typeof(SerialCommandAction).Named("Serial Command"));
-                return types.Insert(0, typeof(LogAction).Named("Log Action"));
-            }
         }
 
         /// <summary>

@@ -113,28 +113,29 @@ namespace FlowVision.Views
 
             WPFUtil.ClickWait(ResetTotalizerButton, async () =>
             {
-                await SafeExecute("Failed to reset totalizer.", () => device.Totalizer.Reset());
+                await device.Totalizer.Reset();
             });
             ValveControlButtonClose.Click += async (o, n) =>
             {
-                // 0 % drive closes the valve and 100 % opens it fully.
-                await SafeExecute("Failed to close valve.", () => device.Control.SetValveDriveSetpoint(0, true));
+                // 0 % drive closes the valve and 100 % opens it fully. Unlike the other actions,
+                // errors from these menu items are not caught here.
+                await device.Control.SetValveDriveSetpoint(0, true);
             };
             ValveControlButtonOpen.Click += async (o, n) =>
             {
-                await SafeExecute("Failed to open valve.", () => device.Control.SetValveDriveSetpoint(100, true));
+                await device.Control.SetValveDriveSetpoint(100, true);
             };
             ValveControlButtonHold.Click += async (o, n) =>
             {
-                await SafeExecute("Failed to hold valve.", () => device.Control.SetValveDriveSetpoint(true));
+                await device.Control.SetValveDriveSetpoint(true);
             };
             ValveControlButtonCancelClear.Click += async (o, n) =>
             {
-                await SafeExecute("Failed to cancel valve override.", () => device.Control.SetValveDriveSetpoint(false));
+                await device.Control.SetValveDriveSetpoint(false);
             };
             ClearValveDrive.Click += async (o, n) =>
             {
-                await SafeExecute("Failed to clear valve drive.", () => device.Control.SetValveDriveSetpoint(false));
+                await device.Control.SetValveDriveSetpoint(false);
             };
             WPFUtil.ClickWait(TotalizerBatchZero, async () =>
             {
@@ -227,7 +228,7 @@ namespace FlowVision.Views
                 {
                    if (GasSelector.SelectedItem is Gas g)
                     {
-                        await SafeExecute("Failed to set gas.", () => device.Gas.WriteCurrent(g));
+                        await device.Gas.WriteCurrent(g);
                     } 
                 }
                 

@@ -113,14 +113,14 @@ namespace FlowVision.Views
             DuplicateDevice.Click += (sender, e) => _OnDuplicate.OnNext(new Unit());
 
             // device totalizer
-            RefreshDevice.ClickWait(async () => { await Try("Failed to refresh device.", () => device.Refresh()); await Refresh(true, false); });
-            TotalizerButtonPause.ClickWait(async () => await Try("Failed to pause totalizer.", () => device.Totalizer.Pause()));
-            TotalizerButtonResume.ClickWait(async () => await Try("Failed to resume totalizer.", () => device.Totalizer.Resume()));
-            TotalizerButtonReset.ClickWait(async () => await Try("Failed to reset totalizer.", () => device.Totalizer.Reset()));
-            ValveControlButtonClose.Click += (async (sender, e) => await Try("Failed to close valve.", () => device.Control.SetValveOverride(CODAValveOverride.Close)));
-            ValveControlButtonOpen.Click += (async (sender, e) => await Try("Failed to open valve.", () => device.Control.SetValveOverride(CODAValveOverride.Open)));
-            ValveControlButtonHold.Click += (async (sender, e) => await Try("Failed to hold valve.", () => device.Control.SetValveOverride(CODAValveOverride.Hold)));
-            ValveControlButtonCancelClear.Click += (async (sender, e) => await Try("Failed to clear valve override.", () => device.Control.SetValveOverride(CODAValveOverride.Cancel)));
+            RefreshDevice.ClickWait(async () => { await device.Refresh(); await Refresh(true, false); });
+            TotalizerButtonPause.ClickWait(async () => await device.Totalizer.Pause());
+            TotalizerButtonResume.ClickWait(async () => await device.Totalizer.Resume());
+            TotalizerButtonReset.ClickWait(async () => await device.Totalizer.Reset());
+            ValveControlButtonClose.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Close));
+            ValveControlButtonOpen.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Open));
+            ValveControlButtonHold.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Hold));
+            ValveControlButtonCancelClear.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Cancel));
 
             // device tare
             device.Tare.TareRunningChanges.ObserveOnWPF().Subscribe(x =>
@@ -146,15 +146,7 @@ namespace FlowVision.Views
                 // waiting for TareRunningChanges.
                 if (device.Tare.TareRunning)
                 {
-                    try
-                    {
-                        await device.Tare.AbortTare();
-                    }
-                    catch (Exception ex)
-                    {
-                        manager.MessageManager.ShowOK(ex.CombinedMessage("Failed to abort tare."));
-                        return;
-                    }
+                    await device.Tare.AbortTare();
 
                     Tare.ToolTip = "Tare device";
                     TareIcon.Visibility = Visibility.Visible;

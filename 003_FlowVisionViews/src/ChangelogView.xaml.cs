@@ -99,8 +99,7 @@ namespace FlowVision.Views
                         if (lines.Length < 2) {
                             return;
                         }
-                        if (!parser.TryParse(lines[0]).ToOption().HasValue(out var LatestVersion))// the first line holds the latest version, the second the setup file
-                            return;
+                        var LatestVersion = parser.TryParse(lines[0]).Value;// the first line holds the latest version, the second the setup file
 
                          LatestSetupPath = lines[1];
 

@@ -68,15 +68,8 @@ namespace FlowVision.Views.Dialogs
                 // returns at once. The blend is removed only when the user answers Yes.
                 Task.Run(async () =>
                 {
-                    try
-                    {
-                        if (manager.MessageManager.ShowYesNo("Remove this mixture from the device?", "Confirm").Yes)
-                            await ((Cyvira.Core.Commands.Gas)device.Gas).COMPOSER.RemoveBlend(gas.ID);
-                    }
-                    catch (Exception ex)
-                    {
-                        manager.MessageManager.ShowOK(ExceptionUtil.CombinedMessage(ex, "Failed to remove mixture."), "Message");
-                    }
+                    if (manager.MessageManager.ShowYesNo("Remove this mixture from the device?", "Confirm").Yes)
+                        await ((Cyvira.Core.Commands.Gas)device.Gas).COMPOSER.RemoveBlend(gas.ID);
                 });
             });
         }

@@ -58,7 +58,9 @@ namespace FlowVision.Views.Dialogs
 
         /// <summary>
         /// Must be called once, on the UI thread, before the dialog is used. A second call throws.
-        /// Every button handler is wired here and captures this device and manager.
+        /// Every button handler is wired here and captures this device and manager, except the
+        /// Click handlers set in the XAML (ConnectionCancel, ConnectionApply, BalancePercentButton,
+        /// ComposerAddGasButton, CloseButton).
         /// </summary>
         public void Connect(AppManagerFV manager, Unique<Device> unique, string initialTab = null)
         {
@@ -168,14 +170,8 @@ namespace FlowVision.Views.Dialogs
                 // A fixed one-second wait runs before the blend is created.
                 await Task.Delay(1000);
 
-                try
-                {
-                    await AddComposerBlend();
-                }
-                catch (Exception ex)
-                {
-                    manager.MessageManager.ShowOK(ExceptionUtil.CombinedMessage(ex, "Failed to add mixture."), "Message");
-                }
+                await AddComposerBlend();
+
                 await Refresh();
             });
 

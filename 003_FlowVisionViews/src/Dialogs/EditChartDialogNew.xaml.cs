@@ -144,120 +144,113 @@ namespace FlowVision.Views.Dialogs
 
             WPFUtil.ClickWait(Import, async () =>
             {
-                try
+                var newSeries = new List<ChartSeries>();
+
+                var random = new Random();
+                var lastColor = 0;
+
+
+
+                if (LogSelectionPanel.Visibility == System.Windows.Visibility.Visible)
                 {
-                    var newSeries = new List<ChartSeries>();
 
-                    var random = new Random();
-                    var lastColor = 0;
+                    var logs = Logs.Items.OfType<Selectable<Unique<Log>>>()
+                  .Where(x => x.IsSelected)
+                  .Select(x => x.Value).ToList();
 
-
-
-                    if (LogSelectionPanel.Visibility == System.Windows.Visibility.Visible)
+                    foreach(var item in logs)
                     {
-
-                        var logs = Logs.Items.OfType<Selectable<Unique<Log>>>()
-                      .Where(x => x.IsSelected)
-                      .Select(x => x.Value).ToList();
-
-                        foreach(var item in logs)
+                        var log = item.Value;
+                        foreach(var entry in log.Entries)
                         {
-                            var log = item.Value;
-                            foreach(var entry in log.Entries)
+                            // Random.Next excludes its upper bound, so the index runs from 0 to 14
+                            // for the 15 colours. The single redraw below makes an immediate
+                            // repeat less likely, but it can still happen.
+                            var count = random.Next(0, DefaultDrawingColors.Length);
+                            if (count == lastColor) { count = random.Next(0, DefaultDrawingColors.Length); }
+                            lastColor = count;
+                            var color = DefaultDrawingColors[count];
+                            var sery = new ChartSeries(entry.Name, entry.Value, color, false);
+                            newSeries.Add(sery);
+                        }
+                    }
+                }
+                else
+                {
+                    var devices = Devices.Items.OfType<Selectable<Unique<IDevice>>>()
+                    .Where(x => x.IsSelected)
+                    .Select(x => x.Value)
+                    .ToList();
+
+
+
+                    foreach (var device in devices)
+                    {
+                        // Only DataFrame devices add series. Any other selected device is skipped
+                        // without a message.
+                        if (device.Value is Device)
+                        {
+                            // Each device is read in turn and awaited, so a slow device delays the
+                            // rest of the import.
+                            var datframeInfo = await ((Device)device.Value).DataFrame.ReadInfo.Run(3);
+                            var dataframe = datframeInfo;
+
+                            // Only numeric statistics become series. DistinctBy keeps the first
+                            // entry for each statistic name, so a statistic reported with several
+                            // units yields one series.
+                            var info = dataframe.Info.Where(x => FeatureProperties.Statistics.IsNumeric(x.Statistic)).DistinctBy(x => x.Statistic.Name);
+                            foreach (var item in info)
                             {
-                                // Random.Next excludes its upper bound, so the index runs from 0 to 14
-                                // for the 15 colours. The single redraw below makes an immediate
-                                // repeat less likely, but it can still happen.
+                                var unitstring = "";
+                                if (item.Unit.HasValue(out var unit))
+                                {
+                                    // Characters that are invalid in file names become "_".
+                                    unitstring = string.Join("_", unit.DisplayName.Split(Path.GetInvalidFileNameChars()));
+                                }
+                                var namestring = string.Join("_", device.Value.NameOrDefault.Split(Path.GetInvalidFileNameChars()));
+                                var idstring = string.Join("_", item.Statistic.Name.Split(Path.GetInvalidFileNameChars()));
+                                // No separator is placed before the unit. For example, device
+                                // "Flow 1", statistic "Mass Flow" and unit "SLPM" give "Flow
+                                // 1_Mass FlowSLPM". The next line then turns this into
+                                // "Flow_1_Mass_FlowSLPM".
+                                var combo = namestring + "_" + idstring + unitstring;
+                                combo = string.Join("_", combo.Split(' ', StringSplitOptions.None));
+
+                                // LoadID throws if the device was removed after the list was
+                                // shown. Because of that, the whole import stops.
+                                UserValue<DeviceReference> id = LoadID(device.ID);
+                                var deviceValue = new StatisticValue(id, item.Statistic, item.Unit);
                                 var count = random.Next(0, DefaultDrawingColors.Length);
                                 if (count == lastColor) { count = random.Next(0, DefaultDrawingColors.Length); }
                                 lastColor = count;
                                 var color = DefaultDrawingColors[count];
-                                var sery = new ChartSeries(entry.Name, entry.Value, color, false);
+                                var sery = new ChartSeries(combo, deviceValue, color, true);
                                 newSeries.Add(sery);
                             }
+
                         }
                     }
-                    else
-                    {
-                        var devices = Devices.Items.OfType<Selectable<Unique<IDevice>>>()
-                        .Where(x => x.IsSelected)
-                        .Select(x => x.Value)
-                        .ToList();
-
-
-
-                        foreach (var device in devices)
-                        {
-                            // Only Cyvira devices (they have a data frame) add series. Any other
-                            // selected device is skipped without a message.
-                            if (device.Value is Device)
-                            {
-                                // Each device is read in turn and awaited, so a slow device delays the
-                                // rest of the import.
-                                var datframeInfo = await ((Device)device.Value).DataFrame.ReadInfo.Run(3);
-                                var dataframe = datframeInfo;
-
-                                // Only numeric statistics become series. DistinctBy keeps the first
-                                // entry for each statistic name, so a statistic reported with several
-                                // units yields one series.
-                                var info = dataframe.Info.Where(x => FeatureProperties.Statistics.IsNumeric(x.Statistic)).DistinctBy(x => x.Statistic.Name);
-                                foreach (var item in info)
-                                {
-                                    var unitstring = "";
-                                    if (item.Unit.HasValue(out var unit))
-                                    {
-                                        // Characters that are invalid in file names become "_".
-                                        unitstring = string.Join("_", unit.DisplayName.Split(Path.GetInvalidFileNameChars()));
-                                    }
-                                    var namestring = string.Join("_", device.Value.NameOrDefault.Split(Path.GetInvalidFileNameChars()));
-                                    var idstring = string.Join("_", item.Statistic.Name.Split(Path.GetInvalidFileNameChars()));
-                                    // No separator is placed before the unit. For example, device
-                                    // "Flow 1", statistic "Mass Flow" and unit "SLPM" give "Flow
-                                    // 1_Mass FlowSLPM". The next line then turns this into
-                                    // "Flow_1_Mass_FlowSLPM".
-                                    var combo = namestring + "_" + idstring + unitstring;
-                                    combo = string.Join("_", combo.Split(' ', StringSplitOptions.None));
-
-                                    // LoadID throws if the device was removed after the list was
-                                    // shown. Because of that, the whole import stops.
-                                    UserValue<DeviceReference> id = LoadID(device.ID);
-                                    var deviceValue = new StatisticValue(id, item.Statistic, item.Unit);
-                                    var count = random.Next(0, DefaultDrawingColors.Length);
-                                    if (count == lastColor) { count = random.Next(0, DefaultDrawingColors.Length); }
-                                    lastColor = count;
-                                    var color = DefaultDrawingColors[count];
-                                    var sery = new ChartSeries(combo, deviceValue, color, true);
-                                    newSeries.Add(sery);
-                                }
-
-                            }
-                        }
-                    }
-
-                    // Imported series go ahead of the existing ones. Assigning chart.Series replaces
-                    // the whole list in one step, and the new list reaches the view through
-                    // SeriesChanges.
-                    newSeries.AddRange(chart.Series);
-                    // This line runs only after every selected log or device has been processed. If
-                    // any step above throws, the chart keeps its old series and no partial import is
-                    // applied.
-                    chart.Series = newSeries.ToImmutableList();
-
-                    // After an import, the view returns to the series list. Changes are already in
-                    // chart.Series, and Apply will save the list as shown.
-                    AddDataFrameSeries.Visibility = System.Windows.Visibility.Visible;
-                    SeriesSelectionPanel.Visibility = System.Windows.Visibility.Visible;
-                    DeviceSelectionPanel.Visibility = System.Windows.Visibility.Collapsed;
-                    LogSelectionPanel.Visibility = System.Windows.Visibility.Collapsed;
-                    Apply.Visibility = System.Windows.Visibility.Visible;
-                    Import.Visibility = System.Windows.Visibility.Collapsed;
-                    ImportSeries.Visibility = System.Windows.Visibility.Visible;
-
                 }
-                catch (Exception e)
-                {
-                    manager.MessageManager.ShowOK(ExceptionUtil.CombinedMessage(e, "Failed to import Chart Series."), "Message");
-                }
+
+                // Imported series go ahead of the existing ones. Assigning chart.Series replaces
+                // the whole list in one step, and the new list reaches the view through
+                // SeriesChanges.
+                newSeries.AddRange(chart.Series);
+                // This line runs only after every selected log or device has been processed. If
+                // any step above throws, the chart keeps its old series and no partial import is
+                // applied.
+                chart.Series = newSeries.ToImmutableList();
+
+                // After an import, the view returns to the series list. Changes are already in
+                // chart.Series, and Apply will save the list as shown.
+                AddDataFrameSeries.Visibility = System.Windows.Visibility.Visible;
+                SeriesSelectionPanel.Visibility = System.Windows.Visibility.Visible;
+                DeviceSelectionPanel.Visibility = System.Windows.Visibility.Collapsed;
+                LogSelectionPanel.Visibility = System.Windows.Visibility.Collapsed;
+                Apply.Visibility = System.Windows.Visibility.Visible;
+                Import.Visibility = System.Windows.Visibility.Collapsed;
+                ImportSeries.Visibility = System.Windows.Visibility.Visible;
+
             });
 
             UserValue<DeviceReference> LoadID(Guid id)

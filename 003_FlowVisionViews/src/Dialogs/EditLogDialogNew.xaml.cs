@@ -242,84 +242,80 @@ namespace FlowVision.Views.Dialogs
             // Import
             Import.ClickWait(async () =>
             {
-                try
+                var newSeries = new List<LogEntry>();
+                // Which panel is visible decides the import source: the chart panel means charts,
+                // anything else means devices.
+                if (ChartSelectionPanel.Visibility == Visibility.Visible)
                 {
-                    var newSeries = new List<LogEntry>();
-                    // Which panel is visible decides the import source: the chart panel means charts,
-                    // anything else means devices.
-                    if (ChartSelectionPanel.Visibility == Visibility.Visible)
+                    var charts = Charts.Items.OfType<Selectable<Unique<Chart>>>().Where(x => x.IsSelected).Select(x => x.Value).ToList();
+                    foreach (var unique in charts)
                     {
-                        var charts = Charts.Items.OfType<Selectable<Unique<Chart>>>().Where(x => x.IsSelected).Select(x => x.Value).ToList();
-                        foreach (var unique in charts)
+                        var chart = unique.Value;
+                        foreach (var series in chart.Series)
                         {
-                            var chart = unique.Value;
-                            foreach (var series in chart.Series)
-                            {
-                                // Fix series names, apply replacements.
-                                var entryName = CleanName(series.Name);
+                            // Fix series names, apply replacements.
+                            var entryName = CleanName(series.Name);
 
-                                newSeries.Add(new LogEntry(entryName, series.Value, false));
-                            }
+                            newSeries.Add(new LogEntry(entryName, series.Value, false));
                         }
                     }
-                    else
+                }
+                else
+                {
+                    var devices = Devices.Items.OfType<Selectable<Unique<IDevice>>>().Where(x => x.IsSelected).Select(x => x.Value).ToList();   //those devices selected
+                    foreach (var device in devices)
                     {
-                        var devices = Devices.Items.OfType<Selectable<Unique<IDevice>>>().Where(x => x.IsSelected).Select(x => x.Value).ToList();   //those devices selected
-                        foreach (var device in devices)
+                        // if the device is of instrument type
+                        if (device.Value is Device)
                         {
-                            // Only Cyvira devices have a data frame to import from.
-                            if (device.Value is Device)
+                            // The check above makes the cast safe; any other implementation is
+                            // skipped. A failed read throws here and the whole import is abandoned
+                            // with the error.
+                            var frameInfo = await ((Device)device.Value).DataFrame.ReadInfo.Run(3);    // stats of the custom data frame
+                            // Only numeric statistics are imported, and a statistic listed twice
+                            // in the frame gives one entry, keyed by its name.
+                            foreach (var info in frameInfo.Info.Where(x => FeatureProperties.Statistics.IsNumeric(x.Statistic)).DistinctBy(x => x.Statistic.Name))
                             {
-                                var frameInfo = await ((Device)device.Value).DataFrame.ReadInfo.Run(3);    // stats of the custom data frame
-                                // Only numeric statistics are imported, and a statistic listed twice
-                                // in the frame gives one entry, keyed by its name.
-                                foreach (var info in frameInfo.Info.Where(x => FeatureProperties.Statistics.IsNumeric(x.Statistic)).DistinctBy(x => x.Statistic.Name))
+                                var unit = "";
+                                if (info.Unit.HasValue(out var measureUnit))
                                 {
-                                    var unit = "";
-                                    if (info.Unit.HasValue(out var measureUnit))
-                                    {
-                                        unit = CleanName(measureUnit.DisplayName);
-                                    }
-
-                                    var deviceName = CleanName(device.Value.NameOrDefault);
-                                    var statisticName = CleanName(info.Statistic.Name);
-                                    // A missing unit leaves a trailing underscore. A device "Meter 1"
-                                    // with statistic "Mass Flow" in "°C" gives
-                                    // "Meter_1_Mass_Flow_DegC"; with no unit it gives
-                                    // "Meter_1_Mass_Flow_".
-                                    var entryName = deviceName + "_" + statisticName + "_" + unit;
-                                    // The device was just taken from the manager's list, so the lookup
-                                    // inside normally succeeds; a device removed meanwhile makes it
-                                    // throw.
-                                    var deviceValue = GetDeviceValue(device.ID);    // returns DeviceReference
-                                    var statisticvalue = new StatisticValue(deviceValue, info.Statistic, info.Unit);
-                                    var entry = new LogEntry(entryName, statisticvalue, true);
-                                    newSeries.Add(entry);
+                                    unit = CleanName(measureUnit.DisplayName);
                                 }
+
+                                var deviceName = CleanName(device.Value.NameOrDefault);
+                                var statisticName = CleanName(info.Statistic.Name);
+                                // A missing unit leaves a trailing underscore. A device "Meter 1"
+                                // with statistic "Mass Flow" in "°C" gives
+                                // "Meter_1_Mass_Flow_DegC"; with no unit it gives
+                                // "Meter_1_Mass_Flow_".
+                                var entryName = deviceName + "_" + statisticName + "_" + unit;
+                                // The device was just taken from the manager's list, so the lookup
+                                // inside normally succeeds; a device removed meanwhile makes it
+                                // throw.
+                                var deviceValue = GetDeviceValue(device.ID);    // returns DeviceReference
+                                var statisticvalue = new StatisticValue(deviceValue, info.Statistic, info.Unit);
+                                var entry = new LogEntry(entryName, statisticvalue, true);
+                                newSeries.Add(entry);
                             }
                         }
                     }
-
-                    // Imported entries go in front of the log's stored entries, not the list currently
-                    // shown. Entries added, edited or deleted by hand since the dialog opened are
-                    // dropped by an import, and a second import does not keep the first one's results.
-                    newSeries.AddRange(log.Entries);
-                    Entries.ItemsSource = newSeries;
-
-
-                    AddDataFrameSeries.Visibility = Visibility.Visible;
-                    SeriesSelectionPanel.Visibility = Visibility.Visible;
-                    DeviceSelectionPanel.Visibility = Visibility.Collapsed;
-                    ChartSelectionPanel.Visibility = Visibility.Collapsed;
-                    LogOptionsPanel.Visibility = Visibility.Visible;
-                    Apply.Visibility = Visibility.Visible;
-                    Import.Visibility = Visibility.Collapsed;
-                    ImportSeries.Visibility = Visibility.Visible;
                 }
-                catch (Exception e)
-                {
-                    App.MessageManager.ShowOK(ExceptionUtil.CombinedMessage(e, "Failed to import Log entries."), "Message");
-                }
+
+                // Imported entries go in front of the log's stored entries, not the list currently
+                // shown. Entries added, edited or deleted by hand since the dialog opened are
+                // dropped by an import, and a second import does not keep the first one's results.
+                newSeries.AddRange(log.Entries);
+                Entries.ItemsSource = newSeries;
+
+
+                AddDataFrameSeries.Visibility = Visibility.Visible;
+                SeriesSelectionPanel.Visibility = Visibility.Visible;
+                DeviceSelectionPanel.Visibility = Visibility.Collapsed;
+                ChartSelectionPanel.Visibility = Visibility.Collapsed;
+                LogOptionsPanel.Visibility = Visibility.Visible;
+                Apply.Visibility = Visibility.Visible;
+                Import.Visibility = Visibility.Collapsed;
+                ImportSeries.Visibility = Visibility.Visible;
             });
 
             // Import from Charts

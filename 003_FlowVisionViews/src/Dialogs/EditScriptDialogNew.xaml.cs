@@ -102,23 +102,16 @@ namespace FlowVision.Views.Dialogs
 
                 if (od.ShowDialog(Application.Current.MainWindow) is true)
                 {
-                    try
+                    // Imported actions are appended as nodes only. Nothing is saved until Apply
+                    // rebuilds the list from all nodes.
+                    if (await manager.ImportScript(od.FileName) is Script import)
                     {
-                        // Imported actions are appended as nodes only. Nothing is saved until Apply
-                        // rebuilds the list from all nodes.
-                        if (await manager.ImportScript(od.FileName) is Script import)
-                        {
-                            foreach (var action in import.Actions)
-                                manager.NodeManager.AddActionNode(1, nodes, Actions, TypedOption.From(action));
-                        }
+                        foreach (var action in import.Actions)
+                            manager.NodeManager.AddActionNode(1, nodes, Actions, TypedOption.From(action));
+                    }
 
-                        else
-                            manager.MessageManager.ShowOK("Invalid script format", "Message");
-                    }
-                    catch (Exception e)
-                    {
-                        manager.MessageManager.ShowOK(e.CombinedMessage("Failed to import Script."), "Message");
-                    }
+                    else
+                        manager.MessageManager.ShowOK("Invalid script format", "Message");
                 }
             });
 
@@ -133,16 +126,7 @@ namespace FlowVision.Views.Dialogs
                 };
 
                 if (sd.ShowDialog(Application.Current.MainWindow) is true)
-                {
-                    try
-                    {
-                        await manager.ExportScript(script, sd.FileName);
-                    }
-                    catch (Exception e)
-                    {
-                        manager.MessageManager.ShowOK(e.CombinedMessage("Failed to export Script."), "Message");
-                    }
-                }
+                    await manager.ExportScript(script, sd.FileName);
             });
 
             Delete.ClickWait(async () =>

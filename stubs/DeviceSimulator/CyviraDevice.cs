@@ -90,7 +90,7 @@ namespace DeviceSimulator
             var now = DateTime.UtcNow;
             var dt = (now - Last).TotalSeconds;
             Last = now;
-            var tau = 0.2 + Averaging[4] / 1000.0;
+            var tau = LoopTau / 1000;
             var target = ControlStat == 1 ? 0 : SetpointFraction;
             ActualFraction += (target - ActualFraction) * (1 - Math.Exp(-dt / tau));
             if (TotalizerBits == 0x100 || TotalizerBits == 0x200)
@@ -109,7 +109,17 @@ namespace DeviceSimulator
         double Pressure => RawPressure - PressureTare;
         double Temperature => 24.85;
         double VolumeFlow => MassFlow * (Temperature + 273.15) / 298.15 * 14.6959 / Pressure;
-        double Valve => ControlStat == 1 ? 0 : Math.Clamp(ActualFraction * 55 + 8 + Reg(53) / 655.35, 0, 100);
+        double Valve => ControlStat == 1 ? 0 : ValveAt(ActualFraction);
+        double ValveAt(double fraction) => Math.Clamp(fraction * 55 + 8 + Reg(53) / 655.35, 0, 100);
+
+        // The control loop as a first-order lag plus dead time, in ms and % of the step. P (register 21) sets the time constant
+        // and how fast the valve travels (P/100 % of drive per ms); I (23) against D (22) sets the overshoot; the flow averaging adds to both.
+        const double Noise = 0.02; // of the flow or pressure reading, in its base unit
+        double LoopTau => Averaging[4] + 20000.0 / Math.Max(Reg(21), 1);
+        double LoopOvershoot => 0.06 * Reg(21) * Reg(23) / Math.Max(Reg(22), 1);
+        double LoopDelay(double step) => 15 + Averaging[4] / 2.0 + 55 * Math.Abs(step) * 100 / Math.Max(Reg(21), 1);
+        // Delay, time constant, 10-90 % rise and bandwidth (Hz) of a step of the given fraction of full scale.
+        string LoopResponse(double step) => string.Join(" ", new[] { LoopDelay(step), LoopTau, 2.2 * LoopTau, 1000 / (2 * Math.PI * LoopTau) }.Select(x => x.ToString("0.###", Inv)));
 
         double? Value(int stat)
         {
@@ -321,8 +331,9 @@ namespace DeviceSimulator
                     return ResponseAnalysis(double.Parse(args[1], Inv), args.Length > 2 ? int.Parse(args[2]) : 2);
                 case "QLGTP":
                     {
-                        var tau = 200 + Averaging[4];
-                        return Reply($"{(args.Length > 1 ? args[1] : "1")} 0 {(args.Length > 2 ? args[2] : "1")} {TuneAlgorithm} {Reg(21)} {Reg(23)} {Reg(22)} 40 {tau} {2.2 * tau} {(1000 / (2 * Math.PI * tau)).ToString("0.###", Inv)} 1.5 0.02 {ToUnit(5, TuneMaxFlow, Units[5]).ToString("0.###", Inv)} {Valve.ToString("0.##", Inv)}");
+                        // The run's last step: up from no flow to the maximum flow, with the present gains.
+                        var step = TuneMaxFlow / FullScale(5);
+                        return Reply($"{(args.Length > 1 ? args[1] : "1")} 0 {(args.Length > 2 ? args[2] : "1")} {TuneAlgorithm} {Reg(21)} {Reg(23)} {Reg(22)} {LoopResponse(step)} {LoopOvershoot.ToString("0.###", Inv)} {Noise.ToString(Inv)} {ToUnit(5, TuneMaxFlow, Units[5]).ToString("0.###", Inv)} {ValveAt(step).ToString("0.##", Inv)}");
                     }
             }
             if ((m = Regex.Match(cmd, @"^\?\?M(\d)$")).Success)
@@ -353,9 +364,14 @@ namespace DeviceSimulator
             if (TuneStatus == 1 && (DateTime.UtcNow - TuneStart).TotalSeconds >= 3)
             {
                 (TuneStatus, TuneResult) = (0, 0);
-                Registers[21] = (Reg(21) + 10).ToString(Inv);
-                Registers[22] = (Reg(22) + 100).ToString(Inv);
-                Registers[23] = (Reg(23) + 25).ToString(Inv);
+                // Time constant and overshoot (%) aimed at: the goal, or the speed mode's; versatility damps more, and PDF halves the overshoot.
+                var speed = Math.Clamp(TuneSpeed, 0, 4);
+                var goal = speed == 0 ? TuneGoal : new[] { 0, 800, 500, 250, 120 }[speed];
+                var overshoot = new[] { 2, 0.5, 1, 3, 6 }[speed] / (TuneAlgorithm == 1 ? 2 : 1);
+                var p = Math.Clamp(Math.Round(20000.0 / Math.Max(goal - Averaging[4], 20)), 20, 1000);
+                Registers[21] = p.ToString(Inv);
+                Registers[23] = (5 * p).ToString(Inv);
+                Registers[22] = Math.Clamp(Math.Round(0.06 * p * 5 * p / overshoot), 1, 65535).ToString(Inv);
             }
             return Reply($"{TuneStatus} {TuneResult}");
         }
@@ -365,10 +381,13 @@ namespace DeviceSimulator
             if (ControlStat == 1)
                 return Reply("?");
             var group = Group(ControlStat);
+            var start = SetpointFraction;
             SetpointFraction = Math.Clamp(setpoint / ToUnit(group, FullScale(group), Units[group]), -1, 1);
+            var step = SetpointFraction - start;
             System.Threading.Thread.Sleep(seconds * 1000);
-            var tau = 200 + Averaging[4];
-            return Reply($"0 0 1.5 40 {tau} {2.2 * tau} {(1000 / (2 * Math.PI * tau)).ToString("0.###", Inv)}");
+            // Notes: window shorter than the delay plus 2 time constants, overshoot past 25 %, step within the noise.
+            var notes = (seconds * 1000 < LoopDelay(step) + 2 * LoopTau ? 1 : 0) | (LoopOvershoot > 25 ? 2 : 0) | (Math.Abs(step) * FullScale(group) < Noise ? 4 : 0);
+            return Reply($"0 {notes} {LoopOvershoot.ToString("0.###", Inv)} {LoopResponse(step)}");
         }
 
         // Firmware line: Base64 text + 3-char Base64 CRC-16 of it; the status asked after the lines marks the image complete.

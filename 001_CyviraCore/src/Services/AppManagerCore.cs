@@ -158,6 +158,10 @@ namespace Cyvira.Core.Services
                 (CustomDeviceVariable v) => new { v.Name, v.Value },
                 v => new CustomDeviceVariable(v.Name, v.Value.ConstantValue)
             );
+            JSONService.MapType(
+                (CustomCODADeviceVariable v) => new { v.Name, v.Value },
+                v => new CustomCODADeviceVariable(v.Name, v.Value.ConstantValue)
+            );
             // References are stored by ID only and resolved lazily through the lookup function, so
             // a reference read before its target is loaded still finds it once the target is in
             // the manager.

@@ -1,4 +1,5 @@
 using Cyvira.Core.CustomValues;
+using Cyvira.Core.Devices;
 using Cyvira.Core.References;
 using Cyvira.Core.Util;
 using Cyvira.Core.Values;
@@ -238,6 +239,33 @@ namespace FlowVision.Views.Dialogs
                         DeviceReference device = await deviceNode.UserValue().GetValue();
                         customDeviceVariable.Name = name;
                         customDeviceVariable.UpdateValue(device);
+                        Close();
+                    }
+                    catch (Exception e1)
+                    {
+                        manager.MessageManager.ShowOK(e1.CombinedMessage("Failed to save changes."), "Message");
+                    }
+                });
+            }
+            else if ( value is CustomCODADeviceVariable customCODADeviceVariable )
+            {
+                // Lists CODA devices only; Apply points the variable's reference at the chosen ID.
+                DeviceReference current = new DeviceReference(customCODADeviceVariable.Value.ConstantValue.ID, id => manager.DeviceManager.Find(id).Map(x => x.Value));
+                DeviceParameterValueNode deviceNode = new DeviceParameterValueNode(0, manager, new ConstantDeviceValue(current), "Value", x => x.Type == DeviceType.CODA, false);
+                Value.Children.Add(ObjectUtil.Also(deviceNode.Element, (x) => x.HorizontalAlignment = HorizontalAlignment.Left));
+                Apply.ClickWait(async () =>
+                {
+                    try
+                    {
+                        string name = this.CustomValueName.Text;
+                        if (string.IsNullOrWhiteSpace(name))
+                        {
+                            manager.MessageManager.ShowOK("Name cannot be empty.", "Message");
+                            return;
+                        }
+                        DeviceReference device = await deviceNode.UserValue().GetValue();
+                        customCODADeviceVariable.Name = name;
+                        customCODADeviceVariable.UpdateValue(x => x.Update(device.ID));
                         Close();
                     }
                     catch (Exception e1)

@@ -13,6 +13,7 @@ using Cyvira.Core.Devices;
 using Cyvira.Core.References;
 using Cyvira.Core.Scripts;
 using Cyvira.Core.Services;
+using Cyvira.Core.Timing;
 using Cyvira.Core.UserEvents;
 using Cyvira.Core.Util;
 using Cyvira.Core.Values;
@@ -124,6 +125,10 @@ namespace Cyvira.Core.Tests
             await App.JSONService.SerializeToFile(path, ImmutableList.Create(userEvent.Unique(Guid.NewGuid())));
             var loadedEvent = Assert.Single(await App.JSONService.DeserializeFromFile<ImmutableList<Unique<UserEvent>>>(path)).Value;
             var loadedEnabled = loadedEvent.Enabled;
+            var codaID = Guid.NewGuid();
+            var coda = ((CustomValue)new CustomCODADeviceVariable("CODA", new CODADeviceReference(codaID, _ => default))).Unique(Guid.NewGuid());
+            await App.JSONService.SerializeToFile(path, ImmutableList.Create<Unique<CustomValue>>(coda));
+            var loadedCoda = (CustomCODADeviceVariable)Assert.Single(await App.JSONService.DeserializeFromFile<ImmutableList<Unique<CustomValue>>>(path)).Value;
             await userEvent.Stop();
             await loadedEvent.Stop();
             File.Delete(path);
@@ -135,6 +140,7 @@ namespace Cyvira.Core.Tests
                 (loadedEvent.Name, loadedEvent.TriggerMode, loadedEvent.Rate, loadedEvent.Condition, loadedEnabled));
             Assert.Equal(userEvent.TrueActions, loadedEvent.TrueActions);
             Assert.Empty(loadedEvent.FalseActions);
+            Assert.Equal(("CODA", codaID), (loadedCoda.Name, loadedCoda.Value.ConstantValue.ID));
         }
 
         [Fact]
@@ -177,6 +183,17 @@ namespace Cyvira.Core.Tests
 
             await App.UserEventManager.Remove(unique.ID);
             Assert.False(userEvent.Enabled);
+        }
+
+        [Fact]
+        public async Task Looper_StartedAtOnce_RunsItsFirstPassOnce()
+        {
+            var passes = 0;
+            var looper = new Looper(_ => { Interlocked.Increment(ref passes); return Task.CompletedTask; }, TimeSpan.FromSeconds(1));
+            looper.Start();
+            await Task.Delay(300);
+            await looper.Stop();
+            Assert.Equal(1, passes);
         }
 
         [Fact]

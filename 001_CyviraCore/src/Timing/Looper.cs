@@ -47,6 +47,7 @@ namespace Cyvira.Core.Timing
             // A rate change restarts a running loop so the new period applies; the throttle folds
             // quick successive changes into one restart.
             _Rate.Values
+                .Skip(1)
                 .Throttle(50.Milliseconds())
                 .Subscribe(async (_) => {
                     if (Running)

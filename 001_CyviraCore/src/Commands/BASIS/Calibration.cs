@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using Cyvira.Core.Devices;
 using System.Threading;
@@ -132,91 +130,27 @@ namespace Cyvira.Core.Commands.BASIS
             await Device.Write(0x8307, value); //0x8307 is the calibration temperature register.
         }
 
-        private const int MaxTableCount = 0xFFFFFF;
-
         /// <summary>
-        /// BASIS keeps no gain register: the gain (reference over device flow) scales every point
-        /// of the fitted calibration table.
+        /// Gain and linearity writes are not supported on this device and always throw.
         /// </summary>
-        public async Task WriteGain(CalibrationReading reading)
+        public Task WriteGain(CalibrationReading reading)
         {
-            var ratio = FlowRatio(reading);
-            await CorrectTable(_ => ratio);
+            throw new NotImplementedException();
         }
 
-        /// <summary>
-        /// Returns the gain read back: the table total after the write over the total before.
-        /// </summary>
-        public async Task<double> WriteReadGain(CalibrationReading reading)
+        public Task<double> WriteReadGain(CalibrationReading reading)
         {
-            var ratio = FlowRatio(reading);
-            var before = (await CorrectTable(_ => ratio)).Sum(x => (double)x);
-            if (before == 0) throw new InvalidOperationException("Calibration table is empty.");
-
-            var after = (await Device.GetFittedCalData(CancellationToken.None)).Sum(x => (double)TableCount(x));
-            return after / before;
+            throw new NotImplementedException();
         }
 
-        /// <summary>
-        /// Bends the table so the reading's point moves by reference over device flow while zero
-        /// stays put; the correction grows with the square of the counts up to that point.
-        /// </summary>
-        public async Task WriteLinearity(CalibrationReading reading)
+        public Task WriteLinearity(CalibrationReading reading)
         {
-            await CorrectLinearity(reading);
+            throw new NotImplementedException();
         }
 
-        /// <summary>
-        /// Returns the table count read back at the reading's sensor counts.
-        /// </summary>
-        public async Task<int> WriteReadLinearity(CalibrationReading reading)
+        public Task<int> WriteReadLinearity(CalibrationReading reading)
         {
-            var counts = await CorrectLinearity(reading);
-            var table = await Device.GetFittedCalData(CancellationToken.None);
-            return TableCount(table[(int)Math.Min(table.Count - 1, counts / 8)]);
-        }
-
-        private async Task<uint> CorrectLinearity(CalibrationReading reading)
-        {
-            var ratio = FlowRatio(reading);
-            var counts = reading.DUT.SensorCounts.RequireValue("Calibration reading has no sensor counts.");
-            if (counts == 0) throw new InvalidOperationException("Linearity needs a reading above zero flow.");
-
-            await CorrectTable(sensorCount => 1 + (ratio - 1) * Math.Pow(Math.Min(1.0, sensorCount / (double)counts), 2));
-            return counts;
-        }
-
-        private static double FlowRatio(CalibrationReading reading)
-        {
-            var ratio = reading.Cal.Avg / reading.DUT.Avg;
-            if (double.IsNaN(ratio) || double.IsInfinity(ratio) || ratio <= 0)
-                throw new InvalidOperationException("Calibration reading needs positive device and reference flows.");
-            return ratio;
-        }
-
-        private static int TableCount(ICalibrationFittingData point) => point.Low + point.Middle * 256 + point.High * 65536;
-
-        /// <summary>
-        /// Reads the fitted table, multiplies each point by factor(sensor count), writes it back
-        /// and returns the counts from before the change.
-        /// </summary>
-        private async Task<List<int>> CorrectTable(Func<int, double> factor)
-        {
-            var table = await Device.GetFittedCalData(CancellationToken.None);
-            var before = table.Select(TableCount).ToList();
-
-            foreach (var point in table)
-            {
-                var count = (int)Math.Clamp(Math.Round(TableCount(point) * factor(point.SensorCount)), 0, MaxTableCount);
-                point.Low = (byte)(count & 0xFF);
-                point.Middle = (byte)((count >> 8) & 0xFF);
-                point.High = (byte)((count >> 16) & 0xFF);
-            }
-
-            if (!await Device.SetFittedCalData(table))
-                throw new InvalidOperationException("Failed to write the calibration table.");
-
-            return before;
+            throw new NotImplementedException();
         }
 
         public Query<SensorHealth> SensorHealth { get; }

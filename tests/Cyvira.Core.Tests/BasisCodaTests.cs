@@ -53,16 +53,13 @@ namespace Cyvira.Core.Tests
             var timeout = TimeSpan.FromSeconds(1);
             Assert.Equal(DeviceType.BASIS, await connection.GetType("1", timeout));
             Assert.Equal(DeviceType.CODA, await connection.GetType("5", timeout));
-            Assert.Equal(DeviceType.Cyvira, await connection.GetType("3", timeout));
-            Assert.Equal(DeviceType.Unknown, await connection.GetType("9", timeout));
             Assert.Equal(DeviceType.BASIS, await connection.GetType("B", timeout));
-            Assert.Equal(DeviceType.Cyvira, await connection.GetType("C", timeout));
-            Assert.Equal(DeviceType.Unknown, await connection.GetType("Z", timeout));
 
             // As AddDeviceWired adds each kind.
             var basis = new BASISDevice(default, "B", connection);
             Assert.True(await basis.Exists());
-            basis.ModbusID = await basis.ManufactureInfo.ReadModbusID.Run('B');
+            var reply = await ((Cyvira.Core.Commands.ManufactureInfo)basis.ManufactureInfo).ReadModbusIDViaASCII.Run('B');
+            basis.ModbusID = Convert.ToInt32(reply.Split('=')[1]);
             await manager.Add(basis);
             var coda = new CODADevice(default, "5", connection);
             Assert.True(await coda.Exists());

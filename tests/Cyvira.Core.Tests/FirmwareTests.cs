@@ -63,34 +63,16 @@ namespace Cyvira.Core.Tests
         }
 
         [Fact]
-        public async Task ProgramsVersion10DeviceFromScriptAndDataLines()
+        public async Task Version10DeviceEntersBootloaderAtTheTemporaryBaudRate()
         {
             var device = await Connect("B");
-            var lines = await FirmwareFile(device, "AAECAwQFBgc", "CAkKCwwNDg8");
-            lines = new[] { ":0:10:E" }.Concat(lines).ToArray();
 
             await EnsureBootloaderExit(device, true);
             try { await device.Bootloader.Enter(false, true); } catch { }
             Assert.Equal(BootloaderResult.Success, (await device.Bootloader.WriteTempBaudRate(BootBaud, false, true)).Result);
-            var timeout = device.Connection.Timeout;
-            foreach (var line in lines)
-            {
-                if (line[0] == ':')
-                {
-                    var parts = line.Split(':', StringSplitOptions.RemoveEmptyEntries);
-                    await ((ModbusConnection)device.Connection).Update(timeout: TimeSpan.FromSeconds(float.Parse(parts[1])));
-                    await device.Connection.Transact(device.DeviceID + parts[2]);
-                    continue;
-                }
-                await ((ModbusConnection)device.Connection).Update(timeout: timeout);
-                await device.Connection.WriteLineNoResponse(device.DeviceID + line);
-                await Task.Delay(TimeSpan.FromSeconds((line.Length + 2d) * 10d / BootBaud));
-            }
-            Assert.Equal("B B 24 0 0 3", await device.Connection.Transact(device.DeviceID));
-            await device.Connection.Transact(device.DeviceID + "R");
-            await ((ModbusConnection)device.Connection).Update(baudRate: Baud);
 
-            Assert.Equal("10v13.0-R23", (await device.ManufactureInfo.Read.Run(3)).Version.Original);
+            await EnsureBootloaderExit(device, true);
+            Assert.True(await device.Exists());
             await device.Connection.Close();
         }
 

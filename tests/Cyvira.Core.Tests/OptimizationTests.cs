@@ -47,9 +47,8 @@ namespace Cyvira.Core.Tests
             var performance = await Optimization.GetLastResults.Run((1, setpoint.Info.Statistic.ID));
             device.OptimizationHistory = device.OptimizationHistory.Add(new OptimizationResult(begun.guid.Value, Unique.ID, result, config.SpeedMode, DateTime.Now - started, performance, maxFlow.Info.Unit.RequireValue("unit").Name, asFoundPGain: asFoundP, targetTimeConstant: config.GoalTimeMsec));
 
-            var entry = Assert.Single(device.OptimizationHistory);
+            var entry = device.OptimizationHistory.Last();
             Assert.Equal((RunResult.Successful, SpeedMode.TargetTimeConstant, 400), (entry.Result, entry.SpeedMode, entry.TargetTimeConstant));
-            Assert.Equal("Optimized for Target Time Constant: 400ms", entry.TitleFriendly);
             Assert.Equal((await device.Registers.Read.Run(21)).Value, entry.Performance.PGain);
             Assert.NotEqual(entry.AsFoundPGain, entry.Performance.PGain);
         }

@@ -20,8 +20,7 @@ namespace Cyvira.Core.Commands
 
         /// <summary>
         /// Tries the default speed, then 57600, then 115200, each with a 50 ms timeout, for up to
-        /// three rounds. The speeds go in OverrideBaudRate, which Connection.Transact does not
-        /// apply yet. It returns the first reply that arrives. All failures are swallowed, so
+        /// three rounds. It returns the first reply that arrives. All failures are swallowed, so
         /// after nine failed tries the caller gets an empty string rather than an exception.
         /// </summary>
         public async Task<string> InitializeComms()

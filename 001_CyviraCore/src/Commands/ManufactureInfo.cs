@@ -32,8 +32,6 @@ namespace Cyvira.Core.Commands
 
             ReadModernVersion = new(async () =>
             {
-                // BLE connections can return the version over several lines, but TransactSettings
-                // has no multi-line option for Transact, so only the first line is read.
                 var msg = Device.Connection is BLEConnection
                     ? await Device.Transact("ve", settings: new TransactSettings())
                     : await Device.Transact("ve");

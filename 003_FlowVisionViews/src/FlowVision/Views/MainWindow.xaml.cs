@@ -78,6 +78,10 @@ namespace FlowVision.Views
                 OpenPane(unique.Value.Name, pane => new ScriptView().Also(x => x.Connect(manager, unique, pane))));
             Toolbox.OnViewVersion.ObserveOnWPF().Subscribe(_ =>
                 OpenShared<ChangelogView>("Changelog", pane => new ChangelogView().Also(x => x.Connect(manager))));
+            manager.ScriptManager.Removed.ObserveOnWPF().Subscribe(script =>
+                ForceClosePanes<ScriptView>(x => x.Script.HasValue(out var shown) && shown.ID == script.ID));
+            manager.ChartManager.Removed.ObserveOnWPF().Subscribe(chart =>
+                ForceClosePanes<ChartView>(x => x.Chart.HasValue(out var shown) && shown.ID == chart.ID));
 
             RadDocking.PreviewClose += (sender, e) =>
             {
@@ -253,6 +257,16 @@ namespace FlowVision.Views
                 return;
             }
             OpenPane(header, createContent);
+        }
+
+        /// <summary> Closes, without the views' prompts, the panes whose view shows a deleted item. </summary>
+        private void ForceClosePanes<T>(Func<T, bool> shows) where T : IClose
+        {
+            foreach (var pane in RadDocking.Panes.Where(x => x.Content is T view && shows(view)).ToList())
+            {
+                ((T)pane.Content).ForceClose.Value = true;
+                pane.Close();
+            }
         }
 
         /// <summary> ThemeDark.xaml (Cyvira.WPF) is merged after Theme.xaml while dark mode is on. </summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Reactive.Subjects;
 using System.Windows;
 using System.Windows.Input;
 using Cyvira.Core.Actions;
@@ -21,6 +22,9 @@ namespace Cyvira.WPF.Views.Dialogs
     /// </summary>
     private bool Connected;
     private readonly ObservableCollection<Named<Unique<UserEvent>>> UserEventItems = new ObservableCollection<Named<Unique<UserEvent>>>();
+    private readonly Subject<Unique<UserEvent>> _OnView = new Subject<Unique<UserEvent>>();
+    /// <summary> View asks for a UserEventView of the selected Event. </summary>
+    public IObservable<Unique<UserEvent>> OnView => _OnView.OnTaskPool();
 
     public ManageUserEventsDialog() { InitializeComponent(); }
 
@@ -62,6 +66,7 @@ namespace Cyvira.WPF.Views.Dialogs
       });
       UserEvents.MouseDoubleClick += (sender, e) => ShowEditor();
       Edit.Click += (sender, e) => ShowEditor();
+      View.Click += (sender, e) => { if (UserEvents.SelectedItem is Named<Unique<UserEvent>> userEvent) _OnView.OnNext(userEvent.Value); };
       Add.ClickWait(async () => {
         try {
           var name = UserEventName.Text;

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using Cyvira.Core.Data;
 using Cyvira.Core.Util;
 using Cyvira.WPF.Util;
+using Cyvira.WPF.Views;
 using Cyvira.WPF.Views.Dialogs;
 using FlowVision.Model;
 using Telerik.Windows.Controls;
@@ -59,7 +60,12 @@ namespace FlowVision.Views
             Navigation(ScriptsButton, NavItemType.Scripts);
             Navigation(VariablesButton, NavItemType.Variables);
             Navigation(SettingsButton, NavItemType.Settings);
-            UserEventsButton.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<ManageUserEventsDialog>(x => x.Connect(manager));
+            UserEventsButton.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<ManageUserEventsDialog>(x =>
+            {
+                x.Connect(manager);
+                x.OnView.ObserveOnWPF().Subscribe(unique =>
+                    OpenPane(unique.Value.Name, pane => new UserEventView().Also(view => view.Connect(manager, unique, pane))));
+            });
             IODevicesButton.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<ManageIODevicesDialog>(x => x.Connect(manager));
 
             Toolbox.OnViewDevice.ObserveOnWPF().Subscribe(unique =>

@@ -838,6 +838,8 @@ namespace FlowVision.Model
                                 {
                                     continue;
                                 }
+                                // A pane ParsePane gave no data for (Changelog, user event) is not restored.
+                                allViewData.TryFind(x => x.Tag.Equals(tagID)).IfNone(pane.Close);
                                 allViewData.TryFind(x => x.Tag.Equals(tagID)).IfSome(viewData =>
                                 {
                                     switch (viewData)

@@ -142,10 +142,20 @@ namespace Cyvira.WPF.Views
 
 		public bool Close()
 		{
+			return CanClose() && CloseNow();
+		}
+
+		/// <summary> Asks what Close asks, without closing; true when the view may close. </summary>
+		public bool CanClose()
+		{
 			// Closing needs confirmation only when not forced and more than 3 lines have been
 			// appended. Returning false cancels the close.
 			if (!ForceClose.Value && LineCount > 3 && !Manager.RequireValue("Manager was missing.").MessageManager.ShowYesNo("Discard output and close?", "Confirm").Yes) return false;
+			return true;
+		}
 
+		private bool CloseNow()
+		{
 			// Subscriptions registered with DisposeOnClose end here. The timer is stopped so it no
 			// longer polls the queue.
 			_Closed.OnNext(Unit.Default);

@@ -362,6 +362,12 @@ namespace FlowVision.Views
         /// <returns></returns>
         public bool Close()
         {
+            return CanClose() && CloseNow();
+        }
+
+        /// <summary> Asks what Close asks, without closing; true when the view may close. </summary>
+        public bool CanClose()
+        {
             // When ForceClose is set, both prompts are skipped and the view closes at once.
             if (!ForceClose.Value)
             {
@@ -384,7 +390,11 @@ namespace FlowVision.Views
                     if (!result.Yes) { return false; }
                 }
             }
+            return true;
+        }
 
+        private bool CloseNow()
+        {
             _Closed.OnNext(default);
             OutputTimer.Stop();
             // Not awaited, because Close must return a bool synchronously; the cancellation is

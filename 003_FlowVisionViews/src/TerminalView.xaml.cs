@@ -396,6 +396,11 @@ namespace FlowVision.Views {
         }
 
         public bool Close() {
+            return CanClose() && CloseNow();
+        }
+
+        /// <summary> Asks what Close asks, without closing; true when the view may close. </summary>
+        public bool CanClose() {
             if(!ForceClose.Value) {
                 //Warn user.
                 if(LineCount > 3) {
@@ -405,7 +410,10 @@ namespace FlowVision.Views {
                     }
                 }
             }
+            return true;
+        }
 
+        private bool CloseNow() {
             _Closed.OnNext(Unit.Default);
             LiveTimer.Stop();
             if(Manager.Value.HasValue(out var manager)) {

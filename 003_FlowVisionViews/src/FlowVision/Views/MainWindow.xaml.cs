@@ -177,19 +177,16 @@ namespace FlowVision.Views
             if (!NoConfirm)
             {
                 if (Manager.HasAutomation && !Manager.MessageManager.ShowYesNo("Scripts and user events stop when FlowVision closes. Close anyway?", "Confirm").Yes
-                    || views.Any(x => !x.Close()))
+                    || views.Any(x => !CanClose(x)))
                 {
                     App.Current.RestartOnClose.Value = false;
                     return;
                 }
             }
-            else
+            foreach (var view in views)
             {
-                foreach (var view in views)
-                {
-                    view.ForceClose.Value = true;
-                    view.Close();
-                }
+                view.ForceClose.Value = true;
+                view.Close();
             }
 
             Saving = true;
@@ -222,6 +219,10 @@ namespace FlowVision.Views
             Saved = true;
             Application.Current.Shutdown();
         }
+
+        /// <summary> Asks, without closing, the views that can refuse (running script, output to discard). </summary>
+        private static bool CanClose(IClose view) =>
+            view switch { ScriptView x => x.CanClose(), TerminalView x => x.CanClose(), UserEventView x => x.CanClose(), _ => true };
 
         private void Navigation(Button button, NavItemType target)
         {

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using Cyvira.Core.Data;
 using Cyvira.Core.Util;
 using Cyvira.WPF.Util;
+using Cyvira.WPF.Views;
 using Cyvira.WPF.Views.Dialogs;
 using FlowVision.Model;
 using Telerik.Windows.Controls;
@@ -59,7 +60,12 @@ namespace FlowVision.Views
             Navigation(ScriptsButton, NavItemType.Scripts);
             Navigation(VariablesButton, NavItemType.Variables);
             Navigation(SettingsButton, NavItemType.Settings);
-            UserEventsButton.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<ManageUserEventsDialog>(x => x.Connect(manager));
+            UserEventsButton.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<ManageUserEventsDialog>(x =>
+            {
+                x.Connect(manager);
+                x.OnView.ObserveOnWPF().Subscribe(unique =>
+                    OpenPane(unique.Value.Name, pane => new UserEventView().Also(view => view.Connect(manager, unique, pane))));
+            });
             IODevicesButton.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<ManageIODevicesDialog>(x => x.Connect(manager));
 
             Toolbox.OnViewDevice.ObserveOnWPF().Subscribe(unique =>
@@ -78,6 +84,10 @@ namespace FlowVision.Views
                 OpenPane(unique.Value.Name, pane => new ScriptView().Also(x => x.Connect(manager, unique, pane))));
             Toolbox.OnViewVersion.ObserveOnWPF().Subscribe(_ =>
                 OpenShared<ChangelogView>("Changelog", pane => new ChangelogView().Also(x => x.Connect(manager))));
+            manager.ScriptManager.Removed.ObserveOnWPF().Subscribe(script =>
+                ForceClosePanes<ScriptView>(x => x.Script.HasValue(out var shown) && shown.ID == script.ID));
+            manager.ChartManager.Removed.ObserveOnWPF().Subscribe(chart =>
+                ForceClosePanes<ChartView>(x => x.Chart.HasValue(out var shown) && shown.ID == chart.ID));
 
             RadDocking.PreviewClose += (sender, e) =>
             {
@@ -167,19 +177,16 @@ namespace FlowVision.Views
             if (!NoConfirm)
             {
                 if (Manager.HasAutomation && !Manager.MessageManager.ShowYesNo("Scripts and user events stop when FlowVision closes. Close anyway?", "Confirm").Yes
-                    || views.Any(x => !x.Close()))
+                    || views.Any(x => !CanClose(x)))
                 {
                     App.Current.RestartOnClose.Value = false;
                     return;
                 }
             }
-            else
+            foreach (var view in views)
             {
-                foreach (var view in views)
-                {
-                    view.ForceClose.Value = true;
-                    view.Close();
-                }
+                view.ForceClose.Value = true;
+                view.Close();
             }
 
             Saving = true;
@@ -212,6 +219,10 @@ namespace FlowVision.Views
             Saved = true;
             Application.Current.Shutdown();
         }
+
+        /// <summary> Asks, without closing, the views that can refuse (running script, output to discard). </summary>
+        private static bool CanClose(IClose view) =>
+            view switch { ScriptView x => x.CanClose(), TerminalView x => x.CanClose(), UserEventView x => x.CanClose(), _ => true };
 
         private void Navigation(Button button, NavItemType target)
         {
@@ -253,6 +264,16 @@ namespace FlowVision.Views
                 return;
             }
             OpenPane(header, createContent);
+        }
+
+        /// <summary> Closes, without the views' prompts, the panes whose view shows a deleted item. </summary>
+        private void ForceClosePanes<T>(Func<T, bool> shows) where T : IClose
+        {
+            foreach (var pane in RadDocking.Panes.Where(x => x.Content is T view && shows(view)).ToList())
+            {
+                ((T)pane.Content).ForceClose.Value = true;
+                pane.Close();
+            }
         }
 
         /// <summary> ThemeDark.xaml (Cyvira.WPF) is merged after Theme.xaml while dark mode is on. </summary>

@@ -23,12 +23,12 @@ namespace Cyvira.Core.Actions
                 // against a limit.
                 for (var i = 0; ; i++)
                 {
+                    token.ThrowIfCancellationRequested();
                     progress.OnNext(new LoopForeverActionProgress(i));
 
                     foreach (var action in Actions)
                     {
-                        // Cancellation is checked before each child, so an empty action list spins
-                        // without ever observing the token.
+                        // Cancellation is also checked before each child, not only once per pass.
                         token.ThrowIfCancellationRequested();
                         await action.Run(token).Session.SubscribeAwait(progress.OnNext);
                     }

@@ -7,6 +7,7 @@ using Cyvira.Core.Util;
 using Sprache;
 using System;
 using System.Collections.Immutable;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using static Cyvira.Core.Util.ObjectUtil;
@@ -494,7 +495,7 @@ namespace Cyvira.Core.Commands.BASIS
             // calls, this method does not switch the protocol version.
             if(firmware.Version.AtLeast(2, 7, 0) && await Device.DataFrame.ProtocolVersion.Run() == 2)
             {
-                await Device.Transact($"S {setpointValue}");
+                await Device.Transact($"S {setpointValue.ToString(CultureInfo.InvariantCulture)}");
             }
             else
             {

@@ -256,7 +256,7 @@ namespace Cyvira.Core.Commands.CODA
 
             ReadSetpoint = new Query<Reading>(async () =>
             {
-                var isController = ReadIsController.ResultOrRun().Result;
+                var isController = await ReadIsController.ResultOrRun();
                 if (!isController)
                 {
                     Logger.Info("CODA Device {deviceID} is a meter, getting default setpoint measurement of zero.", Device.DeviceID);

@@ -35,7 +35,7 @@ namespace Cyvira.Core.Commands.CODA
                 var read = (float)await Device.ReadFloat(1106);
                 // Formatting the float with the invariant culture and parsing it back keeps the
                 // shortest decimal form, so 0.1f becomes 0.1 rather than 0.100000001490116.
-                var converted = double.Parse(read.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                var converted = double.Parse(read.ToString(System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture);
                 return new Reading(990, unit.ID, converted);
             });
 
@@ -43,7 +43,7 @@ namespace Cyvira.Core.Commands.CODA
             {
                 var unit = await Device.Measurement.ReadDefaultUnit.Run(Statistics.Find(991));
                 var read = (float)await Device.ReadFloat(1114);
-                var converted = double.Parse(read.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                var converted = double.Parse(read.ToString(System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture);
                 return new Reading(991, unit.ID, converted);
             });
 
@@ -51,7 +51,7 @@ namespace Cyvira.Core.Commands.CODA
             {
                 var unit = await Device.Measurement.ReadDefaultUnit.Run(Statistics.Find(997));
                 var read = (float)await Device.ReadFloat(1118);
-                var converted = double.Parse(read.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                var converted = double.Parse(read.ToString(System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture);
                 return new Reading(997, unit.ID, converted);
             });
 

@@ -72,10 +72,10 @@ namespace Cyvira.Core.Commands.CODA
                     }
 
                     // Convert to character array and reverse it
-                    var seriarr = serial.ToString().ToCharArray();
+                    var seriarr = serial.ToString().PadLeft(2 * combined.Count(), '0').ToCharArray();
                     // The digits are reversed before the "K" prefix is added. A leading zero in
-                    // the number is dropped by ToString before the reversal, so it never appears
-                    // at the end of the serial.
+                    // the number is kept by padding to two digits per byte before the reversal,
+                    // so it appears at the end of the serial.
                     Array.Reverse(seriarr);
                     var serialNum = "K" + new string(seriarr);
 

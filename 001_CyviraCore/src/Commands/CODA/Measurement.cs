@@ -371,6 +371,11 @@ namespace Cyvira.Core.Commands.CODA
                         unit = FeatureProperties.Units
                             .Find(Category.ValveDrive, 63);
                         break;
+
+                    case Category.TimeInterval:
+                        unit = FeatureProperties.Units
+                            .Find(Category.TimeInterval, 4);
+                        break;
                 }
 
                 return unit;

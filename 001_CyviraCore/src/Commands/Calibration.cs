@@ -544,6 +544,10 @@ namespace Cyvira.Core.Commands
                     {
                         status.OnNext((CalStatus.Error, "Re-scaling device failed."));
                         await device.RestoreOriginalScale();
+                        if (device.CalibrationDataBeforeRescale.HasValue(out var tableBeforeRescale))
+                        {
+                            await device.SetFittedCalData(tableBeforeRescale, status);
+                        }
                         // Returning here still runs the finally block, which restores the scale
                         // again along with tare and controller settings.
                         return;
@@ -625,6 +629,7 @@ namespace Cyvira.Core.Commands
                     if (!reading.DUT.SensorCounts.HasValue(out var countsDup))
                     {
                         status.OnNext((CalStatus.Error, "Device failure: Read zero sensor counts while flowing"));
+                        continue;
                     }
 
                     if (reading.Acceptable)
@@ -657,6 +662,10 @@ namespace Cyvira.Core.Commands
                 if (readings.Count != points.Count)
                 {
                     status.OnNext((CalStatus.Error, "Missing required calibration readings"));
+                    if (preferDUTcontrol && device.CalibrationDataBeforeRescale.HasValue(out var originalTable))
+                    {
+                        await device.SetFittedCalData(originalTable, status);
+                    }
                     return;
                 }
 
@@ -786,7 +795,7 @@ namespace Cyvira.Core.Commands
                         lastValveDrive = i;
                         await Task.Delay(1500);
 
-                        foundBest = await isBestSetpointPersisted();
+                        foundBest = !await isBestSetpointPersisted();
                     }
                 }
                 // reset to zero setting

@@ -116,12 +116,15 @@ namespace Cyvira.Core.Commands.GasMixing
                     var unattachedParser = Parse.Char('X');
                     var feedSourceParser = ParseUtil.VisibleToken(Int);
                     // A device name runs up to the next '>' or non-visible character; the pipe
-                    // character is excluded so the left side of "A>B" stops before the '>'.
-                    var deviceParser = Parse.Text(Visible.Except(pipeParser).AtLeastOnce()).Token();
-                    // The mix module's own ID is excluded here, so a device-to-device pipe whose
-                    // target is the module itself is not read as a device name and falls through
-                    // to the device-to-mix-module branch.
-                    var mixModuleParser = Parse.Text(Visible.Except(pipeParser).AtLeastOnce()).Except(Parse.IgnoreCase(Device.DeviceID)).Token();
+                    // character is excluded so the left side of "A>B" stops before the '>'. The
+                    // unattached marker and the mix module's own ID are not read as device names.
+                    var deviceParser = Parse.Text(Visible.Except(pipeParser).AtLeastOnce())
+                        .Where(x => x != "X" && !string.Equals(x, Device.DeviceID, System.StringComparison.OrdinalIgnoreCase)).Token();
+                    // Only the mix module's own ID is accepted here, so a pipe whose target is the
+                    // module itself is not read as a device name and falls through to the
+                    // device-to-mix-module branch.
+                    var mixModuleParser = Parse.Text(Visible.Except(pipeParser).AtLeastOnce())
+                        .Where(x => string.Equals(x, Device.DeviceID, System.StringComparison.OrdinalIgnoreCase)).Token();
 
                     Parser<C> TPP<A, B, C>(
                         Parser<A> a,

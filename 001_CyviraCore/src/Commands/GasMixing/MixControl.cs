@@ -64,6 +64,7 @@ namespace Cyvira.Core.Commands.GasMixing
                     if (!possible.Any())
                         throw new Exception("MixModule has no possible control types.");
                     Statistic statistic = possible.First();
+                    await Device.Control.WriteType(Cyvira.Core.Data.ControlType.Statistic(statistic));
                     command = $"LV {statistic.ID}";
                     statID = parser.Parse(await Device.Transact(command));
                     if (statID != statistic.ID)

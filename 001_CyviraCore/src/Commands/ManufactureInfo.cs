@@ -328,8 +328,8 @@ namespace Cyvira.Core.Commands
                 {
                     // Each byte holds two BCD digits, but the low nibble is weighted 10 and the
                     // high nibble 1, so the digits come out swapped within each pair; the string
-                    // reversal below undoes the overall order. Reversal drops any zero that ends
-                    // up leading, so serials ending in 0 lose that digit.
+                    // reversal below undoes the overall order. The result is padded back to the
+                    // full digit count before reversal, so a zero that ends up leading is kept.
                     result *= 100;
                     int hundreth = value & 0b00_1111;
                     result += hundreth * 10;
@@ -338,7 +338,7 @@ namespace Cyvira.Core.Commands
                 }
 
                 // Reverse string because its read backwards
-                char[] charArray = result.ToString().ToCharArray();
+                char[] charArray = result.ToString().PadLeft(bcdByte.Count() * 2, '0').ToCharArray();
                 Array.Reverse(charArray);
                 return int.Parse(new(charArray));
             }

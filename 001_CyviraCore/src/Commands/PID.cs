@@ -175,7 +175,7 @@ namespace Cyvira.Core.Commands
                 iReg = new Register(23, Option.Match(reg85,
                     () =>
                     {
-                        bool pdMatch = reg23.Value % 2 == 0,
+                        bool pdMatch = value.Type == PIDType.PDF,
                             iMatch = pdi.I % 2 == 0;
 
                         int iValue = pdi.I;
@@ -197,8 +197,8 @@ namespace Cyvira.Core.Commands
             }
 
             // The type is written before the constants. In the fallback case this sets the
-            // register 23 parity, which the adjusted I, computed from the register 23 value read
-            // earlier, then has to agree with.
+            // register 23 parity, which the adjusted I, computed from the type being written,
+            // then has to agree with.
             await WriteType(value: value.Type);
 
             await Device.Registers.Write(pReg);

@@ -309,11 +309,10 @@ namespace Cyvira.Core.Data.GasMixing
 
         /// <summary>
         /// The members are nested in inner tuples because a single tuple holds at most seven items
-        /// before it nests. Temperature and TemperatureUnit are left out, so two statuses that
-        /// differ only in temperature count as equal.
+        /// before it nests.
         /// </summary>
         public override object Structure => (IsMixing, HasAlarm, ServiceModeActive, Flags.Structural(), PressureUnit, FlowUnit, StandardVolumeUnit, (NumGases, NumFeedSources,
-                AlarmToggle, AnalyzerAlarmToggle, Pressure, Flow, StandardVolume, (AnalyzerPPB, GasFractions.Structural(), FeedStatuses.Structural())));
+                AlarmToggle, AnalyzerAlarmToggle, Pressure, Flow, StandardVolume, (AnalyzerPPB, GasFractions.Structural(), FeedStatuses.Structural(), Temperature, TemperatureUnit)));
 
         /// <summary>
         /// Construct

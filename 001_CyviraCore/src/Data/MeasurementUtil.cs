@@ -145,13 +145,13 @@ namespace Cyvira.Core.Data
                 .Or(ParseUtil.VisibleString.Return(MeasurementStatus.Unknown));
 
         /// <summary>
-        /// The short forms are tried first, so the single letter always matches before the long
-        /// word can; unmatched visible text becomes Unknown.
+        /// The combined forms are tried before the stream letter, and within each pair the short
+        /// form is tried first; unmatched visible text becomes Unknown.
         /// </summary>
         private static Parser<TemperatureSource> TemperatureSourceParser =>
-            IgnoreCase("s").Or(IgnoreCase("stream")).Return(TemperatureSource.Stream)
+            IgnoreCase("m").Or(IgnoreCase("st+pr")).Return(TemperatureSource.StreamAndProbe)
+                .Or(IgnoreCase("s").Or(IgnoreCase("stream")).Return(TemperatureSource.Stream))
                 .Or(IgnoreCase("p").Or(IgnoreCase("probe")).Return(TemperatureSource.Probe))
-                .Or(IgnoreCase("m").Or(IgnoreCase("st+pr")).Return(TemperatureSource.StreamAndProbe))
                 .Or(ParseUtil.VisibleString.Return(TemperatureSource.Unknown));
 
         /// <summary>

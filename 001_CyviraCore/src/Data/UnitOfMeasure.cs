@@ -19,7 +19,7 @@ namespace Cyvira.Core.Data
         /// <param name="id"></param>
         /// <returns></returns>
         public static UnitOfMeasure Unknown(Category category, int id) => new UnitOfMeasure(category, id, $"Unit({id})",
-            ((IEnumerable<Category>)new[] { Category.MassFlow, Category.Mass, Category.TrueMassFlow, Category.TrueMass }).Contains(category)
+            ((IEnumerable<Category>)new[] { Category.MassFlow, Category.Mass, Category.TrueMassFlow, Category.TrueMass, Category.OPMTrueMassFlow, Category.OPMStdVolumetricFlow, Category.OPMTotalMassFlow }).Contains(category)
                 ? Data.MassUnitType.Special
                 : default(Option<MassUnitType>));
 
@@ -64,8 +64,8 @@ namespace Cyvira.Core.Data
         /// <param name="displayName"></param>
         public UnitOfMeasure(Category category, int id, string name, Option<MassUnitType> massUnitType = default(Option<MassUnitType>), Option<string> displayName = default(Option<string>))
         {
-            // This list is wider than the one in Unknown: the OPM categories also need a mass unit
-            // type, yet Unknown gives them none, so Unknown on an OPM category throws here.
+            // This list matches the one in Unknown: the OPM categories also need a mass unit
+            // type, and Unknown gives them one.
             var isMassFlow = ((IEnumerable<Category>)new[] { Category.Mass, Category.TrueMass, Category.MassFlow, Category.TrueMassFlow, Category.OPMTrueMassFlow, Category.OPMStdVolumetricFlow, Category.OPMTotalMassFlow }).Contains(category);
             // A mass-related unit must carry a mass unit type and any other unit must not; either
             // mismatch throws before any property is set.

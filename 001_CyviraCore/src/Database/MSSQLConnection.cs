@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Immutable;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 using Cyvira.Core.Util;
@@ -79,14 +80,17 @@ namespace Cyvira.Core.Database
 			switch (data)
 			{
 				case DBBool dbBool:
-					return $"'{dbBool}'";
+					return dbBool.Value.Match(() => "NULL", x => $"'{x}'");
 				case DBString dbString:
-					return $"'{dbString.ToString()?.Replace("'", "''")}'";
+					return dbString.Value.Match(() => "NULL", x => $"'{x?.Replace("'", "''")}'");
 
 				case DBDateTime dbDateTime:
 					// Style 126 is ISO 8601, the same layout WrapColumn reads back, so a stored
 					// time round-trips; an empty value becomes SQL NULL.
 					return dbDateTime.Value.Match(() => "NULL", x => "CONVERT(datetime, '" + x.ToString(TimeUtil.ISODateTimeFormat) + "', 126)");
+
+				case DBDouble dbDouble:
+					return dbDouble.Value.Match(() => "NULL", x => x.ToString(CultureInfo.InvariantCulture));
 
 				default:
 					return data.ToString();

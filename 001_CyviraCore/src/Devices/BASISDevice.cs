@@ -107,9 +107,9 @@ namespace Cyvira.Core.Devices
                     await DataFrame.Read.Run(3);
                     _PollingStatus.OnNext(new DevicePollingSuccess(this));
 
-                    // Only a recovery from errors touches IsConnected, so steady success does not
-                    // republish the value each tick.
-                    if (errorCount > 0)
+                    // Only a recovery from errors or the first success touches IsConnected, so
+                    // steady success does not republish the value each tick.
+                    if (errorCount > 0 || !_IsConnected.Value)
                     {
                         errorCount = 0;
                         _IsConnected.Value = true;

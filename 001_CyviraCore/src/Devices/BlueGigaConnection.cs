@@ -186,38 +186,44 @@ namespace Cyvira.Core.Devices
             }
             catch (Exception exception)
             {
+                _isConnecting.Value = false;
                 _OnError.OnNext(exception);
                 throw;
             }
 
-            if (device.Gatt.IsConnected == false) throw new System.TimeoutException("Connection to device timed out.");
-
-            var services = await BLEScanner.GetServices(device);
-            var characteristics = await BLEScanner.GetCharacteristics(device, services);
-
-            var info = new BLEInfo(device, services, characteristics);
-
-            // The buffer listens only on the characteristics in NotifyWriteCharacteristics.
-            Buffer = new BLELineBuffer(characteristics.Where(x => NotifyWriteCharacteristics.Contains(x.Uuid.Value)).ToArray());
-
-            // On a buffer reset, a line ending is written to the ack characteristic of the
-            // connection that is current at that moment, if the device has one.
-            Buffer.Reset += () => Task.Run(async () =>
+            try
             {
-                if (Info.Value.HasValue(out var connected))
+                if (device.Gatt.IsConnected == false) throw new System.TimeoutException("Connection to device timed out.");
+
+                var services = await BLEScanner.GetServices(device);
+                var characteristics = await BLEScanner.GetCharacteristics(device, services);
+
+                var info = new BLEInfo(device, services, characteristics);
+
+                // The buffer listens only on the characteristics in NotifyWriteCharacteristics.
+                Buffer = new BLELineBuffer(characteristics.Where(x => NotifyWriteCharacteristics.Contains(x.Uuid.Value)).ToArray());
+
+                // On a buffer reset, a line ending is written to the ack characteristic of the
+                // connection that is current at that moment, if the device has one.
+                Buffer.Reset += () => Task.Run(async () =>
                 {
-                    await connected.Characteristics.FirstOrDefault(x => x.Uuid.Value == AckCharacteristicID)?.WriteValueWithoutResponseAsync(Encoding.ASCII.GetBytes(NewLine));
-                }
-            });
+                    if (Info.Value.HasValue(out var connected))
+                    {
+                        await connected.Characteristics.FirstOrDefault(x => x.Uuid.Value == AckCharacteristicID)?.WriteValueWithoutResponseAsync(Encoding.ASCII.GetBytes(NewLine));
+                    }
+                });
 
-            // Info must be set before TransactClear, because WriteLineCore does nothing while Info
-            // has no value.
-            Info.Value = info;
+                // Info must be set before TransactClear, because WriteLineCore does nothing while Info
+                // has no value.
+                Info.Value = info;
 
-            await TransactClear();
-
-            // On any failure above, this is not reached and IsConnecting stays true.
-            _isConnecting.Value = false;
+                await TransactClear();
+            }
+            finally
+            {
+                // IsConnecting is cleared whether the steps above succeed or fail.
+                _isConnecting.Value = false;
+            }
         }
 
         protected override void OverrideTimeout(TimeSpan timeout)
@@ -406,8 +412,8 @@ namespace Cyvira.Core.Devices
                             return;
                         }
 
-                        // ReadLineCore turns read failures into an empty string, so a dead link
-                        // ends the table quietly.
+                        // An empty reply ends the table; other read failures end it with an
+                        // error.
                         if (string.IsNullOrEmpty(response)) return;
                         observer.OnNext(response);
 
@@ -489,9 +495,8 @@ namespace Cyvira.Core.Devices
             }
             catch (Exception)
             {
-                // Any read error, including a missing buffer, becomes an empty line and is never
-                // rethrown.
-                return (string.Empty, TimeSpan.Zero, TimeSpan.Zero);
+                // Any read error is passed on to the caller.
+                throw;
             }
         }
     }

@@ -67,19 +67,18 @@ namespace Cyvira.Core.Devices
                         pullFirst = false;
                     }
 
-                    var index = line.IndexOf(NewLine);
+                    buffer.Append(line);
+                    var text = buffer.ToString();
+                    var index = text.IndexOf(NewLine);
 
                     if (index > -1)
                     {
                         var timeToEnd = now;
-                        buffer.Append(line.Substring(0, index));
                         // Keeps everything after the first line ending. Example: with NewLine
                         // "\r\n", "A\r\nB" returns "A" and keeps "B".
-                        Extra = line.Substring(index + NewLine.Length, line.Length - (index + NewLine.Length));
-                        return (buffer.ToString(), timeToStart, timeToEnd);
+                        Extra = text.Substring(index + NewLine.Length, text.Length - (index + NewLine.Length));
+                        return (text.Substring(0, index), timeToStart, timeToEnd);
                     }
-
-                    buffer.Append(line);
                 }
             });
         }

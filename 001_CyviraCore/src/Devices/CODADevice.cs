@@ -42,8 +42,8 @@ namespace Cyvira.Core.Devices
         private readonly ReplaySubject<DevicePollingStatus> _PollingStatus = new ReplaySubject<DevicePollingStatus>(1);
         private bool InitiallyLoaded = false;
         /// <summary>
-        /// Starts as false. The poller changes it only on failure transitions and on recovery after
-        /// failures.
+        /// Starts as false. The poller sets it true on the first success and changes it on failure
+        /// transitions and on recovery after failures.
         /// </summary>
         private readonly Signal<bool> _IsConnected = SignalUtil.Signal(false);
         public bool UnitsNeedUpdate = false;
@@ -262,7 +262,8 @@ namespace Cyvira.Core.Devices
             int errorCount = 0;
             // Poller body, run once per PollingRate tick. errorCount is captured by this closure
             // and counts consecutive failed ticks. The first failure sets IsConnected to false,
-            // and the first success after any failure sets it back to true and resets the count.
+            // and the first success, or the first after any failure, sets it to true and resets
+            // the count.
             this.CommandPoller = new Looper(async token =>
                 {
                     try
@@ -280,7 +281,7 @@ namespace Cyvira.Core.Devices
                         // throw here counts as a failed tick.
                         await this.Measurement.ReadAll.Run();
                         this._PollingStatus.OnNext(new DevicePollingSuccess(this));
-                        if (errorCount > 0)
+                        if (errorCount > 0 || !_IsConnected.Value)
                         {
                             errorCount = 0;
                             _IsConnected.Value = true;

@@ -213,11 +213,15 @@ namespace Cyvira.Core.Devices {
                await Right.StartPolling(true);
             }
             status.OnNext((CalStatus.Info, $"Waiting for {autoWait.TotalSeconds} seconds..."));
-            await Task.Delay(autoWait, token);
-            if (dut is BASISDevice) {
-               await dut.StopPolling();
-               await Left.StopPolling();
-               await Right.StopPolling();
+            try {
+               await Task.Delay(autoWait, token);
+            }
+            finally {
+               if (dut is BASISDevice) {
+                  await dut.StopPolling();
+                  await Left.StopPolling();
+                  await Right.StopPolling();
+               }
             }
          }
          else {

@@ -153,6 +153,9 @@ namespace Cyvira.Core.Devices {
                 }
                 catch (Exception ex) {
                     _OnError.OnNext(ex);
+                    if (settings.OverrideTimeout.HasValue(out _)) {
+                        OverrideTimeout(originalTimeout);
+                    }
                     throw;
                 }
 

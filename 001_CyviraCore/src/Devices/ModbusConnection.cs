@@ -270,6 +270,8 @@ namespace Cyvira.Core.Devices
         {
             if (int.TryParse(deviceID, out int id))
             {
+                return await Queue.Run(async () =>
+                {
                 //check for basis
                 try
                 {
@@ -285,8 +287,8 @@ namespace Cyvira.Core.Devices
                 {
                     try
                     {
-                        // This probe runs inside the catch block, so only a SlaveException from it
-                        // is handled here. Any other exception leaves the method.
+                        // This probe runs inside the catch block, so its exceptions are handled here.
+                        // Any other exception is published and yields Unknown.
                         await Master.ReadHoldingRegistersAsync(byte.Parse(deviceID), 0x0015, 1);
                         return DeviceType.Cyvira; //Cyvira's Modbus address of 21 should exist
                     }
@@ -294,12 +296,18 @@ namespace Cyvira.Core.Devices
                     {
                         return DeviceType.CODA; //cyvira is not here(or is busy) but coda is
                     }
+                    catch (Exception ex)
+                    {
+                        _OnError.OnNext(ex);
+                        return DeviceType.Unknown;
+                    }
                 }
                 catch (Exception ex)
                 {
                     _OnError.OnNext(ex);
                     return DeviceType.Unknown;
                 }
+                });
             }
             else
             {
@@ -628,8 +636,11 @@ namespace Cyvira.Core.Devices
                     byte[] bytes = System.Text.Encoding.ASCII.GetBytes(value); //break into bytes
                     ushort[] convertedBytes = new ushort[bytes.Length / 2];
                     // On a little-endian host this copy puts the first character of each pair in
-                    // the low byte of the register. ReadString reads the high byte first.
+                    // the low byte of the register, so each register is swapped to put it in the
+                    // high byte, which ReadString reads first.
                     Buffer.BlockCopy(bytes, 0, convertedBytes, 0, bytes.Length);
+                    if (BitConverter.IsLittleEndian)
+                        for (int i = 0; i < convertedBytes.Length; i++) convertedBytes[i] = BinaryPrimitives.ReverseEndianness(convertedBytes[i]);
 
                     await Master.WriteMultipleRegistersAsync(slaveAddress, startAddress, convertedBytes); //write null terminated ascii block
                 }

@@ -354,8 +354,10 @@ namespace Cyvira.Core.Devices
                     isFirstResponse = false;
                 }
 
-                // A newline split across two chunks is not found here, since only the current
-                // chunk is searched.
+                // Earlier chunks are searched together with the current one, so a newline split
+                // across two chunks is still found.
+                current = returnBuffer.ToString() + current;
+                returnBuffer.Clear();
                 int newLineIndex = current.IndexOf (NewLine);
 
                 if (newLineIndex > -1)

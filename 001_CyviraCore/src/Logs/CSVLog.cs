@@ -101,7 +101,8 @@ namespace Cyvira.Core.Logs {
             // Appending to a missing file creates it with no header row.
             DBTableStatus exists = SkipValidation ? DBTableStatus.Exists : CSVExists(path, columns);
             if(exists == DBTableStatus.DoesNotExist) {
-                Directory.CreateDirectory(dir);
+                if(!string.IsNullOrEmpty(dir))
+                    Directory.CreateDirectory(dir);
 
                 await File.WriteAllTextAsync(path, String.Join(",", columns) + Environment.NewLine);
             } else if(exists == DBTableStatus.ExistsWrongColumns) {
@@ -110,7 +111,8 @@ namespace Cyvira.Core.Logs {
                 var oldPath = System.IO.Path.Join(dir, $"{pathName}_old_{now.ToString(TimeUtil.PlainDateTimeFormat)}{extension}");
                 File.Move(path, oldPath);
 
-                Directory.CreateDirectory(dir);
+                if(!string.IsNullOrEmpty(dir))
+                    Directory.CreateDirectory(dir);
                 await File.WriteAllTextAsync(path, String.Join(",", columns) + Environment.NewLine);
 
                 // The migration reports the bare file name, not the full new path.
@@ -124,9 +126,9 @@ namespace Cyvira.Core.Logs {
                         try {
                             // Value fetches run concurrently and each adds to the shared status
                             // list, so status order need not match entry order.
-                            return (await x.Value.GetValue()).ToStringFull().Also(_ => entriesStatus.Add(new LogEntrySuccess(x)));
+                            return (await x.Value.GetValue()).ToStringFull().Also(_ => { lock(entriesStatus) entriesStatus.Add(new LogEntrySuccess(x)); });
                         } catch(Exception e) {
-                            entriesStatus.Add(new LogEntryError(x, e));
+                            lock(entriesStatus) entriesStatus.Add(new LogEntryError(x, e));
                             // A failed reading becomes "---" so the row keeps one cell per column.
                             return "---";
                         }

@@ -100,9 +100,9 @@ namespace Cyvira.Core.Logs {
                             // Each entry fetch updates the shared status list concurrently, so
                             // status order is not entry order.
                             return
-                                new DBDouble(x.Name, await x.Value.GetValue()).Also(_ => entriesStatus.Add(new LogEntrySuccess(x)));
+                                new DBDouble(x.Name, await x.Value.GetValue()).Also(_ => { lock(entriesStatus) { entriesStatus.Add(new LogEntrySuccess(x)); } });
                         } catch(Exception e) {
-                            entriesStatus.Add(new LogEntryError(x, e));
+                            lock(entriesStatus) { entriesStatus.Add(new LogEntryError(x, e)); }
                             // A failed reading is stored as an empty value, not skipped, so the
                             // row still matches the column list.
                             return new DBDouble(x.Name, Option<double>.None);

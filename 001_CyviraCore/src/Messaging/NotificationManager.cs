@@ -74,19 +74,21 @@ namespace Cyvira.Core.Messaging {
         });
 
         /// <summary>
-        /// The snapshot is built after the lock is released, so a concurrent mutation can run
-        /// during the Concat. Publishing also happens outside the lock, so subscribers cannot
+        /// The snapshot is built while the lock is held, so no concurrent mutation can run
+        /// during the Concat. Publishing happens outside the lock, so subscribers cannot
         /// deadlock against it.
         /// </summary>
         private void LockThenPublish(Action body) {
-            lock(Lock)
+            ImmutableList<Notification> snapshot;
+            lock(Lock) {
                 body();
-
-            _Notifications.Value =
-                Enumerable.Concat(
+                snapshot = Enumerable.Concat(
                     UnkeyedNotifications,
                     KeyedNotifications.Values
                 ).ToImmutableList();
+            }
+
+            _Notifications.Value = snapshot;
         }
     }
 }

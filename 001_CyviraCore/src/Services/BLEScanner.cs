@@ -29,14 +29,15 @@ namespace Cyvira.Core.Services
         /// Start and Stop.
         /// </summary>
         private static readonly List<string> ResultDeviceIDs = new List<string>();
+        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
         private static async void AdvertisementReceived(object sender, BluetoothAdvertisingEvent e)
         {
             // Check to see if this is a valid device with the right characteristics
             if (e.Device != null && !ResultDeviceIDs.Contains(e.Device.Id))
             {
-                // Any failure while probing a device reports scanning as stopped, even though the
-                // scanner itself keeps running.
+                // A failure while probing a device skips only that device; the scanner keeps
+                // running.
                 try
                 {
                     // Only connects when not already connected; the service query below runs
@@ -59,9 +60,9 @@ namespace Cyvira.Core.Services
                         _results.OnNext(result);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    _isScanning.OnNext(false);
+                    Logger.Error(ex, "Failed to probe BLE device {deviceID}", e.Device.Id);
                 }
                 finally
                 {

@@ -138,27 +138,26 @@ namespace Cyvira.Core.Services
 
         public async Task CloseConnectionsOnPort(string comport)
         {
-            await Queue.Run(() =>
+            await Queue.Run(async () =>
             {
-                // ForEach with an async lambda does not await each device, so polling may still be
-                // stopping when the port's links are closed below.
-                Devices.ForEach(async d =>
+                // Each device's polling is stopped before the port's links are closed below.
+                foreach (var d in Devices)
                 {
                     if (d.Value.Connection.Name.Contains(comport)) { 
                         await d.Value.StopPolling();
                     }
-                });
+                }
 
                 // Matches by substring of the name, so a port name that is a prefix of another
                 // also closes the longer one's links.
-                Connections.ForEach(async x => {
+                foreach (var x in Connections) {
 
                     if (x.Name.Contains(comport))
                     {
                         await x.Close();
                         _OnConnectionRemoved.OnNext(x);
                     }
-                });
+                }
             });
         }
 

@@ -204,6 +204,7 @@ namespace Cyvira.Core.Services
                         }
 
                         observer.OnNext(model);
+                        observer.OnCompleted();
                     }
                     catch (Exception e)
                     {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace Cyvira.Core.Util
@@ -116,7 +117,7 @@ namespace Cyvira.Core.Util
 
         public static Single Round(this Single source, Int32 places = 0)
         {
-            return MathF.Round(source, places.Clamp(0, 15));
+            return MathF.Round(source, places.Clamp(0, 6));
         }
 
         public static String FullDecimalFormat(Int32 wholeDigits = 1)
@@ -128,7 +129,7 @@ namespace Cyvira.Core.Util
         {
             // 339 optional places cover the decimal digits of the smallest doubles. minPlaces must
             // be 0 to 339. For example, minPlaces 2 turns 1.5 into "1.50".
-            return source.ToString("0." + new String('0', minPlaces) + new String('#', 339 - minPlaces));
+            return source.ToString("0." + new String('0', minPlaces) + new String('#', 339 - minPlaces), CultureInfo.InvariantCulture);
         }
 
         public static String ToStringPlaces(this Double source, Int32 places, Boolean forceZeros = false)
@@ -136,7 +137,7 @@ namespace Cyvira.Core.Util
             // A places value of 0 or less formats as an integer. With places 3, 1.5 gives "1.5",
             // or "1.500" when forceZeros is set.
             return source.ToString("0." + new String(
-                forceZeros ? '0' : '#', places <= 0 ? 0 : places));
+                forceZeros ? '0' : '#', places <= 0 ? 0 : places), CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -161,7 +162,7 @@ namespace Cyvira.Core.Util
 
         public static String ToDeviceFormat(this Double source)
         {
-            return source.ToString(DeviceFormat(source));
+            return source.ToString(DeviceFormat(source), CultureInfo.InvariantCulture);
         }
 
         public static Int32 InferPlaces(this Double source)

@@ -1,6 +1,7 @@
 using Cyvira.Core.Data;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reactive;
 using System.Text.RegularExpressions;
@@ -65,7 +66,7 @@ namespace Cyvira.Core.Util
         {
             // Order matters: "1.5" must try DigitsDotDigits first, or DigitsOptDot would match
             // "1." and leave "5" unread. ".5" is handled by DotDigits.
-            get => Parse.SelectMany(Sign, sign => DigitsDotDigits.Or(DotDigits).Or(DigitsOptDot), (sign, value) => sign + value).TrySelect(double.Parse).Expected("A valid number.");
+            get => Parse.SelectMany(Sign, sign => DigitsDotDigits.Or(DotDigits).Or(DigitsOptDot), (sign, value) => sign + value).TrySelect(s => double.Parse(s, CultureInfo.InvariantCulture)).Expected("A valid number.");
         }
 
         #endregion

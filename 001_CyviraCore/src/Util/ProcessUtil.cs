@@ -61,6 +61,7 @@ namespace Cyvira.Core.Util
                     // A timeout does not kill the process; it is only disposed of by the using
                     // block.
                     var finished = process.WaitForExit(10000);
+                    if (finished) process.WaitForExit();
 
                     process.CancelOutputRead();
                     process.CancelErrorRead();

@@ -222,7 +222,6 @@ namespace Cyvira.WPF.Views.Dialogs
                         foreach (var device in foundDevices) await manager.DeviceManager.Add(device);
                         foreach (var connection in connections) await manager.DeviceManager.RemoveExtraConnection(connection);
                         foreach (var connection in connections.Where(x => !manager.DeviceManager.Connections.Contains(x))) await connection.Close();
-                        manager.DeviceManager.Polling.Value = originalPolling;
                     }
                     catch (Exception e)
                     {
@@ -231,6 +230,7 @@ namespace Cyvira.WPF.Views.Dialogs
                     finally
                     {
                         manager.DeviceManager.ShowOnAdd.Value = true;
+                        manager.DeviceManager.Polling.Value = originalPolling;
                     }
                     CancelSearch.Visibility = Visibility.Collapsed;
                 }
@@ -290,9 +290,17 @@ namespace Cyvira.WPF.Views.Dialogs
                                 {
                                     if (cancel.Token.IsCancellationRequested)
                                     {
-                                        // Cancelling leaves the current connection open and skips
+                                        // Cancelling closes the current connection and skips
                                         // the completion status. The finally block still calls
                                         // OnCompleted.
+                                        try
+                                        {
+                                            await connection.Close();
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            observer.OnNext(new ConnectionErrorStatus(connection, e));
+                                        }
                                         return;
                                     }
 
@@ -308,7 +316,25 @@ namespace Cyvira.WPF.Views.Dialogs
                                     // and port is being tried, even when no device answers.
                                     observer.OnNext(new StartSearchStatus(deviceID, connection));
 
-                                    if (await device.Exists())
+                                    bool exists;
+                                    try
+                                    {
+                                        exists = await device.Exists();
+                                    }
+                                    catch
+                                    {
+                                        try
+                                        {
+                                            await connection.Close();
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            observer.OnNext(new ConnectionErrorStatus(connection, e));
+                                        }
+                                        throw;
+                                    }
+
+                                    if (exists)
                                     {
                                         observer.OnNext(new DeviceFoundStatus(device));
                                         ++count;

@@ -91,9 +91,14 @@ namespace Cyvira.WPF.Views.Dialogs
                             IODeviceInfo.SelectedValue = x;
                         });
 
-                    // Only the configs are loaded from the device. The flags keep whatever value
-                    // they last had, so a save can apply flags left over from an earlier dialog.
+                    // The configs are loaded from the device, and each flag from whether the
+                    // channel's derived reading exists.
                     CurrentConfigs = selected.Value.Value.AnalogConfig;
+                    CurrentFourTwentyFlags = CurrentConfigs
+                        .Select((c, i) => manager.CustomValueManager.CustomNumericValues
+                            .TryFind(x => x.Value.Name == AnalogIOConfigDialog.FourTwentyName(selected.Value.Value, i + 1))
+                            .HasValue(out var _))
+                        .ToImmutableList();
                     IODeviceName.Text = selected.Value.Value.Name;
                     IODeviceType.SelectedValue = selected.Value.Value.IOType;
                     Delete.Visibility = Visibility.Visible;
@@ -192,8 +197,7 @@ namespace Cyvira.WPF.Views.Dialogs
                     {
                         // Both lists must hold exactly 16 entries, one per analog channel, which
                         // only a completed Analog Config dialog provides. Clear empties the
-                        // configs but not the flags, so after Clear the configs check is what
-                        // fails.
+                        // configs and the flags, so after Clear this check fails.
                         if ((
                             this.CurrentConfigs.Count != 16 ||
                             this.CurrentFourTwentyFlags.Count != 16))
@@ -285,13 +289,8 @@ namespace Cyvira.WPF.Views.Dialogs
                                 this.CurrentConfigs = configs.Select(x => x.AnalogConfig).ToImmutableList();
                                 this.CurrentFourTwentyFlags = configs.Select(x => x.FourTwenty).ToImmutableList();
 
-                                // When editing, the device's configs are written straight away,
-                                // before Save is pressed; Cancel does not undo this. The flags are
-                                // applied only on Save.
-                                if (IODevices.SelectedItem is Named<Unique<IODevice>> selected)
-                                {
-                                    selected.Value.Value.AnalogConfig = configs.Select(x => x.AnalogConfig).ToImmutableList();
-                                }
+                                // When editing, the configs and the flags are applied to the
+                                // device only on Save.
                             });
 
                             x.Close();
@@ -307,11 +306,12 @@ namespace Cyvira.WPF.Views.Dialogs
         }
 
         /// <summary>
-        /// Returns the form to add mode. The 4-20 flags are not reset here.
+        /// Returns the form to add mode.
         /// </summary>
         private void Clear()
         {
             this.CurrentConfigs = this.CurrentConfigs.Clear();
+            this.CurrentFourTwentyFlags = this.CurrentFourTwentyFlags.Clear();
             this.IODeviceInfo.SelectedItem = null;
             this.IODeviceName.Text = "";
             this.IODeviceType.SelectedItem = null;

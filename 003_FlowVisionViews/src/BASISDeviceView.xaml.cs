@@ -117,25 +117,40 @@ namespace FlowVision.Views
             });
             ValveControlButtonClose.Click += async (o, n) =>
             {
-                // 0 % drive closes the valve and 100 % opens it fully. Unlike the other actions,
-                // errors from these menu items are not caught here.
-                await device.Control.SetValveDriveSetpoint(0, true);
+                // 0 % drive closes the valve and 100 % opens it fully. Errors from these menu
+                // items are shown as messages.
+                await SafeExecute("Failed to set valve drive.", async () =>
+                {
+                    await device.Control.SetValveDriveSetpoint(0, true);
+                });
             };
             ValveControlButtonOpen.Click += async (o, n) =>
             {
-                await device.Control.SetValveDriveSetpoint(100, true);
+                await SafeExecute("Failed to set valve drive.", async () =>
+                {
+                    await device.Control.SetValveDriveSetpoint(100, true);
+                });
             };
             ValveControlButtonHold.Click += async (o, n) =>
             {
-                await device.Control.SetValveDriveSetpoint(true);
+                await SafeExecute("Failed to set valve drive.", async () =>
+                {
+                    await device.Control.SetValveDriveSetpoint(true);
+                });
             };
             ValveControlButtonCancelClear.Click += async (o, n) =>
             {
-                await device.Control.SetValveDriveSetpoint(false);
+                await SafeExecute("Failed to set valve drive.", async () =>
+                {
+                    await device.Control.SetValveDriveSetpoint(false);
+                });
             };
             ClearValveDrive.Click += async (o, n) =>
             {
-                await device.Control.SetValveDriveSetpoint(false);
+                await SafeExecute("Failed to set valve drive.", async () =>
+                {
+                    await device.Control.SetValveDriveSetpoint(false);
+                });
             };
             WPFUtil.ClickWait(TotalizerBatchZero, async () =>
             {
@@ -228,7 +243,10 @@ namespace FlowVision.Views
                 {
                    if (GasSelector.SelectedItem is Gas g)
                     {
-                        await device.Gas.WriteCurrent(g);
+                        await SafeExecute("Failed to write gas.", async () =>
+                        {
+                            await device.Gas.WriteCurrent(g);
+                        });
                     } 
                 }
                 

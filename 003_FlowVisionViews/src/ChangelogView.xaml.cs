@@ -99,7 +99,10 @@ namespace FlowVision.Views
                         if (lines.Length < 2) {
                             return;
                         }
-                        var LatestVersion = parser.TryParse(lines[0]).Value;// the first line holds the latest version, the second the setup file
+                        var parsed = parser.TryParse(lines[0]);// the first line holds the latest version, the second the setup file
+                        if (!parsed.WasSuccessful)
+                            return;
+                        var LatestVersion = parsed.Value;
 
                          LatestSetupPath = lines[1];
 

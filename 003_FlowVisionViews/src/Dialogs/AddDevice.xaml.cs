@@ -207,12 +207,12 @@ namespace FlowVision.Views.Dialogs
                         manager.MessageManager.ShowOK("Must select Device ID.", "Message");
                         return;
                     }
+                    deviceID = DeviceID.SelectedItem.ToString();
                     if (manager.DeviceManager.Devices.Select(x => x.Value.DeviceID).Contains(deviceID))
                     {
                         manager.MessageManager.ShowOK("Device with that ID already exists.", "Message");
                         return;
                     }
-                    deviceID = DeviceID.SelectedItem.ToString();
                 }
                 if (deviceType == DeviceType.BASIS)
                 {
@@ -221,12 +221,12 @@ namespace FlowVision.Views.Dialogs
                         manager.MessageManager.ShowOK("Must select Device ID.", "Message");
                         return;
                     }
+                    deviceID = DeviceID.SelectedItem.ToString();
                     if (manager.DeviceManager.Devices.Select(x => x.Value.DeviceID).Contains(deviceID))
                     {
                         manager.MessageManager.ShowOK("Device with that ID already exists.", "Message");
                         return;
                     }
-                    deviceID = DeviceID.SelectedItem.ToString();
                 }
                 if (deviceType == DeviceType.CODA)
                 {
@@ -618,17 +618,20 @@ namespace FlowVision.Views.Dialogs
                                 {
                                     await connection.Close();
                                 }
-                                // Polling is restored to its value from before the search, not
-                                // simply switched back on.
-                                manager.DeviceManager.Polling.Value = originalPolling;
                             }
                             finally
                             {
                                 manager.DeviceManager.ShowOnAdd.Value = true;
+                                // Polling is restored to its value from before the search, not
+                                // simply switched back on.
+                                manager.DeviceManager.Polling.Value = originalPolling;
                             }
                         });
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        manager.MessageManager.ShowOK($"{ex.CombinedMessage("Failed to finish search.")}", "Message");
+                    }
                     CancelSearch.Visibility = Visibility.Hidden;
                 }
             });

@@ -186,14 +186,12 @@ namespace FlowVision.Views.Dialogs
                         manager.MessageManager.ShowOK("Must select Device ID.", "Message");
                         return;
                     }
-                    // deviceID is still empty when this check runs, so the check compares against
-                    // the empty string, not the selected ID.
+                    deviceID = (this.DeviceID.SelectedItem).ToString();
                     if (manager.DeviceManager.Devices.Select(x => x.Value.DeviceID).Contains(deviceID))
                     {
                         manager.MessageManager.ShowOK("Device with that ID already exists.", "Message");
                         return;
                     }
-                    deviceID = (this.DeviceID.SelectedItem).ToString();
                 }
                 if (deviceType == DeviceType.BASIS)
                 {
@@ -202,12 +200,12 @@ namespace FlowVision.Views.Dialogs
                         manager.MessageManager.ShowOK("Must select Device ID.", "Message");
                         return;
                     }
+                    deviceID = (this.DeviceID.SelectedItem).ToString();
                     if (manager.DeviceManager.Devices.Select(x => x.Value.DeviceID).Contains(deviceID))
                     {
                         manager.MessageManager.ShowOK("Device with that ID already exists.", "Message");
                         return;
                     }
-                    deviceID = (this.DeviceID.SelectedItem).ToString();
                 }
                 if (deviceType == DeviceType.CODA)
                 {
@@ -567,7 +565,7 @@ namespace FlowVision.Views.Dialogs
                         // Cleanup runs off the UI thread. It adds found devices with ShowOnAdd
                         // turned off, drops the temporary search connections, closes those the
                         // manager no longer holds, and restores polling. Any exception from it is
-                        // swallowed, so the button always comes back.
+                        // shown, and the button always comes back.
                         await Task.Run(async () =>
                         {
                             try
@@ -591,17 +589,20 @@ namespace FlowVision.Views.Dialogs
                                 {
                                     await connection.Close();
                                 }
-                                manager.DeviceManager.Polling.Value = originalPolling;
                             }
                             finally
                             {
-                                // ShowOnAdd is turned back on even if adding or closing throws
-                                // partway.
+                                // ShowOnAdd and polling are restored even if adding or closing
+                                // throws partway.
                                 manager.DeviceManager.ShowOnAdd.Value = true;
+                                manager.DeviceManager.Polling.Value = originalPolling;
                             }
                         });
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        manager.MessageManager.ShowOK(ex.CombinedMessage("Failed to finish search."), "Message");
+                    }
                     this.CancelSearch.Visibility = Visibility.Collapsed;
                 }
             });

@@ -182,8 +182,7 @@ namespace FlowVision.Views.Dialogs {
                         }
 
                         // char.IsLetter also accepts lower case and non-Latin letters. Lower case
-                        // is upper-cased before it is sent, but the stored DeviceID keeps the text
-                        // as typed.
+                        // is upper-cased before it is sent and before it is stored as DeviceID.
                         if (!char.IsLetter(asciiID[0])) {
                             manager.MessageManager.ShowOK("ASCII ID must be a character between A-Z.", "Message");
                             return;
@@ -209,15 +208,17 @@ namespace FlowVision.Views.Dialogs {
 
                         if (SaveConnectionValuesToggle.IsChecked == true) {
                             // Polling is stopped before any device write, so that reads do not
-                            // overlap the ID and baud changes. It is restarted only at the end of
-                            // a successful apply, so an early return or an exception leaves it
-                            // stopped.
+                            // overlap the ID and baud changes. It is restarted at the end of a
+                            // successful apply or when the ID or configuration is rejected; any
+                            // other early return or an exception leaves it stopped.
                             await device.StopPolling();
 
                             if (IDChangedSinceConnected) {
                                 // Change ASCIID to modbus using old connection.
-                                if (manager.DeviceManager.Devices.Any(x => x.Value.DeviceID == deviceID.ToUpper())) {
+                                if (manager.DeviceManager.Devices.Any(x => !ReferenceEquals(x.Value, device) && x.Value.DeviceID == asciiID.ToUpper())) {
                                     manager.MessageManager.ShowOK("Cannot change to target device ID when it is already assigned to another device.", "Message");
+                                    await device.StartPolling();
+                                    return;
                                 } else {
                                     // The ASCII ID is changed before the Modbus ID, and both go
                                     // over the old connection, which still uses the old baud rate.
@@ -275,11 +276,13 @@ namespace FlowVision.Views.Dialogs {
                         // writes above have already gone to the device.
                         if (manager.DeviceManager.FindSimilar(new BASISDevice(name, asciiID, newConnection, modbusID: modbusID), x => x.ID != unique.ID).HasValue(out var similar)) {
                             manager.MessageManager.ShowOK($"Device with same configuration ({similar.Value.NameOrDefault}) already exists.", "Message");
+                            if (SaveConnectionValuesToggle.IsChecked == true)
+                                await device.StartPolling();
                             return;
                         }
 
                         device.Name = name;
-                        device.DeviceID = asciiID;
+                        device.DeviceID = asciiID.ToUpper();
                         device.ModbusID = modbusID;
                         await device.Connection.Close();
                         // An existing connection to the same port and baud is reused, so several

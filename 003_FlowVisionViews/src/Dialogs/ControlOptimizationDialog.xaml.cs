@@ -47,9 +47,13 @@ namespace FlowVision.Views.Dialogs
 
 			CloseButton.Click += (sender, e) =>
 			{
-				// Stop scrolling before the window and view model go away.
-				StopTrackAnimation();
 				Close();
+			};
+
+			Closed += (sender, e) =>
+			{
+				// Stop scrolling and release the view model however the window is closed.
+				StopTrackAnimation();
 				viewModel.Dispose();
 			};
 

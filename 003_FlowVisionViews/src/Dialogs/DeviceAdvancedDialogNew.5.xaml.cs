@@ -30,7 +30,7 @@ namespace FlowVision.Views.Dialogs
                 var name = string.IsNullOrWhiteSpace(nameText) ? Option<string>.None : (Option<string>)nameText;
                 string deviceIDStr;
                 deviceIDStr = DeviceID.Text;
-                if (deviceIDStr == null)
+                if (string.IsNullOrEmpty(deviceIDStr))
                 {
                     manager.MessageManager.ShowOK("Must select device ID.", "Message");
                     return;

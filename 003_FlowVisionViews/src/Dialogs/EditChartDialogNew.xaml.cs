@@ -436,7 +436,7 @@ namespace FlowVision.Views.Dialogs
                     WPFUtil.ShowUniqueChildWindow<EditChartSeriesDialogNew>(x =>
                     {
                         var items = Series.ItemsSource.Cast<ChartSeries>().ToImmutableList();
-                        x.Connect(manager, chart, selected, selected.Match(() => items.Count, c => Series.SelectedIndex));
+                        x.Connect(manager, chart, selected, selected.Match(() => items.Count, c => items.IndexOf(c)));
 
                         Mouse.OverrideCursor = null;
                     }, x => x.ChartSeries == selected, true, (85d, 85d));

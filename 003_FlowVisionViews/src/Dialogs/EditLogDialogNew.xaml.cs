@@ -301,10 +301,9 @@ namespace FlowVision.Views.Dialogs
                     }
                 }
 
-                // Imported entries go in front of the log's stored entries, not the list currently
-                // shown. Entries added, edited or deleted by hand since the dialog opened are
-                // dropped by an import, and a second import does not keep the first one's results.
-                newSeries.AddRange(log.Entries);
+                // Imported entries go in front of the list currently shown, so entries added,
+                // edited or deleted by hand since the dialog opened and earlier imports are kept.
+                newSeries.AddRange(Entries.ItemsSource.OfType<LogEntry>());
                 Entries.ItemsSource = newSeries;
 
 

@@ -236,7 +236,22 @@ namespace FlowVision.Views
                     else if (RunningTopLevelScripts.Contains(script))
                     {
                         var result = manager.MessageManager.ShowYesNo("This Script is already running in another window. Running a Script multiple times may produce strange results. Continue anyway?", "Confirm");
-                        if (!result.Yes) { return; }
+                        if (!result.Yes)
+                        {
+                            if (PollingStopped)
+                            {
+                                manager.DeviceManager.Devices.ForEach(x => x.Value.StartPolling(true));
+                                PollingStopped = false;
+                                OutputQueue.Enqueue("Device polling resumed.");
+                            }
+                            if (PollingDelayed && PollingDelay.Text.ParseInt().HasValue(out var delay))
+                            {
+                                manager.DeviceManager.Devices.ForEach(x => x.Value.PollingRate = x.Value.PollingRate.Subtract(TimeSpan.FromMilliseconds(delay)));
+                                OutputQueue.Enqueue("Device polling rates reset to original value.");
+                                PollingDelayed = false;
+                            }
+                            return;
+                        }
                     }
 
                     RunningTopLevelScripts = RunningTopLevelScripts.Add(script);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Cyvira.Core.Util;
 using Sprache;
@@ -25,7 +26,7 @@ namespace Cyvira.Core.Data
             {
                 return new Reading(
                     source.Info,
-                    double.TryParse(raw, out var val) ? Option.Some(val) : default(Option<double>));
+                    double.TryParse(raw, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var val) ? Option.Some(val) : default(Option<double>));
             }
             else if (type == typeof(double) || type == typeof(int))
             {
@@ -33,7 +34,7 @@ namespace Cyvira.Core.Data
                 // not a number.
                 return new Reading(
                     source.Info,
-                    Option.Some(double.Parse(raw)));
+                    Option.Some(double.Parse(raw, CultureInfo.InvariantCulture)));
             }
             else
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -39,7 +40,7 @@ namespace Cyvira.Core.Util
 
         public static Option<double> ParseDouble(this string source)
         {
-            return double.TryParse(source, out var value) ? value : Option<double>.None;
+            return double.TryParse(source, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value) ? value : Option<double>.None;
         }
 
         /// <summary>

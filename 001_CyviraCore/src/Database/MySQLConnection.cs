@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Immutable;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 using Cyvira.Core.Util;
@@ -76,16 +77,19 @@ namespace Cyvira.Core.Database
 			switch (data)
 			{
 				case DBBool dbBool:
-					return $"'{dbBool}'";
+					return dbBool.Value.Match(() => "NULL", x => $"'{x}'");
 				case DBString dbString:
 					// Strings are escaped by the client library, not by doubling quotes, because
 					// MySQL also treats backslash as an escape.
-					return $"'{MySqlHelper.EscapeString(dbString.ToString() ?? "")}'";
+					return dbString.Value.Match(() => "NULL", x => $"'{MySqlHelper.EscapeString(x ?? "")}'");
 
 				case DBDateTime dbDateTime:
 					// The input format must match what TimeUtil.ISODateTimeFormat writes; an empty
 					// date becomes SQL NULL.
 					return dbDateTime.Value.Match(() => "NULL", x => "STR_TO_DATE('" + x.ToString(TimeUtil.ISODateTimeFormat) + "', '%Y-%m-%dT%T.%f')");
+
+				case DBDouble dbDouble:
+					return dbDouble.Value.Match(() => "NULL", x => x.ToString(CultureInfo.InvariantCulture));
 
 				default:
 					return data.ToString();

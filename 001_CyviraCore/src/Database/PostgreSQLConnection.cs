@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Immutable;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 using Cyvira.Core.Util;
@@ -78,14 +79,17 @@ namespace Cyvira.Core.Database
 			switch (data)
 			{
 				case DBBool dbBool:
-					return $"'{dbBool}'";
+					return dbBool.Value.Match(() => "NULL", x => $"'{x}'");
 				case DBString dbString:
-					return $"'{dbString.ToString()?.Replace("'", "''")}'";
+					return dbString.Value.Match(() => "NULL", x => $"'{x?.Replace("'", "''")}'");
 
 				case DBDateTime dbDateTime:
 					// The pattern keeps milliseconds through MS and the literal T; the cast gives
 					// a timestamp without time zone to match the column type.
 					return dbDateTime.Value.Match(() => "NULL", x => "TO_TIMESTAMP('" + x.ToString(TimeUtil.ISODateTimeFormat) + "', 'YYYY-MM-DD\"T\"HH24:MI:SS.MS')::timestamp");
+
+				case DBDouble dbDouble:
+					return dbDouble.Value.Match(() => "NULL", x => x.ToString(CultureInfo.InvariantCulture));
 
 				default:
 					return data.ToString();

@@ -83,6 +83,7 @@ namespace Cyvira.Core.Tests
             var device = new BASISDevice(default, "B", Sim.Connection);
             await device.StartPolling();
             var frame = (await Next(device.DataFrame.Read.Results, _ => true)).Data;
+            await Next(device.IsConnectedChanges, connected => connected);
             Assert.Equal("SLPM", Unit(frame, 5));
             Assert.Equal("SLPM", Unit(frame, 37));
             Assert.Equal(24.85, Value(frame, 3));
@@ -174,6 +175,7 @@ namespace Cyvira.Core.Tests
 
             await device.StartPolling();
             var frame = await Next(device.Measurement.ReadAll.Results, _ => true);
+            await Next(device.IsConnectedChanges, connected => connected);
             Assert.Equal("kg/h", Unit(frame, 990));
             Assert.Equal("L/h", Unit(frame, 991));
             Assert.Equal("kg", Unit(frame, 992));

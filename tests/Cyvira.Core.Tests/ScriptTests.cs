@@ -97,6 +97,12 @@ namespace Cyvira.Core.Tests
 
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run.WaitAsync(TimeSpan.FromSeconds(5)));
             Assert.Equal(0, count.Value.ConstantValue);
+
+            // A forever loop with no actions in it stops too.
+            var forever = new Script("Empty", ImmutableList.Create<UserAction>(new LoopForeverAction(ImmutableList<UserAction>.Empty)));
+            var stop = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+                Task.Run(() => forever.Run(stop.Token).Session.SubscribeAwait(_ => { })).WaitAsync(TimeSpan.FromSeconds(5)));
         }
 
         [Fact]

@@ -3,7 +3,7 @@ using Cyvira.Core.References;
 
 #nullable enable
 
-namespace Cyvira.Core.Values.GaxMixing
+namespace Cyvira.Core.Values.GasMixing
 {
     /// <summary>
     /// A programming type based on a mix module's mixture's status's mixing state.

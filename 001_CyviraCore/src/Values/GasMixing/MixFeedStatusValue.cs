@@ -5,7 +5,7 @@ using System;
 
 #nullable enable
 
-namespace Cyvira.Core.Values.GaxMixing
+namespace Cyvira.Core.Values.GasMixing
 {
     /// <summary>
     /// A programming type based on a mix module's mixture's status's feed status.

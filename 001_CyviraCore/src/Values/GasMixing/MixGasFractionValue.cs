@@ -6,7 +6,7 @@ using System.Linq;
 
 #nullable enable
 
-namespace Cyvira.Core.Values.GaxMixing
+namespace Cyvira.Core.Values.GasMixing
 {
     /// <summary>
     /// A programming type based on a mix module's mixture's status's gas fraction.

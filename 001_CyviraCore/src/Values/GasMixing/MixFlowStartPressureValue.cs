@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 #nullable enable
 
-namespace Cyvira.Core.Values.GaxMixing
+namespace Cyvira.Core.Values.GasMixing
 {
     /// <summary>
     /// A programming type based on a mix module's mixture's flow start pressure condition's lower pressure.

@@ -5,12 +5,12 @@ using System.Threading.Tasks;
 
 #nullable enable
 
-namespace Cyvira.Core.Values.GaxMixing
+namespace Cyvira.Core.Values.GasMixing
 {
     /// <summary>
-    /// A programming type based on a mix module's mixture's alarm's gas's minimum allowed concentration.
+    /// A programming type based on a mix module's mixture's alarm's gas's maximum allowed concentration.
     /// </summary>
-    public class MixAlarmMinValue : MixModuleValue<double>
+    public class MixAlarmMaxValue : MixModuleValue<double>
     {
         /// <summary>
         /// Gas.
@@ -18,11 +18,12 @@ namespace Cyvira.Core.Values.GaxMixing
         public Gas Gas { get; }
 
         /// <summary>
-        /// The gas is part of the value's identity, so each gas's minimum is a distinct value.
+        /// The gas is part of the value's identity, so alarms for different gases on one module are
+        /// not treated as equal.
         /// </summary>
         public override object Structure => (base.Structure, Gas);
 
-        public MixAlarmMinValue(MixModuleReference mixModule, Gas gas) : base(mixModule)
+        public MixAlarmMaxValue(MixModuleReference mixModule, Gas gas) : base(mixModule)
         {
             Gas = gas;
         }
@@ -30,7 +31,7 @@ namespace Cyvira.Core.Values.GaxMixing
         protected override async Task<double> GetValueCore()
         {
             // The limit is stored in parts per billion and returned as a percentage.
-            return (await MixModule.Require().MixAlarm.Limit.ResultOrRun(Gas, Option<(int, int)>.None, 3)).MinPPB.PPBToPercent();
+            return (await MixModule.Require().MixAlarm.Limit.ResultOrRun(Gas, Option<(int, int)>.None, 3)).MaxPPB.PPBToPercent();
         }
     }
 }

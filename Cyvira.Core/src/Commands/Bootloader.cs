@@ -144,12 +144,12 @@ namespace Cyvira.Core.Commands
         /// </summary>
         public async Task<BootloaderResponse> WriteTempBaudRate(int baudRate, bool allowIncompleteIdResponse = false, bool is10vplus = false)
         {
-            var result = is10vplus
+            var command = is10vplus
                 ? Device.DeviceID + AppendCRC("b" + Encode_UInt8(BaudIDFromValue(baudRate)))
                 : Device.DeviceID + "B" + BaudIDFromValue(baudRate);
 
             // The command has to go out at the old speed, before the local port is switched.
-            await Device.Connection.WriteLineNoResponse(result);
+            await Device.Connection.WriteLineNoResponse(command);
             // The local port follows the device to the new speed. This throws if the connection is
             // not a ModbusConnection.
             await ((ModbusConnection)Device.Connection).Update(baudRate: baudRate);
@@ -173,10 +173,10 @@ namespace Cyvira.Core.Commands
         }
         public async Task<BootloaderResponse> WriteTempBaudRateID(int baudID, bool allowIncompleteIdResponse = false, bool is10vplus = false)
         {
-            var result = is10vplus
+            var command = is10vplus
                 ? Device.DeviceID + AppendCRC("b" + Encode_UInt8(baudID))
                 : Device.DeviceID + "B" + baudID;
-            await Device.Connection.WriteLineNoResponse(result);
+            await Device.Connection.WriteLineNoResponse(command);
             // An unknown ID throws here, after the speed-change command has already been sent.
             await ((ModbusConnection)Device.Connection).Update(baudRate: BaudValueFromID(baudID));
             await Task.Delay(200);

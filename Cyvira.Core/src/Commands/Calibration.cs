@@ -396,8 +396,8 @@ namespace Cyvira.Core.Commands
                             // The rescale happens once, on the first point above 100%. The
                             // upscaled flag prevents repeating it and triggers restoration in the
                             // finally block.
-                            var fs = await ((BASISDevice)dut).GetRescaledCalData(token, 2d);
-                            await ((BASISDevice)dut).SetFittedCalData(fs, null);
+                            var rescaled = await ((BASISDevice)dut).GetRescaledCalData(token, 2d);
+                            await ((BASISDevice)dut).SetFittedCalData(rescaled, null);
                             await ((BASISDevice)dut).RescaleTemporarily(2d);
 
                             upscaled = true;
@@ -454,21 +454,21 @@ namespace Cyvira.Core.Commands
                         }
 
                         // Restore original valve drive
-                        if (originalValveDrive.HasValue(out var ovd))
+                        if (originalValveDrive.HasValue(out var valveDrive))
                         {
-                            await dev.Control.SetValveDriveSetpoint(ovd, false);
+                            await dev.Control.SetValveDriveSetpoint(valveDrive, false);
                         }
 
                         // Restore original setpoint source
-                        if (originalSetpointSource.HasValue(out var oss))
+                        if (originalSetpointSource.HasValue(out var setpointSource))
                         {
-                            await dev.Control.WriteSetpointSource(oss);
+                            await dev.Control.WriteSetpointSource(setpointSource);
                         }
 
                         // Restore original tare state
-                        if (originalAutoTareState.HasValue(out var oats))
+                        if (originalAutoTareState.HasValue(out var autoTare))
                         {
-                            await dev.Tare.WriteAutoTare(oats);
+                            await dev.Tare.WriteAutoTare(autoTare);
                         }
                     }
 
@@ -648,9 +648,9 @@ namespace Cyvira.Core.Commands
                         var gasReadingsZ = ImmutableList.ToImmutableList(new[] { new Reading(5, reading.Unit.ID, reading.Cal.Avg - zeroed.Cal.Avg) });
 
                         var gasData = new CalibrationReading.Data(gasReadingsZ, reading.Unit, dutTemperature, gasTemperature);
-                        var zero = new CalibrationReading(standard, dutData, gasData, deviceFS, reading.AcceptableDUTVariancePercent);
+                        var corrected = new CalibrationReading(standard, dutData, gasData, deviceFS, reading.AcceptableDUTVariancePercent);
 
-                        readings.Add(zero);
+                        readings.Add(corrected);
                     }
                 }
 
@@ -684,9 +684,9 @@ namespace Cyvira.Core.Commands
                 // the old table in place.
                 await device.SetFittedCalData(fittingData, status);
             }
-            catch (Exception cal)
+            catch (Exception ex)
             {
-                status.OnNext((CalStatus.Error, cal.Message));
+                status.OnNext((CalStatus.Error, ex.Message));
                 await zeroSetpoint();
 
                 if (preferDUTcontrol)
@@ -773,7 +773,7 @@ namespace Cyvira.Core.Commands
                         await device.Control.SetValveDriveSetpoint(i, true);
                         lastValveDrive = i;
                         await Task.Delay(1500);
-                        foundBest = await isBestSetpointPersisted();
+                        foundBest = await missedSetpointInWindow();
                     }
 
                 }
@@ -795,7 +795,7 @@ namespace Cyvira.Core.Commands
                         lastValveDrive = i;
                         await Task.Delay(1500);
 
-                        foundBest = !await isBestSetpointPersisted();
+                        foundBest = !await missedSetpointInWindow();
                     }
                 }
                 // reset to zero setting
@@ -806,9 +806,9 @@ namespace Cyvira.Core.Commands
             }
 
             // Read repeatedly for up to 1.5 s and report whether any reading differs from the expected result.
-            async Task<bool> isBestSetpointPersisted(bool checkThreshold = true)
+            async Task<bool> missedSetpointInWindow(bool checkThreshold = true)
             {
-                bool everMetSetpoint = false;
+                bool everMissed = false;
                 Stopwatch watch = Stopwatch.StartNew();
                 do
                 {
@@ -820,13 +820,13 @@ namespace Cyvira.Core.Commands
                     // reading within the window fails IsBestValveDrive.
                     if (metSetpoint != checkThreshold)
                     {
-                        everMetSetpoint = true;
+                        everMissed = true;
                         break;
                     }
 
                 } while (watch.ElapsedMilliseconds < 1500);
                 
-                return everMetSetpoint;
+                return everMissed;
             }
         }
 

@@ -296,10 +296,10 @@ namespace Cyvira.Core.Commands
 
             // With no unit on the reading, unit ID 3 is sent. The parser maps a reported time unit
             // of 0 to the same 3.
-            var ramp = reading.Info.Unit.HasValue(out var unit) ? unit.ID : 3;
+            var timeUnitID = reading.Info.Unit.HasValue(out var unit) ? unit.ID : 3;
 
             // The rate is formatted through NumUtil.ToStringFull with 0 as its second argument.
-            await Device.Transact($"SR {NumUtil.ToStringFull(val, 0)} {ramp}");
+            await Device.Transact($"SR {NumUtil.ToStringFull(val, 0)} {timeUnitID}");
         }
 
         public async Task WriteSetpointMode(SetpointMode value)

@@ -153,10 +153,10 @@ namespace Cyvira.Core.Commands
                 // With no input this only reads the maximum flow. With a value it sends the value
                 // along to set it.
                 string cmd = $"LCTCF" + (input.HasValue(out double flow) ? $" {flow}" : "");
-                var scaleUnit = Measurement.ScaleUnitParser(Device.DeviceID, Category.MassFlow);
+                var scaleUnitParser = Measurement.ScaleUnitParser(Device.DeviceID, Category.MassFlow);
 
                 var response = await Device.Transact(cmd);
-                var (value, unit) = scaleUnit.Parse(response);
+                var (value, unit) = scaleUnitParser.Parse(response);
                 
                 // The reply is parsed as mass flow, so the reading is tagged with statistic 5 and
                 // the unit from the reply.

@@ -268,9 +268,9 @@ namespace Cyvira.Core.Commands
             /// </summary>
             private async Task<Option<Data.MeasurementInfo>> ValveDrive(ControlType controlType)
             {
-                var forpv = controlType.HasControl(out var statistic);
-                var reg16 = await Device.Registers.Read.Run(Register.AdditionalCommunications);
-                return await StandardInfo(forpv, !reg16.BitsEnabled(0x8000), () => Task.FromResult(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.ValveDrive)), () => LegacyMeasurement.ReadValveDriveUnit());
+                var hasControl = controlType.HasControl(out var statistic);
+                var reg97 = await Device.Registers.Read.Run(Register.AdditionalCommunications);
+                return await StandardInfo(hasControl, !reg97.BitsEnabled(0x8000), () => Task.FromResult(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.ValveDrive)), () => LegacyMeasurement.ReadValveDriveUnit());
             }
             private async Task<Option<Data.MeasurementInfo>> Totalizer(TotalizerType totalizerType)
             {
@@ -287,9 +287,9 @@ namespace Cyvira.Core.Commands
             private async Task<Option<Data.MeasurementInfo>> TotalizerTimer(TotalizerType totalizerType)
             {
                 var on = totalizerType != TotalizerType.None;
-                var reg16 = await Device.Registers.Read.Run(Register.AdditionalCommunications);
+                var reg97 = await Device.Registers.Read.Run(Register.AdditionalCommunications);
                 // The timer unit is a fixed value, so no unit read is made for it.
-                return await StandardInfo(on, !reg16.BitsEnabled(0x4000), () => Task.FromResult(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.TotalizingTime)), () => Task.FromResult<UnitOfMeasure>(Measurement.LegacyMeasurement.TotalizerTimerUnit));
+                return await StandardInfo(on, !reg97.BitsEnabled(0x4000), () => Task.FromResult(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.TotalizingTime)), () => Task.FromResult<UnitOfMeasure>(Measurement.LegacyMeasurement.TotalizerTimerUnit));
             }
             private async Task<Option<Data.MeasurementInfo>> TotalizerAverage(TotalizerType totalizerType)
             {
@@ -303,9 +303,9 @@ namespace Cyvira.Core.Commands
             private async Task<Option<Data.MeasurementInfo>> TotalizerPeak(TotalizerType totalizerType)
             {
                 var on = totalizerType != TotalizerType.None;
-                var reg16 = await Device.Registers.Read.Run(Register.AdditionalCommunications);
+                var reg97 = await Device.Registers.Read.Run(Register.AdditionalCommunications);
                 // Peak is shown only when AdditionalCommunications bit 0x0800 is set.
-                return await StandardInfo(on, !reg16.BitsEnabled(0x0800), () => Task.FromResult(totalizerType.InferPeakStatistic()), () => LegacyMeasurement.ReadTotalizerPeakUnit(totalizerType));
+                return await StandardInfo(on, !reg97.BitsEnabled(0x0800), () => Task.FromResult(totalizerType.InferPeakStatistic()), () => LegacyMeasurement.ReadTotalizerPeakUnit(totalizerType));
             }
             /// <summary>
             /// Gas carries no unit, so no unit function is passed and the unit stays None. Its bits

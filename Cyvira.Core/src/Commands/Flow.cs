@@ -40,7 +40,7 @@ namespace Cyvira.Core.Commands
         public Query<int> ReadAveragingMS { get; }
 
         /// <summary>
-        /// Before firmware 10.5.0 the averaging time lives in the low byte of FlowAverging, so only
+        /// Before firmware 10.5.0 the averaging time lives in the low byte of FlowAveraging, so only
         /// 0 to 255 can be held there. Newer firmware answers "DCA 4", and the last space-separated
         /// token of the reply is parsed; for example, a reply ending in " 500" gives 500. A
         /// non-integer token throws.
@@ -53,7 +53,7 @@ namespace Cyvira.Core.Commands
             ReadAveragingMS = new(async () => 
                 // Firmware older than 10.5.0 keeps the averaging in a register, newer firmware uses the DCA command
                 !(await Device.ManufactureInfo.Read.ResultOrRun()).Version.AtLeast(10, 5, 0) ?
-                    (await Device.Registers.Read.Run(Register.FlowAverging)).Bits(0xFF) :
+                    (await Device.Registers.Read.Run(Register.FlowAveraging)).Bits(0xFF) :
                     int.TryParse((await Device.Transact("DCA 4")).Split(' ')[^1], out var ms) ? ms :
                     throw new Exception("Invalid flow averaging time constant value"));
         }
@@ -74,7 +74,7 @@ namespace Cyvira.Core.Commands
         {
             // Firmware older than 10.5.0 keeps the averaging in a register, newer firmware uses the DCA command
             if (!(await Device.ManufactureInfo.Read.ResultOrRun()).Version.AtLeast(10, 5, 0))
-                await Device.Registers.Integrate(Register.FlowAverging, 0xFF, value);
+                await Device.Registers.Integrate(Register.FlowAveraging, 0xFF, value);
             else
                 await Device.Transact($"DCA 4 {value}");
         }

@@ -49,10 +49,10 @@ namespace Cyvira.Core.Commands
                 if (Device is not Device device)
                     return false;
 
-                // Bit 32 of the 3 registers read from address 16 marks liquid support; devices
-                // that are not Device always report false.
-                var registers = await device.Registers.Read.Run(16, 3);
-                return registers.BitsEnabled(32);
+                // Bit 32 of register 16 marks liquid support; devices that are not Device always
+                // report false.
+                var register = await device.Registers.Read.Run(16, 3);
+                return register.BitsEnabled(32);
             });
 
             Read = new(async () =>
@@ -84,13 +84,13 @@ namespace Cyvira.Core.Commands
 
                         // Only the digits of the software string are kept and parsed as the
                         // serial; a non-blank string with no digits makes int.Parse throw.
-                        int add = string.IsNullOrWhiteSpace(softwareString) ? 0 : int.Parse(new(softwareString.Where(char.IsDigit).ToArray()));
+                        int serialNumber = string.IsNullOrWhiteSpace(softwareString) ? 0 : int.Parse(new(softwareString.Where(char.IsDigit).ToArray()));
                         var ver = new ModernDeviceVersion($"V{major}.{minor}.{build}", major, minor,
                             build, Option<string>.None, "BASIS2", ImmutableList<string>.Empty);
                         // Firmware 2.8 and later reports itself as "BASIS 2.0".
-                        var useName = "BASIS" + (ver.AtLeast(2, 8) ? " 2.0" : "");
+                        var modelName = "BASIS" + (ver.AtLeast(2, 8) ? " 2.0" : "");
 
-                        return new(add, useName, ver);
+                        return new(serialNumber, modelName, ver);
                     }
                     case DeviceType.CODA:
                     {
@@ -331,10 +331,10 @@ namespace Cyvira.Core.Commands
                     // reversal below undoes the overall order. The result is padded back to the
                     // full digit count before reversal, so a zero that ends up leading is kept.
                     result *= 100;
-                    int hundreth = value & 0b00_1111;
-                    result += hundreth * 10;
-                    int thousand = value >> 4;
-                    result += thousand;
+                    int lowNibble = value & 0b00_1111;
+                    result += lowNibble * 10;
+                    int highNibble = value >> 4;
+                    result += highNibble;
                 }
 
                 // Reverse string because its read backwards

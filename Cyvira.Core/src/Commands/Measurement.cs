@@ -36,9 +36,9 @@ namespace Cyvira.Core.Commands
                     // For statistic 32, the controlled statistic's category is used to look up the
                     // reply unit, provided the device has control. Otherwise the statistic's own
                     // category is used.
-                    var controlType = statistic.ID == 32 && (await Device.Control.ReadType.ResultOrRun()).HasControl(out var temp)
-                        ? temp : statistic;
-                    var parser = ScaleUnitParser(deviceID, controlType.Category);
+                    var unitStatistic = statistic.ID == 32 && (await Device.Control.ReadType.ResultOrRun()).HasControl(out var controlledStatistic)
+                        ? controlledStatistic : statistic;
+                    var parser = ScaleUnitParser(deviceID, unitStatistic.Category);
                     var response = await Device.Transact($"FPF {statistic.ID}");
                     // The reply carries a scale and a unit. Only the unit is kept.
                     result = parser.Parse(response).Item2;
@@ -198,7 +198,7 @@ namespace Cyvira.Core.Commands
                         // instead of an error, so the result keeps one entry per requested info.
                         if (!dataFrame.Data.TryFind(x => x.Info.Statistic == info.Statistic).HasValue(out var measurement))
                         {
-                            return new Reading(info, default(Option<double>)).ToMeasurment();
+                            return new Reading(info, default(Option<double>)).ToMeasurement();
                         }
                         if (!info.Unit.HasValue(out var targetUnit))
                         {
@@ -279,10 +279,10 @@ namespace Cyvira.Core.Commands
                 // The result is built as statistic 15 in pressure unit 2, the unit that pascals
                 // are looked up by in the write path. It is then converted to the requested unit.
                 var info = new MeasurementInfo(15, 2);
-                var scale = (await Device.Registers.Read.Run(112));
+                var reg112 = (await Device.Registers.Read.Run(112));
                 // Register 112 holds barometric pressure in quarter-pascals, so it is divided by 4
                 // here. For example, a register value of 405300 gives 101325.
-                return UnitConversions.Convert(new Reading(info, scale.Value / 4.0), unit);
+                return UnitConversions.Convert(new Reading(info, reg112.Value / 4.0), unit);
             });
         }
 
@@ -308,11 +308,11 @@ namespace Cyvira.Core.Commands
             // This only applies when unit 62 or 63 is requested for a pressure, volumetric flow or
             // mass flow statistic. Every other combination returns empty, so the caller falls back
             // to a normal unit conversion.
-            var performSpecialCheckForAirDensity =
+            var isScaledUnitRequest =
                 info.Statistic.Category == Category.Pressure && new[] { 62, 63 }.Contains(targetUnit.ID) ||
                 info.Statistic.Category == Category.VolumetricFlow && new[] { 62, 63 }.Contains(targetUnit.ID) ||
                 info.Statistic.Category == Category.MassFlow && new[] { 62, 63 }.Contains(targetUnit.ID);
-            if (!performSpecialCheckForAirDensity)
+            if (!isScaledUnitRequest)
             {
                 return default;
             }
@@ -329,13 +329,13 @@ namespace Cyvira.Core.Commands
                 // The unit 62 value scales the reading against full scale, where full scale equals
                 // 64000. For example, a value of 50 on a scale of 200 gives round(64000 × 0.25) =
                 // 16000.
-                return new Reading(info.Statistic.ID, 62, (int)Math.Round(64000 * (value / scaleValue))).ToMeasurment();
+                return new Reading(info.Statistic.ID, 62, (int)Math.Round(64000 * (value / scaleValue))).ToMeasurement();
             }
             if (targetUnit.ID == 63)
             {
                 // The unit 63 value is the reading as a percentage of full scale. For example, 50
                 // on a scale of 200 gives 25.
-                return new Reading(info.Statistic.ID, 63, 100 * (value / scaleValue)).ToMeasurment();
+                return new Reading(info.Statistic.ID, 63, 100 * (value / scaleValue)).ToMeasurement();
             }
             return default;
         }

@@ -65,10 +65,10 @@ namespace Cyvira.Core.Commands
 
                 // The value is taken as the last space-separated token of the reply. An empty or
                 // non-numeric last token throws.
-                string[] dataFrame = (await Device.Transact("DCA 2"))
+                string[] tokens = (await Device.Transact("DCA 2"))
                     .Split(new char[] { ' ' }, StringSplitOptions.None);
 
-                if (!int.TryParse(dataFrame[^1], out int value))
+                if (!int.TryParse(tokens[^1], out int value))
                     throw new Exception("Invalid pressure averaging time constant value");
 
                 return value;

@@ -95,22 +95,22 @@ namespace Cyvira.Core.Data
             {
                 using (conn)
                 {
-                    string responseM4 = "";
+                    string response = "";
                     // Sent before the queries. Its reply is ignored.
                     await conn.Transact($"{conn.NewLine}{conn.NewLine}");
 
                     IsUpdatingModel = true;
 
-                    responseM4 = await conn.Transact("*??M4");
+                    response = await conn.Transact("*??M4");
 
-                    if (!string.IsNullOrEmpty(responseM4))
+                    if (!string.IsNullOrEmpty(response))
                     {
                         // Only replies containing "Number" are used, keeping the last
                         // space-separated word. For example, "Serial Number 123" from M5 gives
                         // Serial "SN123".
-                        if (responseM4.Contains("Number"))
+                        if (response.Contains("Number"))
                         {
-                            Model = responseM4.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Last();
+                            Model = response.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Last();
                         }
                     }
 
@@ -118,13 +118,13 @@ namespace Cyvira.Core.Data
 
                     IsUpdatingSerial = true;
 
-                    responseM4 = await conn.Transact("*??M5");
+                    response = await conn.Transact("*??M5");
 
-                    if (!string.IsNullOrEmpty(responseM4))
+                    if (!string.IsNullOrEmpty(response))
                     {
-                        if (responseM4.Contains("Number"))
+                        if (response.Contains("Number"))
                         {
-                            Serial = "SN" + responseM4.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                            Serial = "SN" + response.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
                                 .Last();
                         }
                     }

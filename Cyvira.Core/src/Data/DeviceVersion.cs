@@ -72,14 +72,14 @@ public class ModernDeviceVersion : DeviceVersion {
             }
             if (Minor == minor) {
                 // A missing build counts as 0, so 2.5 equals 2.5.0.
-                var construct = Build.Or(() => 0);
-                if (construct > build) {
+                var ownBuild = Build.Or(() => 0);
+                if (ownBuild > build) {
                     return true;
                 }
-                if (construct  == build) {
+                if (ownBuild  == build) {
                     // At an exact version match, an internal build other than "A" or "B" falls
                     // below the threshold; no internal build, or "A"/"B", meets it.
-                    return !InternalBuild.HasValue(out var build2) || build2 is "A" or "B";
+                    return !InternalBuild.HasValue(out var internalBuild) || internalBuild is "A" or "B";
                 }
             }
         }

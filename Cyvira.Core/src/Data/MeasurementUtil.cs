@@ -46,7 +46,7 @@ namespace Cyvira.Core.Data
         /// The result is always typed as Option&lt;double&gt;, and an empty value is shown as
         /// "---"; otherwise the value is formatted by ToStringFull(0).
         /// </summary>
-        public static Measurement ToMeasurment(this Reading source) =>
+        public static Measurement ToMeasurement(this Reading source) =>
             new Measurement(
                 source.Info,
                 typeof(Option<double>),

@@ -9,7 +9,7 @@ namespace Cyvira.Core.Data
     {
         public const int DataFrameConfiguration = 16;
         public const int FormatConfiguration = 87;
-        public const int FlowAverging = 89;
+        public const int FlowAveraging = 89;
         public const int UserDataTwo = 90;
         public const int AdditionalDisplayConfiguration = 96;
         public const int AdditionalCommunications = 97;

@@ -424,12 +424,12 @@ namespace Cyvira.Core.Devices
         public async Task StartPolling(bool readInfo = true)
         {
             // readInfo lets callers skip the manufacture-info read. When it is run, it is given 1
-            // second, and any failure is only reported through brw.
+            // second, and any failure is only reported through RunReportingErrors.
             if(readInfo) 
             {
                 Logger.Info(
                     "Reading manufacture info from CODA Device {deviceID}, polling not yet started", this.DeviceID);
-                await brw(async () => await this.ManufactureInfo.Read.ResultOrRun(TimeSpan.FromSeconds(1)));
+                await RunReportingErrors(async () => await this.ManufactureInfo.Read.ResultOrRun(TimeSpan.FromSeconds(1)));
             }
             Logger.Info(
                 "Starting polling on CODA Device {deviceID} with connection {conn}", this.DeviceID,
@@ -827,7 +827,7 @@ namespace Cyvira.Core.Devices
         /// polling-status stream, so the caller carries on. StartPolling relies on this so that a
         /// failed start-up read cannot stop polling from starting.
         /// </summary>
-        private async Task brw(Func<Task> body)
+        private async Task RunReportingErrors(Func<Task> body)
         {
             try
             {

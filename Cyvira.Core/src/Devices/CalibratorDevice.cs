@@ -142,15 +142,15 @@ namespace Cyvira.Core.Devices {
          // percent to show it against the original full scale: 25 is shown as 50.
          bool isUpscaled = dut is BASISDevice b2 && preferDUT && (b2.OriginalScale.HasValue(out _));
          var (dutScaleValue, dutScaleUnit) = dutScale.Require("DUT Mass Flow Scale");
-         var calScaleUnit = (await ReadMassFlowScale(dutScaleUnit)).Require("Cal Mass Flow Scale").Item1;
+         var calScaleValue = (await ReadMassFlowScale(dutScaleUnit)).Require("Cal Mass Flow Scale").Item1;
          // Ratio of the DUT full scale to the calibrator full scale, both in the DUT unit, used to
          // turn a DUT-percent setpoint into a calibrator setpoint: DUT scale 100 and calibrator
          // scale 200 give 0.5.
-         var calScaleFactor = dutScaleValue / calScaleUnit;
+         var calScaleFactor = dutScaleValue / calScaleValue;
          status.OnNext((CalStatus.Info, "Changing setpoint to " + ((isUpscaled ? setpointPercentDUT * 2 : setpointPercentDUT).ToString("0.####")) + "% (of DUT full scale)."));
-         bool leftHasControl = await brs(Left);
-         bool rightHasControl = await brs(Right);
-         bool dutHasControl = await brs(dut);
+         bool leftHasControl = await HasControl(Left);
+         bool rightHasControl = await HasControl(Right);
+         bool dutHasControl = await HasControl(dut);
          // Cancellation is checked only after all reads and before any setpoint is written, so a
          // cancelled run leaves no device half switched.
          token.ThrowIfCancellationRequested();
@@ -161,13 +161,13 @@ namespace Cyvira.Core.Devices {
                if (!dutHasControl) {
                   throw new Exception("Cannot control with DUT; device is not a mass flow controller.");
                }
-               // Every other controller is driven by brt before the chosen one gets its setpoint,
+               // Every other controller is driven by TakeOutOfControl before the chosen one gets its setpoint,
                // so only one device regulates the flow.
                if (leftHasControl) {
-                  await brt(Left);
+                  await TakeOutOfControl(Left);
                }
                if (rightHasControl) {
-                  await brt(Right);
+                  await TakeOutOfControl(Right);
                }
                if (dut is BASISDevice dutc) {
                   var r = await dutc.Control.IsValveOverrideHold.Run();
@@ -176,30 +176,30 @@ namespace Cyvira.Core.Devices {
                   if (r) {
                      await dutc.Control.SetValveDriveSetpoint(false);
                   }
-                  await dutc.Control.WriteReadSetpoint(bru(setpointPercentDUT));
+                  await dutc.Control.WriteReadSetpoint(PercentSetpoint(setpointPercentDUT));
                }
                else {
-                  await ((Device)dut).Control.WriteReadSetpoint(bru(setpointPercentDUT));
+                  await ((Device)dut).Control.WriteReadSetpoint(PercentSetpoint(setpointPercentDUT));
                }
             }
             else {
                if (leftHasControl) {
                   if (rightHasControl) {
-                     await brt(Right);
+                     await TakeOutOfControl(Right);
                   }
                   if (dutHasControl) {
-                     await brt(dut);
+                     await TakeOutOfControl(dut);
                   }
-                  await Left.Control.WriteReadSetpoint(bru((setpointPercentDUT) * calScaleFactor));
+                  await Left.Control.WriteReadSetpoint(PercentSetpoint((setpointPercentDUT) * calScaleFactor));
                }
                else if (rightHasControl) {
                   if (leftHasControl) {
-                     await brt(Left);
+                     await TakeOutOfControl(Left);
                   }
                   if (dutHasControl) {
-                     await brt(dut);
+                     await TakeOutOfControl(dut);
                   }
-                  await Right.Control.WriteReadSetpoint(bru((setpointPercentDUT) * calScaleFactor));
+                  await Right.Control.WriteReadSetpoint(PercentSetpoint((setpointPercentDUT) * calScaleFactor));
                }
                else {
                   throw new Exception("Cannot control with Calibrator; neither device is a mass flow controller.");
@@ -318,7 +318,7 @@ namespace Cyvira.Core.Devices {
          }
       }
 
-      internal static async Task<bool> brs(IDevice device) {
+      internal static async Task<bool> HasControl(IDevice device) {
          if (device is BASISDevice b) {
             // A BASIS device counts as a controller whenever it has any setpoint source.
             return await b.Control.ReadSetpointSource.Run() != SetpointSource.NoSetpoint;
@@ -329,7 +329,7 @@ namespace Cyvira.Core.Devices {
          }
       }
 
-      internal static async Task brt(IDevice device) {
+      internal static async Task TakeOutOfControl(IDevice device) {
          if (device is BASISDevice b) {
             // A BASIS device is taken out of regulation by holding its valve at its optimal
             // calibration drive, or 100 when none is stored.
@@ -337,12 +337,12 @@ namespace Cyvira.Core.Devices {
          }
          else {
             // A non-BASIS device gets ushort.MaxValue written under its own codes rather than a
-            // setpoint through bru.
+            // setpoint through PercentSetpoint.
             await ((Device)device).Control.WriteReadSetpoint(new Data.Reading(0x25, 0x3E, (double)ushort.MaxValue));
          }
       }
 
-      internal static Reading bru(double value) {
+      internal static Reading PercentSetpoint(double value) {
          return new Reading(0x25, 0x3F, value);
       }
    }

@@ -137,7 +137,7 @@ namespace Cyvira.Core.Devices {
         /// </summary>
         private IEnumerable<Func<Task>> LowPriorityCommands() {
             // Fixed reads come first, followed by reads that depend on lists read earlier.
-            var lowPriorityCommandsDynamic = new Func<Task>[] {
+            var fixedLowPriorityCommands = new Func<Task>[] {
                 async () => await MixControl.PossibleControlTypes.Run(),
                 async () => await MixControl.MixFlowStartPressure.Run(),
                 async () => await MixControl.MixFlowStopPressure.Run(),
@@ -158,7 +158,7 @@ namespace Cyvira.Core.Devices {
                 async () => await MixComponent.PipingConnections.Run(),
                 async () => await Device.ManufactureInfo.ReadModernVersion.Run()
             };
-            foreach (var lowPriorityCommand in lowPriorityCommandsDynamic) { yield return lowPriorityCommand; }
+            foreach (var lowPriorityCommand in fixedLowPriorityCommands) { yield return lowPriorityCommand; }
 
             // The gas, feed source and device lists are read when this sequence is enumerated, so
             // entries that appear after a read only get their own commands in a later pass, if the

@@ -218,7 +218,7 @@ namespace Cyvira.Core.Services
             try {
                 if (
                     (item.Value.Connection as ModbusConnection) is ModbusConnection mc &&
-                    mc.CompatibleBaudsOnly.HasValue(out var cbo) && cbo == true)            
+                    mc.CompatibleBaudsOnly.HasValue(out var compatibleOnly) && compatibleOnly == true)            
                 {
                     // Starts false so the flag is cleared unless some remaining pressure
                     // controller reports a version containing "-E" or "-P".
@@ -228,8 +228,8 @@ namespace Cyvira.Core.Services
                             // Each pressure controller costs a device read retried up to 3 times,
                             // inside the device queue, so the removal waits on every remaining
                             // controller.
-                            var manu = await ((Device)device.Value).ManufactureInfo.Read.Run(3);
-                            if (manu.Version.Original.Contains("-E") || manu.Version.Original.Contains("-P"))
+                            var info = await ((Device)device.Value).ManufactureInfo.Read.Run(3);
+                            if (info.Version.Original.Contains("-E") || info.Version.Original.Contains("-P"))
                                 StillCompatibleOnly = true;
                         }
                     }

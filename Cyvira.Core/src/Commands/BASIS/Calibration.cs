@@ -40,8 +40,8 @@ namespace Cyvira.Core.Commands.BASIS
             SensorHealth = new Query<SensorHealth>(
                 async () =>
                 {
-                    var device = await Device.ManufactureInfo.Read.ResultOrRun();
-                    return new SensorHealth(4000, 4000, 4000, device.Version);
+                    var info = await Device.ManufactureInfo.Read.ResultOrRun();
+                    return new SensorHealth(4000, 4000, 4000, info.Version);
                 });
         }
 
@@ -50,8 +50,8 @@ namespace Cyvira.Core.Commands.BASIS
             // Only a zero range is rejected. A negative range passes this check.
             if (range == TimeSpan.Zero) throw new InvalidOperationException("Averaging range must be positive");
 
-            var scaleRouting = FeatureProperties.Statistics.Find(id: 5);
-            UnitOfMeasure scaleUnit = await Device.Measurement.ReadDefaultUnit.ResultOrRun(scaleRouting);
+            var massFlowStatistic = FeatureProperties.Statistics.Find(id: 5);
+            UnitOfMeasure scaleUnit = await Device.Measurement.ReadDefaultUnit.ResultOrRun(massFlowStatistic);
 
             // One sample every 2.5 ms, with a floor of 10. For example, a 1 s range gives 400
             // samples and a 20 ms range gives 10.

@@ -236,10 +236,10 @@ namespace Cyvira.Core.Commands.BASIS
 
             ReadPI = new(async () =>
             {
-                var statistics = await Device.ManufactureInfo.Read.ResultOrRun();
+                var info = await Device.ManufactureInfo.Read.ResultOrRun();
                 // Firmware 2.8.0 and later keeps the gains in registers. Older firmware answers
                 // the text commands "RX" and "RY".
-                if (statistics.Version.AtLeast(2, 8, 0))
+                if (info.Version.AtLeast(2, 8, 0))
                 {
                     uint p = await Device.ReadIntegerUnsigned(RegisterID.P_GAIN);
                     uint I = await Device.ReadIntegerUnsigned(RegisterID.I_GAIN);
@@ -503,9 +503,9 @@ namespace Cyvira.Core.Commands.BASIS
                 // bare count scaled so that full scale is 4000. For example, a scale of 200 and a
                 // setpoint of 50 gives 50 / 200 * 4000 = 1000, sent as "1000". The value is
                 // rounded first, so the text always parses as an integer.
-                var value1 = Math.Round(setpointValue / scaleValue * 4000);
-                var response = int.Parse(value1.ToString());          
-                await Device.Transact($"{response}");
+                var rounded = Math.Round(setpointValue / scaleValue * 4000);
+                var counts = int.Parse(rounded.ToString());          
+                await Device.Transact($"{counts}");
             }
         }
 
@@ -527,8 +527,8 @@ namespace Cyvira.Core.Commands.BASIS
 
             // As in the ramp rate query, "SR" needs protocol version 2, and the device is left on
             // version 2.
-            var protocolVerion = await Device.DataFrame.ProtocolVersion.Run();
-            if (protocolVerion != 2)
+            var protocolVersion = await Device.DataFrame.ProtocolVersion.Run();
+            if (protocolVersion != 2)
             {
                 await Device.DataFrame.ProtocolVersion.Run(2);
             }

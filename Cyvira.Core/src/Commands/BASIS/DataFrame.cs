@@ -55,9 +55,9 @@ namespace Cyvira.Core.Commands.BASIS
                 if (version.HasValue(out int value))
                     await Device.Write(56, value == 2 ? 0 : 1);
 
-                var decimals = await Device.ReadInteger(56);
+                var protocolRegister = await Device.ReadInteger(56);
 
-                return decimals == 0
+                return protocolRegister == 0
                     ? 2
                     : 1;
             });
@@ -102,12 +102,12 @@ namespace Cyvira.Core.Commands.BASIS
                     : await Device.TransactDataFrame();
                 string response = output;
 
-                var dataframe = await ReadInfo.ResultOrRun();
+                var frameInfo = await ReadInfo.ResultOrRun();
 
                 // The parsed values and the raw text are kept together, so the unparsed response
                 // is still available.
                 return new Cyvira.Core.Data.DataFrame(
-                    Cyvira.Core.Commands.Measurement.ParseMeasurements(response, dataframe.Info, DataFrameFormat.BASIS),
+                    Cyvira.Core.Commands.Measurement.ParseMeasurements(response, frameInfo.Info, DataFrameFormat.BASIS),
                     output
                 );
             });

@@ -183,7 +183,7 @@ namespace Cyvira.Core.Commands.BASIS
                     {
                         return await Task.Run(() =>
                         {
-                            return new Reading(info, Option<double>.None).ToMeasurment();
+                            return new Reading(info, Option<double>.None).ToMeasurement();
                         });
                     }
 

@@ -266,7 +266,7 @@ namespace Cyvira.Core.Commands.CODA
                                                // with no value instead of an error.
                                                if (!cached.HasValue(out var value))
                                                {
-                                                   return await Task.Run(() => new Reading(info, Option<double>.None).ToMeasurment());
+                                                   return await Task.Run(() => new Reading(info, Option<double>.None).ToMeasurement());
                                                }
                                                // When no unit is requested, the value comes back in
                                                // the device's own unit.

@@ -371,9 +371,9 @@ namespace Cyvira.Core.Commands.GasMixing
                 select (oldValue, newValue);
 
             var result = await Device.Transact(command);
-            var (oldFS, newFS) = parser.Parse(result);
+            var (oldID, newID) = parser.Parse(result);
 
-            if (oldFS != oldFeedSource || newFS != newFeedSource)
+            if (oldID != oldFeedSource || newID != newFeedSource)
             {
                 throw new System.Exception($"Expected exactly '{oldFeedSource} {newFeedSource}'.");
             }

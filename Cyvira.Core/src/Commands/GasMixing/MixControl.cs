@@ -74,8 +74,8 @@ namespace Cyvira.Core.Commands.GasMixing
                 // The mixing control type must agree with the main control type read back from the
                 // device; a mismatch or no control at all throws, so a write here also writes the
                 // main control type first.
-                if (!(await Device.Control.ReadType.Run()).HasControl(out Statistic sub) || sub.ID != statID)
-                    throw new Exception($"Expected main-line Control Type ({sub?.Name ?? "None"}) to match LV Control Type ({maybeMix.Name}).");
+                if (!(await Device.Control.ReadType.Run()).HasControl(out Statistic mainStatistic) || mainStatistic.ID != statID)
+                    throw new Exception($"Expected main-line Control Type ({mainStatistic?.Name ?? "None"}) to match LV Control Type ({maybeMix.Name}).");
                 return maybeMix;
             });
             Setpoint = new OptionInputQuery<double, Reading>(async write =>

@@ -209,9 +209,9 @@ namespace FlowVision.Views
                 GasSelector.SelectedValuePath = "ID";
                 if (selection != null)
                 {
-                    if (selection is Gas guh && x.Any((z) => z.ID == guh.ID))
+                    if (selection is Gas selectedGas && x.Any((z) => z.ID == selectedGas.ID))
                     {
-                        GasSelector.SelectedItem = guh;
+                        GasSelector.SelectedItem = selectedGas;
                     }
                 }
             });
@@ -543,11 +543,11 @@ namespace FlowVision.Views
 
                     await SafeAction(async () =>
                     {
-                        var m = await device.ManufactureInfo.Read.ResultOrRun(TimeSpan.FromSeconds(5));
+                        var info = await device.ManufactureInfo.Read.ResultOrRun(TimeSpan.FromSeconds(5));
                         // These three reads run only on firmware 2.8.0 or later. The panels that
                         // show their results are made visible from 2.7.0, so on 2.7.x they can
                         // stay empty.
-                        if (m.Version.AtLeast(2, 8, 0))
+                        if (info.Version.AtLeast(2, 8, 0))
                         {
                             await device.Totalizer.ReadBatchSize.Run();
                             await device.Control.ReadSetpointMaxRampRate.Run();

@@ -346,10 +346,10 @@ namespace FlowVision.Views
                     return;
                 }
 
-                var standardFlow = (float)value;
+                var volumetricFlow = (float)value;
                 // A volumetric reading of exactly -1 hides the volumetric panel, and a totalizer
                 // value of exactly 0 hides the totals panel.
-                VolumetricsPanel.Visibility = standardFlow == -1 ? Visibility.Collapsed : Visibility.Visible;
+                VolumetricsPanel.Visibility = volumetricFlow == -1 ? Visibility.Collapsed : Visibility.Visible;
                 TotalizerPanel.Visibility = (float)totalizer == 0 ? Visibility.Collapsed : Visibility.Visible;
             }).DisposeOnClose(this);
             (device.ManufactureInfo.Read.Results.ObserveOnWPF()).Subscribe(x =>

@@ -70,7 +70,7 @@ public partial class LogsView : IClose
 
                     // TryFindResource returns null when the key is missing. The cast then gives a
                     // null brush, which leaves the background unset instead of throwing.
-                    var background2 = (SolidColorBrush)TryFindResource("Background-1");
+                    var disabledBackground = (SolidColorBrush)TryFindResource("Background-1");
                     var enabled = (SolidColorBrush)TryFindResource("CyviraSuccess");
                     
                     var border = new Border
@@ -79,7 +79,7 @@ public partial class LogsView : IClose
                         MinWidth = 260,
                         Height = 60,
                         Margin = new Thickness(10),
-                        Background = log.Enabled ? enabled : background2
+                        Background = log.Enabled ? enabled : disabledBackground
                     };
 
                     var buttonStyle = (Style)TryFindResource("LockToggleButton");

@@ -55,7 +55,7 @@ namespace FlowVision.Views
         /// </summary>
         private SolidColorBrush _disabledBrush;
 
-        private IDisposable elapsedTimeStopwatch;
+        private IDisposable elapsedTimeTicker;
 
         public IObservable<Unit> OnDuplicate => _OnDuplicate.OnTaskPool();
 
@@ -98,7 +98,7 @@ namespace FlowVision.Views
         private SolidColorBrush _enabledBrush = new SolidColorBrush(Color.FromRgb(0x22, 0xc5, 0x5e));
 
 
-        private TimeSpan elapsedStartTime = TimeSpan.Zero;
+        private TimeSpan elapsedTime = TimeSpan.Zero;
 
         /// <summary>
         /// Gets whether the scrollbar is scrolled to the end (i.e. bottom).
@@ -279,14 +279,14 @@ namespace FlowVision.Views
                     ElapsedTime.Visibility = Visibility.Visible;
                     try
                     {
-                        elapsedStartTime = TimeSpan.Zero;
+                        elapsedTime = TimeSpan.Zero;
                         // Counts one tick per second, not wall-clock time, so the display can
                         // drift behind if the dispatcher is busy. Example: 90 ticks show 00:01:30,
                         // and 1 day 2 h shows 01.02:00:00.
-                        elapsedTimeStopwatch = Observable.Interval(TimeSpan.FromSeconds(1)).ObserveOnWPF().Subscribe(x =>
+                        elapsedTimeTicker = Observable.Interval(TimeSpan.FromSeconds(1)).ObserveOnWPF().Subscribe(x =>
                         {
-                            elapsedStartTime = elapsedStartTime.AddSeconds(1);
-                            ElapsedTimeText.Text = elapsedStartTime.Days > 0 ? elapsedStartTime.ToString(@"dd\.hh\:mm\:ss") : elapsedStartTime.ToString(@"hh\:mm\:ss");
+                            elapsedTime = elapsedTime.AddSeconds(1);
+                            ElapsedTimeText.Text = elapsedTime.Days > 0 ? elapsedTime.ToString(@"dd\.hh\:mm\:ss") : elapsedTime.ToString(@"hh\:mm\:ss");
                         });
                         await task;
 
@@ -430,8 +430,8 @@ namespace FlowVision.Views
             {
                 try
                 {
-                    elapsedStartTime = TimeSpan.Zero;
-                    elapsedTimeStopwatch?.Dispose();
+                    elapsedTime = TimeSpan.Zero;
+                    elapsedTimeTicker?.Dispose();
                     value.Item1.Cancel();
                     await value.Item2;
 

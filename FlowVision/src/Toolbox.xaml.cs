@@ -99,16 +99,16 @@ namespace FlowVision.Views
                 .Subscribe(charts => RefreshSimpleNav(NavItemType.Charts, charts,
                     onEdit: chart => WPFUtil.ShowUniqueChildWindow<EditChartDialogNew>(x => x.Connect(manager, (Unique<Cyvira.Core.Charts.Chart>)chart.Value), x => x.Chart.HasValue(out var c) && c == (Unique<Cyvira.Core.Charts.Chart>)chart.Value),
                     onView: chart => _OnViewChart.OnNext((Unique<Cyvira.Core.Charts.Chart>)chart.Value)));
-            manager.ChartManager.Added.Where(xs => manager.DeviceManager.ShowOnAdd.Value).Subscribe(xs =>
-                _OnViewChart.OnNext(xs)
+            manager.ChartManager.Added.Where(xs => manager.DeviceManager.ShowOnAdd.Value).Subscribe(chart =>
+                _OnViewChart.OnNext(chart)
             );
             manager.ScriptManager.ScriptsChanges.ObserveOnWPF()
                 .Select(xs => xs.Select(x => new NavItem(x.Value.Name, x.ID, NavItemType.Scripts, x)))
                 .Subscribe(scripts => RefreshSimpleNav(NavItemType.Scripts, scripts,
                     onEdit: script => WPFUtil.ShowUniqueChildWindow<EditScriptDialogNew>(x => x.Connect(manager, (Unique<Cyvira.Core.Scripts.Script>)script.Value), x => x.Script.HasValue(out var c) && c == (Unique<Cyvira.Core.Scripts.Script>)script.Value, false, (85, 85)),
                     onView: script => _OnViewScript.OnNext((Unique<Cyvira.Core.Scripts.Script>)script.Value)));
-            manager.ScriptManager.Added.Where(xs => manager.DeviceManager.ShowOnAdd.Value).Subscribe(xs =>
-                _OnViewScript.OnNext(xs)
+            manager.ScriptManager.Added.Where(xs => manager.DeviceManager.ShowOnAdd.Value).Subscribe(script =>
+                _OnViewScript.OnNext(script)
             );
             manager.CustomValueManager.CustomValuesChanges.ObserveOnWPF()
                 .Select(xs => xs.Select(x => new NavItem(x.Value.Name, x.ID, NavItemType.Variables, x)))

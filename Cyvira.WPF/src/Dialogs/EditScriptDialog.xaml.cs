@@ -55,12 +55,12 @@ namespace Cyvira.WPF.Views.Dialogs
                 {
                     Locked<Option<ImmutableList<IDevice>>> existing = this.ExistingDevices;
 
-                    Option<IDevice>[] tasks = await Task.WhenAll(script.Actions
+                    Option<IDevice>[] options = await Task.WhenAll(script.Actions
                         .OfType<DeviceAction>()
                         .Select(async x => (await x.Device.GetValue()).Resolve()));
                     // Distinct keeps each device once, so it is probed once even when several
                     // actions target it.
-                    existing.Value = tasks.Somes().Distinct().ToImmutableList();
+                    existing.Value = options.Somes().Distinct().ToImmutableList();
                 }
                 catch (Exception e)
                 {
@@ -165,10 +165,10 @@ namespace Cyvira.WPF.Views.Dialogs
                         {
                             // The gas flag is read only when the setpoint flag is false, because
                             // either flag being set is enough to mark the device.
-                            bool option = await ((Device)device).EEPROM.ReadSaveSetpoint.Run();
-                            if (!option) option = await ((Device)device).EEPROM.ReadSaveGas.Run();
+                            bool saveEnabled = await ((Device)device).EEPROM.ReadSaveSetpoint.Run();
+                            if (!saveEnabled) saveEnabled = await ((Device)device).EEPROM.ReadSaveGas.Run();
 
-                            return (device, option);
+                            return (device, saveEnabled);
                         }));
 
                     if (conflicts.Any(x => x.Item2) && manager.MessageManager.ShowYesNo(

@@ -173,10 +173,10 @@ namespace Cyvira.WPF.Views.Nodes
 		{
 			// The selected value is the variable's Guid ID, set through the Named items.
 			if (!(Variable.SelectedValue is System.Guid id)) throw new Exception("Must select Condition Variable.");
-			var customConditionManager = Manager.CustomValueManager;
+			var customValueManager = Manager.CustomValueManager;
 			// The reference keeps the ID and resolves it lazily against the manager. A variable
 			// renamed later still resolves, and a deleted one yields None.
-			return new ChangeCustomConditionVariableAction(new Core.References.CustomConditionVariableReference(id, x => ResolveReference(customConditionManager, x)), Value.UserValue());
+			return new ChangeCustomConditionVariableAction(new Core.References.CustomConditionVariableReference(id, x => ResolveReference(customValueManager, x)), Value.UserValue());
 		}
 		private static Option<Core.CustomValues.CustomConditionVariable> ResolveReference(Core.CustomValues.CustomValueManager customValueManager, System.Guid id)
 		{

@@ -78,10 +78,10 @@ namespace Cyvira.WPF.Views.Nodes
             // Resolve Variable
             if (!(this.Variable.SelectedValue is Guid variableID)) throw new Exception("Must select Device Variable.");
 
-            var customDeviceManager = this.Manager.CustomValueManager;
+            var customValueManager = this.Manager.CustomValueManager;
             return new ChangeCustomDeviceVariableAction
             (
-                new CustomDeviceVariableReference(variableID, x => ResolveReference(customDeviceManager, x)),
+                new CustomDeviceVariableReference(variableID, x => ResolveReference(customValueManager, x)),
                 this.Value.UserValue()
             );
         }

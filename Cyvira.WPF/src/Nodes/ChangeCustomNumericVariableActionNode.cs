@@ -82,10 +82,10 @@ namespace Cyvira.WPF.Views.Nodes
             // Resolve Variable
             if (!(this.Variable.SelectedValue is Guid variableID)) throw new Exception("Must select Numeric Variable.");
 
-            var customNumericManager = this.Manager.CustomValueManager;
+            var customValueManager = this.Manager.CustomValueManager;
             return new ChangeCustomNumericVariableAction
             (
-                new CustomNumericVariableReference(variableID, x => ResolveReference(customNumericManager, x)),
+                new CustomNumericVariableReference(variableID, x => ResolveReference(customValueManager, x)),
                 this.Value.UserValue()
             );
         }

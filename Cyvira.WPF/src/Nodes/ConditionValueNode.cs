@@ -35,10 +35,10 @@ namespace Cyvira.WPF.Views.Nodes
         {
             var (deviceGuid, pin) = Validate();
 
-            var iOManager = Manager.IODeviceManager;
+            var ioDeviceManager = Manager.IODeviceManager;
             // The reference keeps the device GUID and looks the device up through the I/O manager
             // only when resolved, not when the action is built.
-            IODeviceReference reference = new IODeviceReference(deviceGuid, guid => ResolveReference(iOManager, guid));
+            IODeviceReference reference = new IODeviceReference(deviceGuid, guid => ResolveReference(ioDeviceManager, guid));
 
             return new DigitalInputValue(reference, pin);
         }
@@ -60,8 +60,8 @@ namespace Cyvira.WPF.Views.Nodes
         {
             var (deviceGuid, pin) = Validate();
 
-            var iOManager = Manager.IODeviceManager;
-            IODeviceReference reference = new IODeviceReference(deviceGuid, guid => ResolveReference(iOManager, guid));
+            var ioDeviceManager = Manager.IODeviceManager;
+            IODeviceReference reference = new IODeviceReference(deviceGuid, guid => ResolveReference(ioDeviceManager, guid));
 
             return new DigitalOutputValue(reference, pin);
         }

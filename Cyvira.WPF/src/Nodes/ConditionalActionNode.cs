@@ -78,11 +78,11 @@ namespace Cyvira.WPF.Views.Nodes {
             this.FalseActionPanel = new StackPanel();
             this.FalseActionNodes = new List<ActionNode>();
 
-            if (initial.HasValue(out var x1)) {
-                foreach (var action in x1.TrueActions) {
+            if (initial.HasValue(out var conditional)) {
+                foreach (var action in conditional.TrueActions) {
                     manager.NodeManager.AddActionNode(depth + 1, this.TrueActionNodes, this.TrueActionPanel, TypedOption.From(action));
                 }
-                foreach (var action in x1.FalseActions) {
+                foreach (var action in conditional.FalseActions) {
                     manager.NodeManager.AddActionNode(depth + 1, this.FalseActionNodes, this.FalseActionPanel, TypedOption.From(action));
                 }
             }

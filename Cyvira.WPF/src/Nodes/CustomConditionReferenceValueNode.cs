@@ -63,11 +63,11 @@ namespace Cyvira.WPF.Views.Nodes
                 throw new Exception("Must select Condition Expression.");
             }
 
-            var customConditionManager = Manager.CustomValueManager;
+            var customValueManager = Manager.CustomValueManager;
             return new CustomConditionReferenceValue(
                 new CustomConditionReference(
                     id,
-                    x => ResolveReference(customConditionManager, x)
+                    x => ResolveReference(customValueManager, x)
                 )
             );
         }

@@ -56,8 +56,8 @@ namespace Cyvira.WPF.Views.Nodes
             // device to subscribers.
             Device.SelectionChanged += (sender, e) => _SelectedDevice.Value = SelectedDeviceValue();
 
-            var devices = manager.DeviceManager;
-            var variables = manager.CustomValueManager;
+            var deviceManager = manager.DeviceManager;
+            var customValueManager = manager.CustomValueManager;
 
             var first = true;
 
@@ -111,8 +111,8 @@ namespace Cyvira.WPF.Views.Nodes
             // CombineLatest emits only after all three sources have produced once, so the list
             // first fills after about two seconds; the interval then forces a refresh every two
             // seconds even without changes.
-            Observable.CombineLatest(devices.DevicesChanges,
-                    variables.CustomDeviceVariablesChanges,
+            Observable.CombineLatest(deviceManager.DevicesChanges,
+                    customValueManager.CustomDeviceVariablesChanges,
                     Observable.Interval(TimeSpan.FromSeconds(2)),
                     (devices, variables, _) => (devices, variables))
                 .ObserveOnWPF()

@@ -78,14 +78,14 @@ namespace Cyvira.WPF.Views.Nodes {
             // must be one of the three listed types to match an item.
             this.Type.SelectedValue = initial.Match(() => typeof(LoopCountAction), x => x.GetType());
 
-            if (initial.HasValue(out var x1)) {
-                if (x1 as LoopCountAction is { } countAction) {
+            if (initial.HasValue(out var loop)) {
+                if (loop as LoopCountAction is { } countAction) {
                     this.Count.Text = countAction.Count.ToString();
                 }
 
                 // Child nodes are built one level deeper so their background shading differs from
                 // this loop's.
-                foreach (var action in x1.Actions) {
+                foreach (var action in loop.Actions) {
                     manager.NodeManager.AddActionNode(depth + 1, this.ActionNodes, this.ActionPanel, TypedOption.From(action));
                 }
             }

@@ -177,7 +177,7 @@ namespace FlowVision.Views.Dialogs
                 var name = DeviceName.Text;
                 var deviceName = string.IsNullOrWhiteSpace(name) ? Option<string>.None : name;
                 var deviceID = string.Empty;
-                var modusID = 0;
+                var modbusID = 0;
                 if (DeviceTypeSelector.SelectedValue is DeviceType deviceType) { }
                 else
                 {
@@ -234,7 +234,7 @@ namespace FlowVision.Views.Dialogs
                         manager.MessageManager.ShowOK("Must select valid Modbus Device ID between 1-247", "Message");
                         return;
                     }
-                    modusID = mID;
+                    modbusID = mID;
                 }
                 try
                 {
@@ -298,8 +298,8 @@ namespace FlowVision.Views.Dialogs
                             // A Modbus ID must be unique per connection across both BASIS and CODA
                             // devices. CODA devices store their Modbus ID as their DeviceID
                             // string.
-                            if(devicesOnConnection.Where(x => x.Value.Type == DeviceType.BASIS).Any(x => ((BASISDevice)x.Value).ModbusID == modusID) ||
-                                devicesOnConnection.Where(x => x.Value.Type == DeviceType.CODA).Any(x => ((CODADevice)x.Value).DeviceID == modusID.ToString()))
+                            if(devicesOnConnection.Where(x => x.Value.Type == DeviceType.BASIS).Any(x => ((BASISDevice)x.Value).ModbusID == modbusID) ||
+                                devicesOnConnection.Where(x => x.Value.Type == DeviceType.CODA).Any(x => ((CODADevice)x.Value).DeviceID == modbusID.ToString()))
                             {
                                 manager.MessageManager.ShowOK("Device with that Modbus ID already exists on this connection.", "Message");
                                 return;
@@ -451,7 +451,7 @@ namespace FlowVision.Views.Dialogs
                     // both use those shared instances, and this throws if one cannot be found.
                     oldConnections = oldConnections.Select(x => (x, manager.DeviceManager.FindSimilar(x))).Select(x => x.Item2.RequireValue($"Failed to locate Connection ({x.x.Name}) after adding.")).ToImmutableList();
 
-                    var ID = string.Empty;
+                    var startID = string.Empty;
                     var endID = string.Empty;
                     if ((DeviceType)searchType == DeviceType.CODA)
                     {
@@ -467,7 +467,7 @@ namespace FlowVision.Views.Dialogs
                             manager.MessageManager.ShowOK("Ending Modbus ID must be between 1-247", "Message");
                             return;
                         }
-                        ID = modbusStartID.ToString();
+                        startID = modbusStartID.ToString();
                         endID = modbusEndID.ToString();
                     }
                     else
@@ -482,15 +482,15 @@ namespace FlowVision.Views.Dialogs
                             manager.MessageManager.ShowOK("Must select End Device ID.", "Message");
                             return;
                         }
-                        ID = startSelected;
+                        startID = startSelected;
                         endID = endSelected;
-                        if (ID.Length != 1 || endID.Length != 1)
+                        if (startID.Length != 1 || endID.Length != 1)
                         {
                             throw new Exception("Expected Start/End Device ID to be single characters.");
                         }
                         // Letters are compared by character code. A start after the end would give
                         // an empty range.
-                        if (ID[0] > endID[0])
+                        if (startID[0] > endID[0])
                         {
                             manager.MessageManager.ShowOK("Device ID range cannot be empty.", "Message");
                             return;
@@ -500,7 +500,7 @@ namespace FlowVision.Views.Dialogs
                     ImmutableList<string> deviceIDs;
                     if (((DeviceType)searchType) == DeviceType.CODA)
                     {
-                        var id = int.Parse(ID);
+                        var id = int.Parse(startID);
                         // This range is inclusive. For example, 5 to 10 gives count 6 and the IDs
                         // "5" through "10". An end below the start makes count zero or negative,
                         // and Enumerable.Range throws on a negative count.
@@ -511,7 +511,7 @@ namespace FlowVision.Views.Dialogs
                     {
                         // This is an inclusive letter range. For example, 'C' to 'F' gives 4 IDs:
                         // C, D, E and F.
-                        deviceIDs = Enumerable.Range(ID[0], endID[0] - ID[0] + 1).Select(x => ((char)x).ToString()).ToImmutableList();
+                        deviceIDs = Enumerable.Range(startID[0], endID[0] - startID[0] + 1).Select(x => ((char)x).ToString()).ToImmutableList();
                     }
 
                     // Asks for confirmation only when devices already exist, because polling is

@@ -388,8 +388,8 @@ namespace FlowVision.Views.Dialogs
 
                     // The list type is read from its first item. An empty port list makes
                     // GetItemAt throw, and that exception is shown as a search failure.
-                    var items = SearchConnections.Items.GetItemAt(0).GetType();
-                    if (items == typeof(ModbusConnectionItem))
+                    var itemType = SearchConnections.Items.GetItemAt(0).GetType();
+                    if (itemType == typeof(ModbusConnectionItem))
                     {
                         // Slices the fixed bauds array between the chosen start and end, inclusive
                         // of both. Example: start 19200 and end 57600 give indexes 1..4, so 19200,
@@ -416,7 +416,7 @@ namespace FlowVision.Views.Dialogs
                     }
                     else
                     {
-                        throw new Exception($"Unexpected Connection Type ({items.Name}).");
+                        throw new Exception($"Unexpected Connection Type ({itemType.Name}).");
                     }
                     if (!connections.Any())
                     {
@@ -486,8 +486,8 @@ namespace FlowVision.Views.Dialogs
                         // Count is inclusive: 1 to 247 gives 247 IDs. A start above the end gives
                         // a negative count, and Enumerable.Range then throws, which is reported as
                         // a search failure.
-                        var numChars = int.Parse(end) - startVal + 1;
-                        var range = Enumerable.Range(startVal, numChars);
+                        var count = int.Parse(end) - startVal + 1;
+                        var range = Enumerable.Range(startVal, count);
                         deviceIDs = range.Select(x => x.ToString()).ToImmutableList();
                     }
                     else

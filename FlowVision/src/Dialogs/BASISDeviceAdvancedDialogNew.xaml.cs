@@ -152,13 +152,13 @@ namespace FlowVision.Views.Dialogs {
                     try {
                         var deviceName = DeviceNameTextbox.Text;
                         var name = string.IsNullOrWhiteSpace(deviceName) ? device.NameOrDefault : deviceName;
-                        var deviceID = ModbusID.Text;      // BASIS modbus ID
-                        if (deviceID == null) {
+                        var modbusIDText = ModbusID.Text;      // BASIS modbus ID
+                        if (modbusIDText == null) {
                             manager.MessageManager.ShowOK("Must select Modbus ID.", "Message");
                             return;
                         }
 
-                        if (!int.TryParse(deviceID, out int modbusID)) {
+                        if (!int.TryParse(modbusIDText, out int modbusID)) {
                             manager.MessageManager.ShowOK("Modbus ID must be a valid integer.", "Message");
                             return;
                         }
@@ -504,10 +504,10 @@ namespace FlowVision.Views.Dialogs {
         private void NavigateTab(string tabName) {
             var list = NavMenu.Items.OfType<ListViewItem>().ToList();
             var count = list.Count();
-            for (int f = 0; f < count; f++) {
-                var i = list[f];
-                if (String.Equals(tabName, i.Name, StringComparison.InvariantCultureIgnoreCase)) {
-                    NavMenu.SelectedIndex = f;
+            for (int index = 0; index < count; index++) {
+                var tab = list[index];
+                if (String.Equals(tabName, tab.Name, StringComparison.InvariantCultureIgnoreCase)) {
+                    NavMenu.SelectedIndex = index;
                     return;
                 }
             }
@@ -580,12 +580,12 @@ namespace FlowVision.Views.Dialogs {
         /// <param name="device"></param>
         /// <returns></returns>
         private async Task UpdateTotalizerConfig(BASISDevice device) {
-            const int Timeout = 3;
-            var version = (await device.ManufactureInfo.Read.ResultOrRun(Timeout)).Version;
+            const int Attempts = 3;
+            var version = (await device.ManufactureInfo.Read.ResultOrRun(Attempts)).Version;
 
             /* Show totalizer settings only on 2.8 and above. */
             if (version.AtLeast(2, 8, 0)) {
-                var limitMode = await device.Totalizer.ReadLimitMode.Run(Timeout);
+                var limitMode = await device.Totalizer.ReadLimitMode.Run(Attempts);
 
                 await Dispatcher.InvokeAsync(() => {
                     Totalizer.Visibility = Visibility.Visible;
@@ -602,12 +602,12 @@ namespace FlowVision.Views.Dialogs {
         /// <param name="device"></param>
         /// <returns></returns>
         private async Task UpdateSetpointRamp(BASISDevice device) {
-            const int Timeout = 3;
-            var version = (await device.ManufactureInfo.Read.ResultOrRun(Timeout)).Version;
+            const int Attempts = 3;
+            var version = (await device.ManufactureInfo.Read.ResultOrRun(Attempts)).Version;
 
             /* Show setpoint ramp rate settings only on 2.8 and above. */
             if (version.AtLeast(2, 8, 0)) {
-                var rampRate = await device.Control.ReadSetpointMaxRampRate.Run(Timeout);
+                var rampRate = await device.Control.ReadSetpointMaxRampRate.Run(Attempts);
 
                 await Dispatcher.InvokeAsync(() => {
                     SetpointRampRatePanel.Visibility = Visibility.Visible;
@@ -629,8 +629,8 @@ namespace FlowVision.Views.Dialogs {
         /// <param name="device"></param>
         /// <returns></returns>
         private async Task UpdateDeviceIDs(BASISDevice device) {
-            const int Timeout = 3;
-            var modbus = await device.ManufactureInfo.ReadModbusID.Run(Timeout);
+            const int Attempts = 3;
+            var modbus = await device.ManufactureInfo.ReadModbusID.Run(Attempts);
             // The ASCII ID comes from the stored device object and is not read from the hardware.
             // Only the Modbus ID is read from the device.
             var ascii = device.DeviceID;
@@ -647,9 +647,9 @@ namespace FlowVision.Views.Dialogs {
         /// <param name="device"></param>
         /// <returns></returns>
         private async Task UpdateSetpointSource(BASISDevice device) {
-            const int Timeout = 3;
-            var available = await device.Control.ReadAvailableSetpointSources.ResultOrRun(Timeout);
-            var setpointSource = await device.Control.ReadSetpointSource.ResultOrRun(Timeout);
+            const int Attempts = 3;
+            var available = await device.Control.ReadAvailableSetpointSources.ResultOrRun(Attempts);
+            var setpointSource = await device.Control.ReadSetpointSource.ResultOrRun(Attempts);
 
             await Dispatcher.InvokeAsync(() => {
                 WPFUtil.SetItemsSource(SetpointSource, available);
@@ -663,9 +663,9 @@ namespace FlowVision.Views.Dialogs {
         /// <param name="device"></param>
         /// <returns></returns>
         private async Task UpdateFlowAveraging(BASISDevice device) {
-            const int Timeout = 3;
-            var mfg = await device.ManufactureInfo.Read.ResultOrRun(Timeout);
-            var avg = await device.Flow.ReadFlowAveraging.Run(Timeout);
+            const int Attempts = 3;
+            var mfg = await device.ManufactureInfo.Read.ResultOrRun(Attempts);
+            var avg = await device.Flow.ReadFlowAveraging.Run(Attempts);
 
             await Dispatcher.InvokeAsync(() => {
                 // Firmware 2.7 and newer uses the millisecond text box. Older firmware uses the
@@ -689,12 +689,12 @@ namespace FlowVision.Views.Dialogs {
         /// <param name="device"></param>
         /// <returns></returns>
         private async Task UpdatePI(BASISDevice device) {
-            const int Timeout = 3;
-            var version = (await device.ManufactureInfo.Read.ResultOrRun(Timeout)).Version;
+            const int Attempts = 3;
+            var version = (await device.ManufactureInfo.Read.ResultOrRun(Attempts)).Version;
 
             /* Hide PID parameters performed by 2.4 and above if device does not fit this check. */
             if (version.AtLeast(2, 4, 0)) {
-                var pid = await device.PID.Read.Run(Timeout);
+                var pid = await device.PID.Read.Run(Attempts);
 
                 await Dispatcher.InvokeAsync(() => {
                     // Text is filled in only when the read returns a BasisPI. Any other result

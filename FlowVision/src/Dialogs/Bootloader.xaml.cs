@@ -621,7 +621,7 @@ namespace FlowVision.Views.Dialogs
             {
                 // Load firmware file.
                 String[] programLines;
-                Int32 originalBaudIndex;
+                Int32 bootloaderBaudIndex;
                 // Script lines can change the timeout; this value restores it for data lines.
                 TimeSpan originalTimeout = ((ModbusConnection)device.Connection).Timeout;
                 AppendStatus("Starting operation.", normalBrush);
@@ -667,17 +667,17 @@ namespace FlowVision.Views.Dialogs
                 await DelayIncrease();
 
                 //Assumes they are already in the proper baud rate.
-                originalBaudIndex = Array.IndexOf(_baudRates, bootloaderBaud.Value);
+                bootloaderBaudIndex = Array.IndexOf(_baudRates, bootloaderBaud.Value);
 
                 for (var j = 0; j < programLines.Length; j++)
                 {
-                    String ScriptLine = programLines[j];    //Line in the firmware file
+                    String firmwareLine = programLines[j];    //Line in the firmware file
 
                     // Lines starting with a colon hold colon separated fields: two numbers, the
                     // second a timeout in seconds, then a command sent with a reply expected.
-                    if (ScriptLine[0] == ':')
+                    if (firmwareLine[0] == ':')
                     {
-                        String[] ParsedScriptLine = ScriptLine.Split(':', StringSplitOptions.RemoveEmptyEntries).Where(x => !String.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).ToArray();
+                        String[] ParsedScriptLine = firmwareLine.Split(':', StringSplitOptions.RemoveEmptyEntries).Where(x => !String.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).ToArray();
                         var TimeoutSec = float.Parse(ParsedScriptLine[0]);
                         // Parsed with the current culture.
                         var TimeoutLocal = float.Parse(ParsedScriptLine[1]);  //Timeout to set for the action
@@ -689,16 +689,16 @@ namespace FlowVision.Views.Dialogs
                         //Send line to device.
                         var Result = await device.Connection.Transact(device.DeviceID + Action);
                     }
-                    else if (ScriptLine.StartsWith("C Max Baud"))
+                    else if (firmwareLine.StartsWith("C Max Baud"))
                     {
                         // The limit is the last space separated word of the line.
-                        Int32 MaxBaud = Int32.Parse(ScriptLine.Split(' ', StringSplitOptions.None).Select(x => x.Trim()).ToArray().Last());
+                        Int32 MaxBaud = Int32.Parse(firmwareLine.Split(' ', StringSplitOptions.None).Select(x => x.Trim()).ToArray().Last());
 
-                        Int32 originalBaudIndex2 = Array.IndexOf(_baudRates, bootloaderBaud.Value);
-                        var newBaudIndex = Math.Min(originalBaudIndex2, MaxBaud);
+                        Int32 bootloaderBaudIndex2 = Array.IndexOf(_baudRates, bootloaderBaud.Value);
+                        var newBaudIndex = Math.Min(bootloaderBaudIndex2, MaxBaud);
 
                         // No change needed, so nothing is sent and the link keeps its rate.
-                        if (originalBaudIndex2 == newBaudIndex)
+                        if (bootloaderBaudIndex2 == newBaudIndex)
                             continue;
 
                         try
@@ -724,10 +724,10 @@ namespace FlowVision.Views.Dialogs
                         }
 
                         // Data is not acknowledged, so pacing relies on the delay below.
-                        await device.Connection.WriteLineNoResponse(device.DeviceID + ScriptLine);
+                        await device.Connection.WriteLineNoResponse(device.DeviceID + firmwareLine);
 
                         //Wait for the line to be sent (10 bits per character, plus CR line feed).
-                        await Task.Delay(TimeSpan.FromSeconds((ScriptLine.Length + 2d) * 10d / _baudRates[originalBaudIndex]));
+                        await Task.Delay(TimeSpan.FromSeconds((firmwareLine.Length + 2d) * 10d / _baudRates[bootloaderBaudIndex]));
                         Progress.Value = NumUtil.Clamp(Convert.ToDouble(j) / Convert.ToDouble(programLines.Length) * 100, 0, 100);
                     }
                 }

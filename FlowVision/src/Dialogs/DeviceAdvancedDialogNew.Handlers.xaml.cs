@@ -136,12 +136,12 @@ namespace FlowVision.Views.Dialogs
         {
             try
             {
-                var selIndex = PIDTypes.SelectedValue;
+                var selectedType = PIDTypes.SelectedValue;
                 PIDType value;
                 // Any selected value that is not a PIDType, including null, leaves the fields
                 // unchanged.
-                if (selIndex is PIDType)
-                    value = (PIDType)selIndex;
+                if (selectedType is PIDType)
+                    value = (PIDType)selectedType;
                 else
                     return;
                 IValue.Visibility = value == PIDType.PDDI ? Visibility.Visible : Visibility.Collapsed;

@@ -147,7 +147,7 @@ namespace FlowVision.Views.Dialogs
                 var newSeries = new List<ChartSeries>();
 
                 var random = new Random();
-                var lastColor = 0;
+                var lastColorIndex = 0;
 
 
 
@@ -166,12 +166,12 @@ namespace FlowVision.Views.Dialogs
                             // Random.Next excludes its upper bound, so the index runs from 0 to 14
                             // for the 15 colours. The single redraw below makes an immediate
                             // repeat less likely, but it can still happen.
-                            var count = random.Next(0, DefaultDrawingColors.Length);
-                            if (count == lastColor) { count = random.Next(0, DefaultDrawingColors.Length); }
-                            lastColor = count;
-                            var color = DefaultDrawingColors[count];
-                            var sery = new ChartSeries(entry.Name, entry.Value, color, false);
-                            newSeries.Add(sery);
+                            var colorIndex = random.Next(0, DefaultDrawingColors.Length);
+                            if (colorIndex == lastColorIndex) { colorIndex = random.Next(0, DefaultDrawingColors.Length); }
+                            lastColorIndex = colorIndex;
+                            var color = DefaultDrawingColors[colorIndex];
+                            var series = new ChartSeries(entry.Name, entry.Value, color, false);
+                            newSeries.Add(series);
                         }
                     }
                 }
@@ -192,8 +192,8 @@ namespace FlowVision.Views.Dialogs
                         {
                             // Each device is read in turn and awaited, so a slow device delays the
                             // rest of the import.
-                            var datframeInfo = await ((Device)device.Value).DataFrame.ReadInfo.Run(3);
-                            var dataframe = datframeInfo;
+                            var dataFrameInfo = await ((Device)device.Value).DataFrame.ReadInfo.Run(3);
+                            var dataframe = dataFrameInfo;
 
                             // Only numeric statistics become series. DistinctBy keeps the first
                             // entry for each statistic name, so a statistic reported with several
@@ -208,24 +208,24 @@ namespace FlowVision.Views.Dialogs
                                     unitstring = string.Join("_", unit.DisplayName.Split(Path.GetInvalidFileNameChars()));
                                 }
                                 var namestring = string.Join("_", device.Value.NameOrDefault.Split(Path.GetInvalidFileNameChars()));
-                                var idstring = string.Join("_", item.Statistic.Name.Split(Path.GetInvalidFileNameChars()));
+                                var statisticName = string.Join("_", item.Statistic.Name.Split(Path.GetInvalidFileNameChars()));
                                 // No separator is placed before the unit. For example, device
                                 // "Flow 1", statistic "Mass Flow" and unit "SLPM" give "Flow
                                 // 1_Mass FlowSLPM". The next line then turns this into
                                 // "Flow_1_Mass_FlowSLPM".
-                                var combo = namestring + "_" + idstring + unitstring;
+                                var combo = namestring + "_" + statisticName + unitstring;
                                 combo = string.Join("_", combo.Split(' ', StringSplitOptions.None));
 
                                 // LoadID throws if the device was removed after the list was
                                 // shown. Because of that, the whole import stops.
-                                UserValue<DeviceReference> id = LoadID(device.ID);
-                                var deviceValue = new StatisticValue(id, item.Statistic, item.Unit);
-                                var count = random.Next(0, DefaultDrawingColors.Length);
-                                if (count == lastColor) { count = random.Next(0, DefaultDrawingColors.Length); }
-                                lastColor = count;
-                                var color = DefaultDrawingColors[count];
-                                var sery = new ChartSeries(combo, deviceValue, color, true);
-                                newSeries.Add(sery);
+                                UserValue<DeviceReference> deviceReference = LoadID(device.ID);
+                                var deviceValue = new StatisticValue(deviceReference, item.Statistic, item.Unit);
+                                var colorIndex = random.Next(0, DefaultDrawingColors.Length);
+                                if (colorIndex == lastColorIndex) { colorIndex = random.Next(0, DefaultDrawingColors.Length); }
+                                lastColorIndex = colorIndex;
+                                var color = DefaultDrawingColors[colorIndex];
+                                var series = new ChartSeries(combo, deviceValue, color, true);
+                                newSeries.Add(series);
                             }
 
                         }

@@ -59,11 +59,11 @@ namespace FlowVision.Views.Dialogs
             {
                 try
                 {
-                    var exDev = await Task.WhenAll(script.Actions.OfType<DeviceAction>().Select(async x => (await x.Device.GetValue()).Resolve()));
+                    var options = await Task.WhenAll(script.Actions.OfType<DeviceAction>().Select(async x => (await x.Device.GetValue()).Resolve()));
 
                     // Somes drops actions whose device did not resolve, and Distinct collapses
                     // several actions on the same device into one entry.
-                    ExistingDevices.Value = exDev.Somes().Distinct().ToImmutableList();
+                    ExistingDevices.Value = options.Somes().Distinct().ToImmutableList();
                 }
                 catch (Exception e)
                 {
@@ -177,24 +177,24 @@ namespace FlowVision.Views.Dialogs
                         manager.MessageManager.ShowOK("This Script contains one or more Tare actions on a CODA device which will cause a" + Environment.NewLine + "write to EEPROM. CODA devices take at least 10 full seconds to complete the tare" + Environment.NewLine + "process, and performing Tares too quickly may burnout the EEPROM. Proceed with caution.", "WARNING");
 
                     //Check and warn about EEPROM save mode
-                    var exDev = await Task.WhenAll(script.Actions.OfType<DeviceAction>().Select(async x => (await x.Device.GetValue()).Resolve()));
+                    var options = await Task.WhenAll(script.Actions.OfType<DeviceAction>().Select(async x => (await x.Device.GetValue()).Resolve()));
 
                     // Only devices that were not already in the script before this edit are
                     // checked. If the startup scan has not finished or it failed, the list is
                     // treated as empty, so every device in the script gets checked.
-                    var exOpt = exDev.Somes().Distinct().Where(x => !ExistingDevices.Value.Or(() => ImmutableList<IDevice>.Empty).Contains(x)).ToImmutableList();
-                    var c = await Task.WhenAll(exOpt.Select(async device =>
+                    var newDevices = options.Somes().Distinct().Where(x => !ExistingDevices.Value.Or(() => ImmutableList<IDevice>.Empty).Contains(x)).ToImmutableList();
+                    var conflicts = await Task.WhenAll(newDevices.Select(async device =>
                     {
                         if (device.Type == DeviceType.Cyvira)
                         {
-                            var d = (Device)device;
+                            var cyviraDevice = (Device)device;
 
-                            var ssp = await d.EEPROM.ReadSaveSetpoint.Run();
+                            var saveSetpoint = await cyviraDevice.EEPROM.ReadSaveSetpoint.Run();
                             // Short-circuits. If setpoint saving is already on, the device needs
                             // the prompt either way, so the gas read is skipped.
-                            var sg = (ssp ? true : await d.EEPROM.ReadSaveGas.Run());
+                            var saveEnabled = (saveSetpoint ? true : await cyviraDevice.EEPROM.ReadSaveGas.Run());
 
-                            return (device: d, save: sg);
+                            return (device: cyviraDevice, save: saveEnabled);
                         }
                         // Non-traditional devices produce a default entry with save false. The
                         // Where(x => x.save) filters below keep it out of the list and out of the
@@ -203,15 +203,15 @@ namespace FlowVision.Views.Dialogs
                     }));
 
                     //Warn about setpoint and gas saving
-                    if (c.Any(x => x.save))
+                    if (conflicts.Any(x => x.save))
                     {
-                        var yn = manager.MessageManager.ShowYesNo("The following devices are currently configured to save their setpoint/gas values to EEPROM:" + Environment.NewLine + string.Join(Environment.NewLine, c.Where(x => x.save).Select(x => x.device.NameOrDefault)) + Environment.NewLine + "If a Script writes these values too quickly, EEPROM burnout may occur. It is recommend to disable these settings when using Scripts." + Environment.NewLine + "Would you like to disable these settings now? (this can also be done from each Device's Advanced Settings window).", "WARNING");
+                        var answer = manager.MessageManager.ShowYesNo("The following devices are currently configured to save their setpoint/gas values to EEPROM:" + Environment.NewLine + string.Join(Environment.NewLine, conflicts.Where(x => x.save).Select(x => x.device.NameOrDefault)) + Environment.NewLine + "If a Script writes these values too quickly, EEPROM burnout may occur. It is recommend to disable these settings when using Scripts." + Environment.NewLine + "Would you like to disable these settings now? (this can also be done from each Device's Advanced Settings window).", "WARNING");
 
-                        if (yn.Yes)
+                        if (answer.Yes)
                         {
                             // Both flags are cleared even if only one was set, because the earlier
                             // read may have skipped the gas read.
-                            foreach (IDevice device in c.Where(x => x.save).Select(x => x.device))
+                            foreach (IDevice device in conflicts.Where(x => x.save).Select(x => x.device))
                             {
                                 if (device.Type != DeviceType.Cyvira)
                                     continue;

@@ -82,9 +82,9 @@ namespace FlowVision.Views.Nodes {
         /// The log selection's error message says "Device", though it refers to the log picker.
         /// </summary>
         public LogAction LogAction() {
-            Guid deviceId;
-            if (this.Log.SelectedValue is Guid selectedId) {
-                deviceId = selectedId;
+            Guid logId;
+            if (this.Log.SelectedValue is Guid selectedLogId) {
+                logId = selectedLogId;
             } else {
                 throw new Exception("Must select Device.");
             }
@@ -101,7 +101,7 @@ namespace FlowVision.Views.Nodes {
             // resolved, so a renamed or replaced log is found by ID.
             return new LogAction(
                 new LogReference(
-                    deviceId,
+                    logId,
                     id => logManager.Find(id).Map(x => x.Value)
                 ),
                 action

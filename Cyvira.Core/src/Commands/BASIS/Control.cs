@@ -266,10 +266,10 @@ namespace Cyvira.Core.Commands.BASIS
             IsValveOverrideHold = new(async () => await Device.ReadInteger(RegisterID.FROZEN_VALVE_FLAG) != 0);
             ReadValveDriveSetpoint = new(async () =>
             {
-                var statistics = await Device.ManufactureInfo.Read.ResultOrRun();
+                var firmware = await Device.ManufactureInfo.Read.ResultOrRun();
                 var info = new MeasurementInfo(FeatureProperties.Statistics.Find(45), Option.Some(FeatureProperties.Units.Find(Category.ValveDrive, 63)));
                 // Firmware before 2.8.0 is never queried, and a level of 0 is returned.
-                if (!statistics.Version.AtLeast(2, 8, 0))
+                if (!firmware.Version.AtLeast(2, 8, 0))
                 {
                     return new Reading(info, 0);
                 }

@@ -62,7 +62,7 @@ namespace Cyvira.Core.Commands
 
             HasMultiPoint = new Query<bool>(async () =>
             {
-                var hasMultiCal = await Option.Try(async () => await Device.Registers.Read.ResultOrRun(96, 3));
+                var hasMultiCal = await Option.Try(async () => await Device.Registers.Read.ResultOrRun(Register.AdditionalDisplayConfiguration, 3));
                 if (!hasMultiCal.HasValue(out var z))
                 {
                     return false;
@@ -1017,8 +1017,8 @@ namespace Cyvira.Core.Commands
                     var gain = deviceFlow[i] * 640000 / deviceFS;
                     var firstByte = Math.Floor(lowerValue);
                     var secondByte = Math.Floor(gain / GainCounts);
-                    var thirdByte = Math.Floor(((double)gain - secondByte * GainCounts) / 256);
-                    var zeroByte = Math.Floor((double)gain - secondByte * GainCounts - thirdByte * 256);
+                    var thirdByte = Math.Floor((gain - secondByte * GainCounts) / 256);
+                    var zeroByte = Math.Floor(gain - secondByte * GainCounts - thirdByte * 256);
 
                     // The first field is the entry index and the second is its sensor count, which
                     // is the index times 8.

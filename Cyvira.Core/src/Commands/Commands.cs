@@ -170,8 +170,8 @@ namespace Cyvira.Core.Commands
             }
         }
 
-        private static double KelvinToCelsius(double value) => UnitConversions.Convert(value, Units.Find(Category.Temperature, 4), Units.Find(Category.Temperature, 2));
-        private static double CelsiusToKelvin(double value) => UnitConversions.Convert(value, Units.Find(Category.Temperature, 2), Units.Find(Category.Temperature, 4));
+        private static double KelvinToCelsius(double value) => UnitConversions.Convert(value, Units.Find(Category.Temperature, Units.Temperature.ID.Kelvin), Units.Find(Category.Temperature, Units.Temperature.ID.Celsius));
+        private static double CelsiusToKelvin(double value) => UnitConversions.Convert(value, Units.Find(Category.Temperature, Units.Temperature.ID.Celsius), Units.Find(Category.Temperature, Units.Temperature.ID.Kelvin));
 
         /// <summary>
         /// Ratio of the volumetric and mass scales, adjusted by the reference conditions against 25

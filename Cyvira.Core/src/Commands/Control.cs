@@ -151,10 +151,10 @@ namespace Cyvira.Core.Commands
             ReadValveDriveOffsetPercent = new Query<double>(async () =>
             {
                 var reg53 = await Device.Registers.Read.Run(53);
-                // Register 53 holds the offset as a 16-bit fraction of full drive: ulong.MaxValue
-                // >> 48 is 65535, so the divisor is 655.35 and a raw 32768 reads as about 50.0
+                // Register 53 holds the offset as a 16-bit fraction of full drive: ushort.MaxValue
+                // is 65535, so the divisor is 655.35 and a raw 32768 reads as about 50.0
                 // percent.
-                return reg53.Value / ((ulong.MaxValue >> 48) / 100.0);
+                return reg53.Value / (ushort.MaxValue / 100.0);
             });
 
 
@@ -190,7 +190,7 @@ namespace Cyvira.Core.Commands
                 // totalizer type.
                 bool hasBatch = (await Device.ManufactureInfo.Read.ResultOrRun()).Version.AtLeast(4, 29, 0);
                 if (hasBatch)
-                    hasBatch = (TotalizerType)await Device.Totalizer.ReadType.ResultOrRun() != TotalizerType.None;
+                    hasBatch = await Device.Totalizer.ReadType.ResultOrRun() != TotalizerType.None;
                 return hasBatch;
             });
 

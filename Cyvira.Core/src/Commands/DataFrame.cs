@@ -242,7 +242,7 @@ namespace Cyvira.Core.Commands
             /// <summary>
             /// Fixed statistic ID 700 with no unit of measure.
             /// </summary>
-            private static Data.MeasurementInfo DeviceID => new(700, Option<int>.None);
+            private static Data.MeasurementInfo DeviceID => new(FeatureProperties.Statistics.ID.DeviceID, Option<int>.None);
             /// <summary>
             /// Reg16Info fields use a pair of bits in DataFrameConfiguration. The hidden bit is the
             /// enabled bit shifted left by 8; for example, pressure uses 0x0001 for enabled and

@@ -51,7 +51,7 @@ namespace Cyvira.Core.Commands
 
                 // Bit 32 of register 16 marks liquid support; devices that are not Device always
                 // report false.
-                var register = await device.Registers.Read.Run(16, 3);
+                var register = await device.Registers.Read.Run(Register.DataFrameConfiguration, 3);
                 return register.BitsEnabled(32);
             });
 

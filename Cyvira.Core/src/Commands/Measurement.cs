@@ -662,7 +662,7 @@ namespace Cyvira.Core.Commands
                 {
                     // If register 87 cannot be read, this is treated as not enabled, which selects
                     // valve drive unit 63.
-                    enabled = RegisterUtil.BitsEnabled(await Device.Registers.Read.Run(87), 4);
+                    enabled = RegisterUtil.BitsEnabled(await Device.Registers.Read.Run(Register.FormatConfiguration), 4);
                 }
                 catch
                 {

@@ -14,15 +14,10 @@ namespace Cyvira.Core.Data
 
         public NavItem(string title, Guid id, NavItemType type, object value)
         {
-            var nTitle = title;
-            var nID = id;
-            var nType = type;
-            var nValue = value;
-
-            Title = nTitle;
-            ID = nID;
-            Type = nType;
-            Value = nValue;
+            Title = title;
+            ID = id;
+            Type = type;
+            Value = value;
         }
     }
 }

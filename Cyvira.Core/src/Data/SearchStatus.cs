@@ -21,11 +21,8 @@ namespace Cyvira.Core.Data
         
         public StartSearchStatus(string deviceID, Connection connection)
         {
-            var nDeviceID = deviceID;
-            var nConnection = connection;
-            
-            DeviceID = nDeviceID;
-            Connection = nConnection;
+            DeviceID = deviceID;
+            Connection = connection;
         }
     }
     
@@ -39,11 +36,8 @@ namespace Cyvira.Core.Data
         
         public ConnectionErrorStatus(Connection connection, Exception error)
         {
-            var nConnection = connection;
-            var nError = error;
-
-            Connection = nConnection;
-            Error = nError;
+            Connection = connection;
+            Error = error;
         }
     }
     

@@ -465,7 +465,7 @@ namespace Cyvira.Core.Devices
             {
                 // Each point becomes a 24-bit value ToReading * 640000 / newScale, split below
                 // into high, middle and low bytes; e.g. 70000 gives high 1, mid 17, low 112.
-                double newReading = (double)(fittingData.ToReading * 640000 / newScale);
+                double newReading = fittingData.ToReading * 640000 / newScale;
                 // Values of 2^24 or more do not fit in three bytes and the byte casts wrap.
                 byte newHigh = (byte)Math.Floor(newReading / (Math.Pow(2, 16)));
                 byte newMid = (byte)Math.Floor((newReading - (newHigh * Math.Pow(2, 16))) / (Math.Pow(2, 8)));

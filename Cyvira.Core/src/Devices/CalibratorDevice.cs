@@ -48,7 +48,7 @@ namespace Cyvira.Core.Devices {
          return Commands.Calibration.ToleranceCheckHelper(
             settings,
             async (point) => await Control(point, dut, settings.AutoControlDevice, settings.AutoControlPreferDUT, settings.AutoControlWaitTime, manualControl, status, token),
-            async () => await ReadDataConcurrentRetry(settings.IntegrationTime, settings.CalMeasMode, dut, settings.AcceptableVariancePercent, status, 1, token),
+            async () => await ReadDataConcurrentRetry(settings.IntegrationTime, settings.CalMeasMode, dut, settings.AcceptableVariancePercent, status, DefaultAcceptableCalVariationPercent, token),
             async () => {
                // Zero order matters: the side zeroed first gets ZeroDelay to settle before the
                // other side is zeroed.
@@ -76,7 +76,7 @@ namespace Cyvira.Core.Devices {
          return await Commands.Calibration.SingleToleranceCheckHelper(
             point,
             settings,
-            async () => await ReadDataConcurrentRetry(settings.IntegrationTime, settings.CalMeasMode, dut, settings.AcceptableVariancePercent, status, 1, token),
+            async () => await ReadDataConcurrentRetry(settings.IntegrationTime, settings.CalMeasMode, dut, settings.AcceptableVariancePercent, status, DefaultAcceptableCalVariationPercent, token),
             async () => {
                if (settings.ZeroDUTFirst) {
                   await dut.Calibration.TryZeroSetpoint();
@@ -103,10 +103,10 @@ namespace Cyvira.Core.Devices {
                // Only retried reads go through RetryHelper with status reporting; the plain path
                // throws on the first failure.
                if (retry) {
-                  return await ReadDataConcurrentRetry(settings.IntegrationTime, settings.CalMeasMode, dut, settings.AcceptableVariancePercent, status, 1, token);
+                  return await ReadDataConcurrentRetry(settings.IntegrationTime, settings.CalMeasMode, dut, settings.AcceptableVariancePercent, status, DefaultAcceptableCalVariationPercent, token);
                }
                else {
-                  return await ReadDataConcurrent(settings.IntegrationTime, settings.CalMeasMode, dut, settings.AcceptableVariancePercent, 1, token);
+                  return await ReadDataConcurrent(settings.IntegrationTime, settings.CalMeasMode, dut, settings.AcceptableVariancePercent, DefaultAcceptableCalVariationPercent, token);
                }
             },
             async () => {
@@ -232,14 +232,14 @@ namespace Cyvira.Core.Devices {
       }
 
       public async Task<CalibrationReading> ReadDataConcurrentRetry(TimeSpan range, CalMeasMode mode, IDevice dut, double acceptableDUTVariancePercent,
-            IObserver<(CalStatus, string)> status, double acceptableCalVariationPercent = 1, CancellationToken token = default) {
+            IObserver<(CalStatus, string)> status, double acceptableCalVariationPercent = DefaultAcceptableCalVariationPercent, CancellationToken token = default) {
          return await Commands.Calibration.RetryHelper(status, async () =>
             await ReadDataConcurrent(range, mode, dut, acceptableDUTVariancePercent, acceptableCalVariationPercent, token)
          );
       }
 
       public async Task<CalibrationReading> ReadDataConcurrent(TimeSpan range, CalMeasMode mode, IDevice dut, double acceptableDUTVariancePercent,
-            double acceptableCalVariationPercent = 1, CancellationToken token = default) {
+            double acceptableCalVariationPercent = DefaultAcceptableCalVariationPercent, CancellationToken token = default) {
          // Device version is read once up front because the averaging precision depends on the DUT
          // board revision.
          var version = dut is BASISDevice b ? await b.ManufactureInfo.Read.ResultOrRun() : await ((Device)dut).ManufactureInfo.Read.ResultOrRun();
@@ -256,7 +256,7 @@ namespace Cyvira.Core.Devices {
          return new CalibrationReading(CalStandard.Cyvira, dutData, calData, mfscale, acceptableDUTVariancePercent);
       }
 
-      public async Task<CalibrationReading.Data> ReadData(TimeSpan range, CalMeasMode mode, DeviceVersion dutVersion, double acceptableCalVariationPercent = 1, CancellationToken token = default) {
+      public async Task<CalibrationReading.Data> ReadData(TimeSpan range, CalMeasMode mode, DeviceVersion dutVersion, double acceptableCalVariationPercent = DefaultAcceptableCalVariationPercent, CancellationToken token = default) {
          var (scaleValue, scaleUnit) = (await ReadMassFlowScale()).Require("Mass Flow Scale");
          var infos =
             new[] { new MeasurementInfo(5, scaleUnit.ID) }
@@ -306,8 +306,7 @@ namespace Cyvira.Core.Devices {
                   var avg2 = Convert.ToDouble(avg.ToString(format));
                   return new Data.Measurement(x.Info, typeof(double), (OptionRaw)Option.Some(avg2), NumUtil.ToStringFull(avg2, 0));
                } ) select xy).ToImmutableList();
-               var avgDataValues = new CalibrationReading.Data(avgData, scaleUnit, default, default, default);
-               return avgDataValues;
+               return new CalibrationReading.Data(avgData, scaleUnit, default, default, default);
             }
             case CalMeasMode.Left:
                return leftData;

@@ -351,8 +351,7 @@ namespace Cyvira.Core.Devices {
             try {
                 // A short 100 ms timeout is used because the reply may be unreadable once the
                 // device switches rate.
-                var r = await Connection.Transact(msg, new(new(TimeSpan.FromMilliseconds(100))));
-                return r;
+                return await Connection.Transact(msg, new(new(TimeSpan.FromMilliseconds(100))));
             } catch (TimeoutException) {
                 // A timeout returns an empty string without being reported; other errors are
                 // reported as polling errors and also return empty.
@@ -420,7 +419,7 @@ namespace Cyvira.Core.Devices {
                 // After a pause, a register read confirms the device really responds to commands;
                 // any exception means it does not exist.
                 await Task.Delay(25);
-                await Registers.Read.Run(16);
+                await Registers.Read.Run(Register.DataFrameConfiguration);
                 return true;
             } catch {
                 return false;

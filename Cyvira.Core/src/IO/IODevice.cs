@@ -100,7 +100,7 @@ namespace Cyvira.Core.IO
         /// updated only after a successful write, so ReadAnalogOutputs reports the last values that
         /// were written.
         /// </summary>
-        private readonly Locked<ImmutableList<double>> AnalogOutputsCache = LockedUtil.Locked(ImmutableList.ToImmutableList(new double[4]));
+        private readonly Locked<ImmutableList<double>> AnalogOutputsCache = LockedUtil.Locked(ImmutableList.ToImmutableList(new double[MAX_AO]));
         private readonly Looper CommandPoller;
 
         public IODevice(ulong serialNumber, string name, IOType ioType, ImmutableList<AnalogConfig> analogConfig)
@@ -141,7 +141,7 @@ namespace Cyvira.Core.IO
                 AssertResult(AIOUSBLock.Lock(() =>
                     AIOUSB.ADC_GetScanV(Info().Index, volts)), nameof(AIOUSB.ADC_GetScanV));
                 // Channels 0 to 15 match the scan limits set by WriteFullAnalogScanLimits.
-                return ((IEnumerable<double>)volts).Take(16).ToImmutableList(); 
+                return ((IEnumerable<double>)volts).Take(MAX_AI).ToImmutableList(); 
             }));
             
             ReadAnalogOutputs = new Query<ImmutableList<double>>(() =>  TaskUtil.From(() =>

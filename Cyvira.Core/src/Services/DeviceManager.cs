@@ -217,7 +217,7 @@ namespace Cyvira.Core.Services
             // Check if the devices removed were the last of the compatible baud rate devices
             try {
                 if (
-                    (item.Value.Connection as ModbusConnection) is ModbusConnection mc &&
+                    item.Value.Connection is ModbusConnection mc &&
                     mc.CompatibleBaudsOnly.HasValue(out var compatibleOnly) && compatibleOnly == true)            
                 {
                     // Starts false so the flag is cleared unless some remaining pressure

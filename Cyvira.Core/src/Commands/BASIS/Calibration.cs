@@ -93,7 +93,6 @@ namespace Cyvira.Core.Commands.BASIS
             double mass = Math.Truncate(massRaw * 1000.0) / 1000.0;
 
             var rawCounts = await Device.ReadIntegerUnsigned(0x9000);
-            var countsRaw = (uint)rawCounts;
 
             uint offsetCounts;
             // A stored offset of 0 means none has been captured by Tare yet, so the offset is read
@@ -105,7 +104,7 @@ namespace Cyvira.Core.Commands.BASIS
 
             // Clamps at 0 so the unsigned subtraction cannot wrap around when the raw counts fall
             // below the offset.
-            uint counts = (countsRaw < offsetCounts) ? 0 : countsRaw - offsetCounts;
+            uint counts = (rawCounts < offsetCounts) ? 0 : rawCounts - offsetCounts;
 
             var dataRead = new CalibrationReading.Data(
                 flow: (min, max, mass),

@@ -166,8 +166,7 @@ namespace Cyvira.Core.Commands.BASIS
             {
                 // The register integer is cast straight to the enum. Values with no named member
                 // pass through without error.
-                var value = (SetpointSource)await Device.ReadInteger(RegisterID.COMMAND_SETPOINT_SOURCE);
-                return value;
+                return (SetpointSource)await Device.ReadInteger(RegisterID.COMMAND_SETPOINT_SOURCE);
             });
 
             // This is a fixed list with no device read, and the labels are display text only.
@@ -482,7 +481,7 @@ namespace Cyvira.Core.Commands.BASIS
 
             // A unit ID of 63 is handled as a percentage of the mass flow scale. For example, 25
             // with a scale of 200 becomes 0.25 * 200 = 50. Any other unit is sent as given.
-            if (value.Info.Unit.HasValue(out var unit) && unit.ID == 63)
+            if (value.Info.Unit.HasValue(out var unit) && unit.ID == UnitOfMeasure.Percent_Full_Scale)
             {
                 var conversion = setpointValue / 100.0;
                 setpointValue = scaleValue * conversion;

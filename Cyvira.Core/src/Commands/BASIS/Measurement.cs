@@ -251,23 +251,23 @@ namespace Cyvira.Core.Commands.BASIS
                 return result;
             });
 
-            // Four statistics are always offered; the totalizer and setpoint statistics are added
-            // only on firmware 2.8.0 and later.
+            // Four statistics are always offered; the valve drive and totalizer statistics are
+            // added only on firmware 2.8.0 and later.
             ReadAvailable = new Query<ImmutableList<Statistic>>(async () =>
             {
                 var version = (await Device.ManufactureInfo.Read.ResultOrRun(3)).Version;
                 var stats = new List<Statistic>()
                 {
-                    FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == 5), // Mass FLow
-                    FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == 3), // Ambient Tempature
-                    FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == 37), // Valve Drive
-                    FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == 703), // Barometric pressure
+                    FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == FeatureProperties.Statistics.ID.MassFlow), // Mass Flow
+                    FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == FeatureProperties.Statistics.ID.StreamTemp), // Temperature
+                    FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == FeatureProperties.Statistics.ID.MassFlowSetpoint), // Mass Flow Setpoint
+                    FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == FeatureProperties.Statistics.ID.GasOrFluid), // Gas/Fluid
                 };
                 if (version.AtLeast(2, 8, 0))
                 {
-                    stats.Add(FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == 13)); // Total Mass
-                    stats.Add(FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == 9)); // Mass Flow Setpoint
-                    stats.Add(FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == 12)); // Total Mass Flow
+                    stats.Add(FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == FeatureProperties.Statistics.ID.ValveDrive)); // Valve Drive
+                    stats.Add(FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == FeatureProperties.Statistics.ID.TotalMass)); // Total Mass
+                    stats.Add(FeatureProperties.Statistics.Table.FirstOrDefault(x => x.ID == FeatureProperties.Statistics.ID.BatchMassRemain)); // Batch Mass Remaining
                 }
                 return stats.ToImmutableList();
             });

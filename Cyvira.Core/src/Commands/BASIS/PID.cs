@@ -31,8 +31,8 @@ namespace Cyvira.Core.Commands.BASIS
                 // Same registers as Write: 519 and 520 on firmware 2.6.0 and later, 14 and 13
                 // before; read unsigned, as Write allows up to 65535.
                 var newRegs = (await Device.ManufactureInfo.Read.ResultOrRun(3)).Version.AtLeast(2, 6, 0);
-                int p = (int)await Device.ReadIntegerUnsigned(newRegs ? 519 : 14);
-                int i = (int)await Device.ReadIntegerUnsigned(newRegs ? 520 : 13);
+                int p = (int)await Device.ReadIntegerUnsigned(newRegs ? RegisterID.P_GAIN : 14);
+                int i = (int)await Device.ReadIntegerUnsigned(newRegs ? RegisterID.I_GAIN : 13);
                 return new BasisPI(p, i);
             });
         }
@@ -77,8 +77,8 @@ namespace Cyvira.Core.Commands.BASIS
                 throw new Exception($"Integral gain must be between 0-{max} (inclusive)");
             }
 
-            var pReg = version.AtLeast(2, 6, 0) ? 519 : 14;
-            var iReg = version.AtLeast(2, 6, 0) ? 520 : 13;
+            var pReg = version.AtLeast(2, 6, 0) ? RegisterID.P_GAIN : 14;
+            var iReg = version.AtLeast(2, 6, 0) ? RegisterID.I_GAIN : 13;
 
             await Device.Registers.Write(new Register(pReg, pi.P));
             await Device.Registers.Write(new Register(iReg, pi.I));

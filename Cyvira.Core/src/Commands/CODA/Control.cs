@@ -107,7 +107,7 @@ namespace Cyvira.Core.Commands.CODA
                 }
                 else
                 {
-                    isController = (int)await Device.ReadInteger(1133) == 1;
+                    isController = await Device.ReadInteger(1133) == 1;
                 }
 
                 if (!isController)
@@ -115,24 +115,24 @@ namespace Cyvira.Core.Commands.CODA
                     return ControlType.None;
                 }
 
-                var varType = (int)await Device.ReadInteger(1131);
+                var varType = await Device.ReadInteger(1131);
                 // A value of 5 means valve-drive-based control and takes priority over the loop
                 // variable in register 1132.
                 if (varType == 5)
                 {
-                    return ControlType.Statistic(FeatureProperties.Statistics.Find(45));
+                    return ControlType.Statistic(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.ValveDriveSetpoint));
                 }
 
-                var codaTypeID = (int)await Device.ReadInteger(1132);
+                var codaTypeID = await Device.ReadInteger(1132);
 
                 switch (codaTypeID)
                 {
                     case 0:
-                        return ControlType.Statistic(FeatureProperties.Statistics.Find(995));
+                        return ControlType.Statistic(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.CODAMassFlowSetpoint));
                     case 1:
-                        return ControlType.Statistic(FeatureProperties.Statistics.Find(996));
+                        return ControlType.Statistic(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.CODAVolFlowSetpoint));
                     case 2:
-                        return ControlType.Statistic(FeatureProperties.Statistics.Find(998));
+                        return ControlType.Statistic(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.CODAStdVolFlowSetpoint));
                     default:
                         throw new Exception("Unexpected loop control variable type");
                 }
@@ -166,7 +166,7 @@ namespace Cyvira.Core.Commands.CODA
 
             ReadAvailableSetpointSources = new Query<ImmutableList<Named<SetpointSource>>>(async () =>
             {
-                var response = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     // The Digital source is labelled "Serial" here but "Digital" in
                     // AvailableSetpointSources.
@@ -174,8 +174,6 @@ namespace Cyvira.Core.Commands.CODA
                         ObjectUtil.Named<SetpointSource>(SetpointSource.Digital, "Serial"),
                         ObjectUtil.Named<SetpointSource>(SetpointSource.Analog, "Analog") });
                 });
-
-                return response;
             });
 
             ReadIsController = new Query<bool>(async () =>
@@ -194,7 +192,7 @@ namespace Cyvira.Core.Commands.CODA
                     {
                         // Here any positive value counts as a controller, unlike the exact-1 test
                         // in ReadType.
-                        raw = (int)await Device.ReadInteger(1133) > 0;
+                        raw = await Device.ReadInteger(1133) > 0;
                     }
 
                     Logger.Info("CODA Device {deviceID} returned as IsController: {raw}", Device.DeviceID, raw);
@@ -211,9 +209,7 @@ namespace Cyvira.Core.Commands.CODA
 
             ReadValveOffset = new Query<float>(async () =>
             {
-                var raw = await Device.ReadFloat(1126);
-
-                return raw;
+                return await Device.ReadFloat(1126);
             });
 
             ReadValveDrive = new Query<float>(async () =>
@@ -237,7 +233,7 @@ namespace Cyvira.Core.Commands.CODA
 
             ReadSetpointSource = new Query<SetpointSource>(async () =>
             {
-                var raw = (int)await Device.ReadInteger(1130);
+                var raw = await Device.ReadInteger(1130);
 
                 // The mapping is inverted: raw 1 becomes enum value 0 and every other raw value
                 // becomes 1. WriteSetpointSource sends 1 for Analog and 0 otherwise.
@@ -246,12 +242,10 @@ namespace Cyvira.Core.Commands.CODA
 
             ReadSetpointMode = new Query<SetpointMode>(async () =>
             {
-                var result = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     return SetpointMode.Positive;
                 });
-
-                return result;
             });
 
             ReadSetpoint = new Query<Reading>(async () =>
@@ -305,16 +299,14 @@ namespace Cyvira.Core.Commands.CODA
                 {
                     return Option<CODAValveOverride>.None;
                 }
-                var val = (int)await device.ReadInteger(1131);
+                var val = await device.ReadInteger(1131);
                 // The raw value of register 1131 is cast straight to the enum.
                 return (CODAValveOverride)val;
             });
 
             IsOptimizationSupported = new Query<bool>(async () =>
             {
-                var result = await Task.FromResult(false);
-
-                return result;
+                return await Task.FromResult(false);
             });
 
             // Register 1126 holds the offset as a fraction, like the drive registers 1018 and

@@ -31,28 +31,28 @@ namespace Cyvira.Core.Commands.CODA
 
             ReadMassFullScale = new Query<Reading>(async () =>
             {
-                var unit = await Device.Measurement.ReadDefaultUnit.Run(Statistics.Find(990));
-                var read = (float)await Device.ReadFloat(1106);
+                var unit = await Device.Measurement.ReadDefaultUnit.Run(Statistics.Find(Statistics.ID.CODAMassFlow));
+                var read = await Device.ReadFloat(1106);
                 // Formatting the float with the invariant culture and parsing it back keeps the
                 // shortest decimal form, so 0.1f becomes 0.1 rather than 0.100000001490116.
                 var converted = double.Parse(read.ToString(System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture);
-                return new Reading(990, unit.ID, converted);
+                return new Reading(Statistics.ID.CODAMassFlow, unit.ID, converted);
             });
 
             ReadVolumetricFullScale = new Query<Reading>(async () =>
             {
-                var unit = await Device.Measurement.ReadDefaultUnit.Run(Statistics.Find(991));
-                var read = (float)await Device.ReadFloat(1114);
+                var unit = await Device.Measurement.ReadDefaultUnit.Run(Statistics.Find(Statistics.ID.CODAVolFlow));
+                var read = await Device.ReadFloat(1114);
                 var converted = double.Parse(read.ToString(System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture);
-                return new Reading(991, unit.ID, converted);
+                return new Reading(Statistics.ID.CODAVolFlow, unit.ID, converted);
             });
 
             ReadStdVolumetricFullScale = new Query<Reading>(async () =>
             {
-                var unit = await Device.Measurement.ReadDefaultUnit.Run(Statistics.Find(997));
-                var read = (float)await Device.ReadFloat(1118);
+                var unit = await Device.Measurement.ReadDefaultUnit.Run(Statistics.Find(Statistics.ID.CODAStdVolFlow));
+                var read = await Device.ReadFloat(1118);
                 var converted = double.Parse(read.ToString(System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture);
-                return new Reading(997, unit.ID, converted);
+                return new Reading(Statistics.ID.CODAStdVolFlow, unit.ID, converted);
             });
 
             ReadFlowAveraging = new Query<Reading>(async () =>

@@ -64,7 +64,7 @@ namespace Cyvira.Core.Commands.CODA
 
                 return new Data.Measurement(
                         new MeasurementInfo(
-                            displayUnits.Category == Category.OPMTotalMassFlow ? 992 : 993, // 992 -> OPM_TOTAL_MASSFLOW, 993 -> OPM_TOTAL_VOLFLOW
+                            displayUnits.Category == Category.OPMTotalMassFlow ? FeatureProperties.Statistics.ID.CODATotalMass : FeatureProperties.Statistics.ID.CODATotalVol, // 992 -> OPM_TOTAL_MASSFLOW, 993 -> OPM_TOTAL_VOLFLOW
                             displayUnits.ID),
                         typeof(float),
                         MeasurementUtils.AsOption(batchSize),

@@ -118,8 +118,7 @@ namespace Cyvira.Core.Commands.GasMixing
 
                 // The reply is awaited before parsing, and a reply with the wrong ID or layout
                 // throws from Parse.
-                var parse = parser.Parse(await Device.Transact(command));
-                return parse;
+                return parser.Parse(await Device.Transact(command));
             });
 
             State = new OptionInputQuery<DesiredMixState, CurrentMixState>(async write =>

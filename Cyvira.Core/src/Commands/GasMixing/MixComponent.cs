@@ -156,8 +156,7 @@ namespace Cyvira.Core.Commands.GasMixing
                         select connections.Somes().ToImmutableList();
 
                     var commandResult = await Device.Transact(command);
-                    var result = parser.Parse(commandResult);
-                    return result;
+                    return parser.Parse(commandResult);
                 });
             #endregion
 
@@ -178,8 +177,7 @@ namespace Cyvira.Core.Commands.GasMixing
                         select maxFlow_;
 
                     var result = await Device.Transact(command);
-                    var maxFlow = parser.Parse(result);
-                    return maxFlow;
+                    return parser.Parse(result);
                 });
 
             FeedSourceMaxFlowUnit =
@@ -196,8 +194,7 @@ namespace Cyvira.Core.Commands.GasMixing
                         select $"{maxFlow_} {unitLabel}";
 
                     var result = await Device.Transact(command);
-                    var maxFlow = parser.Parse(result);
-                    return maxFlow;
+                    return parser.Parse(result);
                 });
 
             FeedSourceMaxFlowUnitWithID =
@@ -218,9 +215,7 @@ namespace Cyvira.Core.Commands.GasMixing
 
                     // The tuple's string holds value and label, for example "120 SLPM". The flow
                     // unit number is parsed but dropped.
-                    var resultTuple = (feedSource, $"{maxFlow}");
-
-                    return resultTuple;
+                    return (feedSource, $"{maxFlow}");
                 });
 
             #endregion
@@ -241,8 +236,7 @@ namespace Cyvira.Core.Commands.GasMixing
                         select minFlow_;
 
                     var result = await Device.Transact(command);
-                    var minFlow = parser.Parse(result);
-                    return minFlow;
+                    return parser.Parse(result);
                 });
 
             MinFeedPressure = new(async (feedSource, write) =>
@@ -261,8 +255,7 @@ namespace Cyvira.Core.Commands.GasMixing
                             pressure);
 
                     var result = await Device.Transact(command);
-                    var reading = parser.Parse(result);
-                    return reading;
+                    return parser.Parse(result);
                 });
             #endregion
 
@@ -288,8 +281,7 @@ namespace Cyvira.Core.Commands.GasMixing
                         select new Reading(5, flowUnits, fullScale);
 
                     var result = await Device.Transact(command);
-                    var reading = parser.Parse(result);
-                    return reading;
+                    return parser.Parse(result);
                 });
             #endregion
         }

@@ -134,7 +134,7 @@ namespace Cyvira.Core.Commands.GasMixing
                 // The reply is matched against mode 1 first, then mode 2.
                 var noneParser =
                     from mode in Int.Where(x => x == 1).VisibleToken()
-                    select (MixFlowStartPressureNone)new MixFlowStartPressureNone();
+                    select new MixFlowStartPressureNone();
                 var lowerPressureParser =
                     from mode in Int.Where(x => x == 2).VisibleToken()
                     from lowerPressure in Double.VisibleToken()
@@ -167,7 +167,7 @@ namespace Cyvira.Core.Commands.GasMixing
                 // with a unit ID.
                 var noneParser =
                     from mode in Int.Where(x => x == 1).VisibleToken()
-                    select (MixFlowStopPressureNone)new MixFlowStopPressureNone();
+                    select new MixFlowStopPressureNone();
                 var upperPressureParser =
                     from mode in Int.Where(x => x == 2).VisibleToken()
                     from upperPressure in Double.VisibleToken()
@@ -200,7 +200,7 @@ namespace Cyvira.Core.Commands.GasMixing
                 // parsed in the volume unit group.
                 var noneParser =
                     from mode in Int.Where(x => x == 1).VisibleToken()
-                    select (MixFlowStopVolumeNone)new MixFlowStopVolumeNone();
+                    select new MixFlowStopVolumeNone();
                 var upperVolumeParser =
                     from mode in Int.Where(x => x == 2).VisibleToken()
                     from upperVolume in Double.VisibleToken()

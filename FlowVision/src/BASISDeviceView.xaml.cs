@@ -27,10 +27,10 @@ namespace FlowVision.Views
 {
     public partial class BASISDeviceView : UserControl, IDuplicate, IClose
     {
-        const int MassFlowID = 5;
-        const int TemperatureID = 3;
-        const int ValveDriveID = 13;
-        const int SetpointID = 37;
+        const int MassFlowID = FeatureProperties.Statistics.ID.MassFlow;
+        const int TemperatureID = FeatureProperties.Statistics.ID.StreamTemp;
+        const int ValveDriveID = FeatureProperties.Statistics.ID.ValveDrive;
+        const int SetpointID = FeatureProperties.Statistics.ID.MassFlowSetpoint;
         const int BatchSizeID = 9;
 
         RadPane Pane;

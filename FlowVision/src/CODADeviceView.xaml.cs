@@ -231,7 +231,7 @@ namespace FlowVision.Views
                 {
                     // Direct drive is decided only by the control point ID being 45; its setter
                     // recomputes the power-up button visibility.
-                    IsDirectDrive = controlpoint.ID == 45;
+                    IsDirectDrive = controlpoint.ID == FeatureProperties.Statistics.ID.ValveDriveSetpoint;
                 }
             }).DisposeOnClose(this);
             (device.Config.SelectedFluidChanges.ObserveOnWPF()).Subscribe(x =>

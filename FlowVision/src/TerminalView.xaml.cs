@@ -95,7 +95,7 @@ namespace FlowVision.Views {
 
             //Connection Controls.
             COMPort.ItemsSource = ModbusConnection.Ports;
-            BaudRate.ItemsSource = new[] { 9600, 19200, 38400, 57600, 115200 };
+            BaudRate.ItemsSource = BaudRates.Standard;
             BaudRate.SelectedItem = 19200;
 
             connection.IfSome(x => {

@@ -50,7 +50,7 @@ namespace Cyvira.WPF.Views.Dialogs {
 			Connected = true;
 
 			selected.IfSome(x => IODeviceName.Content = x.Name);
-			NoAnalogInputsPanel(selected.Match(() => ImmutableList.ToImmutableList(Enumerable.Range(0, 16).Select(_ => new AnalogConfig(AnalogRangeCode.ZeroToFive, false))), x => x.AnalogConfig));
+			NoAnalogInputsPanel(selected.Match(() => ImmutableList.ToImmutableList(Enumerable.Range(0, IODevice.MAX_AI).Select(_ => new AnalogConfig(AnalogRangeCode.ZeroToFive, false))), x => x.AnalogConfig));
 
 
 			FourTwentyWiring.Click += (sender, e) => WPFUtil.ShowUniqueChildWindow<FourTwentyWiring>();
@@ -65,7 +65,7 @@ namespace Cyvira.WPF.Views.Dialogs {
 						var configs = CurrentConfigs.Somes().ToImmutableList();
 						// Exactly 16 channels are required, so a device that reports another count
 						// cannot be applied.
-						if (configs.Count != 16) throw new Exception("Expected exactly (16) analog input configs.");
+						if (configs.Count != IODevice.MAX_AI) throw new Exception("Expected exactly (16) analog input configs.");
 
 						_Result.OnNext(configs);
 					} else {

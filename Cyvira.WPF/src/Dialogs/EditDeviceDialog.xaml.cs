@@ -57,7 +57,7 @@ namespace Cyvira.WPF.Views.Dialogs
             });
             ConnectionType.SelectedValue = device.Connection.GetType();
             COMPort.ItemsSource = SerialPortConnection.Ports;
-            BaudRate.ItemsSource = new[] { 9600, 19200, 38400, 57600, 115200 };
+            BaudRate.ItemsSource = BaudRates.Standard;
             if (device.Connection is SerialPortConnection serial)
             {
                 COMPort.SelectedItem = serial.COMPort;

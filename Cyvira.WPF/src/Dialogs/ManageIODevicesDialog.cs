@@ -199,8 +199,8 @@ namespace Cyvira.WPF.Views.Dialogs
                         // only a completed Analog Config dialog provides. Clear empties the
                         // configs and the flags, so after Clear this check fails.
                         if ((
-                            this.CurrentConfigs.Count != 16 ||
-                            this.CurrentFourTwentyFlags.Count != 16))
+                            this.CurrentConfigs.Count != IODevice.MAX_AI ||
+                            this.CurrentFourTwentyFlags.Count != IODevice.MAX_AI))
                         {
                             manager.MessageManager.ShowOK(
                                 "Must specify Analog Config.",

@@ -13,7 +13,7 @@ namespace Cyvira.WPF.Views.Nodes
     : IOValueNode<double>
   {
     public AnalogInputValueNode(int depth, AppManagerWPF manager, Option<AnalogInputValue> initial)
-      : base(depth, manager, initial.Map(x => (IODeviceValue<double>)x), 16, x => x.Value.IOType.HasAnalog())
+      : base(depth, manager, initial.Map(x => (IODeviceValue<double>)x), Cyvira.Core.IO.IODevice.MAX_AI, x => x.Value.IOType.HasAnalog())
     {
     }
 

@@ -21,7 +21,7 @@ namespace Cyvira.WPF.Views.Nodes {
 
         private readonly ValueNode<Double> Value;
 
-        public AnalogOutputActionNode(Int32 depth, AppManagerWPF manager, Option<AnalogOutputAction> initial) : base(depth, manager, initial.Map(x => (IODeviceAction) x), 4, x => IOUtil.HasAnalog(x.Value.IOType)) {
+        public AnalogOutputActionNode(Int32 depth, AppManagerWPF manager, Option<AnalogOutputAction> initial) : base(depth, manager, initial.Map(x => (IODeviceAction) x), Cyvira.Core.IO.IODevice.MAX_AO, x => IOUtil.HasAnalog(x.Value.IOType)) {
 
             // With no initial action the value starts as an empty choice typed to a constant
             // numeric value, so the user sees the constant editor first.

@@ -13,7 +13,7 @@ namespace Cyvira.WPF.Views.Nodes
     : IOValueNode<double>
   {
     public AnalogOutputValueNode(int depth, AppManagerWPF manager, Option<AnalogOutputValue> initial)
-      : base(depth, manager, initial.Map(x => (IODeviceValue<double>)x), 4, x => x.Value.IOType.HasAnalog())
+      : base(depth, manager, initial.Map(x => (IODeviceValue<double>)x), Cyvira.Core.IO.IODevice.MAX_AO, x => x.Value.IOType.HasAnalog())
     {
     }
 

@@ -23,7 +23,7 @@ namespace Cyvira.WPF.Views.Nodes
     /// </summary>
     public class DigitalInputValueNode : IOValueNode<bool>
     {
-        public DigitalInputValueNode(int depth, AppManagerWPF manager, Option<DigitalInputValue> initial) : base(depth, manager, initial.Map<DigitalInputValue, IODeviceValue<bool>>(x => x), 16, x => x.Value.IOType.HasDigital())
+        public DigitalInputValueNode(int depth, AppManagerWPF manager, Option<DigitalInputValue> initial) : base(depth, manager, initial.Map<DigitalInputValue, IODeviceValue<bool>>(x => x), Cyvira.Core.IO.IODevice.MAX_DI, x => x.Value.IOType.HasDigital())
         {
         }
 
@@ -48,7 +48,7 @@ namespace Cyvira.WPF.Views.Nodes
     /// </summary>
     public class DigitalOutputValueNode : IOValueNode<bool>
     {
-        public DigitalOutputValueNode(int depth, AppManagerWPF manager, Option<DigitalOutputValue> initial) : base(depth, manager, initial.Map<DigitalOutputValue, IODeviceValue<bool>>(x => x), 16, x => x.Value.IOType.HasDigital())
+        public DigitalOutputValueNode(int depth, AppManagerWPF manager, Option<DigitalOutputValue> initial) : base(depth, manager, initial.Map<DigitalOutputValue, IODeviceValue<bool>>(x => x), Cyvira.Core.IO.IODevice.MAX_DO, x => x.Value.IOType.HasDigital())
         {
         }
 

@@ -23,7 +23,7 @@ namespace Cyvira.WPF.Views.Nodes
             int depth,
             AppManagerWPF manager,
             Core.Util.Option<DigitalOutputAction> initial
-        ) : base(depth, manager, Core.Util.Option.Map(initial, x => x as IODeviceAction), 16, x => x.Value.IOType.HasDigital())
+        ) : base(depth, manager, Core.Util.Option.Map(initial, x => x as IODeviceAction), Cyvira.Core.IO.IODevice.MAX_DO, x => x.Value.IOType.HasDigital())
         {
             // A new node starts with a constant condition; an existing action reloads its own
             // condition.

@@ -130,7 +130,7 @@ namespace FlowVision.Views.Dialogs
             var successColor = App.Current.TryFindResource("CyviraSuccess") as System.Windows.Media.Brush;
             var primaryColor = App.Current.TryFindResource("CyviraPrimary") as System.Windows.Media.Brush;
 
-            var bauds = new[] { 9600, 19200, 38400, 57600, 115200};
+            var bauds = BaudRates.Standard;
             BaudRate.ItemsSource = bauds;
             BaudRate.SelectedItem = 19200;
 
@@ -272,7 +272,7 @@ namespace FlowVision.Views.Dialogs
                         var devicesOnConnection = manager.DeviceManager.Devices.Where(x => x.Value.Connection.Name == connection.Name);
 
                         deviceID = DeviceID.SelectedItem.ToString();
-                        var device = new BASISDevice(deviceName, deviceID, (ModbusConnection)connection);
+                        var device = new BASISDevice(deviceName, deviceID, connection);
                         var exists = await device.Exists();
                         if (exists == false && !manager.MessageManager.ShowYesNo("No BASIS device detected. Add anyway?", "Confirm").Yes)
                         {
@@ -282,7 +282,7 @@ namespace FlowVision.Views.Dialogs
                             }
                             return;
                         }
-                        ((BASISDevice)device).ModbusID = await ((BASISDevice)device).ManufactureInfo.ReadModbusID.Run((int)deviceID[0]);
+                        device.ModbusID = await device.ManufactureInfo.ReadModbusID.Run((int)deviceID[0]);
                         await manager.DeviceManager.Add(device);
                         MessageQueue.Enqueue("Device added successfully", "VIEW", () => {
                             (App.Current.MainWindow as MainWindow)?.Toolbox.TryForceOnView(device);
@@ -305,7 +305,7 @@ namespace FlowVision.Views.Dialogs
                                 return;
                             }
                         }
-                        var device = new CODADevice(deviceName, ModbusID.Text, (ModbusConnection)connection);
+                        var device = new CODADevice(deviceName, ModbusID.Text, connection);
                         var exists = await device.Exists();
                         if (exists == false && !manager.MessageManager.ShowYesNo("No CODA device detected. Add anyway?", "Confirm").Yes)
                         {

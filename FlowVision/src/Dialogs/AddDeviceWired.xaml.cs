@@ -93,7 +93,7 @@ namespace FlowVision.Views.Dialogs
                 this.COMPort.SelectedItem = ModbusConnection.Ports.First();
             }
 
-            var bauds = new[] { 9600, 19200, 38400, 57600, 115200 };
+            var bauds = BaudRates.Standard;
             this.BaudRate.ItemsSource = bauds;
             this.BaudRate.SelectedItem = 19200;
 
@@ -143,7 +143,7 @@ namespace FlowVision.Views.Dialogs
                 var name = this.DeviceName.Text;
                 Option<string> device_name = string.IsNullOrWhiteSpace(name) ? Option<string>.None : name;
                 var deviceID = string.Empty;
-                var modbusID = (int)0;
+                var modbusID = 0;
                 DeviceType deviceType;
                 if (this.DeviceTypeSelector.SelectedValue is DeviceType selVal)
                 {
@@ -248,7 +248,7 @@ namespace FlowVision.Views.Dialogs
                     else if(deviceType == DeviceType.BASIS)
                     {
                         var selID = this.DeviceID.SelectedItem.ToString();
-                        var device = new BASISDevice(device_name, selID, (ModbusConnection)connection);
+                        var device = new BASISDevice(device_name, selID, connection);
                         var exists = await device.Exists();
                         if (!exists && !manager.MessageManager.ShowYesNo("No BASIS device detected. Add anyway?", "Confirm").Yes)
                         {
@@ -282,7 +282,7 @@ namespace FlowVision.Views.Dialogs
                             }
                         }
                         
-                        var device = new CODADevice(device_name, ModbusID.Text, (ModbusConnection)connection);
+                        var device = new CODADevice(device_name, ModbusID.Text, connection);
                         var exists = await device.Exists();
                         if (!exists && !manager.MessageManager.ShowYesNo("No CODA device detected. Add anyway?", "Confirm").Yes)
                         {
@@ -529,7 +529,7 @@ namespace FlowVision.Views.Dialogs
                                 case DeviceFoundStatus found:
                                     // Devices the manager already knows are not counted or queued,
                                     // so a rescan never adds a duplicate.
-                                    if (manager.DeviceManager.FindSimilar(found.Device) is Option<Unique<IDevice>> similar && similar.HasValue(out var _))
+                                    if (manager.DeviceManager.FindSimilar(found.Device).HasValue(out _))
                                         break;
                                     ++searchCount;
                                     // Found devices are only collected here. They are added to the

@@ -188,20 +188,17 @@ namespace FlowVision.Views.Dialogs {
                             return;
                         }
 
-                        var pollingIsInt = StringUtil.ParseInt(PollingRate.Text);
-                        if (!pollingIsInt.HasValue(out int pollingrate) || pollingrate < 1) {
+                        if (!StringUtil.ParseInt(PollingRate.Text).HasValue(out int pollingrate) || pollingrate < 1) {
                             manager.MessageManager.ShowOK("Polling rate must be a valid positive integer.", "Message");
                             return;
                         }
 
-                        var comPortSelected = COMPort.SelectedItem;     // com port
-                        if (!(comPortSelected is string comPort)) {
+                        if (!(COMPort.SelectedItem is string comPort)) {     // com port
                             manager.MessageManager.ShowOK("Must select COM port.", "Message");
                             return;
                         }
 
-                        var newBaud = (BaudRate.SelectedItem);          // baudrate
-                        if (!(newBaud is int baudRate)) {
+                        if (!(BaudRate.SelectedItem is int baudRate)) {          // baudrate
                             manager.MessageManager.ShowOK("Must select baud rate.", "Message");
                             return;
                         }
@@ -287,7 +284,7 @@ namespace FlowVision.Views.Dialogs {
                         await device.Connection.Close();
                         // An existing connection to the same port and baud is reused, so several
                         // devices can share one serial port object.
-                        device.Connection = (Connection)manager.DeviceManager.FindSimilar(newConnection).Or(() => newConnection);
+                        device.Connection = manager.DeviceManager.FindSimilar(newConnection).Or(() => newConnection);
 
                         device.PollingRate = TimeSpan.FromMilliseconds(pollingrate);
                         // The dialog closes instead of refreshing because the ASCII ID is part of

@@ -137,7 +137,7 @@ namespace FlowVision.Views.Dialogs
                     }
                     // Other devices polling this port would break the update traffic, which is why
                     // the user was asked to confirm.
-                    await ((AppManagerCore)App.Current.Manager).DeviceManager.CloseConnectionsOnPort(comPort);
+                    await App.Current.Manager.DeviceManager.CloseConnectionsOnPort(comPort);
                     if (SerialLoggerSub.HasValue(out var sub)) { sub.Dispose(); }
                     // One logger is shared by every connection made while the dialog is open.
                     if (SerialLogger is null) { SerialLogger = new SerialLogger(serialLogPath); }
@@ -603,7 +603,7 @@ namespace FlowVision.Views.Dialogs
                 // Complete operation.
                 Progress.Value = 100;
                 // Green marks success.
-                Progress.Foreground = (Brush)WPFUtil.HexBrush("#4BB543");
+                Progress.Foreground = WPFUtil.HexBrush("#4BB543");
 
                 // Complete operation for automation.
                 if (autoArgs.HasValue(out _))
@@ -750,7 +750,7 @@ namespace FlowVision.Views.Dialogs
 
                 // Complete operation.
                 Progress.Value = 100;
-                Progress.Foreground = (Brush)WPFUtil.HexBrush("#4BB543");
+                Progress.Foreground = WPFUtil.HexBrush("#4BB543");
 
                 // Complete operation for automation.
                 if (autoArgs.HasValue(out _))

@@ -138,9 +138,7 @@ namespace FlowVision.Views.Dialogs
                         if (type == typeof(ModbusConnection))
                         {
                             if (!(COMPort.SelectedItem is string port)) { manager.MessageManager.ShowOK("Must select COM port.", "Message"); return; }
-                            int baud;
-                            if (!(BaudRate.SelectedItem is { } baudObj) || !(baudObj is int baudInt)) { manager.MessageManager.ShowOK("Must select baud rate.", "Message"); return; }
-                            baud = baudInt;
+                            if (!(BaudRate.SelectedItem is int baud)) { manager.MessageManager.ShowOK("Must select baud rate.", "Message"); return; }
                             var connection = new ModbusConnection(port, baud);
                             // Another device (not this one) with the same ID and connection
                             // settings blocks the change.

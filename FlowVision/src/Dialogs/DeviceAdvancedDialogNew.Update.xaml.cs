@@ -28,12 +28,12 @@ namespace FlowVision.Views.Dialogs
         {
             // ResultOrRun is awaited per statistic in turn, so each unit read finishes before the
             // next starts.
-            var pUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(2));
-            var tUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(3));
-            var vfUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(4));
-            var mfUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(5));
-            var vUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(8));
-            var mUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(9));
+            var pUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.AbsPressure));
+            var tUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.StreamTemp));
+            var vfUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.VolFlow));
+            var mfUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.MassFlow));
+            var vUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.TotalVolume));
+            var mUnit = await device.Measurement.ReadDefaultUnit.ResultOrRun(FeatureProperties.Statistics.Find(FeatureProperties.Statistics.ID.TotalMass));
             var available = await device.Measurement.ReadAvailable.ResultOrRun();
 
 			// Control properties are set inside Dispatcher.InvokeAsync because the awaits above
@@ -269,11 +269,11 @@ namespace FlowVision.Views.Dialogs
         }
 
         /// <summary>
-        /// Converts between the pressure units with indexes 22 and 10 in the pressure unit table.
+        /// Converts between the pressure units with IDs 22 and 10 in the pressure unit table.
         /// </summary>
         internal static double ConvertPressure(double value)
         {
-            return UnitConversions.Convert(value, FeatureProperties.Units.Find(Category.Pressure, 22), FeatureProperties.Units.Find(Category.Pressure, 10));
+            return UnitConversions.Convert(value, FeatureProperties.Units.Find(Category.Pressure, FeatureProperties.Units.Pressure.ID.Atmosphere), FeatureProperties.Units.Find(Category.Pressure, FeatureProperties.Units.Pressure.ID.PoundForcePerSqIn));
         }
     }
 }

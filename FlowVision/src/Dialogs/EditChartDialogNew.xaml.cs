@@ -193,12 +193,11 @@ namespace FlowVision.Views.Dialogs
                             // Each device is read in turn and awaited, so a slow device delays the
                             // rest of the import.
                             var dataFrameInfo = await ((Device)device.Value).DataFrame.ReadInfo.Run(3);
-                            var dataframe = dataFrameInfo;
 
                             // Only numeric statistics become series. DistinctBy keeps the first
                             // entry for each statistic name, so a statistic reported with several
                             // units yields one series.
-                            var info = dataframe.Info.Where(x => FeatureProperties.Statistics.IsNumeric(x.Statistic)).DistinctBy(x => x.Statistic.Name);
+                            var info = dataFrameInfo.Info.Where(x => FeatureProperties.Statistics.IsNumeric(x.Statistic)).DistinctBy(x => x.Statistic.Name);
                             foreach (var item in info)
                             {
                                 var unitstring = "";

@@ -34,7 +34,7 @@ namespace FlowVision.ViewModels
         }
 
         public ObservableCollection<DeviceScanResult> Results { get; } = new ObservableCollection<DeviceScanResult>();
-        public IList<int> BaudRates { get; } = new[] { 9600, 19200, 38400, 57600, 115200 };
+        public IList<int> BaudRates { get; } = Cyvira.Core.Util.BaudRates.Standard;
         public string StartDeviceID { get; set; } = "A";
         public string EndDeviceID { get; set; }
         public ICommand SelectPorts { get; set; }

@@ -139,6 +139,9 @@ namespace Cyvira.Core.Tests
             device.DeviceID = "E";
             Assert.Equal(7, device.ModbusID);
             Assert.Equal(7, await device.Config.ReadDeviceID.Run());
+            // As EditBASISDeviceDialog applies it: later requests go to the new ID.
+            await device.Config.ChangeModbusID(9);
+            Assert.Equal(9, await device.Config.ReadDeviceID.Run());
             Assert.True(await device.Exists());
             await device.ChangeBaudRate(38400);
             Assert.Equal(38400, await ((Commands.ManufactureInfo)device.ManufactureInfo).ReadBaudRate.Run());
@@ -163,6 +166,10 @@ namespace Cyvira.Core.Tests
             await device.Control.WriteSetpointSource(SetpointSource.FrontPanel);
             Assert.Equal(SetpointSource.FrontPanel, await device.Control.ReadSetpointSource.Run());
             Assert.Equal(2.0, (await device.Control.WriteReadSetpoint(2.0)).Value.RequireValue("setpoint"));
+
+            // A full scale of 10.0001 (registers 33548-33549 hold 100001) keeps its fraction.
+            await device.Write(33549, 34465);
+            Assert.Equal(10.0001, (await device.Measurement.ReadMassFlowScale()).Value.RequireValue("scale"), 6);
         }
 
         [Fact]

@@ -76,6 +76,19 @@ namespace Cyvira.Core.Tests
             await device.Connection.Close();
         }
 
+        [Fact]
+        public async Task ClosingThePortLeavesAPortWhoseNameItBegins()
+        {
+            // ConnectDevice first closes every link on the chosen port.
+            var manager = new Services.DeviceManager();
+            await manager.AddExtraConnection(new ModbusConnection(Sim.PortName, Baud));
+            await manager.AddExtraConnection(new ModbusConnection(Sim.PortName + "0", Baud));
+            var removed = new System.Collections.Generic.List<Connection>();
+            using var _ = manager.OnConnectionRemoved.Subscribe(removed.Add);
+            await manager.CloseConnectionsOnPort(Sim.PortName);
+            Assert.Equal(Sim.PortName, ((ModbusConnection)Assert.Single(removed)).COMPort);
+        }
+
         // ConnectDevice: leave any bootloader, probe the update protocol, check the version, enter.
         async Task<Device> Connect(string id)
         {

@@ -120,7 +120,7 @@ namespace Cyvira.Core.Tests
             var connectionString = type == DBConnectionType.PostgreSQL ? PgSql : MySql;
             var table = "fv_log_" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var (flow, flowValue) = await Variable("Flow", 1.5);
-            var (_, pressureValue) = await Variable("Pressure", 20);
+            var (_, pressureValue) = await Variable("Pressure", 14.6959488);
             var log = new DBLog("DB log", TimeSpan.FromSeconds(1),
                 ImmutableList.Create(new LogEntry("Flow", flowValue), new LogEntry("Pressure", pressureValue)),
                 type, connectionString, table);
@@ -136,8 +136,8 @@ namespace Cyvira.Core.Tests
 
                 var rows = connection.Select(table, columns);
                 Assert.Equal(2, rows.Count);
-                Assert.Equal(new DBData[] { new DBDouble("Flow", 1.5), new DBDouble("Pressure", 20.0) }, rows[0].Skip(1));
-                Assert.Equal(new DBData[] { new DBDouble("Flow", 2.5), new DBDouble("Pressure", 20.0) }, rows[1].Skip(1));
+                Assert.Equal(new DBData[] { new DBDouble("Flow", 1.5), new DBDouble("Pressure", 14.6959488) }, rows[0].Skip(1));
+                Assert.Equal(new DBData[] { new DBDouble("Flow", 2.5), new DBDouble("Pressure", 14.6959488) }, rows[1].Skip(1));
                 foreach (var row in rows)
                     AssertNear(DateTime.Now, ((DBDateTime)row[0]).Value.RequireValue("no time"));
                 Assert.Empty(migrations);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
@@ -92,6 +93,13 @@ namespace Cyvira.Core.Tests
                 Assert.Equal((ResponseAnalysisTermination.Normal, false, "SLPM"), (x.Termination, x.ResultsUncertain, x.SetpointUnitName));
                 Assert.True(x.Characteristics.Constant > 0 && x.Characteristics.Rise > x.Characteristics.Constant);
             });
+
+            // Under a comma-decimal culture the step target still goes out with a point.
+            var sent = new List<string>();
+            using var sentSub = device.Connection.OnWriteLine.Subscribe(sent.Add);
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            await Optimization.AnalyzeControlResponse.Run((2.5, Option.Some(1)));
+            Assert.Contains("C LCRC 2.5 1\r", sent);
         }
     }
 }

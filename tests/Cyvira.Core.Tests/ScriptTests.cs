@@ -119,7 +119,8 @@ namespace Cyvira.Core.Tests
                 new ChangeCustomDeviceVariableAction(new CustomDeviceVariableReference(device.ID, _ => default),
                     new ConstantDeviceValue(new DeviceReference(Guid.NewGuid(), _ => default))),
                 new DigitalOutputAction(new IODeviceReference(Guid.NewGuid(), _ => default), 3, new ConstantCondition(true)),
-                new AnalogOutputAction(new IODeviceReference(Guid.NewGuid(), _ => default), 2, new ConstantNumericValue(2.5)));
+                new AnalogOutputAction(new IODeviceReference(Guid.NewGuid(), _ => default), 2, new ConstantNumericValue(2.5)),
+                new SerialCommandAction(new ConstantDeviceValue(new DeviceReference(Guid.NewGuid(), _ => default)), "RC"));
             var script = new Script("Saved", actions).Unique(Guid.NewGuid());
             var userEvent = new UserEvent("Watch", TriggerMode.ConditionChangesOnly, TimeSpan.FromSeconds(1),
                 new CustomConditionVariableReferenceValue(flagRef), ImmutableList.Create<UserAction>(new DisplayMessageAction("Yes")), ImmutableList<UserAction>.Empty);
@@ -141,6 +142,8 @@ namespace Cyvira.Core.Tests
 
             Assert.Equal((script.ID, "Saved"), (loaded.ID, loaded.Value.Name));
             Assert.Equal(actions, loaded.Value.Actions);
+            // An edited serial command is another action, so the edit is seen and saved.
+            Assert.NotEqual(actions, actions.SetItem(5, new SerialCommandAction(((SerialCommandAction)actions[5]).Device, "RD")));
             Assert.True(((ChangeCustomNumericVariableAction)((LoopAction)loaded.Value.Actions[0]).Actions[0]).CustomNumericVariable.Resolve().HasValue(out _));
             Assert.Equal(("Watch", TriggerMode.ConditionChangesOnly, TimeSpan.FromSeconds(1), userEvent.Condition, true),
                 (loadedEvent.Name, loadedEvent.TriggerMode, loadedEvent.Rate, loadedEvent.Condition, loadedEnabled));

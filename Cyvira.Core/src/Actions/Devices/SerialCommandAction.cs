@@ -25,6 +25,8 @@ namespace Cyvira.Core.Actions.Devices
         public string Command { get; }
         #endregion
 
+        public override object Structure => (base.Structure, Command);
+
         public override ActionSession Run(CancellationToken token) => new ActionSession(async progress =>
         {
             var device = (await Device.GetValue()).Require();

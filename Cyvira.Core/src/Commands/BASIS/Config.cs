@@ -23,6 +23,7 @@ namespace Cyvira.Core.Commands.BASIS
         public async Task ChangeModbusID(int newID)
         {
             await Device.Write(45, newID);
+            Device.ModbusID = newID;
         }
 
         /// <summary>

@@ -224,9 +224,8 @@ namespace Cyvira.Core.Commands.BASIS
                 if (version.AtLeast(2, 8, 0))
                 {
                     var fs = await Device.ReadInteger32Unsigned(33548);
-                    // Integer division drops the fraction, so a register value of 123456 gives 12,
-                    // not 12.3456.
-                    var fsValue = fs / 10000;
+                    // The register holds ten-thousandths, so 123456 gives 12.3456.
+                    var fsValue = fs / 10000d;
                     return new Reading(new MeasurementInfo(mfs.ID, (await Device.Measurement.ReadDefaultUnit.ResultOrRun(mfs, 3)).ID), (double)fsValue);   
                 }
 

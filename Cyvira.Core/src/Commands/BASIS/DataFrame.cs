@@ -90,19 +90,19 @@ namespace Cyvira.Core.Commands.BASIS
                 );
             });
 
-            // The raw text is fetched first and the layout second. ReadInfo can return a cached
-            // result, so the layout is resolved without another device round trip when one is
-            // already known.
+            // The layout is resolved first, since on firmware 2.8.0+ it switches the device to
+            // protocol version 2, and the raw text second. ReadInfo can return a cached result, so
+            // the layout is resolved without another device round trip when one is already known.
             Read = new Query<Cyvira.Core.Data.DataFrame>(async () =>
             {
+                var frameInfo = await ReadInfo.ResultOrRun();
+
                 string output =
                     (await Device.ManufactureInfo.Read.ResultOrRun())
                     .Version.AtLeast(2, 8, 0)
                     ? await Device.Transact("DV 255")
                     : await Device.TransactDataFrame();
                 string response = output;
-
-                var frameInfo = await ReadInfo.ResultOrRun();
 
                 // The parsed values and the raw text are kept together, so the unparsed response
                 // is still available.

@@ -395,7 +395,7 @@ namespace Cyvira.Core.Data
 					|| (statistic.Category == Category.VolumetricFlow && unit.ID == VolumetricFlow.ID.Percent)
 					|| (statistic.Category == Category.MassFlow && unit.ID == MassFlow.ID.Percent)
 					|| (statistic.Category == Category.ValveDrive && unit.ID == ValveDrive.ID.Percent)
-					|| (statistic.Category == Category.Double && unit.ID == Fraction.ID.Percent);
+					|| (statistic.Category == Category.Fraction && unit.ID == Fraction.ID.Percent);
 
 			/// <summary>
 			/// Needs the same category and ID pairing as IsPercent, because ValveDrive.Count (2) is

@@ -166,9 +166,9 @@ namespace Cyvira.Core.Devices
                 {
                     await MassFlow.Run(3);
                     _PollingStatus.OnNext(new MolboxPollingSuccess(this));
-                    // The connected flag is written here only when recovering from one or more
-                    // failures, so a success with no prior failure leaves it unchanged.
-                    if (errorCount > 0)
+                    // The connected flag is written here only on the first success or when
+                    // recovering from one or more failures, so steady success leaves it unchanged.
+                    if (errorCount > 0 || !_IsConnected.Value)
                     {
                         errorCount = 0;
                         _IsConnected.Value = true;

@@ -117,10 +117,10 @@ namespace FlowVision.Views
             TotalizerButtonPause.ClickWait(async () => await device.Totalizer.Pause());
             TotalizerButtonResume.ClickWait(async () => await device.Totalizer.Resume());
             TotalizerButtonReset.ClickWait(async () => await device.Totalizer.Reset());
-            ValveControlButtonClose.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Close));
-            ValveControlButtonOpen.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Open));
-            ValveControlButtonHold.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Hold));
-            ValveControlButtonCancelClear.Click += (async (sender, e) => await device.Control.SetValveOverride(CODAValveOverride.Cancel));
+            ValveControlButtonClose.Click += (async (sender, e) => await Try("Failed to set valve override.", async () => await device.Control.SetValveOverride(CODAValveOverride.Close)));
+            ValveControlButtonOpen.Click += (async (sender, e) => await Try("Failed to set valve override.", async () => await device.Control.SetValveOverride(CODAValveOverride.Open)));
+            ValveControlButtonHold.Click += (async (sender, e) => await Try("Failed to set valve override.", async () => await device.Control.SetValveOverride(CODAValveOverride.Hold)));
+            ValveControlButtonCancelClear.Click += (async (sender, e) => await Try("Failed to set valve override.", async () => await device.Control.SetValveOverride(CODAValveOverride.Cancel)));
 
             // device tare
             device.Tare.TareRunningChanges.ObserveOnWPF().Subscribe(x =>
@@ -249,7 +249,7 @@ namespace FlowVision.Views
                         // empty pieces removed.
                         var split = fluid.Split(new[] { '@' }, StringSplitOptions.RemoveEmptyEntries);
                         SelectedFluid.Text = split[0].Trim();
-                        SelectedFluidTemp.Text = "@ " + split[1].Trim();
+                        SelectedFluidTemp.Text = split.Length > 1 ? "@ " + split[1].Trim() : "";
                     }
                 }
             }).DisposeOnClose(this);

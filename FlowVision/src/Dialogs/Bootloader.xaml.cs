@@ -703,10 +703,11 @@ namespace FlowVision.Views.Dialogs
 
                         try
                         {
-                            _ = device.Bootloader.WriteTempBaudRateID(newBaudIndex, true, true);
+                            await device.Bootloader.WriteTempBaudRateID(newBaudIndex, true, true);
                             // The host switches to the rate at the chosen position so both sides
-                            // match.
+                            // match, and the data lines are paced at that rate.
                             await ((ModbusConnection)device.Connection).Update(baudRate: _baudRates[newBaudIndex]);
+                            bootloaderBaudIndex = newBaudIndex;
                         }
                         catch (Exception e)
                         {

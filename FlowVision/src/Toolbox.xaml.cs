@@ -201,11 +201,11 @@ namespace FlowVision.Views
                     };
                     editButtonStyle.Setters.Add(new Setter { Property = VisibilityProperty, Value = Visibility.Hidden });
                     var visibleSetter = new Setter { Property = VisibilityProperty, Value = Visibility.Visible };
-                    // The bindings have no source, so they resolve against the edit button's own
-                    // DataContext and not the button's own properties.
-                    var mouseOverTrigger = new DataTrigger { Binding = new Binding("IsMouseOver"), Value = true };
+                    // The bindings watch the row's nav button, since a hidden button gets no mouse
+                    // or focus of its own.
+                    var mouseOverTrigger = new DataTrigger { Binding = new Binding("IsMouseOver") { Source = navButton }, Value = true };
                     mouseOverTrigger.Setters.Add(visibleSetter);
-                    var focusedTrigger = new DataTrigger { Binding = new Binding("IsFocused"), Value = true };
+                    var focusedTrigger = new DataTrigger { Binding = new Binding("IsFocused") { Source = navButton }, Value = true };
                     mouseOverTrigger.Setters.Add(visibleSetter);
                     focusedTrigger.Setters.Add(visibleSetter);
                     editButtonStyle.Triggers.Add(mouseOverTrigger);

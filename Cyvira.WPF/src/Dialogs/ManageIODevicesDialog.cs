@@ -36,12 +36,13 @@ namespace Cyvira.WPF.Views.Dialogs
             if (Connected) { throw new InvalidOperationException("UI already connected."); }
             Connected = true;
 
-            // Polls for attached hardware every second for the life of the app; this looper is
-            // never stopped when the window closes.
-            new Looper(async _ =>
+            // Polls for attached hardware every second while the window is open.
+            var detector = new Looper(async _ =>
             {
                 await IODevice.DetectDevices.Run(3);
-            }, TimeSpan.FromSeconds(1)).Start();
+            }, TimeSpan.FromSeconds(1));
+            detector.Start();
+            Closed += async (sender, e) => await detector.Stop();
 
             this.Delete.Visibility = Visibility.Hidden;
             this.Cancel.Visibility = Visibility.Hidden;

@@ -28,13 +28,13 @@ namespace Cyvira.Core.Commands
 
         /// <summary>
         /// Only the first two words are read, so the array needs at least two. On little-endian
-        /// hosts the caller's array is reversed in place.
+        /// hosts they are swapped in a copy, leaving the caller's array as it was.
         /// </summary>
         public static byte[] GetBytes(ushort[] value)
         {
             if (BitConverter.IsLittleEndian)
             {
-                Array.Reverse(value);
+                value = value.Take(2).Reverse().ToArray();
             } 
 
             byte[] high = BitConverter.GetBytes(value[0]);

@@ -27,7 +27,7 @@ namespace Cyvira.Core.Serialization
                 // type-map handling are absent here.
                 return new(
                     formatting: Formatting.None,
-                    contractResolver: CustomResolver.Default,
+                    contractResolver: CustomResolver.Default.Update(),
                     converters: ImmutableList<JsonConverter>.Empty
                 );
             }

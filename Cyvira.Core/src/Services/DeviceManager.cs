@@ -143,16 +143,16 @@ namespace Cyvira.Core.Services
                 // Each device's polling is stopped before the port's links are closed below.
                 foreach (var d in Devices)
                 {
-                    if (d.Value.Connection.Name.Contains(comport)) { 
+                    if (d.Value.Connection.Name.StartsWith(comport + " - ")) { 
                         await d.Value.StopPolling();
                     }
                 }
 
-                // Matches by substring of the name, so a port name that is a prefix of another
-                // also closes the longer one's links.
+                // Matches the port part of the name ("<port> - <baud>"), so a port whose name
+                // begins with this one keeps its links.
                 foreach (var x in Connections) {
 
-                    if (x.Name.Contains(comport))
+                    if (x.Name.StartsWith(comport + " - "))
                     {
                         await x.Close();
                         _OnConnectionRemoved.OnNext(x);

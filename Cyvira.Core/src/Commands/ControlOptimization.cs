@@ -152,7 +152,7 @@ namespace Cyvira.Core.Commands
             {
                 // With no input this only reads the maximum flow. With a value it sends the value
                 // along to set it.
-                string cmd = $"LCTCF" + (input.HasValue(out double flow) ? $" {flow}" : "");
+                string cmd = $"LCTCF" + (input.HasValue(out double flow) ? $" {flow.ToStringFull()}" : "");
                 var scaleUnitParser = Measurement.ScaleUnitParser(Device.DeviceID, Category.MassFlow);
 
                 var response = await Device.Transact(cmd);
@@ -188,7 +188,7 @@ namespace Cyvira.Core.Commands
                 // both ends of the step.
                 double start = readSetpoint.Value.HasValue(out double value) ? value : 0;
 
-                string cmd = $"LCRC {input.set} {collectionTimeSeconds}";
+                string cmd = $"LCRC {input.set.ToStringFull()} {collectionTimeSeconds}";
                 // The reply only arrives after the controller has collected data for the whole
                 // window. The timeout is therefore one second longer than the window, for example
                 // 3 seconds for the default 2-second collection.

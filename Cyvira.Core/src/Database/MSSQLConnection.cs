@@ -127,7 +127,7 @@ namespace Cyvira.Core.Database
 		private static string GetDBType(DBColumn column) => column.DBType switch
 		{
 			DBType.Int => "int",
-			DBType.Double => "real",
+			DBType.Double => "float",
 			DBType.DateTime => "datetime",
 
 			_ => "varchar(max)",

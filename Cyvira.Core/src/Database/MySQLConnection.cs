@@ -117,7 +117,7 @@ namespace Cyvira.Core.Database
 		private static string GetDBType(DBColumn column) => column.DBType switch
 		{
 			DBType.Int => "INT",
-			DBType.Double => "FLOAT",
+			DBType.Double => "DOUBLE",
 			DBType.DateTime => "DATETIME(3)",
 
 			_ => "TEXT",

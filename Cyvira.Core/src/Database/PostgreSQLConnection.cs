@@ -117,7 +117,7 @@ namespace Cyvira.Core.Database
 		private static string GetDBType(DBColumn column) => column.DBType switch
 		{
 			DBType.Int => "integer",
-			DBType.Double => "real",
+			DBType.Double => "double precision",
 			DBType.DateTime => "timestamp",
 
 			_ => "text",

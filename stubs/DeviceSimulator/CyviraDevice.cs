@@ -22,7 +22,7 @@ namespace DeviceSimulator
         readonly Dictionary<int, string> Mixes = new Dictionary<int, string>();
         readonly Dictionary<int, int> Averaging = new Dictionary<int, int> { [2] = 20, [4] = 50 };
         double SetpointFraction, ActualFraction, FlowTare, PressureTare, Total, TotalTime, RampRate, TuneMaxFlow = 20;
-        int RampUnit = 4, TuneStatus, TuneResult, TuneSpeed = 2, TuneGoal = 500, TuneAlgorithm, BootState, BootResult;
+        int RampUnit = 4, TuneStatus, TuneResult, TuneSpeed = 2, TuneGoal = 500, TuneAlgorithm, BootState, BootResult, WakeLines;
         bool Boot;
         DateTime TuneStart;
         DateTime Last = DateTime.UtcNow;
@@ -400,6 +400,12 @@ namespace DeviceSimulator
                 (Boot, BootResult, BootState) = (true, 0, 0);
                 return Reply("FIRMWARE UPDATE");
             }
+            // The two wake lines after a baud change get no reply; the third bare line gets the status.
+            if (command == "" && WakeLines > 0)
+            {
+                WakeLines--;
+                return null;
+            }
             if (command == "" || command == "E" || command == "R")
             {
                 if (command == "" && BootState == 2)
@@ -411,12 +417,12 @@ namespace DeviceSimulator
             }
             if (command.Length == 2 && command[0] == 'B')
             {
-                BootResult = command[1] >= '0' && command[1] <= '7' ? 0 : 2;
+                (BootResult, WakeLines) = (command[1] >= '0' && command[1] <= '7' ? 0 : 2, 2);
                 return null;
             }
             if (command.Length == 6 && command[0] == 'b')
             {
-                BootResult = Crc16(command.Substring(0, 3)) == command.Substring(3) ? 0 : 2;
+                (BootResult, WakeLines) = (Crc16(command.Substring(0, 3)) == command.Substring(3) ? 0 : 2, 2);
                 return null;
             }
             var data = command.Substring(0, Math.Max(0, command.Length - 3));

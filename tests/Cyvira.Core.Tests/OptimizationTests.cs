@@ -59,11 +59,11 @@ namespace Cyvira.Core.Tests
         {
             var sent = new List<string>();
             using var _ = Unique.Value.Connection.OnWriteLine.Subscribe(sent.Add);
+            var polled = Unique.Value.Connection.OnWriteLine.FirstAsync(x => x == "C LCTR\r").ToTask();
             await Optimization.Run.Run(RunAction.BeginAsync);
-            await Task.Delay(1000);
+            await polled.WaitAsync(TimeSpan.FromSeconds(10));
             var aborted = await Optimization.Run.Run(RunAction.RequestAbort);
             Assert.Equal((RunStatus.Inactive, RunResult.Aborted, (Guid?)null), aborted);
-            Assert.Contains("C LCTR\r", sent);
 
             await Task.Delay(300);
             var count = sent.Count;

@@ -192,8 +192,8 @@ namespace FlowVision.Views
                     };
 
                     // Each edit button gets its own style, hidden by default and shown only while
-                    // the mouse is over it or it has focus, so the cog appears only on the row in
-                    // use.
+                    // the mouse is over its row or the row has focus, so the cog appears only on
+                    // the row in use.
                     var editButtonStyle = new Style
                     {
                         TargetType = typeof(Button),

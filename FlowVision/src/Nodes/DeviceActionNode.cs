@@ -12,7 +12,7 @@ namespace FlowVision.Views.Nodes
 {
 	/// <summary>
 	/// Base for steps aimed at one device: a horizontal panel that begins with a device picker
-	/// which allows list selection only.
+	/// which also offers device variables.
 	/// </summary>
 	public abstract class DeviceActionNode : ActionNode
 	{
@@ -28,7 +28,7 @@ namespace FlowVision.Views.Nodes
 			Panel = new StackPanel { Orientation = Orientation.Horizontal };
 			// The picker is filtered through FilterDevices; subclasses override it to narrow which
 			// devices can be chosen.
-			Device = new DeviceParameterValueNode(depth, manager, initial.Map(x => x.Device), "Device", FilterDevices, listBoxOnly: true);
+			Device = new DeviceParameterValueNode(depth, manager, initial.Map(x => x.Device), "Device", FilterDevices, allowVariables: true);
 			Panel.Children.Add(Device.Element);
 		}
 

@@ -127,8 +127,9 @@ namespace Cyvira.Core.Commands.BASIS
             {
                 var version = (await Device.ManufactureInfo.Read.ResultOrRun(3)).Version;
                 // Only the four categories listed have an arm; any other category makes the switch
-                // expression throw at run time.
-                if (version.AtLeast(2, 4, 0))
+                // expression throw at run time. Temperature and valve drive have fixed units on
+                // every firmware.
+                if (version.AtLeast(2, 4, 0) || statistic.Category is Category.Temperature or Category.ValveDrive)
                 {
                     return statistic.Category switch
                     {
@@ -140,7 +141,7 @@ namespace Cyvira.Core.Commands.BASIS
                 }
 
                 // Older firmware exposes only the flow unit, taken from the data frame text, so
-                // every statistic gets the flow unit on this path.
+                // every other statistic gets the flow unit on this path.
                 var response = await Device.TransactDataFrame();
 
                 // Read mass flow unit
